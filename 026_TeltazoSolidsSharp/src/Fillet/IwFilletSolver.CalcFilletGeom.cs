@@ -24,27 +24,27 @@ namespace Teltazo.SolidsSharp.Fillet
             IwCurve curve = iwEdge.Curve;
             IwAssert.NotNull(curve);
             IwExtent1d iwExtent1d = iwEdge.Interval;
-            IwVector3d[] array = new IwVector3d[2];
-            IwVector3d[] array2 = new IwVector3d[2];
-            curve.Evaluate(iwExtent1d.Min, 1, true, array);
-            curve.Evaluate(iwExtent1d.Max, 1, true, array2);
+            IwVector3d[] startDerivs = new IwVector3d[2];
+            IwVector3d[] endDerivs = new IwVector3d[2];
+            curve.Evaluate(iwExtent1d.Min, 1, true, startDerivs);
+            curve.Evaluate(iwExtent1d.Max, 1, true, endDerivs);
             IwOffsetSurface surface = GetSurface(0);
             IwOffsetSurface surface2 = GetSurface(1);
             IwSurface baseSurface = surface.BaseSurface;
             IwAssert.NotNull(baseSurface);
             IwSurface baseSurface2 = surface2.BaseSurface;
             IwAssert.NotNull(baseSurface2);
-            IwFilletGeom iwFilletGeom = m_vFilletGeoms[0];
-            bool splitFlag = iwFilletGeom.GetSplitFlag();
-            IwTsectPnt iwTsectPnt = new IwTsectPnt();
-            IwTArray<IwTsectPnt> iwTArray = new IwTArray<IwTsectPnt>(64);
-            IwTArray<IwTsectPnt> iwTArray2 = new IwTArray<IwTsectPnt>(50);
-            bool flag = true;
+            IwFilletGeom firstGeom = m_vFilletGeoms[0];
+            bool splitFlag = firstGeom.GetSplitFlag();
+            IwTsectPnt splitTsectPnt = new IwTsectPnt();
+            IwTArray<IwTsectPnt> tracePoints = new IwTArray<IwTsectPnt>(64);
+            IwTArray<IwTsectPnt> g1KnotPoints = new IwTArray<IwTsectPnt>(50);
+            bool sortByParam = true;
             for (int i = 0; i <= 1; i++)
             {
                 IwEdgeuse edgeuse = GetEdgeuse(i);
                 IwAssert.NotNull(edgeuse);
-                iwTArray.ReSet();
+                tracePoints.ReSet();
                 IwCurve iwCurve = edgeuse.UVTrimCurve;
                 if (iwCurve == null)
                 {
@@ -61,11 +61,11 @@ namespace Teltazo.SolidsSharp.Fillet
                     {
                         continue;
                     }
-                    flag = false;
+                    sortByParam = false;
                 }
-                IwTArray<IwTsectPnt> iwTArray3 = new IwTArray<IwTsectPnt>();
-                double num = iwExtent1d.Evaluate(0.5);
-                bool flag2 = false;
+                IwTArray<IwTsectPnt> gatheredPoints = new IwTArray<IwTsectPnt>();
+                double splitParam = iwExtent1d.Evaluate(0.5);
+                bool usedExistingKnot = false;
                 // For a split, the middle G1 knot is used as the split parameter. With no knots,
                 // the interval midpoint is added for this pass only and removed again after the
                 // loop, so m_vG1Knots is left as it was.
@@ -74,40 +74,40 @@ namespace Teltazo.SolidsSharp.Fillet
                     int size = m_vG1Knots.Size;
                     if (size > 0)
                     {
-                        num = m_vG1Knots[size / 2];
-                        flag2 = true;
+                        splitParam = m_vG1Knots[size / 2];
+                        usedExistingKnot = true;
                     }
                     else
                     {
-                        m_vG1Knots.Add(num);
+                        m_vG1Knots.Add(splitParam);
                     }
                 }
                 for (int j = 0; j < m_vG1Knots.Size; j++)
                 {
-                    double num2 = m_vG1Knots[j];
-                    IwVector3d[] array3 = new IwVector3d[2];
-                    curve.Evaluate(num2, 1, true, array3);
+                    double knotParam = m_vG1Knots[j];
+                    IwVector3d[] knotDerivs = new IwVector3d[2];
+                    curve.Evaluate(knotParam, 1, true, knotDerivs);
                     IwVector3d origin = default(IwVector3d);
                     IwVector3d xAxis = default(IwVector3d);
                     IwVector3d yAxis = default(IwVector3d);
                     IwVector2d vStart = default(IwVector2d);
                     IwVector3d zAxis = default(IwVector3d);
-                    GetEdgeuse(0).EvaluateBinormal(num2, useCrvEval: false, out origin, out xAxis, out yAxis, out zAxis, out vStart);
-                    double num3 = Math.Abs(GetSurface(1).OffsetDistance);
+                    GetEdgeuse(0).EvaluateBinormal(knotParam, useCrvEval: false, out origin, out xAxis, out yAxis, out zAxis, out vStart);
+                    double offsetDist = Math.Abs(GetSurface(1).OffsetDistance);
                     // The start point is stepped half the offset distance along the binormal,
                     // staying inside the first face, so the seed search begins between the two
                     // offset surfaces.
-                    xAxis = xAxis * num3 * 0.5;
-                    IwVector2d vec4 = default(IwVector2d);
-                    baseSurface.DropVector(vStart, bUFromLeft: true, bVFromLeft: true, xAxis, out vec4);
-                    vStart += vec4;
+                    xAxis = xAxis * offsetDist * 0.5;
+                    IwVector2d uvDelta = default(IwVector2d);
+                    baseSurface.DropVector(vStart, bUFromLeft: true, bVFromLeft: true, xAxis, out uvDelta);
+                    vStart += uvDelta;
                     surface.EvaluatePoint(vStart, out origin);
-                    IwTsectPnt iwTsectPnt2 = new IwTsectPnt();
+                    IwTsectPnt knotTsectPnt = new IwTsectPnt();
                     try
                     {
-                        my_find_fillet_tsect_pnt(this, baseSurface, baseSurface2, origin, yAxis, iwTsectPnt2);
-                        iwTArray3.Add(iwTsectPnt2);
-                        iwTArray2.Add(iwTsectPnt2);
+                        my_find_fillet_tsect_pnt(this, baseSurface, baseSurface2, origin, yAxis, knotTsectPnt);
+                        gatheredPoints.Add(knotTsectPnt);
+                        g1KnotPoints.Add(knotTsectPnt);
                     }
                     catch
                     {
@@ -115,28 +115,28 @@ namespace Teltazo.SolidsSharp.Fillet
                     }
                     // The intersection point at the split parameter is kept for later use as the
                     // shared start vertex of the second fillet piece.
-                    if (splitFlag && Math.Abs(num2 - num) < 1E-12)
+                    if (splitFlag && Math.Abs(knotParam - splitParam) < 1E-12)
                     {
-                        iwTsectPnt = iwTsectPnt2;
+                        splitTsectPnt = knotTsectPnt;
                     }
                 }
-                if (splitFlag && !flag2)
+                if (splitFlag && !usedExistingKnot)
                 {
                     m_vG1Knots.RemoveLast();
                 }
                 for (int k = 0; k < 2; k++)
                 {
-                    IwFilletEdge rail = iwFilletGeom.GetRail(k);
+                    IwFilletEdge rail = firstGeom.GetRail(k);
                     IwAssert.NotNull(rail);
-                    IwTArray<IwEdgeuse> iwTArray4 = new IwTArray<IwEdgeuse>();
-                    rail.GetEdgeuses(iwTArray4);
-                    if (iwTArray4.Size != 2)
+                    IwTArray<IwEdgeuse> railEdgeuses = new IwTArray<IwEdgeuse>();
+                    rail.GetEdgeuses(railEdgeuses);
+                    if (railEdgeuses.Size != 2)
                     {
                         IwAssert.Fails();
                     }
                     for (int l = 0; l < 2; l++)
                     {
-                        IwEdgeuse iwEdgeuse = iwTArray4[l];
+                        IwEdgeuse iwEdgeuse = railEdgeuses[l];
                         IwFilletVertexuse iwFilletVertexuse = (IwFilletVertexuse)iwEdgeuse.Vertexuse;
                         IwFilletVertex iwFilletVertex = (IwFilletVertex)iwFilletVertexuse.Vertex;
                         // Mate vertices and vertices where a rail meets an extended edgeuse have
@@ -150,11 +150,11 @@ namespace Teltazo.SolidsSharp.Fillet
                         // reversed ones go at the back, keeping seeds in edge order.
                         if (iwEdgeuse.Orientation == IwOrientationType.SameOrientation)
                         {
-                            iwTArray3.InsertAt(0, intersectionPoint);
+                            gatheredPoints.InsertAt(0, intersectionPoint);
                         }
                         else
                         {
-                            iwTArray3.Add(intersectionPoint);
+                            gatheredPoints.Add(intersectionPoint);
                         }
                         for (int m = 0; m < 2; m++)
                         {
@@ -165,116 +165,116 @@ namespace Teltazo.SolidsSharp.Fillet
                         }
                     }
                 }
-                if (flag)
+                if (sortByParam)
                 {
                     // The added 1.0 keeps the tolerance above zero when both interval ends are
                     // zero.
-                    double num4 = Math.Abs(iwExtent1d.Min) + Math.Abs(iwExtent1d.Max) + 1.0;
-                    IwTArray<double> iwTArray5 = new IwTArray<double>();
-                    for (int n = 0; n < iwTArray3.Size; n++)
+                    double paramScale = Math.Abs(iwExtent1d.Min) + Math.Abs(iwExtent1d.Max) + 1.0;
+                    IwTArray<double> sortedParams = new IwTArray<double>();
+                    for (int n = 0; n < gatheredPoints.Size; n++)
                     {
-                        IwTsectPnt iwTsectPnt3 = iwTArray3[n];
-                        IwVector2d vStart2 = iwTsectPnt3.m_vUVCurvePV[i, 0];
-                        IwVector3d iwVector3d = new IwVector3d(vStart2);
+                        IwTsectPnt seedPnt = gatheredPoints[n];
+                        IwVector2d seedUV = seedPnt.m_vUVCurvePV[i, 0];
+                        IwVector3d seedUV3d = new IwVector3d(seedUV);
                         // A coordinate of -1.7976931348623158e+307 marks an unset UV point; such
                         // points are skipped rather than projected onto the trim curve.
-                        if (vStart2.x != -1.7976931348623158e+307 && vStart2.y != -1.7976931348623158e+307)
+                        if (seedUV.x != -1.7976931348623158e+307 && seedUV.y != -1.7976931348623158e+307)
                         {
                             IwSolutionArray iwSolutionArray = new IwSolutionArray(8);
-                            iwCurve.GlobalPointSolve(iwExtent1d, IwSolverOperationType.Minimize, iwVector3d, m_dApproximationTol, null, null, IwSolutionRequestedType.Single, iwSolutionArray);
+                            iwCurve.GlobalPointSolve(iwExtent1d, IwSolverOperationType.Minimize, seedUV3d, m_dApproximationTol, null, null, IwSolutionRequestedType.Single, iwSolutionArray);
                             if (iwSolutionArray.Size != 1)
                             {
                                 IwAssert.Fails();
                             }
                             IwSolution iwSolution = iwSolutionArray[0];
-                            double num5 = iwSolution.m_vStart[0];
+                            double trimParam = iwSolution.m_vStart[0];
                             // A solve that lands on the interval boundary is pushed past it along
                             // the tangent line, so points beyond the trim curve's ends still get
                             // distinct, ordered parameters.
-                            if (iwExtent1d.IsValueOnBoundary(num5))
+                            if (iwExtent1d.IsValueOnBoundary(trimParam))
                             {
-                                IwVector3d[] array4 = new IwVector3d[2];
-                                iwCurve.Evaluate(num5, 1, true, array4);
-                                IwGeometryUtilities.LineClosestPoint(array4[0], array4[1], iwVector3d, out var result);
-                                num5 += result;
+                                IwVector3d[] trimDerivs = new IwVector3d[2];
+                                iwCurve.Evaluate(trimParam, 1, true, trimDerivs);
+                                IwGeometryUtilities.LineClosestPoint(trimDerivs[0], trimDerivs[1], seedUV3d, out var result);
+                                trimParam += result;
                             }
-                            int count = iwTArray5.Size;
-                            bool flag3 = true;
-                            int num6 = 0;
-                            while (num6 < iwTArray5.Size)
+                            int count = sortedParams.Size;
+                            bool isNew = true;
+                            int sortedIdx = 0;
+                            while (sortedIdx < sortedParams.Size)
                             {
                                 // Parameters closer than 1e-6 times the interval scale count as
                                 // duplicates. With an edge interval of [-2, 3], the scale is 2 + 3
                                 // + 1 = 6, so points within 6e-6 are merged.
-                                if (Math.Abs(num5 - iwTArray5[num6]) < 1E-06 * num4)
+                                if (Math.Abs(trimParam - sortedParams[sortedIdx]) < 1E-06 * paramScale)
                                 {
-                                    flag3 = false;
+                                    isNew = false;
                                     break;
                                 }
                                 // The list is kept sorted by trim-curve parameter, so the seeds
                                 // reach the tracer in order along the edge.
-                                if (num5 < iwTArray5[num6])
+                                if (trimParam < sortedParams[sortedIdx])
                                 {
-                                    count = num6;
+                                    count = sortedIdx;
                                     break;
                                 }
-                                num6++;
+                                sortedIdx++;
                             }
-                            if (flag3)
+                            if (isNew)
                             {
-                                iwTArray5.InsertAt(count, num5);
+                                sortedParams.InsertAt(count, trimParam);
                                 // The curve parameter is set to the unset marker so the tracer
                                 // treats the point as a seed not yet reached; after tracing, a
                                 // negative parameter on a later point means tracing stopped before
                                 // it.
-                                iwTsectPnt3.m_dCurveParameter = -1.7976931348623158e+307;
-                                iwTArray.InsertAt(count, iwTsectPnt3);
+                                seedPnt.m_dCurveParameter = -1.7976931348623158e+307;
+                                tracePoints.InsertAt(count, seedPnt);
                             }
                         }
                     }
                     // One sorted pass yielding at least two points is enough; otherwise the second
                     // edgeuse is tried.
-                    if (iwTArray.Size > 1)
+                    if (tracePoints.Size > 1)
                     {
                         break;
                     }
                     continue;
                 }
-                iwTArray.Append(iwTArray3);
+                tracePoints.Append(gatheredPoints);
             }
-            int size2 = iwTArray.Size;
-            if (size2 == 0)
+            int numTracePoints = tracePoints.Size;
+            if (numTracePoints == 0)
             {
                 IwAssert.Fails();
             }
             // When the last two, or the first two, seeds evaluate to the same 3D point within
             // tolerance, one is dropped so the tracer is not given a zero-length step. The end
             // point is kept in place of the one before it.
-            if (size2 > 2)
+            if (numTracePoints > 2)
             {
-                IwVector3d origin2 = default(IwVector3d);
-                IwVector3d origin3 = default(IwVector3d);
-                surface.EvaluatePoint(iwTArray[size2 - 1].m_vUVCurvePV[0, 0], out origin2);
-                surface.EvaluatePoint(iwTArray[size2 - 2].m_vUVCurvePV[0, 0], out origin3);
-                if ((origin2 - origin3).Length() < m_dApproximationTol)
+                IwVector3d lastPoint = default(IwVector3d);
+                IwVector3d prevPoint = default(IwVector3d);
+                surface.EvaluatePoint(tracePoints[numTracePoints - 1].m_vUVCurvePV[0, 0], out lastPoint);
+                surface.EvaluatePoint(tracePoints[numTracePoints - 2].m_vUVCurvePV[0, 0], out prevPoint);
+                if ((lastPoint - prevPoint).Length() < m_dApproximationTol)
                 {
-                    iwTArray[size2 - 2] = iwTArray[size2 - 1];
-                    iwTArray.RemoveLast();
-                    size2--;
+                    tracePoints[numTracePoints - 2] = tracePoints[numTracePoints - 1];
+                    tracePoints.RemoveLast();
+                    numTracePoints--;
                 }
             }
             // The first point is kept and the one after it removed, so the start seed stays as it
             // was.
-            if (size2 > 2)
+            if (numTracePoints > 2)
             {
-                IwVector3d origin4 = default(IwVector3d);
-                IwVector3d origin5 = default(IwVector3d);
-                surface.EvaluatePoint(iwTArray[0].m_vUVCurvePV[0, 0], out origin4);
-                surface.EvaluatePoint(iwTArray[1].m_vUVCurvePV[0, 0], out origin5);
-                if ((origin4 - origin5).Length() < m_dApproximationTol)
+                IwVector3d firstPoint = default(IwVector3d);
+                IwVector3d secondPoint = default(IwVector3d);
+                surface.EvaluatePoint(tracePoints[0].m_vUVCurvePV[0, 0], out firstPoint);
+                surface.EvaluatePoint(tracePoints[1].m_vUVCurvePV[0, 0], out secondPoint);
+                if ((firstPoint - secondPoint).Length() < m_dApproximationTol)
                 {
-                    iwTArray.RemoveAt(1);
-                    size2--;
+                    tracePoints.RemoveAt(1);
+                    numTracePoints--;
                 }
             }
             if (CanMakeAnalyticFlag)
@@ -292,22 +292,22 @@ namespace Teltazo.SolidsSharp.Fillet
                         // Each exact builder returns Success only when it fully handled the
                         // blend. Otherwise the next one is tried, and then the general tracing
                         // below.
-                        if (CalcCylinderFilletGeom(iwTArray, null) == IwStatus.Success)
+                        if (CalcCylinderFilletGeom(tracePoints, null) == IwStatus.Success)
                         {
                             return;
                         }
-                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwStatus.Success)
+                        if (CalcTorusOrConeFilletGeom(tracePoints, null) == IwStatus.Success)
                         {
                             return;
                         }
                     }
                     else if (m_pFSG.FilletSurfaceGeneratorType == IwFilletSurfaceGeneratorType.Linear)
                     {
-                        if (CalcPlaneFilletGeom(iwTArray, null) == IwStatus.Success)
+                        if (CalcPlaneFilletGeom(tracePoints, null) == IwStatus.Success)
                         {
                             return;
                         }
-                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwStatus.Success)
+                        if (CalcTorusOrConeFilletGeom(tracePoints, null) == IwStatus.Success)
                         {
                             return;
                         }
@@ -326,44 +326,44 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 iwFilletIntersection.SetExtensionDistance(Math.Abs(5.0 * surface.OffsetDistance));
             }
-            double tolerance2 = ApproximationTol;
-            double tolerance3 = AngleTolerance;
-            IwVector3d iwVector3d2 = array[1];
-            iwVector3d2.Unitize();
-            bool flag4 = false;
+            double approxTol = ApproximationTol;
+            double angleTol = AngleTolerance;
+            IwVector3d startDir = startDerivs[1];
+            startDir.Unitize();
+            bool isReversed = false;
             // Tracing must not start at a tangent point. If only the last seed is tangent, the
             // seed list is reversed, the start direction becomes the negated end tangent, and
-            // flag4 records that the result must be reversed back at the end.
-            if (size2 > 0 && iwTArray[size2 - 1].m_ePointType == IwIntersectionPointType.IW_IP_TANGENT_POINT && iwTArray[0].m_ePointType != IwIntersectionPointType.IW_IP_TANGENT_POINT)
+            // isReversed records that the result must be reversed back at the end.
+            if (numTracePoints > 0 && tracePoints[numTracePoints - 1].m_ePointType == IwIntersectionPointType.IW_IP_TANGENT_POINT && tracePoints[0].m_ePointType != IwIntersectionPointType.IW_IP_TANGENT_POINT)
             {
-                IwTArray<IwTsectPnt> iwTArray6 = new IwTArray<IwTsectPnt>(64);
-                for (int num7 = 1; num7 <= size2; num7++)
+                IwTArray<IwTsectPnt> reversedPoints = new IwTArray<IwTsectPnt>(64);
+                for (int fromEnd = 1; fromEnd <= numTracePoints; fromEnd++)
                 {
-                    iwTArray6.Add(iwTArray[size2 - num7]);
+                    reversedPoints.Add(tracePoints[numTracePoints - fromEnd]);
                 }
-                iwTArray.ReSet();
-                iwTArray.Append(iwTArray6);
-                iwVector3d2 = -array2[1];
-                flag4 = true;
+                tracePoints.ReSet();
+                tracePoints.Append(reversedPoints);
+                startDir = -endDerivs[1];
+                isReversed = true;
             }
-            // The before and after flags are swapped here and swapped back when flag4 is set,
+            // The before and after flags are swapped here and swapped back when isReversed is set,
             // because the seed list is reversed in that case.
             bool extendEnd = m_bExtendBefore;
             bool extendBefore = m_bExtendAfter;
-            bool flag5 = false;
-            int num8 = 10;
-            int num9 = 0;
+            bool allReached = false;
+            int maxPasses = 10;
+            int passCount = 0;
             // Each pass traces from the first seed. If a later seed was never reached, the seeds
             // before it are dropped and the trace restarts from the point where it stopped. At
             // most ten passes are allowed.
-            while (!flag5)
+            while (!allReached)
             {
-                num9++;
-                if (num9 > num8)
+                passCount++;
+                if (passCount > maxPasses)
                 {
                     IwAssert.Fails();
                 }
-                if (flag4)
+                if (isReversed)
                 {
                     extendEnd = m_bExtendAfter;
                     extendBefore = m_bExtendBefore;
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 IwBSplineCurve rightTrimCurve = null;
                 try
                 {
-                    iwFilletIntersection.DoPointIntersection(iwTArray, extendEnd, extendBefore, iwVector3d2, tolerance2, tolerance3, out var curve2, out leftTrimCurve, out rightTrimCurve, out var _, out var _);
+                    iwFilletIntersection.DoPointIntersection(tracePoints, extendEnd, extendBefore, startDir, approxTol, angleTol, out var curve2, out leftTrimCurve, out rightTrimCurve, out var _, out var _);
                 }
                 catch
                 {
@@ -383,18 +383,18 @@ namespace Teltazo.SolidsSharp.Fillet
                         SetStatus(IwFilStatus.SurfTracingFailure);
                     }
                 }
-                flag5 = true;
-                for (int num10 = 1; num10 < iwTArray.Size; num10++)
+                allReached = true;
+                for (int pointIdx = 1; pointIdx < tracePoints.Size; pointIdx++)
                 {
-                    if (iwTArray[num10].m_dCurveParameter < 0.0)
+                    if (tracePoints[pointIdx].m_dCurveParameter < 0.0)
                     {
-                        flag5 = false;
+                        allReached = false;
                         extendEnd = true;
-                        iwTArray.RemoveAt(0, num10);
+                        tracePoints.RemoveAt(0, pointIdx);
                         break;
                     }
                 }
-                if (flag5)
+                if (allReached)
                 {
                     break;
                 }
@@ -416,27 +416,27 @@ namespace Teltazo.SolidsSharp.Fillet
                         {
                             iwFilletIntersection.SetSelfIntersect(bIsSelfIntersect: false);
                             extendEnd = false;
-                            iwTArray.InsertAt(0, pTsectPnt);
-                            iwVector3d2 = pTsectPnt.m_v3DCurvePV[1];
-                            iwVector3d2.Unitize();
+                            tracePoints.InsertAt(0, pTsectPnt);
+                            startDir = pTsectPnt.m_v3DCurvePV[1];
+                            startDir.Unitize();
                             IwFilletGeom lastFilletGeom = LastFilletGeom;
                             lastFilletGeom.TopologySplit(IwFilletGeomType.IW_FG_DEFAULT, out var pNextFilletGeom);
                             m_vFilletGeoms.Add(pNextFilletGeom);
-                            for (int num11 = 0; num11 < 2; num11++)
+                            for (int g1RailIdx = 0; g1RailIdx < 2; g1RailIdx++)
                             {
-                                IwFilletVertex iwFilletVertex = (IwFilletVertex)pNextFilletGeom.GetRail(num11).Vertex;
-                                IwVector2d iwVector2d = pTsectPnt.m_vUVCurvePV[num11, 0];
+                                IwFilletVertex iwFilletVertex = (IwFilletVertex)pNextFilletGeom.GetRail(g1RailIdx).Vertex;
+                                IwVector2d g1RailUV = pTsectPnt.m_vUVCurvePV[g1RailIdx, 0];
                                 IwVector3d origin = default(IwVector3d);
-                                if (num11 == 0)
+                                if (g1RailIdx == 0)
                                 {
-                                    baseSurface.EvaluatePoint(iwVector2d, out origin);
+                                    baseSurface.EvaluatePoint(g1RailUV, out origin);
                                 }
                                 else
                                 {
-                                    baseSurface2.EvaluatePoint(iwVector2d, out origin);
+                                    baseSurface2.EvaluatePoint(g1RailUV, out origin);
                                 }
                                 iwFilletVertex.Point = origin;
-                                iwFilletVertex.SetOriginalUV(iwVector2d);
+                                iwFilletVertex.SetOriginalUV(g1RailUV);
                                 iwFilletVertex.StatusOfVertex = IwFilStatus.Processed;
                             }
                             break;
@@ -447,62 +447,62 @@ namespace Teltazo.SolidsSharp.Fillet
                     default:
                         {
                             iwFilletIntersection.SetSelfIntersect(bIsSelfIntersect: true);
-                            IwCurve iwCurve3 = LastFilletGeom.CenterLineCurve;
-                            IwAssert.NotNull(iwCurve3);
-                            IwExtent1d iwExtent1d2 = iwCurve3.NaturalInterval;
+                            IwCurve lastCenterLine = LastFilletGeom.CenterLineCurve;
+                            IwAssert.NotNull(lastCenterLine);
+                            IwExtent1d centerLineInterval = lastCenterLine.NaturalInterval;
                             IwVector3d point = default(IwVector3d);
-                            iwCurve3.EvaluatePoint(iwExtent1d2.Max, out point);
-                            IwSolutionArray iwSolutionArray2 = new IwSolutionArray(16);
-                            curve.GlobalPointSolve(iwExtent1d, IwSolverOperationType.Minimize, point, tolerance2, null, null, IwSolutionRequestedType.Single, iwSolutionArray2);
-                            if (iwSolutionArray2.Size != 1)
+                            lastCenterLine.EvaluatePoint(centerLineInterval.Max, out point);
+                            IwSolutionArray edgeSolutions = new IwSolutionArray(16);
+                            curve.GlobalPointSolve(iwExtent1d, IwSolverOperationType.Minimize, point, approxTol, null, null, IwSolutionRequestedType.Single, edgeSolutions);
+                            if (edgeSolutions.Size != 1)
                             {
                                 IwAssert.Fails();
                             }
-                            IwSolution iwSolution2 = iwSolutionArray2[0];
-                            double num12 = iwSolution2.m_vStart[0];
-                            double num13 = 0.1 * iwExtent1d.Length;
-                            if (flag4)
+                            IwSolution edgeSolution = edgeSolutions[0];
+                            double edgeParam = edgeSolution.m_vStart[0];
+                            double paramStep = 0.1 * iwExtent1d.Length;
+                            if (isReversed)
                             {
-                                num13 *= -1.0;
+                                paramStep *= -1.0;
                             }
-                            IwTsectPnt iwTsectPnt4 = new IwTsectPnt();
-                            for (int num14 = 0; num14 < 20; num14++)
+                            IwTsectPnt newSeed = new IwTsectPnt();
+                            for (int stepIdx = 0; stepIdx < 20; stepIdx++)
                             {
-                                double num15 = num12 + num13 * (1.0 + 0.1 * num14);
-                                if (!iwExtent1d.ContainsValue(num15))
+                                double trialParam = edgeParam + paramStep * (1.0 + 0.1 * stepIdx);
+                                if (!iwExtent1d.ContainsValue(trialParam))
                                 {
                                     continue;
                                 }
-                                IwVector3d origin12 = default(IwVector3d);
-                                IwVector3d origin13 = default(IwVector3d);
-                                IwVector3d origin14 = default(IwVector3d);
-                                IwVector2d vStart4 = default(IwVector2d);
+                                IwVector3d trialOrigin = default(IwVector3d);
+                                IwVector3d trialXAxis = default(IwVector3d);
+                                IwVector3d trialYAxis = default(IwVector3d);
+                                IwVector2d trialUV = default(IwVector2d);
                                 IwVector3d zAxis = default(IwVector3d);
-                                GetEdgeuse(0).EvaluateBinormal(num15, useCrvEval: false, out origin12, out origin13, out origin14, out zAxis, out vStart4);
-                                double num16 = Math.Abs(GetSurface(1).OffsetDistance);
-                                origin13 *= num16;
-                                IwVector2d vec4 = default(IwVector2d);
-                                baseSurface.DropVector(vStart4, bUFromLeft: true, bVFromLeft: true, origin13, out vec4);
-                                vStart4 += vec4;
-                                GetSurface(0).EvaluatePoint(vStart4, out origin12);
-                                iwVector3d2 = origin14;
+                                GetEdgeuse(0).EvaluateBinormal(trialParam, useCrvEval: false, out trialOrigin, out trialXAxis, out trialYAxis, out zAxis, out trialUV);
+                                double trialOffset = Math.Abs(GetSurface(1).OffsetDistance);
+                                trialXAxis *= trialOffset;
+                                IwVector2d uvDelta = default(IwVector2d);
+                                baseSurface.DropVector(trialUV, bUFromLeft: true, bVFromLeft: true, trialXAxis, out uvDelta);
+                                trialUV += uvDelta;
+                                GetSurface(0).EvaluatePoint(trialUV, out trialOrigin);
+                                startDir = trialYAxis;
                                 try
                                 {
-                                    my_find_fillet_tsect_pnt(this, baseSurface, baseSurface2, origin12, origin14, iwTsectPnt4);
-                                    IwTArray<IwCurve> iwTArray7 = new IwTArray<IwCurve>();
-                                    for (int num17 = 0; num17 < m_vFilletGeoms.Size; num17++)
+                                    my_find_fillet_tsect_pnt(this, baseSurface, baseSurface2, trialOrigin, trialYAxis, newSeed);
+                                    IwTArray<IwCurve> centerLines = new IwTArray<IwCurve>();
+                                    for (int geomIdx = 0; geomIdx < m_vFilletGeoms.Size; geomIdx++)
                                     {
-                                        IwCurve centerLineCurve = m_vFilletGeoms[num17].CenterLineCurve;
+                                        IwCurve centerLineCurve = m_vFilletGeoms[geomIdx].CenterLineCurve;
                                         if (centerLineCurve != null)
                                         {
-                                            iwTArray7.Add(centerLineCurve);
+                                            centerLines.Add(centerLineCurve);
                                         }
                                     }
                                     // A seed already on a traced center line would retrace old
                                     // ground, so it is not inserted.
-                                    if (!iwFilletIntersection.IsPointOnCurve(origin12, iwTArray7))
+                                    if (!iwFilletIntersection.IsPointOnCurve(trialOrigin, centerLines))
                                     {
-                                        iwTArray.InsertAt(0, iwTsectPnt4);
+                                        tracePoints.InsertAt(0, newSeed);
                                     }
                                 }
                                 catch
@@ -520,100 +520,100 @@ namespace Teltazo.SolidsSharp.Fillet
             // are trimmed at the same parameter.
             if (m_vFilletGeoms.Size == 1 && splitFlag)
             {
-                IwFilletGeom pNextFilletGeom2 = null;
-                iwFilletGeom.TopologySplit(IwFilletGeomType.IW_FG_DEFAULT, out pNextFilletGeom2);
-                m_vFilletGeoms.Add(pNextFilletGeom2);
-                double num18 = 0.0;
-                for (int num19 = 0; num19 < 2; num19++)
+                IwFilletGeom secondGeom = null;
+                firstGeom.TopologySplit(IwFilletGeomType.IW_FG_DEFAULT, out secondGeom);
+                m_vFilletGeoms.Add(secondGeom);
+                double splitRailParam = 0.0;
+                for (int splitRailIdx = 0; splitRailIdx < 2; splitRailIdx++)
                 {
-                    IwFilletEdge rail2 = iwFilletGeom.GetRail(num19);
-                    IwCurve curve3 = rail2.Curve;
-                    IwAssert.NotNull(curve3);
+                    IwFilletEdge origRail = firstGeom.GetRail(splitRailIdx);
+                    IwCurve origRailCurve = origRail.Curve;
+                    IwAssert.NotNull(origRailCurve);
                     IwCurve pCurve = null;
-                    curve3.Copy(out pCurve);
-                    IwFilletEdge rail3 = pNextFilletGeom2.GetRail(num19);
-                    rail3.Curve = pCurve;
-                    pCurve.SetOwner(rail3);
-                    rail3.Tolerance = rail2.Tolerance;
-                    IwCurve uVTrimCurvePointer = rail2.PrimaryEdgeuse.Mate.UVTrimCurvePointer;
+                    origRailCurve.Copy(out pCurve);
+                    IwFilletEdge newRail = secondGeom.GetRail(splitRailIdx);
+                    newRail.Curve = pCurve;
+                    pCurve.SetOwner(newRail);
+                    newRail.Tolerance = origRail.Tolerance;
+                    IwCurve uVTrimCurvePointer = origRail.PrimaryEdgeuse.Mate.UVTrimCurvePointer;
                     IwAssert.NotNull(uVTrimCurvePointer);
-                    IwCurve pCurve2 = null;
-                    uVTrimCurvePointer.Copy(out pCurve2);
-                    ((IwFilletEdgeuse)rail3.PrimaryEdgeuse.Mate).CurveUV = pCurve2 as IwBSplineCurve;
-                    IwExtent1d iwExtent1d3 = curve3.NaturalInterval;
-                    IwExtent1d iwExtent1d4 = iwExtent1d3;
-                    IwVector2d iwVector2d2 = iwTsectPnt.m_vUVCurvePV[num19, 0];
-                    IwVector3d origin15 = default(IwVector3d);
+                    IwCurve newUVTrimCurve = null;
+                    uVTrimCurvePointer.Copy(out newUVTrimCurve);
+                    ((IwFilletEdgeuse)newRail.PrimaryEdgeuse.Mate).CurveUV = newUVTrimCurve as IwBSplineCurve;
+                    IwExtent1d firstPartInterval = origRailCurve.NaturalInterval;
+                    IwExtent1d secondPartInterval = firstPartInterval;
+                    IwVector2d splitUV = splitTsectPnt.m_vUVCurvePV[splitRailIdx, 0];
+                    IwVector3d splitPoint = default(IwVector3d);
                     double t;
-                    if (num19 == 0)
+                    if (splitRailIdx == 0)
                     {
-                        baseSurface.EvaluatePoint(iwVector2d2, out origin15);
-                        double num20 = tolerance2;
-                        bool flag6 = false;
+                        baseSurface.EvaluatePoint(splitUV, out splitPoint);
+                        double dropTol = approxTol;
+                        bool bOnRail = false;
                         // The drop tolerance grows to 10, 20 and then 30 times the approximation
                         // tolerance until the point projects onto the rail.
-                        for (double num21 = 10.0; num21 < 39.0; num21 += 10.0)
+                        for (double tolFactor = 10.0; tolFactor < 39.0; tolFactor += 10.0)
                         {
-                            curve3.DropPoint(iwExtent1d3, origin15, null, num20, null, out flag6, out num18, out t);
-                            num20 = tolerance2 * num21;
-                            if (flag6)
+                            origRailCurve.DropPoint(firstPartInterval, splitPoint, null, dropTol, null, out bOnRail, out splitRailParam, out t);
+                            dropTol = approxTol * tolFactor;
+                            if (bOnRail)
                             {
                                 break;
                             }
                         }
-                        if (!flag6)
+                        if (!bOnRail)
                         {
                             IwAssert.Fails();
                         }
                     }
                     else
                     {
-                        baseSurface2.EvaluatePoint(iwVector2d2, out origin15);
+                        baseSurface2.EvaluatePoint(splitUV, out splitPoint);
                     }
-                    // num18 is only computed for the first rail, so the second rail is cut at the
+                    // splitRailParam is only computed for the first rail, so the second rail is cut at the
                     // same parameter. This assumes both rails share one parameterization.
-                    iwExtent1d3.SetMinMax(iwExtent1d3.Min, num18);
-                    curve3.Trim(ref iwExtent1d3);
-                    iwExtent1d4.SetMinMax(num18, iwExtent1d4.Max);
-                    pCurve.Trim(ref iwExtent1d4);
-                    IwFilletVertex iwFilletVertex2 = (IwFilletVertex)rail3.StartVertex;
-                    iwFilletVertex2.Point = origin15;
-                    iwFilletVertex2.StatusOfVertex = IwFilStatus.Processed;
-                    IwTArray<IwVertexuse> iwTArray8 = new IwTArray<IwVertexuse>();
-                    iwFilletVertex2.GetVertexuses(iwTArray8);
-                    for (int num22 = 0; num22 < iwTArray8.Size; num22++)
+                    firstPartInterval.SetMinMax(firstPartInterval.Min, splitRailParam);
+                    origRailCurve.Trim(ref firstPartInterval);
+                    secondPartInterval.SetMinMax(splitRailParam, secondPartInterval.Max);
+                    pCurve.Trim(ref secondPartInterval);
+                    IwFilletVertex newStartVertex = (IwFilletVertex)newRail.StartVertex;
+                    newStartVertex.Point = splitPoint;
+                    newStartVertex.StatusOfVertex = IwFilStatus.Processed;
+                    IwTArray<IwVertexuse> vertexuses = new IwTArray<IwVertexuse>();
+                    newStartVertex.GetVertexuses(vertexuses);
+                    for (int vuIdx = 0; vuIdx < vertexuses.Size; vuIdx++)
                     {
-                        IwFilletVertexuse iwFilletVertexuse2 = (IwFilletVertexuse)iwTArray8[num22];
-                        if (((IwFilletEdge)iwFilletVertexuse2.Edgeuse.Edge).FilletEdgeType == IwFilletEdgeType.IW_FE_RAIL)
+                        IwFilletVertexuse railVertexuse = (IwFilletVertexuse)vertexuses[vuIdx];
+                        if (((IwFilletEdge)railVertexuse.Edgeuse.Edge).FilletEdgeType == IwFilletEdgeType.IW_FE_RAIL)
                         {
-                            iwFilletVertexuse2.IntersectionPoint = iwTsectPnt;
+                            railVertexuse.IntersectionPoint = splitTsectPnt;
                         }
                     }
                 }
-                IwBSplineSurface iwBSplineSurface3 = iwFilletGeom.FilletSurface;
-                IwAssert.NotNull(iwBSplineSurface3);
+                IwBSplineSurface splitSurface = firstGeom.FilletSurface;
+                IwAssert.NotNull(splitSurface);
                 IwSurface pFirst = null;
                 IwSurface pSecond = null;
                 // The fillet surface is split in U at the same parameter as the rails, so each
                 // piece's surface matches its trimmed rails.
-                iwBSplineSurface3.SplitAt(num18, IwSrfParamType.UDirection, out pFirst, out pSecond);
-                iwFilletGeom.m_pFilletSurface = (IwBSplineSurface)pFirst;
-                pNextFilletGeom2.m_pFilletSurface = (IwBSplineSurface)pSecond;
+                splitSurface.SplitAt(splitRailParam, IwSrfParamType.UDirection, out pFirst, out pSecond);
+                firstGeom.m_pFilletSurface = (IwBSplineSurface)pFirst;
+                secondGeom.m_pFilletSurface = (IwBSplineSurface)pSecond;
             }
             // Cross sections are computed before blends because the blend pieces are built between
             // neighbouring default pieces.
             if (m_vFilletGeoms.Size > 1)
             {
-                for (int num23 = 0; num23 < m_vFilletGeoms.Size; num23++)
+                for (int sectionGeomIdx = 0; sectionGeomIdx < m_vFilletGeoms.Size; sectionGeomIdx++)
                 {
-                    IwFilletGeom iwFilletGeom2 = m_vFilletGeoms[num23];
-                    if (iwFilletGeom2.FilletGeomType == IwFilletGeomType.IW_FG_DEFAULT)
+                    IwFilletGeom defaultGeom = m_vFilletGeoms[sectionGeomIdx];
+                    if (defaultGeom.FilletGeomType == IwFilletGeomType.IW_FG_DEFAULT)
                     {
-                        IwTArray<IwFilletEdge> iwTArray9 = new IwTArray<IwFilletEdge>();
-                        iwFilletGeom2.GetFilletEdges(iwTArray9);
-                        for (int num24 = 0; num24 < iwTArray9.Size; num24++)
+                        IwTArray<IwFilletEdge> filletEdges = new IwTArray<IwFilletEdge>();
+                        defaultGeom.GetFilletEdges(filletEdges);
+                        for (int edgeIdx = 0; edgeIdx < filletEdges.Size; edgeIdx++)
                         {
-                            IwFilletEdge iwFilletEdge = iwTArray9[num24];
+                            IwFilletEdge iwFilletEdge = filletEdges[edgeIdx];
                             if (iwFilletEdge.FilletEdgeType == IwFilletEdgeType.IW_FE_CROSS_SECTION)
                             {
                                 iwFilletEdge.CalcCrossSection(null);
@@ -621,38 +621,38 @@ namespace Teltazo.SolidsSharp.Fillet
                         }
                     }
                 }
-                for (int num25 = 0; num25 < m_vFilletGeoms.Size; num25++)
+                for (int blendGeomIdx = 0; blendGeomIdx < m_vFilletGeoms.Size; blendGeomIdx++)
                 {
-                    IwFilletGeom iwFilletGeom3 = m_vFilletGeoms[num25];
-                    if (iwFilletGeom3.FilletGeomType == IwFilletGeomType.IW_FG_BLENDS)
+                    IwFilletGeom blendGeom = m_vFilletGeoms[blendGeomIdx];
+                    if (blendGeom.FilletGeomType == IwFilletGeomType.IW_FG_BLENDS)
                     {
-                        iwFilletGeom3.CalcBlendingGeom();
+                        blendGeom.CalcBlendingGeom();
                     }
                 }
             }
             // Reverses rails, UV trims, center lines and surfaces so the result follows the edge's
             // own direction after the seeds were reversed.
-            if (flag4)
+            if (isReversed)
             {
-                for (int num26 = 0; num26 < m_vFilletGeoms.Size; num26++)
+                for (int revGeomIdx = 0; revGeomIdx < m_vFilletGeoms.Size; revGeomIdx++)
                 {
-                    IwFilletGeom iwFilletGeom4 = m_vFilletGeoms[num26];
-                    for (int num27 = 0; num27 < 2; num27++)
+                    IwFilletGeom reversedGeom = m_vFilletGeoms[revGeomIdx];
+                    for (int revRailIdx = 0; revRailIdx < 2; revRailIdx++)
                     {
-                        IwFilletEdge rail4 = iwFilletGeom4.GetRail(num27);
-                        IwBSplineCurve iwBSplineCurve = (IwBSplineCurve)rail4.Curve;
+                        IwFilletEdge reversedRail = reversedGeom.GetRail(revRailIdx);
+                        IwBSplineCurve iwBSplineCurve = (IwBSplineCurve)reversedRail.Curve;
                         IwAssert.NotNull(iwBSplineCurve);
-                        IwCurve uVTrimCurve = rail4.PrimaryEdgeuse.Mate.UVTrimCurve;
+                        IwCurve uVTrimCurve = reversedRail.PrimaryEdgeuse.Mate.UVTrimCurve;
                         IwAssert.NotNull(uVTrimCurve);
-                        IwExtent1d iwExtent1d5 = iwBSplineCurve.NaturalInterval;
-                        iwBSplineCurve.ReverseParameterization(iwExtent1d5, ref iwExtent1d5);
-                        uVTrimCurve.ReverseParameterization(iwExtent1d5, ref iwExtent1d5);
+                        IwExtent1d railInterval = iwBSplineCurve.NaturalInterval;
+                        iwBSplineCurve.ReverseParameterization(railInterval, ref railInterval);
+                        uVTrimCurve.ReverseParameterization(railInterval, ref railInterval);
                     }
-                    IwCurve centerLineCurve2 = iwFilletGeom4.CenterLineCurve;
-                    IwAssert.NotNull(centerLineCurve2);
-                    IwExtent1d iwExtent1d6 = centerLineCurve2.NaturalInterval;
-                    centerLineCurve2.ReverseParameterization(iwExtent1d6, ref iwExtent1d6);
-                    IwBSplineSurface filletSurface = iwFilletGeom4.FilletSurface;
+                    IwCurve reversedCenterLine = reversedGeom.CenterLineCurve;
+                    IwAssert.NotNull(reversedCenterLine);
+                    IwExtent1d centerLineDomain = reversedCenterLine.NaturalInterval;
+                    reversedCenterLine.ReverseParameterization(centerLineDomain, ref centerLineDomain);
+                    IwBSplineSurface filletSurface = reversedGeom.FilletSurface;
                     IwAssert.NotNull(filletSurface);
                     filletSurface.Reverse(IwSrfParamType.UDirection);
                 }
