@@ -31,44 +31,44 @@ namespace Teltazo.SolidsSharp.Brep
 				iwFace.UVDomain = iwExtent2d;
 			}
 			double tolerance = iwFace.Tolerance;
-			// num counts closed directions stored in array, at most two; array holds the order in
+			// numClosedDirs counts closed directions stored in seamOrder, at most two; seamOrder holds the order in
 			// which the seams are split later.
-			int num = 0;
-			IwSrfParamType[] array = new IwSrfParamType[2];
-			bool flag = false;
+			int numClosedDirs = 0;
+			IwSrfParamType[] seamOrder = new IwSrfParamType[2];
+			bool closedInU = false;
 			if (pSurface.IsClosed(iwExtent2d, IwSrfParamType.UDirection, new double?(tolerance)))
 			{
-				array[num++] = IwSrfParamType.UDirection;
-				flag = true;
+				seamOrder[numClosedDirs++] = IwSrfParamType.UDirection;
+				closedInU = true;
 			}
-			bool flag2 = false;
+			bool closedInV = false;
 			if (pSurface.IsClosed(iwExtent2d, IwSrfParamType.VDirection, new double?(tolerance)))
 			{
-				array[num++] = IwSrfParamType.VDirection;
-				flag2 = true;
+				seamOrder[numClosedDirs++] = IwSrfParamType.VDirection;
+				closedInV = true;
 			}
-			// num2 counts singular corners at the domain minimum and maximum, so it is at most 2
+			// numSingularCorners counts singular corners at the domain minimum and maximum, so it is at most 2
 			// here.
-			int num2 = 0;
+			int numSingularCorners = 0;
 			IwSrfParamType uordinal;
 			if (pSurface.IsSingularity(pSurface.NaturalUVDomain.Min, out uordinal))
 			{
-				num2++;
+				numSingularCorners++;
 			}
 			if (pSurface.IsSingularity(pSurface.NaturalUVDomain.Max, out uordinal))
 			{
-				num2++;
+				numSingularCorners++;
 			}
 			// An open surface is split only if the B-spline repair turns out to close it;
 			// otherwise there is nothing to do and the result is Success.
-			if (num == 0)
+			if (numClosedDirs == 0)
 			{
-				bool flag3 = false;
-				IwSrfParamType iwSrfParamType;
+				bool fixedToClosed = false;
+				IwSrfParamType fixedClosedDir;
 				IwBSplineSurface iwBSplineSurface = pSurface as IwBSplineSurface;
 				if (bFixClosedSurfaceGeometry && iwBSplineSurface != null)
 				{
-					if (iwBSplineSurface.FixInaccurateClosedSurface(tolerance, out flag3, out iwSrfParamType) != IwStatus.Success)
+					if (iwBSplineSurface.FixInaccurateClosedSurface(tolerance, out fixedToClosed, out fixedClosedDir) != IwStatus.Success)
 					{
 						return IwStatus.Error;
 					}
@@ -76,13 +76,13 @@ namespace Teltazo.SolidsSharp.Brep
 					// from the surface before anything uses it.
 					iwExtent2d = pSurface.NaturalUVDomain;
 					iwFace.UVDomain = iwExtent2d;
-					if (flag3)
+					if (fixedToClosed)
 					{
-						array[num++] = iwSrfParamType;
+						seamOrder[numClosedDirs++] = fixedClosedDir;
 						iwFace.Notify(IwNotifyOperation.PreEditNotification, null, null);
 					}
 				}
-				if (!flag3)
+				if (!fixedToClosed)
 				{
 					return IwStatus.Success;
 				}
@@ -100,108 +100,108 @@ namespace Teltazo.SolidsSharp.Brep
 					// STEP domain, so the flags are exchanged to match.
 					if (iwBSSurfOfRevolution.SwapUVFlag)
 					{
-						bool flag4 = flag;
-						flag = flag2;
-						flag2 = flag4;
+						bool wasClosedInU = closedInU;
+						closedInU = closedInV;
+						closedInV = wasClosedInU;
 					}
 					IwExtent2d sTEPUVDomain = iwBSSurfOfRevolution.STEPUVDomain;
 					IwPeriodicUVDomain iwPeriodicUVDomain = new IwPeriodicUVDomain(sTEPUVDomain);
-					if (flag)
+					if (closedInU)
 					{
 						iwPeriodicUVDomain.SetPeriodicU(true, sTEPUVDomain.DiagonalVector.x);
 					}
-					if (flag2)
+					if (closedInV)
 					{
 						iwPeriodicUVDomain.SetPeriodicV(true, sTEPUVDomain.DiagonalVector.y);
 					}
 					iwPeriodicUVDomain.Init();
-					IwTArray<IwCurve> iwTArray2 = new IwTArray<IwCurve>();
-					IwTArray<int> iwTArray3 = new IwTArray<int>();
-					iwFace.CreateOriented3DTrimBoundary(iwTArray3, iwTArray2);
-					IwTArray<IwVector2d> iwTArray4 = new IwTArray<IwVector2d>();
-					IwTArray<IwVector3d> iwTArray5 = new IwTArray<IwVector3d>();
-					int num3 = 0;
+					IwTArray<IwCurve> trimCurves = new IwTArray<IwCurve>();
+					IwTArray<int> loopCurveCounts = new IwTArray<int>();
+					iwFace.CreateOriented3DTrimBoundary(loopCurveCounts, trimCurves);
+					IwTArray<IwVector2d> loopUVs = new IwTArray<IwVector2d>();
+					IwTArray<IwVector3d> tessPoints = new IwTArray<IwVector3d>();
+					int curveIdx = 0;
 					// Builds one continuous periodic parameter image of the trim boundary.
-					// iwTArray3 holds the curve count of each loop, and num3 walks the flat curve
+					// loopCurveCounts holds the curve count of each loop, and curveIdx walks the flat curve
 					// list.
-					for (int i = 0; i < iwTArray3.Size; i++)
+					for (int i = 0; i < loopCurveCounts.Size; i++)
 					{
-						int num4 = iwTArray3[i];
-						iwTArray4.ReSet();
-						for (int j = 0; j < num4; j++)
+						int numLoopCurves = loopCurveCounts[i];
+						loopUVs.ReSet();
+						for (int j = 0; j < numLoopCurves; j++)
 						{
-							IwCurve iwCurve = iwTArray2[num3++];
-							iwCurve.Tessellate(iwCurve.NaturalInterval, 0.0, 20.0, 2, null, iwTArray5);
-							foreach (IwVector3d current in iwTArray5)
+							IwCurve iwCurve = trimCurves[curveIdx++];
+							iwCurve.Tessellate(iwCurve.NaturalInterval, 0.0, 20.0, 2, null, tessPoints);
+							foreach (IwVector3d current in tessPoints)
 							{
-								IwVector2d item;
+								IwVector2d stepUV;
 								IwLocationType iwLocationType;
-								iwBSSurfOfRevolution.STEPInversion(sTEPUVDomain, current, iwFace.Tolerance, out item, out iwLocationType);
-								iwTArray4.Add(item);
+								iwBSSurfOfRevolution.STEPInversion(sTEPUVDomain, current, iwFace.Tolerance, out stepUV, out iwLocationType);
+								loopUVs.Add(stepUV);
 							}
 						}
 						if (i == 0)
 						{
-							iwPeriodicUVDomain.AddPointsContinuous(iwTArray4);
+							iwPeriodicUVDomain.AddPointsContinuous(loopUVs);
 						}
 						else
 						{
 							// Each later loop starts from the domain's midpoint, so its points are
 							// unwrapped relative to a shared reference rather than wherever the
 							// previous loop ended.
-							iwTArray4.InsertAt(0, iwPeriodicUVDomain.EvaluateExtended(0.5, 0.5));
-							iwPeriodicUVDomain.AddPointsContinuous(iwTArray4);
+							loopUVs.InsertAt(0, iwPeriodicUVDomain.EvaluateExtended(0.5, 0.5));
+							iwPeriodicUVDomain.AddPointsContinuous(loopUVs);
 						}
 					}
 					IwVector2d min = iwPeriodicUVDomain.Min;
 					IwVector2d max = iwPeriodicUVDomain.Max;
-					// num3 is zero only when the face has no trim curves; that case is handled by
+					// curveIdx is zero only when the face has no trim curves; that case is handled by
 					// the copy-and-rebuild branch below.
-					if (num3 > 0)
+					if (curveIdx > 0)
 					{
 						// If the whole used range lies before the STEP minimum, it is shifted one
 						// period forward so the comparisons below use in-domain values.
-						if (flag && min.x < sTEPUVDomain.Min.x && max.x <= sTEPUVDomain.Min.x)
+						if (closedInU && min.x < sTEPUVDomain.Min.x && max.x <= sTEPUVDomain.Min.x)
 						{
 							min.x += iwPeriodicUVDomain.UPeriod;
 							max.x += iwPeriodicUVDomain.UPeriod;
 						}
-						if (flag2 && min.y < sTEPUVDomain.Min.y && max.y <= sTEPUVDomain.Min.y)
+						if (closedInV && min.y < sTEPUVDomain.Min.y && max.y <= sTEPUVDomain.Min.y)
 						{
 							min.y += iwPeriodicUVDomain.VPeriod;
 							max.y += iwPeriodicUVDomain.VPeriod;
 						}
-						bool flag5 = false;
+						bool rotatedU = false;
 						// The rotation happens only when the used U range leaves a gap of more
 						// than 10% of the full period. For example, with a 360 period and a used
 						// span of 300, the gap is 60, half of it is 30, and the seam moves to
 						// max+30, the middle of the unused gap.
-						if (flag && (max.x - min.x) < sTEPUVDomain.DiagonalVector.x - sTEPUVDomain.DiagonalVector.x * 0.1)
+						if (closedInU && (max.x - min.x) < sTEPUVDomain.DiagonalVector.x - sTEPUVDomain.DiagonalVector.x * 0.1)
 						{
-							flag5 = true;
-							double num5 = max.x - min.x;
-							double num6 = (sTEPUVDomain.DiagonalVector.x - num5) / 2.0;
-							double num7 = max.x + num6;
-							if (num7 > sTEPUVDomain.Max.x)
+							rotatedU = true;
+							double usedUSpan = max.x - min.x;
+							double halfUGap = (sTEPUVDomain.DiagonalVector.x - usedUSpan) / 2.0;
+							double newUSeam = max.x + halfUGap;
+							if (newUSeam > sTEPUVDomain.Max.x)
 							{
-								num7 -= iwPeriodicUVDomain.UPeriod;
+								newUSeam -= iwPeriodicUVDomain.UPeriod;
 							}
 							IwAxis2Placement position = iwBSSurfOfRevolution.Position;
-							IwAxis2Placement iwAxis2Placement = new IwAxis2Placement(false);
+							IwAxis2Placement uRotation = new IwAxis2Placement(false);
 							IwVector3d matrixColumn = position.ZAxis;
 							if (iwBSSurfOfRevolution.InsideOutFlag)
 							{
 								matrixColumn = -matrixColumn;
 							}
-							// The angle passed is num7, a U parameter, so this assumes U is
+							// The angle passed is newUSeam, a U parameter, so this assumes U is
 							// measured in degrees.
-							iwAxis2Placement.RotateAboutAxisAtPointDegrees(num7, position.Origin, matrixColumn);
-							pSurface.Transform(iwAxis2Placement, null);
+							uRotation.RotateAboutAxisAtPointDegrees(newUSeam, position.Origin, matrixColumn);
+							pSurface.Transform(uRotation, null);
 							iwExtent2d = pSurface.NaturalUVDomain;
 							iwFace.UVDomain = iwExtent2d;
 							// Once rotated, a surface closed only in U with no singularity keeps
 							// its seam in the unused gap and needs no split.
-							if (!flag2 && !(iwBSSurfOfRevolution is IwBSSphere) && num2 == 0)
+							if (!closedInV && !(iwBSSurfOfRevolution is IwBSSphere) && numSingularCorners == 0)
 							{
 								return IwStatus.Success;
 							}
@@ -209,55 +209,55 @@ namespace Teltazo.SolidsSharp.Brep
 						// For a sphere with two singular poles whose U seam was not moved, the
 						// surface is tipped by 90 degrees about Y. The sign depends on which half
 						// of V the boundary lies in.
-						if (flag && !flag5 && iwBSSurfOfRevolution is IwBSSphere && num2 == 2)
+						if (closedInU && !rotatedU && iwBSSurfOfRevolution is IwBSSphere && numSingularCorners == 2)
 						{
-							IwAxis2Placement position2 = iwBSSurfOfRevolution.Position;
-							IwAxis2Placement iwAxis2Placement2 = new IwAxis2Placement(false);
-							IwVector3d matrixColumn2 = position2.YAxis;
+							IwAxis2Placement spherePosition = iwBSSurfOfRevolution.Position;
+							IwAxis2Placement sphereTip = new IwAxis2Placement(false);
+							IwVector3d tipAxis = spherePosition.YAxis;
 							if (iwBSSurfOfRevolution.InsideOutFlag)
 							{
-								matrixColumn2 = -matrixColumn2;
+								tipAxis = -tipAxis;
 							}
-							double num8 = -90.0;
+							double tipAngle = -90.0;
 							if (min.y > sTEPUVDomain.Evaluate(0.5, 0.5).y)
 							{
-								num8 = 90.0;
+								tipAngle = 90.0;
 							}
-							iwAxis2Placement2.RotateAboutAxisAtPointDegrees(num8, position2.Origin, matrixColumn2);
-							pSurface.Transform(iwAxis2Placement2, null);
+							sphereTip.RotateAboutAxisAtPointDegrees(tipAngle, spherePosition.Origin, tipAxis);
+							pSurface.Transform(sphereTip, null);
 							iwExtent2d = pSurface.NaturalUVDomain;
 							iwFace.UVDomain = iwExtent2d;
 						}
 						// V closure is handled by re-cutting the closed generating curve in the
 						// middle of its unused gap. This uses the same 10% and half-gap rule as U.
-						if (flag2)
+						if (closedInV)
 						{
-							double num9 = max.y - min.y;
-							if (num9 < sTEPUVDomain.DiagonalVector.y - sTEPUVDomain.DiagonalVector.y * 0.1)
+							double usedVSpan = max.y - min.y;
+							if (usedVSpan < sTEPUVDomain.DiagonalVector.y - sTEPUVDomain.DiagonalVector.y * 0.1)
 							{
-								double num10 = (sTEPUVDomain.DiagonalVector.y - num9) / 2.0;
-								double num11 = max.y + num10;
-								if (num11 > sTEPUVDomain.Max.y)
+								double halfVGap = (sTEPUVDomain.DiagonalVector.y - usedVSpan) / 2.0;
+								double newVSeam = max.y + halfVGap;
+								if (newVSeam > sTEPUVDomain.Max.y)
 								{
-									num11 -= iwPeriodicUVDomain.VPeriod;
+									newVSeam -= iwPeriodicUVDomain.VPeriod;
 								}
 								IwCurve genCurve = iwBSSurfOfRevolution.GetGenCurve();
 								IwBSplineCurve iwBSplineCurve = genCurve as IwBSplineCurve;
 								if (iwBSplineCurve != null)
 								{
-									IwCurve iwCurve2;
-									iwBSplineCurve.CreateBySplitAndJoinClosed(num11, out iwCurve2);
-									if (iwCurve2 != null)
+									IwCurve recutGenCurve;
+									iwBSplineCurve.CreateBySplitAndJoinClosed(newVSeam, out recutGenCurve);
+									if (recutGenCurve != null)
 									{
 										// The re-cut curve keeps the old parameter interval so
 										// that existing V values stay valid.
-										iwCurve2.EditParameterization(genCurve.NaturalInterval);
-										iwBSSurfOfRevolution.SetGenCurve(iwCurve2);
+										recutGenCurve.EditParameterization(genCurve.NaturalInterval);
+										iwBSSurfOfRevolution.SetGenCurve(recutGenCurve);
 										iwBSSurfOfRevolution.MakeNurb();
 										iwBSSurfOfRevolution.Notify(IwNotifyOperation.PreEditNotification, null, null);
 										iwExtent2d = iwBSSurfOfRevolution.NaturalUVDomain;
 										iwFace.UVDomain = iwExtent2d;
-										if ((flag5 || !flag) && num2 == 0)
+										if ((rotatedU || !closedInU) && numSingularCorners == 0)
 										{
 											return IwStatus.Success;
 										}
@@ -271,34 +271,34 @@ namespace Teltazo.SolidsSharp.Brep
 						IwSurface pResultSurface;
 						pSurface.Copy(out pResultSurface);
 						iwExtent2d = pResultSurface.NaturalUVDomain;
-						IwTArray<IwFace> iwTArray6 = new IwTArray<IwFace>();
-						iwTArray6.Add(iwFace);
-						DeleteFacesAndSurroundingWireEdgesVertices(iwTArray6, false, true);
-						IwFace item2;
-						CreateFaceFromSurface(pResultSurface, iwExtent2d, out item2);
-						rpNewFaces.Add(item2);
+						IwTArray<IwFace> facesToDelete = new IwTArray<IwFace>();
+						facesToDelete.Add(iwFace);
+						DeleteFacesAndSurroundingWireEdgesVertices(facesToDelete, false, true);
+						IwFace newFace;
+						CreateFaceFromSurface(pResultSurface, iwExtent2d, out newFace);
+						rpNewFaces.Add(newFace);
 						return IwStatus.Success;
 					}
 				}
 			}
-			IwSurface iwSurface;
+			IwSurface origSurface;
 			// The untouched copy is passed to the seam merge and to classification as a reference.
-			pSurface.Copy(out iwSurface);
+			pSurface.Copy(out origSurface);
 			iwExtent2d = pSurface.NaturalUVDomain;
-			bool flag6 = false;
-			if (num == 2)
+			bool closedInBoth = false;
+			if (numClosedDirs == 2)
 			{
-				flag6 = true;
-				IwCurve pCurve3 = null;
+				closedInBoth = true;
+				IwCurve uSeamCurve = null;
 				// When closed in both directions, the U seam is classified against the face. If it
 				// lies fully inside the face's open domain, V is split first instead.
-				pSurface.CreateIsoParametricCurve(IwSrfParamType.UDirection, iwExtent2d.Min.x, tolerance, out pCurve3);
-				IwCurveClass iwCurveClass = new IwCurveClass(pCurve3, pCurve3.NaturalInterval, null, tolerance);
-				iwFace.CurveOnClassify(false, iwCurveClass, true, iwSurface);
+				pSurface.CreateIsoParametricCurve(IwSrfParamType.UDirection, iwExtent2d.Min.x, tolerance, out uSeamCurve);
+				IwCurveClass iwCurveClass = new IwCurveClass(uSeamCurve, uSeamCurve.NaturalInterval, null, tolerance);
+				iwFace.CurveOnClassify(false, iwCurveClass, true, origSurface);
 				if (iwCurveClass.Size == 1 && iwCurveClass[0].StartPointClass.PointClass == IwPointClassType.Face && iwCurveClass[0].EndPointClass.PointClass == IwPointClassType.Face)
 				{
-					array[0] = IwSrfParamType.VDirection;
-					array[1] = IwSrfParamType.UDirection;
+					seamOrder[0] = IwSrfParamType.VDirection;
+					seamOrder[1] = IwSrfParamType.UDirection;
 				}
 			}
 			// Pass 0 splits at the seams. Pass 1 is optional and splits the middle of closed
@@ -314,18 +314,18 @@ namespace Teltazo.SolidsSharp.Brep
 					}
 					bFixVClosedDiagonal = true;
 				}
-				for (int l = 0; l < num; l++)
+				for (int l = 0; l < numClosedDirs; l++)
 				{
-					IwSrfParamType uordinal2 = array[l];
-					IwTArray<IwFace> iwTArray7 = new IwTArray<IwFace>();
-					IwTArray<IwEdge> iwTArray8 = new IwTArray<IwEdge>();
+					IwSrfParamType seamDirection = seamOrder[l];
+					IwTArray<IwFace> seamNewFaces = new IwTArray<IwFace>();
+					IwTArray<IwEdge> seamEdges = new IwTArray<IwEdge>();
 					// Only the first seam of the first pass may keep the caller's orientation
 					// setting. Note that the following if-else always overrides it.
 					if (k > 0 || l > 0)
 					{
 						bFixFaceOrientation = false;
 					}
-					if (num == 2 && l == 0)
+					if (numClosedDirs == 2 && l == 0)
 					{
 						bFixFaceOrientation = false;
 					}
@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Brep
 					{
 						bFixFaceOrientation = true;
 					}
-					if (this.MergeSeamCurveOnSurface(pSurface, uordinal2, bFixVClosedDiagonal, iwTArray7, iwTArray8, flag6, bFixFaceOrientation, iwSurface) != IwStatus.Success)
+					if (this.MergeSeamCurveOnSurface(pSurface, seamDirection, bFixVClosedDiagonal, seamNewFaces, seamEdges, closedInBoth, bFixFaceOrientation, origSurface) != IwStatus.Success)
 					{
 						return IwStatus.Error;
 					}
@@ -342,22 +342,22 @@ namespace Teltazo.SolidsSharp.Brep
 					// SameOrientation, and every other loop follows with OppositeOrientation.
 					if (!bFixVClosedDiagonal)
 					{
-						for (int m = 0; m < iwTArray8.Size; m++)
+						for (int m = 0; m < seamEdges.Size; m++)
 						{
-							IwEdge iwEdge = iwTArray8[m];
-							IwTArray<IwEdgeuse> iwTArray9 = new IwTArray<IwEdgeuse>();
-							iwEdge.GetEdgeuses(iwTArray9);
-							for (int n = 0; n < iwTArray9.Size; n++)
+							IwEdge iwEdge = seamEdges[m];
+							IwTArray<IwEdgeuse> seamEdgeuses = new IwTArray<IwEdgeuse>();
+							iwEdge.GetEdgeuses(seamEdgeuses);
+							for (int n = 0; n < seamEdgeuses.Size; n++)
 							{
-								IwLoop loop = iwTArray9[n].Loopuse.Loop;
+								IwLoop loop = seamEdgeuses[n].Loopuse.Loop;
 								if (!loop.IsOuterLoop())
 								{
 									IwFace face = loop.Face;
-									IwTArray<IwLoop> iwTArray10 = new IwTArray<IwLoop>();
-									face.GetLoops(iwTArray10);
-									for (int num12 = 0; num12 < iwTArray10.Size; num12++)
+									IwTArray<IwLoop> faceLoops = new IwTArray<IwLoop>();
+									face.GetLoops(faceLoops);
+									for (int loopIdx = 0; loopIdx < faceLoops.Size; loopIdx++)
 									{
-										IwLoop iwLoop = iwTArray10[num12];
+										IwLoop iwLoop = faceLoops[loopIdx];
 										IwLoopuse iwLoopuse;
 										IwLoopuse iwLoopuse2;
 										iwLoop.GetLoopuses(out iwLoopuse, out iwLoopuse2);
@@ -374,19 +374,19 @@ namespace Teltazo.SolidsSharp.Brep
 										}
 									}
 									face.InsertLoop(loop, false);
-									for (int num13 = 0; num13 < iwTArray10.Size; num13++)
+									for (int reinsertIdx = 0; reinsertIdx < faceLoops.Size; reinsertIdx++)
 									{
-										IwLoop iwLoop2 = iwTArray10[num13];
-										if (iwLoop2 != loop)
+										IwLoop otherLoop = faceLoops[reinsertIdx];
+										if (otherLoop != loop)
 										{
-											face.InsertLoop(iwLoop2, false);
+											face.InsertLoop(otherLoop, false);
 										}
 									}
 								}
 							}
 						}
 					}
-					int num14 = rpNewFaces.Append(iwTArray7);
+					int num14 = rpNewFaces.Append(seamNewFaces);
 				}
 			}
 			return IwStatus.Success;
@@ -395,8 +395,8 @@ namespace Teltazo.SolidsSharp.Brep
 		{
 			rpNewFaces.ReSet();
 			IDMappersGenerateUniqueIDs();
-			IwTArray<IwSurface> iwTArray = new IwTArray<IwSurface>();
-			this.GetSurfaces(iwTArray);
+			IwTArray<IwSurface> surfaces = new IwTArray<IwSurface>();
+			this.GetSurfaces(surfaces);
 			// Editing and composite mode are forced on for the split and restored in finally, even
 			// if an exception is thrown.
 			bool editingEnabled = EditingEnabled;
@@ -405,18 +405,18 @@ namespace Teltazo.SolidsSharp.Brep
 			this.MakeComposites = true;
 			try
 			{
-				IwTArray<IwFace> iwTArray2 = new IwTArray<IwFace>();
-				for (int i = 0; i < iwTArray.Size; i++)
+				IwTArray<IwFace> newFaces = new IwTArray<IwFace>();
+				for (int i = 0; i < surfaces.Size; i++)
 				{
-					IwSurface iwSurface = iwTArray[i];
+					IwSurface iwSurface = surfaces[i];
 					object surfaceOwner = iwSurface.SurfaceOwner;
-					// iwTArray2 is cleared for each surface, so only that surface's new faces are
+					// newFaces is cleared for each surface, so only that surface's new faces are
 					// appended.
-					iwTArray2.ReSet();
-					if (this.SplitSurfaceAtSeam(iwSurface, bAlsoSplitAtMiddleOfClosedSurfaces, iwTArray2, bFixClosedSurfaceGeometry, bFixFaceOrientation) == IwStatus.Success)
+					newFaces.ReSet();
+					if (this.SplitSurfaceAtSeam(iwSurface, bAlsoSplitAtMiddleOfClosedSurfaces, newFaces, bFixClosedSurfaceGeometry, bFixFaceOrientation) == IwStatus.Success)
 					{
                         int num;
-					    num = rpNewFaces.Append(iwTArray2);
+					    num = rpNewFaces.Append(newFaces);
 					}
 				}
 			}
@@ -448,51 +448,51 @@ namespace Teltazo.SolidsSharp.Brep
 				IwAssert.Fails();
 			}
 			this.Notify(IwNotifyOperation.PreEditNotification, null, null);
-			IwVertex otherVertex2 = pEdgeToSqueeze.GetOtherVertex(pSurvivingVertex);
-			IwTArray<IwEdgeuse> iwTArray = new IwTArray<IwEdgeuse>();
-			pEdgeToSqueeze.GetEdgeuses(iwTArray);
+			IwVertex dyingVertex = pEdgeToSqueeze.GetOtherVertex(pSurvivingVertex);
+			IwTArray<IwEdgeuse> edgeuses = new IwTArray<IwEdgeuse>();
+			pEdgeToSqueeze.GetEdgeuses(edgeuses);
 			pEdgeToSqueeze.Notify(IwNotifyOperation.PreEditNotification, null, null);
-			for (int i = 0; i < iwTArray.Size; i++)
+			for (int i = 0; i < edgeuses.Size; i++)
 			{
-				bool flag = false;
-				bool flag2 = false;
-				IwEdgeuse iwEdgeuse = iwTArray[i];
+				bool cwIsSelf = false;
+				bool ccwIsSelf = false;
+				IwEdgeuse iwEdgeuse = edgeuses[i];
 				if (iwEdgeuse.m_pUVTrimCurve != null)
 				{
 					iwEdgeuse.m_pUVTrimCurve = null;
 				}
 				iwEdgeuse.Face.Notify(IwNotifyOperation.PreEditNotification, null, null);
 				IwEdgeuse cWEdgeuse;
-				// flag means the clockwise neighbour is also this edge, and flag2 the
+				// cwIsSelf means the clockwise neighbour is also this edge, and ccwIsSelf the
 				// counter-clockwise one. When both hold, the loop consists only of this edge.
-				IwEdgeuse iwEdgeuse2 = cWEdgeuse = iwEdgeuse.CWEdgeuse;
+				IwEdgeuse cwNeighbour = cWEdgeuse = iwEdgeuse.CWEdgeuse;
 				if (cWEdgeuse.Edge == pEdgeToSqueeze)
 				{
-					flag = true;
-					iwEdgeuse2 = iwEdgeuse2.CWEdgeuse;
-					if (iwEdgeuse2.Edge == pEdgeToSqueeze)
+					cwIsSelf = true;
+					cwNeighbour = cwNeighbour.CWEdgeuse;
+					if (cwNeighbour.Edge == pEdgeToSqueeze)
 					{
-						flag2 = true;
+						ccwIsSelf = true;
 					}
 				}
-				IwEdgeuse iwEdgeuse3 = cWEdgeuse = iwEdgeuse.CCWEdgeuse;
+				IwEdgeuse ccwNeighbour = cWEdgeuse = iwEdgeuse.CCWEdgeuse;
 				if (cWEdgeuse.Edge == pEdgeToSqueeze)
 				{
-					flag2 = true;
-					iwEdgeuse3 = iwEdgeuse3.CCWEdgeuse;
-					if (iwEdgeuse3.Edge == pEdgeToSqueeze)
+					ccwIsSelf = true;
+					ccwNeighbour = ccwNeighbour.CCWEdgeuse;
+					if (ccwNeighbour.Edge == pEdgeToSqueeze)
 					{
-						flag = true;
+						cwIsSelf = true;
 					}
 				}
 				if (iwEdgeuse.Loopuse.m_pChild == iwEdgeuse)
 				{
-					iwEdgeuse.Loopuse.m_pChild = iwEdgeuse2;
+					iwEdgeuse.Loopuse.m_pChild = cwNeighbour;
 				}
 				// A loop made only of this edge would be left empty. On every second edge use, a
 				// vertex use on the survivor is made the loop's first use. This assumes the uses
 				// come in pairs.
-				if (flag && flag2 && i % 2 == 0)
+				if (cwIsSelf && ccwIsSelf && i % 2 == 0)
 				{
 					IwVertexuse iwVertexuse = new IwVertexuse();
 					pSurvivingVertex.PreInsert(iwVertexuse);
@@ -501,29 +501,29 @@ namespace Teltazo.SolidsSharp.Brep
 					iwEdgeuse.Loopuse.m_pChild = iwVertexuse;
 					iwEdgeuse.Loopuse.m_eChildType = IwTopologyType.IwVertexuse;
 				}
-				iwEdgeuse2.m_pCCW = iwEdgeuse3;
-				iwEdgeuse3.m_pCW = iwEdgeuse2;
+				cwNeighbour.m_pCCW = ccwNeighbour;
+				ccwNeighbour.m_pCW = cwNeighbour;
 			}
 			// Edge uses and their vertex uses are removed only after all relinking is done,
 			// because the walk above reads neighbouring uses.
-			for (int j = 0; j < iwTArray.Size; j++)
+			for (int j = 0; j < edgeuses.Size; j++)
 			{
-				IwEdgeuse iwEdgeuse4 = iwTArray[j];
-				IwVertexuse vertexuse = iwEdgeuse4.Vertexuse;
-				pEdgeToSqueeze.Remove(iwEdgeuse4);
+				IwEdgeuse edgeuseToRemove = edgeuses[j];
+				IwVertexuse vertexuse = edgeuseToRemove.Vertexuse;
+				pEdgeToSqueeze.Remove(edgeuseToRemove);
 				vertexuse.Vertex.Remove(vertexuse);
-				iwEdgeuse4.Dispose();
+				edgeuseToRemove.Dispose();
 				vertexuse.Dispose();
 			}
-			IwTArray<IwVertexuse> iwTArray2 = new IwTArray<IwVertexuse>();
-			otherVertex2.GetVertexuses(iwTArray2);
-			for (int k = 0; k < iwTArray2.Size; k++)
+			IwTArray<IwVertexuse> dyingVertexuses = new IwTArray<IwVertexuse>();
+			dyingVertex.GetVertexuses(dyingVertexuses);
+			for (int k = 0; k < dyingVertexuses.Size; k++)
 			{
-				IwVertexuse iwVertexuse2 = iwTArray2[k];
-				otherVertex2.Remove(iwVertexuse2);
-				pSurvivingVertex.PostInsert(iwVertexuse2);
+				IwVertexuse movedVertexuse = dyingVertexuses[k];
+				dyingVertex.Remove(movedVertexuse);
+				pSurvivingVertex.PostInsert(movedVertexuse);
 			}
-			otherVertex2.Dispose();
+			dyingVertex.Dispose();
 			if (this.m_pDeletedCurves != null)
 			{
 				this.m_pDeletedCurves.Add(pEdgeToSqueeze.Curve);
