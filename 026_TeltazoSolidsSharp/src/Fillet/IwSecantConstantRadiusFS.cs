@@ -23,95 +23,95 @@ public class IwSecantConstantRadiusFS : IwConstantRadiusAssistedFS
             iwOffsetSurface.SetOffsetDistance(this.m_dFilletRadii[0] * this.m_dOrientations[0]);
             IwOffsetSurface iwOffsetSurface2 = this.m_pSurfaces[1];
             iwOffsetSurface2.SetOffsetDistance(this.m_dFilletRadii[1] * this.m_dOrientations[1]);
-            int num = rlNumParameters;
+            int lUV1Offset = rlNumParameters;
             rlNumParameters += 2;
             if (lRailIndex == 0 && rpSurface1 != null && (rpSurface1 as IwOffsetSurface).BaseSurface == iwOffsetSurface.BaseSurface)
             {
-                num = rlSurf1Offset;
+                lUV1Offset = rlSurf1Offset;
                 rlNumParameters -= 2;
             }
             if (lRailIndex == 1 && rpSurface2 != null && (rpSurface2 as IwOffsetSurface).BaseSurface == iwOffsetSurface.BaseSurface)
             {
-                num = rlSurf2Offset;
+                lUV1Offset = rlSurf2Offset;
                 rlNumParameters -= 2;
             }
-            IwVector3d iwVector3d = default(IwVector3d);
-            IwVector3d iwVector3d2 = default(IwVector3d);
-            IwVector3d normal = default(IwVector3d);
-            IwVector2d uV = new IwVector2d(crX[num], crX[num + 1]);
+            IwVector3d basePoint1 = default(IwVector3d);
+            IwVector3d baseDU1 = default(IwVector3d);
+            IwVector3d baseDV1 = default(IwVector3d);
+            IwVector2d uV = new IwVector2d(crX[lUV1Offset], crX[lUV1Offset + 1]);
             iwOffsetSurface.SetOffsetDistance(0.0);
-            iwOffsetSurface.Evaluate1stDerivatives(uV, true, true, out iwVector3d, out iwVector3d2, out normal);
-            IwVector3d iwVector3d3 = iwVector3d2 * normal;
-            if (iwVector3d3.LengthSquared() < 1E-24)
+            iwOffsetSurface.Evaluate1stDerivatives(uV, true, true, out basePoint1, out baseDU1, out baseDV1);
+            IwVector3d vNormal1 = baseDU1 * baseDV1;
+            if (vNormal1.LengthSquared() < 1E-24)
             {
                 IwAssert.Fails();
             }
-            iwVector3d3.Unitize();
-            iwVector3d3 *= this.m_dOrientations[0];
-            IwVector3d iwVector3d4 = default(IwVector3d);
+            vNormal1.Unitize();
+            vNormal1 *= this.m_dOrientations[0];
+            IwVector3d offsetPoint1 = default(IwVector3d);
             IwVector3d derivativeU = default(IwVector3d);
             IwVector3d derivativeV = default(IwVector3d);
             iwOffsetSurface.SetOffsetDistance(this.m_dFilletRadii[0] * this.m_dOrientations[0]);
-            iwOffsetSurface.Evaluate1stDerivatives(uV, true, true, out iwVector3d4, out derivativeU, out derivativeV);
-            int num2 = rlNumParameters;
+            iwOffsetSurface.Evaluate1stDerivatives(uV, true, true, out offsetPoint1, out derivativeU, out derivativeV);
+            int lUV2Offset = rlNumParameters;
             rlNumParameters += 2;
             if (lRailIndex == 1 && rpSurface1 != null && (rpSurface1 as IwOffsetSurface).BaseSurface == iwOffsetSurface2.BaseSurface)
             {
-                num2 = rlSurf1Offset;
+                lUV2Offset = rlSurf1Offset;
                 rlNumParameters -= 2;
             }
             if (lRailIndex == 0 && rpSurface2 != null && (rpSurface2 as IwOffsetSurface).BaseSurface == iwOffsetSurface2.BaseSurface)
             {
-                num2 = rlSurf2Offset;
+                lUV2Offset = rlSurf2Offset;
                 rlNumParameters -= 2;
             }
-            IwVector3d iwVector3d5 = default(IwVector3d);
-            IwVector3d iwVector3d6 = default(IwVector3d);
-            IwVector3d normal2 = default(IwVector3d);
-            IwVector2d uV2 = new IwVector2d(crX[num2], crX[num2 + 1]);
+            IwVector3d basePoint2 = default(IwVector3d);
+            IwVector3d baseDU2 = default(IwVector3d);
+            IwVector3d baseDV2 = default(IwVector3d);
+            IwVector2d uV2 = new IwVector2d(crX[lUV2Offset], crX[lUV2Offset + 1]);
             iwOffsetSurface2.SetOffsetDistance(0.0);
-            iwOffsetSurface2.Evaluate1stDerivatives(uV2, true, true, out iwVector3d5, out iwVector3d6, out normal2);
-            IwVector3d iwVector3d7 = iwVector3d6 * normal2;
-            if (iwVector3d7.LengthSquared() < 1E-24)
+            iwOffsetSurface2.Evaluate1stDerivatives(uV2, true, true, out basePoint2, out baseDU2, out baseDV2);
+            IwVector3d vNormal2 = baseDU2 * baseDV2;
+            if (vNormal2.LengthSquared() < 1E-24)
             {
                 IwAssert.Fails();
             }
-            iwVector3d7.Unitize();
-            iwVector3d7 *= this.m_dOrientations[1];
+            vNormal2.Unitize();
+            vNormal2 *= this.m_dOrientations[1];
             iwOffsetSurface2.SetOffsetDistance(this.m_dFilletRadii[1] * this.m_dOrientations[1]);
-            double num3 = derivativeU.LengthSquared();
-            double num4 = derivativeV.LengthSquared();
-            double num5 = iwVector3d6.LengthSquared();
-            double num6 = normal2.LengthSquared();
-            if (num3 < 1E-24 || num4 < 1E-24 || num5 < 1E-24 || num6 < 1E-24)
+            double dDU1Sq = derivativeU.LengthSquared();
+            double dDV1Sq = derivativeV.LengthSquared();
+            double dDU2Sq = baseDU2.LengthSquared();
+            double dDV2Sq = baseDV2.LengthSquared();
+            if (dDU1Sq < 1E-24 || dDV1Sq < 1E-24 || dDU2Sq < 1E-24 || dDV2Sq < 1E-24)
             {
                 IwAssert.Fails();
             }
-            IwVector3d iwVector3d8 = iwVector3d4 - iwVector3d5;
-            IwVector3d iwVector3d9 = iwVector3d3 * iwVector3d7;
+            IwVector3d vDiff = offsetPoint1 - basePoint2;
+            IwVector3d vNormalCross = vNormal1 * vNormal2;
             if (pOptJacobian != null)
             {
-                int num7 = rlNumEquations;
-                pOptJacobian[num7, num] = 2.0 * iwVector3d8.Dot(derivativeU);
-                pOptJacobian[num7, num + 1] = 2.0 * iwVector3d8.Dot(derivativeV);
-                pOptJacobian[num7, num2] = -2.0 * iwVector3d8.Dot(iwVector3d6);
-                pOptJacobian[num7, num2 + 1] = -2.0 * iwVector3d8.Dot(normal2);
-                num7++;
-                pOptJacobian[num7, num] = derivativeU.Dot(iwVector3d7);
-                pOptJacobian[num7, num + 1] = derivativeV.Dot(iwVector3d7);
-                pOptJacobian[num7, num2] = -iwVector3d6.Dot(iwVector3d7);
-                pOptJacobian[num7, num2 + 1] = -normal2.Dot(iwVector3d7);
-                num7++;
-                pOptJacobian[num7, num] = derivativeU.Dot(iwVector3d9);
-                pOptJacobian[num7, num + 1] = derivativeV.Dot(iwVector3d9);
-                pOptJacobian[num7, num2] = -iwVector3d6.Dot(iwVector3d9);
-                pOptJacobian[num7, num2 + 1] = -normal2.Dot(iwVector3d9);
+                int lRow = rlNumEquations;
+                pOptJacobian[lRow, lUV1Offset] = 2.0 * vDiff.Dot(derivativeU);
+                pOptJacobian[lRow, lUV1Offset + 1] = 2.0 * vDiff.Dot(derivativeV);
+                pOptJacobian[lRow, lUV2Offset] = -2.0 * vDiff.Dot(baseDU2);
+                pOptJacobian[lRow, lUV2Offset + 1] = -2.0 * vDiff.Dot(baseDV2);
+                lRow++;
+                pOptJacobian[lRow, lUV1Offset] = derivativeU.Dot(vNormal2);
+                pOptJacobian[lRow, lUV1Offset + 1] = derivativeV.Dot(vNormal2);
+                pOptJacobian[lRow, lUV2Offset] = -baseDU2.Dot(vNormal2);
+                pOptJacobian[lRow, lUV2Offset + 1] = -baseDV2.Dot(vNormal2);
+                lRow++;
+                pOptJacobian[lRow, lUV1Offset] = derivativeU.Dot(vNormalCross);
+                pOptJacobian[lRow, lUV1Offset + 1] = derivativeV.Dot(vNormalCross);
+                pOptJacobian[lRow, lUV2Offset] = -baseDU2.Dot(vNormalCross);
+                pOptJacobian[lRow, lUV2Offset + 1] = -baseDV2.Dot(vNormalCross);
             }
-            rF[rlNumEquations++] = iwVector3d8.Dot(iwVector3d8) - this.m_dFilletRadii[0] * this.m_dFilletRadii[1];
-            rF[rlNumEquations++] = iwVector3d8.Dot(iwVector3d7) - this.m_dFilletRadii[1] * System.Math.Cos(this.m_dSecantAngle);
-            rF[rlNumEquations++] = iwVector3d8.Dot(iwVector3d9);
-            double num8 = this.ConversionTol * (1.0 + iwVector3d4.MaxDimension);
-            if (System.Math.Abs(iwVector3d8.x) < num8 && System.Math.Abs(iwVector3d8.y) < num8 && System.Math.Abs(iwVector3d8.z) < num8)
+            rF[rlNumEquations++] = vDiff.Dot(vDiff) - this.m_dFilletRadii[0] * this.m_dFilletRadii[1];
+            rF[rlNumEquations++] = vDiff.Dot(vNormal2) - this.m_dFilletRadii[1] * System.Math.Cos(this.m_dSecantAngle);
+            rF[rlNumEquations++] = vDiff.Dot(vNormalCross);
+            double dTol = this.ConversionTol * (1.0 + offsetPoint1.MaxDimension);
+            if (System.Math.Abs(vDiff.x) < dTol && System.Math.Abs(vDiff.y) < dTol && System.Math.Abs(vDiff.z) < dTol)
             {
                 rbFoundAnswer = true;
             }
@@ -122,148 +122,148 @@ public class IwSecantConstantRadiusFS : IwConstantRadiusAssistedFS
             {
                 return;
             }
-            int num = 1 - lRailIndex;
-            rpSurface2 = this.m_pSurfaces[num];
-            IwVector2d iwVector2d = new IwVector2d(rGuessT[lSurface1Index], rGuessT[lSurface1Index + 1]);
-            IwVector2d iwVector2d2 = default(IwVector2d);
-            IwVector3d iwVector3d = default(IwVector3d);
-            crSurface1.EvaluatePoint(iwVector2d, out iwVector3d);
+            int lOtherRail = 1 - lRailIndex;
+            rpSurface2 = this.m_pSurfaces[lOtherRail];
+            IwVector2d uv1 = new IwVector2d(rGuessT[lSurface1Index], rGuessT[lSurface1Index + 1]);
+            IwVector2d uv2 = default(IwVector2d);
+            IwVector3d point1 = default(IwVector3d);
+            crSurface1.EvaluatePoint(uv1, out point1);
             IwSurface baseSurface = (crSurface1 as IwOffsetSurface).BaseSurface;
             IwSurface baseSurface2 = (rpSurface2 as IwOffsetSurface).BaseSurface;
             IwExtent2d naturalUVDomain = crSurface1.NaturalUVDomain;
             IwExtent2d naturalUVDomain2 = rpSurface2.NaturalUVDomain;
             IwSolutionArray iwSolutionArray = new IwSolutionArray(16);
-            IwCurve iwCurve = null;
-            double num2 = 0.0;
-            if (this.m_pEdgeuses[num] != null && this.m_pEdgeuses[num].UVTrimCurve != null)
+            IwCurve edgeCurve = null;
+            double dEdgeParam = 0.0;
+            if (this.m_pEdgeuses[lOtherRail] != null && this.m_pEdgeuses[lOtherRail].UVTrimCurve != null)
             {
-                iwCurve = this.m_pEdgeuses[num].Edge.Curve;
-                IwExtent1d interval = this.m_pEdgeuses[num].Edge.Interval;
-                iwCurve.GlobalPointSolve(interval, IwSolverOperationType.Minimize, iwVector3d, this.m_dApproximationTol, null, null, IwSolutionRequestedType.Single, iwSolutionArray);
+                edgeCurve = this.m_pEdgeuses[lOtherRail].Edge.Curve;
+                IwExtent1d interval = this.m_pEdgeuses[lOtherRail].Edge.Interval;
+                edgeCurve.GlobalPointSolve(interval, IwSolverOperationType.Minimize, point1, this.m_dApproximationTol, null, null, IwSolutionRequestedType.Single, iwSolutionArray);
                 if (iwSolutionArray.Size != 1)
                 {
                     IwAssert.Fails();
                 }
                 IwSolution iwSolution = iwSolutionArray[0];
-                num2 = iwSolution.m_vStart[0];
-                if (iwCurve.IsClosed(interval))
+                dEdgeParam = iwSolution.m_vStart[0];
+                if (edgeCurve.IsClosed(interval))
                 {
-                    IwVector3d iwVector3d2 = default(IwVector3d);
-                    iwCurve.EvaluatePoint(num2, out iwVector3d2);
+                    IwVector3d edgePoint = default(IwVector3d);
+                    edgeCurve.EvaluatePoint(dEdgeParam, out edgePoint);
                     IwVector3d result = default(IwVector3d);
-                    crSurface1.ComputeInwardVector(iwVector2d, out result);
-                    double num4;
-                    double num3;
-                    bool flag;
-                    iwCurve.DropPoint(interval, iwVector3d2, result, this.m_dApproximationTol, null, out flag, out num3, out num4);
-                    if (flag)
+                    crSurface1.ComputeInwardVector(uv1, out result);
+                    double dDistance;
+                    double dDroppedParam;
+                    bool bDropped;
+                    edgeCurve.DropPoint(interval, edgePoint, result, this.m_dApproximationTol, null, out bDropped, out dDroppedParam, out dDistance);
+                    if (bDropped)
                     {
-                        num2 = num3;
+                        dEdgeParam = dDroppedParam;
                     }
                 }
-                IwCurve uVTrimCurve = this.m_pEdgeuses[num].UVTrimCurve;
-                IwVector3d iwVector3d3 = default(IwVector3d);
-                uVTrimCurve.EvaluatePoint(num2, out iwVector3d3);
-                iwVector2d2.x = iwVector3d3.x;
-                iwVector2d2.y = iwVector3d3.y;
-                IwSolution iwSolution2 = default(IwSolution);
+                IwCurve uVTrimCurve = this.m_pEdgeuses[lOtherRail].UVTrimCurve;
+                IwVector3d trimPoint = default(IwVector3d);
+                uVTrimCurve.EvaluatePoint(dEdgeParam, out trimPoint);
+                uv2.x = trimPoint.x;
+                uv2.y = trimPoint.y;
+                IwSolution localSolution = default(IwSolution);
                 bool solutionFound;
-                rpSurface2.LocalPointSolve(naturalUVDomain2, IwSolverOperationType.Minimize, iwVector3d, iwVector2d2, out solutionFound, ref iwSolution2);
-                if (solutionFound && iwSolution2.m_vStart.m_dSolutionValue < System.Math.Abs(this.m_dFilletRadii[0]) + System.Math.Abs(this.m_dFilletRadii[1]))
+                rpSurface2.LocalPointSolve(naturalUVDomain2, IwSolverOperationType.Minimize, point1, uv2, out solutionFound, ref localSolution);
+                if (solutionFound && localSolution.m_vStart.m_dSolutionValue < System.Math.Abs(this.m_dFilletRadii[0]) + System.Math.Abs(this.m_dFilletRadii[1]))
                 {
-                    iwVector2d2.x = iwSolution2.m_vStart[0];
-                    iwVector2d2.y = iwSolution2.m_vStart[1];
+                    uv2.x = localSolution.m_vStart[0];
+                    uv2.y = localSolution.m_vStart[1];
                 }
             }
             else
             {
-                baseSurface2.GlobalPointSolve(baseSurface2.NaturalUVDomain, IwSolverOperationType.Minimize, iwVector3d, 1E-24, null, IwSolutionRequestedType.Single, iwSolutionArray);
+                baseSurface2.GlobalPointSolve(baseSurface2.NaturalUVDomain, IwSolverOperationType.Minimize, point1, 1E-24, null, IwSolutionRequestedType.Single, iwSolutionArray);
                 if (iwSolutionArray.Size != 1)
                 {
                     IwAssert.Fails();
                 }
                 IwSolution iwSolution = iwSolutionArray[0];
-                iwVector2d2.x = iwSolution.m_vStart[0];
+                uv2.x = iwSolution.m_vStart[0];
                 iwSolution = iwSolutionArray[0];
-                iwVector2d2.y = iwSolution.m_vStart[1];
+                uv2.y = iwSolution.m_vStart[1];
             }
-            IwVector3d iwVector3d4 = default(IwVector3d);
-            IwVector3d iwVector3d5 = default(IwVector3d);
-            baseSurface.EvaluateNormal(iwVector2d, true, true, out iwVector3d4);
-            baseSurface2.EvaluateNormal(iwVector2d2, true, true, out iwVector3d5);
-            iwVector3d4.Unitize();
-            iwVector3d5.Unitize();
-            IwVector3d asVector = default(IwVector3d);
-            IwVector3d asVector2;
-            if (iwCurve != null)
+            IwVector3d vNormal1 = default(IwVector3d);
+            IwVector3d vNormal2 = default(IwVector3d);
+            baseSurface.EvaluateNormal(uv1, true, true, out vNormal1);
+            baseSurface2.EvaluateNormal(uv2, true, true, out vNormal2);
+            vNormal1.Unitize();
+            vNormal2.Unitize();
+            IwVector3d planeNormal = default(IwVector3d);
+            IwVector3d planeOrigin;
+            if (edgeCurve != null)
             {
-                IwVector3d[] array = new IwVector3d[2];
-                iwCurve.Evaluate(num2, 1, true, array);
-                asVector2 = array[0];
-                asVector = array[1];
+                IwVector3d[] edgeDerivs = new IwVector3d[2];
+                edgeCurve.Evaluate(dEdgeParam, 1, true, edgeDerivs);
+                planeOrigin = edgeDerivs[0];
+                planeNormal = edgeDerivs[1];
             }
             else
             {
-                asVector2 = iwVector3d;
-                asVector = iwVector3d4 * iwVector3d5;
+                planeOrigin = point1;
+                planeNormal = vNormal1 * vNormal2;
             }
-            IwVector2d iwVector2d3 = default(IwVector2d);
-            IwVector2d iwVector2d4 = default(IwVector2d);
-            iwVector2d3.x = rIntervals[lSurface1Index].Min;
-            iwVector2d3.y = rIntervals[lSurface1Index + 1].Min;
-            iwVector2d4.x = rIntervals[lSurface1Index].Max;
-            iwVector2d4.y = rIntervals[lSurface1Index + 1].Max;
-            naturalUVDomain.SetMinMax(iwVector2d3, iwVector2d4);
+            IwVector2d uvMin = default(IwVector2d);
+            IwVector2d uvMax = default(IwVector2d);
+            uvMin.x = rIntervals[lSurface1Index].Min;
+            uvMin.y = rIntervals[lSurface1Index + 1].Min;
+            uvMax.x = rIntervals[lSurface1Index].Max;
+            uvMax.y = rIntervals[lSurface1Index + 1].Max;
+            naturalUVDomain.SetMinMax(uvMin, uvMax);
             IwVector2d diagonalVector = naturalUVDomain2.DiagonalVector;
             diagonalVector *= this.m_dSurfaceExtensionFactor;
-            iwVector2d3.x = naturalUVDomain2.Min.x - diagonalVector.x;
-            iwVector2d3.y = naturalUVDomain2.Min.y - diagonalVector.y;
-            iwVector2d4.x = naturalUVDomain2.Max.x + diagonalVector.x;
-            iwVector2d4.y = naturalUVDomain2.Max.y + diagonalVector.y;
-            naturalUVDomain2.SetMinMax(iwVector2d3, iwVector2d4);
+            uvMin.x = naturalUVDomain2.Min.x - diagonalVector.x;
+            uvMin.y = naturalUVDomain2.Min.y - diagonalVector.y;
+            uvMax.x = naturalUVDomain2.Max.x + diagonalVector.x;
+            uvMax.y = naturalUVDomain2.Max.y + diagonalVector.y;
+            naturalUVDomain2.SetMinMax(uvMin, uvMax);
             bool success = false;
             IwTsectPnt tsectPnt = new IwTsectPnt();
             if (lRailIndex == 0)
             {
-                this.GuessPointOnPlaneSolve(asVector2, asVector, naturalUVDomain, naturalUVDomain2, iwVector2d, iwVector2d2, success, tsectPnt);
+                this.GuessPointOnPlaneSolve(planeOrigin, planeNormal, naturalUVDomain, naturalUVDomain2, uv1, uv2, success, tsectPnt);
                 if (!success)
                 {
                     IwAssert.Fails();
                 }
-                iwVector2d.x = tsectPnt.m_vUVCurvePV[0, 0].x;
-                iwVector2d.y = tsectPnt.m_vUVCurvePV[0, 0].y;
-                iwVector2d2.x = tsectPnt.m_vUVCurvePV[1, 0].x;
-                iwVector2d2.y = tsectPnt.m_vUVCurvePV[1, 0].y;
-                IwVector3d pV = -this.m_dOrientations[1] * this.m_dFilletRadii[1] * System.Math.Sin(this.m_dSecantAngle) * iwVector3d4;
+                uv1.x = tsectPnt.m_vUVCurvePV[0, 0].x;
+                uv1.y = tsectPnt.m_vUVCurvePV[0, 0].y;
+                uv2.x = tsectPnt.m_vUVCurvePV[1, 0].x;
+                uv2.y = tsectPnt.m_vUVCurvePV[1, 0].y;
+                IwVector3d pV = -this.m_dOrientations[1] * this.m_dFilletRadii[1] * System.Math.Sin(this.m_dSecantAngle) * vNormal1;
                 IwVector2d proj;
-                baseSurface2.DropVector(iwVector2d2, true, true, pV, out proj);
-                iwVector2d2 += proj * 2.0;
+                baseSurface2.DropVector(uv2, true, true, pV, out proj);
+                uv2 += proj * 2.0;
             }
             else
             {
-                this.GuessPointOnPlaneSolve(asVector2, asVector, naturalUVDomain2, naturalUVDomain, iwVector2d2, iwVector2d, success, tsectPnt);
+                this.GuessPointOnPlaneSolve(planeOrigin, planeNormal, naturalUVDomain2, naturalUVDomain, uv2, uv1, success, tsectPnt);
                 if (!success)
                 {
                     IwAssert.Fails();
                 }
-                iwVector2d.x = tsectPnt.m_vUVCurvePV[1, 0].x;
-                iwVector2d.y = tsectPnt.m_vUVCurvePV[1, 0].y;
-                iwVector2d2.x = tsectPnt.m_vUVCurvePV[0, 0].x;
-                iwVector2d2.y = tsectPnt.m_vUVCurvePV[0, 0].y;
-                IwVector3d pV2 = -this.m_dOrientations[0] * this.m_dFilletRadii[0] * System.Math.Sin(this.m_dSecantAngle) * iwVector3d5;
+                uv1.x = tsectPnt.m_vUVCurvePV[1, 0].x;
+                uv1.y = tsectPnt.m_vUVCurvePV[1, 0].y;
+                uv2.x = tsectPnt.m_vUVCurvePV[0, 0].x;
+                uv2.y = tsectPnt.m_vUVCurvePV[0, 0].y;
+                IwVector3d pV2 = -this.m_dOrientations[0] * this.m_dFilletRadii[0] * System.Math.Sin(this.m_dSecantAngle) * vNormal2;
                 IwVector2d proj2;
-                baseSurface.DropVector(iwVector2d, true, true, pV2, out proj2);
-                iwVector2d += proj2 * 2.0;
+                baseSurface.DropVector(uv1, true, true, pV2, out proj2);
+                uv1 += proj2 * 2.0;
             }
             rIntervals[rGuessT.Size] = new IwExtent1d(naturalUVDomain2.Min.x, naturalUVDomain2.Max.x);
             rIntervals[rGuessT.Size + 1] = new IwExtent1d(naturalUVDomain2.Min.y, naturalUVDomain2.Max.y);
             rPeriodicities.Add(false);
             rPeriodicities.Add(false);
             rlSurface2Index = rGuessT.Size;
-            rGuessT[lSurface1Index] = iwVector2d.x;
-            rGuessT[lSurface1Index + 1] = iwVector2d.y;
-            rGuessT.Add(iwVector2d2.x);
-            rGuessT.Add(iwVector2d2.y);
+            rGuessT[lSurface1Index] = uv1.x;
+            rGuessT[lSurface1Index + 1] = uv1.y;
+            rGuessT.Add(uv2.x);
+            rGuessT.Add(uv2.y);
         }
     }
 }
