@@ -272,14 +272,14 @@ namespace Teltazo.SolidsSharp.Curve
         {
             rlNumFound = 0;
             rlNumFound = 0;
-            IwVector3d rWorldPoint1 = new IwVector3d();
-            IwVector3d rWorldPoint2 = new IwVector3d();
-            IwVector3d rWorldPoint3 = new IwVector3d();
-            IwVector3d rWorldPoint4 = new IwVector3d();
-            EvaluatePoint(crInterval.Min, out rWorldPoint1);
-            EvaluatePoint(crInterval.Max, out rWorldPoint2);
-            crOtherCurve.EvaluatePoint(crOtherInterval.Min, out rWorldPoint3);
-            crOtherCurve.EvaluatePoint(crOtherInterval.Max, out rWorldPoint4);
+            IwVector3d vStartPoint = new IwVector3d();
+            IwVector3d vEndPoint = new IwVector3d();
+            IwVector3d vOtherStartPoint = new IwVector3d();
+            IwVector3d vOtherEndPoint = new IwVector3d();
+            EvaluatePoint(crInterval.Min, out vStartPoint);
+            EvaluatePoint(crInterval.Max, out vEndPoint);
+            crOtherCurve.EvaluatePoint(crOtherInterval.Min, out vOtherStartPoint);
+            crOtherCurve.EvaluatePoint(crOtherInterval.Max, out vOtherEndPoint);
             IwVector3d[] littleVector3dArray = IwVector3d.GetLittleVector3dArray();
             double[] adParameters = new double[4];
             double[] adOtherParameters = new double[4];
@@ -292,10 +292,10 @@ namespace Teltazo.SolidsSharp.Curve
                 // are the extremes. At most four entries are stored.
                 int lCount = 0;
                 bool bFound;
-                if (cpOptPseudoBoxOther == null || cpOptPseudoBoxOther.Value.DistanceToPoint(rWorldPoint1, out IwVector3d _) < d3dTolerance)
+                if (cpOptPseudoBoxOther == null || cpOptPseudoBoxOther.Value.DistanceToPoint(vStartPoint, out IwVector3d _) < d3dTolerance)
                 {
                     double dGuessParameter = crOtherInterval.Evaluate(0.5);
-                    crOtherCurve.LocalPointSolve(crOtherInterval, IwSolverOperationType.Minimize, rWorldPoint1, new double?(),
+                    crOtherCurve.LocalPointSolve(crOtherInterval, IwSolverOperationType.Minimize, vStartPoint, new double?(),
                         new double?(), null, dGuessParameter, out bFound, ref rSolution);
                     if (bFound && rSolution.m_vStart.m_dSolutionValue < d3dTolerance)
                     {
@@ -305,10 +305,10 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                 }
 
-                if (cpOptPseudoBox == null || cpOptPseudoBox.Value.DistanceToPoint(rWorldPoint3, out IwVector3d _) < d3dTolerance)
+                if (cpOptPseudoBox == null || cpOptPseudoBox.Value.DistanceToPoint(vOtherStartPoint, out IwVector3d _) < d3dTolerance)
                 {
                     double dGuessParameter = crInterval.Evaluate(0.5);
-                    LocalPointSolve(crInterval, IwSolverOperationType.Minimize, rWorldPoint3, new double?(), new double?(),
+                    LocalPointSolve(crInterval, IwSolverOperationType.Minimize, vOtherStartPoint, new double?(), new double?(),
                         null, dGuessParameter, out bFound, ref rSolution);
                     if (bFound && rSolution.m_vStart.m_dSolutionValue < d3dTolerance)
                     {
@@ -318,10 +318,10 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                 }
 
-                if (cpOptPseudoBox == null || cpOptPseudoBox.Value.DistanceToPoint(rWorldPoint4, out IwVector3d _) < d3dTolerance)
+                if (cpOptPseudoBox == null || cpOptPseudoBox.Value.DistanceToPoint(vOtherEndPoint, out IwVector3d _) < d3dTolerance)
                 {
                     double dGuessParameter = crInterval.Evaluate(0.5);
-                    LocalPointSolve(crInterval, IwSolverOperationType.Minimize, rWorldPoint4, new double?(), new double?(),
+                    LocalPointSolve(crInterval, IwSolverOperationType.Minimize, vOtherEndPoint, new double?(), new double?(),
                         null, dGuessParameter, out bFound, ref rSolution);
                     if (bFound && rSolution.m_vStart.m_dSolutionValue < d3dTolerance)
                     {
@@ -347,10 +347,10 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                 }
 
-                if (cpOptPseudoBoxOther == null || cpOptPseudoBoxOther.Value.DistanceToPoint(rWorldPoint2, out IwVector3d _) < d3dTolerance)
+                if (cpOptPseudoBoxOther == null || cpOptPseudoBoxOther.Value.DistanceToPoint(vEndPoint, out IwVector3d _) < d3dTolerance)
                 {
                     double dGuessParameter = crOtherInterval.Evaluate(0.5);
-                    crOtherCurve.LocalPointSolve(crOtherInterval, IwSolverOperationType.Minimize, rWorldPoint2,
+                    crOtherCurve.LocalPointSolve(crOtherInterval, IwSolverOperationType.Minimize, vEndPoint,
                         new double?(), new double?(), null, dGuessParameter, out bFound, ref rSolution);
                     if (bFound && rSolution.m_vStart.m_dSolutionValue < d3dTolerance)
                     {
@@ -377,25 +377,25 @@ namespace Teltazo.SolidsSharp.Curve
                 else
                 {
                     bool bCoincident = true;
-                    IwExtent1d rExtent1 = new IwExtent1d(adParameters[0], adParameters[lCount - 1]);
-                    IwExtent1d rExtent2 = new IwExtent1d(adOtherParameters[0]);
-                    rExtent2.AddValue(adOtherParameters[lCount - 1]);
+                    IwExtent1d rOverlap = new IwExtent1d(adParameters[0], adParameters[lCount - 1]);
+                    IwExtent1d rOtherOverlap = new IwExtent1d(adOtherParameters[0]);
+                    rOtherOverlap.AddValue(adOtherParameters[lCount - 1]);
                     // The max-distance check samples the span with the higher degree plus 3
                     // points. For cubics that is 6 samples.
                     int lControlPointOrder = Math.Max(Degree, crOtherCurve.Degree);
                     // A span that has zero length on either curve cannot be an overlap, so both
                     // ends are reported as separate points.
-                    if (IwMath.AreSame(rExtent1.Max, rExtent1.Min))
+                    if (IwMath.AreSame(rOverlap.Max, rOverlap.Min))
                     {
                         bCoincident = false;
                     }
-                    else if (IwMath.AreSame(rExtent2.Max, rExtent2.Min))
+                    else if (IwMath.AreSame(rOtherOverlap.Max, rOtherOverlap.Min))
                     {
                         bCoincident = false;
                     }
                     else
                     {
-                        CurveMaxDistanceBetween(rExtent1, crOtherCurve, adOtherParameters[0], adOtherParameters[lCount - 1],
+                        CurveMaxDistanceBetween(rOverlap, crOtherCurve, adOtherParameters[0], adOtherParameters[lCount - 1],
                             lControlPointOrder + 3, d3dTolerance, out double dMaxDistance);
                         if (dMaxDistance > d3dTolerance)
                             bCoincident = false;
@@ -421,9 +421,9 @@ namespace Teltazo.SolidsSharp.Curve
                         double dMidOtherParameter = 0.0;
                         double dMidDistance = 0.0;
                         bool bFoundMidPoint = false;
-                        IwSolution rSolution2 = new IwSolution();
+                        IwSolution rMidSolution = new IwSolution();
                         bool bFoundAnswer = false;
-                        double dScale = 1.0 * rWorldPoint1.MaxDimension;
+                        double dScale = 1.0 * vStartPoint.MaxDimension;
                         // The midpoint search runs only when both end gaps exceed 1e-12 times the
                         // first point's size. A midpoint is kept only if its gap is under half of
                         // the smaller end gap. For end gaps of 4e-6 and 6e-6, the midpoint gap
@@ -432,12 +432,12 @@ namespace Teltazo.SolidsSharp.Curve
                         {
                             LocalCurveSolve(crInterval, crOtherCurve, crOtherInterval, IwSolverOperationType.Minimize, d3dTolerance,
                                 new double?(), null, crInterval.Evaluate(0.5), crOtherInterval.Evaluate(0.5),
-                                out bFoundAnswer, ref rSolution2);
-                            if (bFoundAnswer && rSolution2.m_vStart.m_dSolutionValue < Math.Min(adDistances[0], adDistances[lCount - 1]) / 2.0)
+                                out bFoundAnswer, ref rMidSolution);
+                            if (bFoundAnswer && rMidSolution.m_vStart.m_dSolutionValue < Math.Min(adDistances[0], adDistances[lCount - 1]) / 2.0)
                             {
-                                dMidParameter = rSolution2.m_vStart[0];
-                                dMidOtherParameter = rSolution2.m_vStart[1];
-                                dMidDistance = rSolution2.m_vStart.m_dSolutionValue;
+                                dMidParameter = rMidSolution.m_vStart[0];
+                                dMidOtherParameter = rMidSolution.m_vStart[1];
+                                dMidDistance = rMidSolution.m_vStart.m_dSolutionValue;
                                 bFoundMidPoint = true;
                             }
                         }
@@ -446,29 +446,29 @@ namespace Teltazo.SolidsSharp.Curve
                         // from the end with the larger gap.
                         if (!bFoundMidPoint && Math.Max(adDistances[0], adDistances[lCount - 1]) > 1E-12 * dScale)
                         {
-                            double dBreakParam1;
-                            double dBreakParam2;
+                            double dBreakParam;
+                            double dBreakOtherParam;
                             if (adDistances[0] > adDistances[lCount - 1])
                             {
-                                dBreakParam1 = adParameters[0];
-                                dBreakParam2 = adOtherParameters[0];
+                                dBreakParam = adParameters[0];
+                                dBreakOtherParam = adOtherParameters[0];
                             }
                             else
                             {
-                                dBreakParam1 = adParameters[lCount - 1];
-                                dBreakParam2 = adOtherParameters[lCount - 1];
+                                dBreakParam = adParameters[lCount - 1];
+                                dBreakOtherParam = adOtherParameters[lCount - 1];
                             }
 
-                            IwExtent1d rExtent1_1 = new IwExtent1d(adParameters[0], adParameters[lCount - 1]);
-                            IwExtent1d rExtent1_2 = new IwExtent1d(adOtherParameters[0]);
-                            rExtent1_2.AddValue(adOtherParameters[lCount - 1]);
-                            LocalCurveIntersect(rExtent1_1, crOtherCurve, rExtent1_2, d3dTolerance, dBreakParam1,
-                                dBreakParam2, out bool bFoundAnswer2, out double dParameter, out double dOtherParameter,
+                            IwExtent1d rFallbackOverlap = new IwExtent1d(adParameters[0], adParameters[lCount - 1]);
+                            IwExtent1d rFallbackOtherOverlap = new IwExtent1d(adOtherParameters[0]);
+                            rFallbackOtherOverlap.AddValue(adOtherParameters[lCount - 1]);
+                            LocalCurveIntersect(rFallbackOverlap, crOtherCurve, rFallbackOtherOverlap, d3dTolerance, dBreakParam,
+                                dBreakOtherParam, out bool bFoundIntersection, out double dParameter, out double dOtherParameter,
                                 out double dDistance);
                             // Hits near either end are rejected. With a span of [0, 10], a hit at
                             // 0.4 gives 0.04, which is under 0.05, so it is discarded.
-                            double dRelativePosition = Math.Min(dParameter - rExtent1_1.Min, rExtent1_1.Max - dParameter) / rExtent1_1.Length;
-                            if (bFoundAnswer2 && dDistance < Math.Max(adDistances[0], adDistances[lCount - 1]) / 2.0 && dRelativePosition > 0.05)
+                            double dRelativePosition = Math.Min(dParameter - rFallbackOverlap.Min, rFallbackOverlap.Max - dParameter) / rFallbackOverlap.Length;
+                            if (bFoundIntersection && dDistance < Math.Max(adDistances[0], adDistances[lCount - 1]) / 2.0 && dRelativePosition > 0.05)
                             {
                                 dMidParameter = dParameter;
                                 dMidOtherParameter = dOtherParameter;
@@ -657,9 +657,9 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     for (int index2 = index1 + 1; index2 < parameters.Size; ++index2)
                     {
-                        double rValue1 = parameters[index1];
-                        double rValue2 = parameters[index2];
-                        if (rValue1 > rValue2)
+                        double dFirstParam = parameters[index1];
+                        double dSecondParam = parameters[index2];
+                        if (dFirstParam > dSecondParam)
                         {
                             IwBSplineCurve rCurve = rCurves[index1];
                             rCurves[index1] = rCurves[index2];
