@@ -130,8 +130,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             node.PolyEdge = originalEdge.CWPolyEdge;
             double angleAtStartDeg = node.AngleAtStartDeg;
             node.AngleAtStartDeg = this.ComputeNodeAngle(node);
-            bool flag;
-            if (this.InsertQuadAtNode(node, 0.5, 2.0 / 3.0, out flag) == IwStatus.Error)
+            bool insertFailed;
+            if (this.InsertQuadAtNode(node, 0.5, 2.0 / 3.0, out insertFailed) == IwStatus.Error)
               return IwStatus.Error;
             node.PolyEdge = originalEdge;
             node.AngleAtStartDeg = angleAtStartDeg;
@@ -329,10 +329,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
       if (edge == null)
         return null;
       int numberOfPolyEdges = edge.PolyLoop.GetNumberOfPolyEdges();
-      int num = edge.Radial.PolyLoop.GetNumberOfPolyEdges();
+      int radialLoopSize = edge.Radial.PolyLoop.GetNumberOfPolyEdges();
       if (numberOfPolyEdges <= 4)
         return edge;
-      if (num <= 4)
+      if (radialLoopSize <= 4)
         return edge.Radial;
       IwAssert.Fails();
       return null;
@@ -341,9 +341,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
     private bool EdgesIntersect(IwPolyEdge first, IwPolyEdge second)
     {
       // Crossing tolerance is 3% of the shorter edge length.
-      double num = Math.Min(first.Length(), second.Length()) * 0.03;
+      double intersectTol = Math.Min(first.Length(), second.Length()) * 0.03;
       IwTArray<IwVector3d> bag = new IwTArray<IwVector3d>();
-      IwGeometryUtilities.SegmentSegmentIntersect(first.StartPoint, first.EndPoint, second.StartPoint, second.EndPoint, num, bag);
+      IwGeometryUtilities.SegmentSegmentIntersect(first.StartPoint, first.EndPoint, second.StartPoint, second.EndPoint, intersectTol, bag);
       return bag.Size > 0;
     }
 
@@ -385,22 +385,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
       newFace = null;
       IwPolyEdge startEdge = null;
       IwPolyEdge endEdge = null;
-      bool flag = false;
+      bool canConnect = false;
       try
       {
-        flag = this.TryToMakeFace(startVertex, endVertex, out startEdge, out endEdge);
-        if (!flag && !requireConvex)
-          flag = face.CanMakeManifoldEdgeNonPlanar(startVertex, endVertex, out startEdge, out endEdge);
-        if (requireConvex && flag && !this.IsConvexQuad(startEdge.StartPoint, startEdge.EndPoint, startEdge.CCWPolyEdge.EndPoint, startEdge.CCWPolyEdge.CCWPolyEdge.EndPoint))
+        canConnect = this.TryToMakeFace(startVertex, endVertex, out startEdge, out endEdge);
+        if (!canConnect && !requireConvex)
+          canConnect = face.CanMakeManifoldEdgeNonPlanar(startVertex, endVertex, out startEdge, out endEdge);
+        if (requireConvex && canConnect && !this.IsConvexQuad(startEdge.StartPoint, startEdge.EndPoint, startEdge.CCWPolyEdge.EndPoint, startEdge.CCWPolyEdge.CCWPolyEdge.EndPoint))
           return false;
       }
       catch
       {
       }
-      if (flag)
+      if (canConnect)
       {
-        IwPolyLoop polyLoop2;
-        face.MakeManifoldEdgeAdvanced(face.PolyBrep, startEdge, endEdge, false, true, true, out newEdge, out polyLoop2, out newFace);
+        IwPolyLoop newLoop;
+        face.MakeManifoldEdgeAdvanced(face.PolyBrep, startEdge, endEdge, false, true, true, out newEdge, out newLoop, out newFace);
         if (newEdge != null)
           return true;
       }
@@ -459,19 +459,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
     {
       rejected = false;
       newEdge = null;
-      double num1 = this.ComputeEdgeAngleDeg(edge);
+      double edgeAngle = this.ComputeEdgeAngleDeg(edge);
       IwPolyEdge ccwPolyEdge = edge.CCWPolyEdge;
-      double num2 = this.ComputeEdgeAngleDeg(ccwPolyEdge);
+      double ccwEdgeAngle = this.ComputeEdgeAngleDeg(ccwPolyEdge);
       IwPolyEdge cwPolyEdge = edge.CWPolyEdge;
-      if (num1 > 180.0 || num2 > 180.0)
+      if (edgeAngle > 180.0 || ccwEdgeAngle > 180.0)
         return false;
-      if (num1 + num2 > 270.0)
+      if (edgeAngle + ccwEdgeAngle > 270.0)
         return false;
       if (edge.PolyLoop.GetNumberOfPolyEdges() <= 4)
         return false;
-      double num3 = Math.Min(cwPolyEdge.Length(), ccwPolyEdge.Length()) * 0.1;
+      double tolerance = Math.Min(cwPolyEdge.Length(), ccwPolyEdge.Length()) * 0.1;
       IwTArray<IwVector3d> bag = new IwTArray<IwVector3d>();
-      IwGeometryUtilities.SegmentSegmentIntersect(cwPolyEdge.StartPoint, cwPolyEdge.EndPoint, ccwPolyEdge.StartPoint, ccwPolyEdge.EndPoint, num3, bag);
+      IwGeometryUtilities.SegmentSegmentIntersect(cwPolyEdge.StartPoint, cwPolyEdge.EndPoint, ccwPolyEdge.StartPoint, ccwPolyEdge.EndPoint, tolerance, bag);
       if (bag.Size > 0)
         return false;
       IwPolyFace polyFace;
@@ -494,27 +494,27 @@ namespace Teltazo.SolidsSharp.BrepOperations
       out bool rejected)
     {
       rejected = false;
-      IwPolyEdge polyEdge1 = firstNode.PolyEdge;
-      IwVector3d startPoint = polyEdge1.StartPoint;
-      IwVector3d endPoint = polyEdge1.EndPoint;
+      IwPolyEdge baseEdge = firstNode.PolyEdge;
+      IwVector3d startPoint = baseEdge.StartPoint;
+      IwVector3d endPoint = baseEdge.EndPoint;
       IwVector3d firstOffset = this.GetPavingDirection(firstNode, 0.5);
       IwVector3d firstPoint = startPoint + firstOffset;
       IwVector3d secondOffset = this.GetPavingDirection(secondNode, 0.5);
       IwVector3d secondPoint = endPoint + secondOffset;
-      double num1 = firstOffset.Length();
-      double num2 = secondOffset.Length();
+      double firstLength = firstOffset.Length();
+      double secondLength = secondOffset.Length();
       // Neither offset may exceed the other by more than 20%. Example: lengths 2.0 and 1.0 clip
       // the first to 1.2.
-      if (num1 > num2 * 1.2)
+      if (firstLength > secondLength * 1.2)
       {
         firstOffset.Unitize();
-        firstOffset = firstOffset * num2 * 1.2;
+        firstOffset = firstOffset * secondLength * 1.2;
         firstPoint = startPoint + firstOffset;
       }
-      if (num2 > num1 * 1.2)
+      if (secondLength > firstLength * 1.2)
       {
         secondOffset.Unitize();
-        secondOffset = secondOffset * num1 * 1.2;
+        secondOffset = secondOffset * firstLength * 1.2;
         secondPoint = endPoint + secondOffset;
       }
       // Opposed offsets would twist the quad, so the first end reuses the second end's offset.
@@ -522,19 +522,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
       {
         firstPoint = startPoint + secondOffset;
         firstOffset = secondOffset;
-        this.GetClosestPointOnMesh(firstPoint, this.Maximum3DEdgeLength * 3.0, polyEdge1.Tolerance, out firstPoint);
+        this.GetClosestPointOnMesh(firstPoint, this.Maximum3DEdgeLength * 3.0, baseEdge.Tolerance, out firstPoint);
       }
-      double num4 = firstPoint.DistanceBetween(secondPoint);
-      double num5 = polyEdge1.Length();
+      double newPointsDistance = firstPoint.DistanceBetween(secondPoint);
+      double baseLength = baseEdge.Length();
       // New points closer than a third of the edge length are pulled in to half their offsets.
-      if (num4 < num5 / 3.0)
+      if (newPointsDistance < baseLength / 3.0)
       {
         firstPoint = startPoint + 0.5 * firstOffset;
         secondPoint = endPoint + 0.5 * secondOffset;
       }
-      double num6 = Math.Min(firstOffset.Length(), secondOffset.Length()) * 0.2;
+      double tolerance = Math.Min(firstOffset.Length(), secondOffset.Length()) * 0.2;
       IwTArray<IwVector3d> location = new IwTArray<IwVector3d>(2);
-      IwGeometryUtilities.SegmentSegmentIntersect(startPoint, firstPoint, endPoint, secondPoint, num6, location);
+      IwGeometryUtilities.SegmentSegmentIntersect(startPoint, firstPoint, endPoint, secondPoint, tolerance, location);
       // Offsets that cross each other beyond 10% of their lengths have their end points swapped so
       // the new edge does not fold back.
       if (location.Size == 1)
@@ -555,19 +555,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwPolyVertex newVertex1;
       IwPolyEdge newPolyEdge;
       IwPolyLoop loop;
-      polyEdge1.PolyFace.MakeSingleVertexLoop(firstPoint, polyEdge1.Tolerance, out newVertex1, out newPolyEdge, out loop);
+      baseEdge.PolyFace.MakeSingleVertexLoop(firstPoint, baseEdge.Tolerance, out newVertex1, out newPolyEdge, out loop);
       IwPolyEdge endEdge;
-      this.InsertSingleVertexLoop(newVertex1, polyEdge1, out endEdge);
+      this.InsertSingleVertexLoop(newVertex1, baseEdge, out endEdge);
       this.AddVertex(newVertex1, this.CurrentPaveLevel);
       firstNode.ConnectingPolyEdge = endEdge;
       IwPolyVertex newVertex2;
-      polyEdge1.PolyFace.MakeSingleVertexLoop(secondPoint, polyEdge1.Tolerance, out newVertex2, out newPolyEdge, out loop);
-      this.InsertSingleVertexLoop(newVertex2, polyEdge1.CCWPolyEdge, out endEdge);
+      baseEdge.PolyFace.MakeSingleVertexLoop(secondPoint, baseEdge.Tolerance, out newVertex2, out newPolyEdge, out loop);
+      this.InsertSingleVertexLoop(newVertex2, baseEdge.CCWPolyEdge, out endEdge);
       secondNode.ConnectingPolyEdge = endEdge;
       IwPolyFace newFace;
       // Failing to join the pair is raised as a computation error rather than left as a half-built
       // row.
-      if (!this.ConnectVertices(polyEdge1.PolyFace, newVertex1, newVertex2, out newPolyEdge, out newFace))
+      if (!this.ConnectVertices(baseEdge.PolyFace, newVertex1, newVertex2, out newPolyEdge, out newFace))
         IwAssert.Throw(IwThrowExceptions.ComputationError);
       newPolyEdge = this.GetQuadSideEdge(newPolyEdge);
       this.AddVertex(newVertex2, this.CurrentPaveLevel);
