@@ -18,8 +18,8 @@ namespace Teltazo.SolidsSharp.Polygon
         {
             // Both output arrays are optional. These flags keep the null checks out of the gluing
             // steps.
-            bool flag = rpOptEdgesBetweenGluedVertices != null;
-            bool flag2 = rpOptDeletedVertices != null;
+            bool bWantGluedEdges = rpOptEdgesBetweenGluedVertices != null;
+            bool bWantDeletedVertices = rpOptDeletedVertices != null;
 
             // Edges already released by an earlier glue are left alone, and the output arrays are
             // not reset.
@@ -27,11 +27,11 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 return;
             }
-            if (flag)
+            if (bWantGluedEdges)
             {
                 rpOptEdgesBetweenGluedVertices.ReSet();
             }
-            if (flag2)
+            if (bWantDeletedVertices)
             {
                 rpOptDeletedVertices.ReSet();
             }
@@ -73,32 +73,32 @@ namespace Teltazo.SolidsSharp.Polygon
             }
             else
             {
-                IwTArray<IwPolyEdge> radials1 = new IwTArray<IwPolyEdge>();
-                IwTArray<IwPolyEdge> radials2 = new IwTArray<IwPolyEdge>();
-                pEdge.GetAllRadials(radials1);
-                pOtherEdge.GetAllRadials(radials2);
+                IwTArray<IwPolyEdge> edgeRadials = new IwTArray<IwPolyEdge>();
+                IwTArray<IwPolyEdge> otherEdgeRadials = new IwTArray<IwPolyEdge>();
+                pEdge.GetAllRadials(edgeRadials);
+                pOtherEdge.GetAllRadials(otherEdgeRadials);
                 // These point at the last element of each cycle. The ring is closed by linking the
                 // last of one cycle to the first of the other.
-                int index1 = radials1.Size - 1;
-                int index2 = radials2.Size - 1;
+                int lastEdgeRadialIdx = edgeRadials.Size - 1;
+                int lastOtherRadialIdx = otherEdgeRadials.Size - 1;
                 IwVector3d direction = pEdge.CCWVector;
                 double dot = direction.Dot(pOtherEdge.CCWVector);
                 // The cycle is spliced in matching or reversed order, depending on whether the
                 // edge directions chain end to start. Either way the combined ring stays doubly
                 // linked.
-                if (radials1[index1].StartVertex == radials2[0].EndVertex)
+                if (edgeRadials[lastEdgeRadialIdx].StartVertex == otherEdgeRadials[0].EndVertex)
                 {
-                    radials1[index1].m_pNextRadialE = radials2[0];
-                    radials2[0].m_pLastRadialE = radials1[index1];
-                    radials2[index2].m_pNextRadialE = radials1[0];
-                    radials1[0].m_pLastRadialE = radials2[index2];
+                    edgeRadials[lastEdgeRadialIdx].m_pNextRadialE = otherEdgeRadials[0];
+                    otherEdgeRadials[0].m_pLastRadialE = edgeRadials[lastEdgeRadialIdx];
+                    otherEdgeRadials[lastOtherRadialIdx].m_pNextRadialE = edgeRadials[0];
+                    edgeRadials[0].m_pLastRadialE = otherEdgeRadials[lastOtherRadialIdx];
                 }
                 else
                 {
-                    radials1[index1].m_pNextRadialE = radials2[index2];
-                    radials2[index2].m_pLastRadialE = radials1[index1];
-                    radials2[0].m_pNextRadialE = radials1[0];
-                    radials1[0].m_pLastRadialE = radials2[0];
+                    edgeRadials[lastEdgeRadialIdx].m_pNextRadialE = otherEdgeRadials[lastOtherRadialIdx];
+                    otherEdgeRadials[lastOtherRadialIdx].m_pLastRadialE = edgeRadials[lastEdgeRadialIdx];
+                    otherEdgeRadials[0].m_pNextRadialE = edgeRadials[0];
+                    edgeRadials[0].m_pLastRadialE = otherEdgeRadials[0];
                 }
             }
             // The field is reused as scratch space between calls and reset in the finally block.
@@ -115,11 +115,11 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     // A vertex is reported as deleted only when the paired vertices differ. Gluing
                     // a vertex to itself removes nothing.
-                    if (pEdge.m_pVertex != pOtherEdge.m_pVertex & flag2)
+                    if (pEdge.m_pVertex != pOtherEdge.m_pVertex & bWantDeletedVertices)
                     {
                         rpOptDeletedVertices.Add(pOtherEdge.m_pVertex);
                     }
-                    if (pEdge.CCWPolyEdge.StartVertex != pOtherEdge.CCWPolyEdge.StartVertex & flag2)
+                    if (pEdge.CCWPolyEdge.StartVertex != pOtherEdge.CCWPolyEdge.StartVertex & bWantDeletedVertices)
                     {
                         rpOptDeletedVertices.Add(pOtherEdge.CCWPolyEdge.StartVertex);
                     }
@@ -133,7 +133,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     // GlueVerticesKeepOldest refills pStartingEdges on each call. That is why the
                     // result is appended after each glue rather than once at the end.
                     GlueVerticesKeepOldest(pEdge.m_pVertex, pOtherEdge.m_pVertex, pStartingEdges, null);
-                    if (flag)
+                    if (bWantGluedEdges)
                     {
                         rpOptEdgesBetweenGluedVertices.Append(pStartingEdges);
                     }
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     // second pair of endpoints.
                     GlueVerticesKeepOldest(pEdge.CCWPolyEdge.StartVertex, pOtherEdge.CCWPolyEdge.StartVertex,
                         pStartingEdges, null);
-                    if (flag)
+                    if (bWantGluedEdges)
                     {
                         rpOptEdgesBetweenGluedVertices.Append(pStartingEdges);
                     }
@@ -155,11 +155,11 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     // With opposite orientation, this edge's start meets the other edge's end, so
                     // the crossed vertex pairs are used.
-                    if (pEdge.m_pVertex != pOtherEdge.CCWPolyEdge.StartVertex & flag2)
+                    if (pEdge.m_pVertex != pOtherEdge.CCWPolyEdge.StartVertex & bWantDeletedVertices)
                     {
                         rpOptDeletedVertices.Add(pOtherEdge.CCWPolyEdge.StartVertex);
                     }
-                    if (pEdge.CCWPolyEdge.StartVertex != pOtherEdge.m_pVertex & flag2)
+                    if (pEdge.CCWPolyEdge.StartVertex != pOtherEdge.m_pVertex & bWantDeletedVertices)
                     {
                         rpOptDeletedVertices.Add(pOtherEdge.m_pVertex);
                     }
@@ -173,7 +173,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         IwAssert.Message(string.Empty);
                     }
                     GlueVerticesKeepOldest(pEdge.m_pVertex, pOtherEdge.CCWPolyEdge.StartVertex, pStartingEdges, null);
-                    if (flag)
+                    if (bWantGluedEdges)
                     {
                         rpOptEdgesBetweenGluedVertices.Append(pStartingEdges);
                     }
@@ -187,7 +187,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         IwAssert.Message(string.Empty);
                     }
                     GlueVerticesKeepOldest(pEdge.CCWPolyEdge.StartVertex, pOtherEdge.m_pVertex, pStartingEdges, null);
-                    if (flag)
+                    if (bWantGluedEdges)
                     {
                         rpOptEdgesBetweenGluedVertices.Append(pStartingEdges);
                     }
@@ -199,25 +199,25 @@ namespace Teltazo.SolidsSharp.Polygon
                 // does not see stale edges.
                 pStartingEdges.ReSet();
             }
-            IwPolyFace polyFace1 = pEdge.PolyFace;
-            IwPolyFace polyFace2 = pOtherEdge.PolyFace;
+            IwPolyFace edgeFace = pEdge.PolyFace;
+            IwPolyFace otherEdgeFace = pOtherEdge.PolyFace;
             // Wire or lamina edges without a face have no shell to merge.
-            if ((polyFace1 == null) || (polyFace2 == null))
+            if ((edgeFace == null) || (otherEdgeFace == null))
             {
                 return;
             }
-            IwPolyShell polyShell1 = polyFace1.PolyShell;
-            IwPolyShell polyShell2 = polyFace2.PolyShell;
-            if (polyShell1 != null && polyShell2 != null && (polyShell2 != polyShell1))
+            IwPolyShell edgeShell = edgeFace.PolyShell;
+            IwPolyShell otherEdgeShell = otherEdgeFace.PolyShell;
+            if (edgeShell != null && otherEdgeShell != null && (otherEdgeShell != edgeShell))
             {
                 // The smaller shell is merged into the larger one, which keeps the number of moved
                 // items low.
-                if (polyShell2.ListCount <= polyShell1.ListCount)
+                if (otherEdgeShell.ListCount <= edgeShell.ListCount)
                 {
-                    MergeShells(polyShell1, polyShell2);
+                    MergeShells(edgeShell, otherEdgeShell);
                     return;
                 }
-                MergeShells(polyShell2, polyShell1);
+                MergeShells(otherEdgeShell, edgeShell);
             }
         }
 
@@ -722,16 +722,16 @@ namespace Teltazo.SolidsSharp.Polygon
                     IwVector3d lineEnd = face_edge.EndPoint;
                     IwVector3d lineStart = face_edge.StartPoint;
 
-                    IwVector3d end1 = lineEnd + crSweepVec;
-                    IwVector3d start1 = lineStart + crSweepVec;
+                    IwVector3d sweptEnd = lineEnd + crSweepVec;
+                    IwVector3d sweptStart = lineStart + crSweepVec;
 
                     vertexArray.ReSet();
                     // The vertex order end, start, start+v, end+v makes the quad run opposite to
                     // the face edge. Its first edge can then be glued with OppositeOrientation.
                     vertexArray.Add(lineEnd);
                     vertexArray.Add(lineStart);
-                    vertexArray.Add(start1);
-                    vertexArray.Add(end1);
+                    vertexArray.Add(sweptStart);
+                    vertexArray.Add(sweptEnd);
 
                     IwPolyFace poFace = null;
                     CreatePoly(polyShell, vertexArray, null, out poFace);
