@@ -235,8 +235,8 @@ namespace Teltazo.SolidsSharp.Applications
                     IwAssert.Message("Face Creation Fails");
             }
             int count = 0;
-            int num = 0;
-            brep.Sew(1e-5, true, false, true, out count, out num);
+            int numLaminaRemaining = 0;
+            brep.Sew(1e-5, true, false, true, out count, out numLaminaRemaining);
             rNewPolyBrep = brep;
             m_quadWrapBrep = rNewPolyBrep;
             return IwStatus.Success;
@@ -287,9 +287,9 @@ namespace Teltazo.SolidsSharp.Applications
                 if (pbAddressExists) continue;
                 var gEs = m_Grid.GetVoxel(vxAddress).m_pElements;
                 if (gEs == null) continue;
-                int num = gEs.Size;
-                if (num == 0) continue;
-                for (int j = 0; j < num; j++)
+                int numElements = gEs.Size;
+                if (numElements == 0) continue;
+                for (int j = 0; j < numElements; j++)
                 {
                     Object ob = gEs[j].GetElement();
                     if (ob == null) continue;
@@ -381,11 +381,11 @@ namespace Teltazo.SolidsSharp.Applications
                 if (ds < minLen)
                 {
                     minLen = ds;
-                    IwVector3d pnt1 = default;
-                    pnt1.x = solt.StartValues[0];
-                    pnt1.y = solt.StartValues[1];
-                    pnt1.z = solt.StartValues[2];
-                    projected = pnt1;
+                    IwVector3d closestPnt = default;
+                    closestPnt.x = solt.StartValues[0];
+                    closestPnt.y = solt.StartValues[1];
+                    closestPnt.z = solt.StartValues[2];
+                    projected = closestPnt;
                 }
             }
             return IwStatus.Success;
@@ -410,11 +410,11 @@ namespace Teltazo.SolidsSharp.Applications
             //  This function Use a thread parallel method to do pointwise closest_point attraction
             //
             rbHasNoMoveVertex = false;
-            int num = verts.Size;
-            if (num == 0) return IwStatus.Success;
+            int numVerts = verts.Size;
+            if (numVerts == 0) return IwStatus.Success;
 
             // Entries whose solve returns no single solution are left unset by the loop.
-            newPnts.SetSize(num);
+            newPnts.SetSize(numVerts);
 
             int processorCount = Environment.ProcessorCount;
             // this is a way to make the partitions smaller so there are more of them than there are cpu cores
@@ -423,7 +423,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             // Partitioner.Create(Int32, Int32, Int32) defines range partitioning with the specified value for range size.
             // range size is the size of each sub-range.
-            var theRangePartitioner = Partitioner.Create(0, num, Math.Max(1, num / processorCount));
+            var theRangePartitioner = Partitioner.Create(0, numVerts, Math.Max(1, numVerts / processorCount));
 
             var solutionTest = new IwSolutionArray(4);
             // This solve at the origin runs once on one thread before the parallel loop, and its
@@ -431,20 +431,20 @@ namespace Teltazo.SolidsSharp.Applications
             IwMeshSolverBVH.MeshPointSolve(projectMesh, new IwVector3d(0, 0, 0), IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, tolerance, 1.7976931348623158e+307, null, solutionTest);
 
             Parallel.ForEach(theRangePartitioner, new Action<Tuple<int, int>>((range) => {
-                int num1 = range.Item1;
-                int num2 = range.Item2;
+                int rangeStart = range.Item1;
+                int rangeEnd = range.Item2;
                 // Each range has its own solution array, because sharing one across threads would
                 // mix their results.
-                var solution1 = new IwSolutionArray(4);
+                var rangeSolution = new IwSolutionArray(4);
 
-                for (int i = num1; i < num2; i++)
+                for (int i = rangeStart; i < rangeEnd; i++)
                 {
                     IwVector3d tstPnt = verts[i].Point;
                     double ddof = 1.7976931348623158e+307;
-                    IwMeshSolverBVH.MeshPointSolve(projectMesh, tstPnt, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, tolerance, ddof, null, solution1);
-                    if (solution1.Size == 1)
+                    IwMeshSolverBVH.MeshPointSolve(projectMesh, tstPnt, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, tolerance, ddof, null, rangeSolution);
+                    if (rangeSolution.Size == 1)
                     {
-                        var solt = solution1[0];
+                        var solt = rangeSolution[0];
                         double dist = solt.StartValues.SolutionValue;
                         IwVector3d pcp = default;
                         pcp.x = solt.StartValues[0];
@@ -522,8 +522,8 @@ namespace Teltazo.SolidsSharp.Applications
             // Only edges that start at stV are scanned, so matches must run in the same direction
             // as pE.
             stV.GetStartingPolyEdges(edges);
-            int num = edges.Size;
-            for (int i = 0; i < num; i++)
+            int numEdges = edges.Size;
+            for (int i = 0; i < numEdges; i++)
             {
                 IwPolyEdge edge = edges[i];
                 if (!edgesHash.Contains(edge)) continue;
@@ -581,9 +581,9 @@ namespace Teltazo.SolidsSharp.Applications
             var highVolumeEdges = new IwTArray<IwPolyEdge>();
             FindHighVolumeEdges(brep, highVolumeEdges);
 
-            int num = highVolumeEdges.Size;
+            int numHighVolumeEdges = highVolumeEdges.Size;
             var edgeHash = new HashSet<IwPolyEdge>();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < numHighVolumeEdges; i++)
             {
                 IwPolyEdge pE = highVolumeEdges[i];
                 edgeHash.Add(pE);
@@ -592,7 +592,7 @@ namespace Teltazo.SolidsSharp.Applications
             var edgeToFix = new IwTArray<IwPolyEdge>();
             var seen = new HashSet<IwPolyEdge>();
             var pEE = new IwTArray<IwPolyEdge>();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < numHighVolumeEdges; i++)
             {
                 IwPolyEdge pE = highVolumeEdges[i];
                 if (!seen.Contains(pE))
