@@ -120,8 +120,8 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 }
 
                 int numberOfEdges = 0;
-                foreach (var face1 in facesToProcess) {
-                    numberOfEdges += face1.GetNumberOfPolyEdges();
+                foreach (var faceToProcess in facesToProcess) {
+                    numberOfEdges += faceToProcess.GetNumberOfPolyEdges();
                 }
 
                 // heuristic-- An infinite loop is occurring. Handle it
@@ -171,13 +171,13 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                         Gfx.Draw(false);
 
                     }
-                    IwTArray<IwPolyFace> newFaces1 = PolyBrep.GetPolyFaces();
+                    IwTArray<IwPolyFace> brepFacesAfterSwap = PolyBrep.GetPolyFaces();
                     facesToProcess.ReSet();
                     facesToProcess.Append(newFaces);
                     // Leave the inner loop when no vertex below the current pave level remains, or
                     // when the brep face count did not change across swapAndStuff; without the
                     // second test a pass that adds and deletes nothing would repeat forever.
-                    if (!HaveVerticesUnderCurrentPaveLevel(facesToProcess) || faces.Size == newFaces1.Size) {
+                    if (!HaveVerticesUnderCurrentPaveLevel(facesToProcess) || faces.Size == brepFacesAfterSwap.Size) {
                         // though this face still has vertices with age less than the current paveLevel
                         // we did not add or delete anything to the faceList. So we will end up in an
                         // infinite loop if we don't ship out of here
