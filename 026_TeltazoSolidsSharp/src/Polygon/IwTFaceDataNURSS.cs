@@ -62,11 +62,11 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 		if(brep.m_facePoints != null)
 			{
-			foreach(var item in brep.m_facePoints)
+			foreach(var facePointEntry in brep.m_facePoints)
 				{
 				// When the next edge starts at a T-vertex on a T-face, step one more edge so the
 				// face point lands on the vertex past the T-junction.
-				var e = item.Key.CCWE;
+				var e = facePointEntry.Key.CCWE;
 				if(e.StartVertex.IsTVertex())
 					{
 					if(e.m_pFace.IsTFace())
@@ -74,34 +74,34 @@ namespace Teltazo.SolidsSharp.Polygon
 						e = e.CCWE;
 						}
 					}
-				e.EndVertex.m_point = item.Value;
+				e.EndVertex.m_point = facePointEntry.Value;
 				}
 			}
 
 		if(brep.m_tFaceMap != null)
 			{
-			foreach(var item in brep.m_tFaceMap)
+			foreach(var tFaceEntry in brep.m_tFaceMap)
 				{
 				// The map's values are cast without a null check; every value must be an
 				// IwTFaceDataNURSS.
-				var tfacedata = item.Value;
+				var tfacedata = tFaceEntry.Value;
 				tfacedata.m_tEdge.m_CWE.StartVertex.m_point = tfacedata.m_Ft;
 				}
 			}
 
 		if(brep.m_vertexPoints != null)
 			{
-			foreach(var item in brep.m_vertexPoints)
+			foreach(var vertexPointEntry in brep.m_vertexPoints)
 				{
-				item.Key.m_point = item.Value;
+				vertexPointEntry.Key.m_point = vertexPointEntry.Value;
 				}
 			}
 
 		if(brep.m_edgeMidPoints != null)
 			{
-			foreach(var item in brep.m_edgeMidPoints)
+			foreach(var midPointEntry in brep.m_edgeMidPoints)
 				{
-				item.Key.EndVertex.m_point = item.Value;
+				midPointEntry.Key.EndVertex.m_point = midPointEntry.Value;
 				}
 			}
 		}
