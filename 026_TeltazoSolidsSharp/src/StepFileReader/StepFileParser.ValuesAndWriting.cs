@@ -155,11 +155,11 @@ namespace Teltazo.SolidsSharp.StepFileReader
             if (match.Success)
             {
                 var values = match.Groups[1].Value.Split(',');
-                foreach (var val in values)
+                foreach (var coordText in values)
                 {
-                    if (double.TryParse(val.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double num))
+                    if (double.TryParse(coordText.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double coord))
                     {
-                        coords.Add(num);
+                        coords.Add(coord);
                     }
                 }
             }
@@ -229,11 +229,11 @@ namespace Teltazo.SolidsSharp.StepFileReader
             if (match.Success)
             {
                 var values = match.Groups[1].Value.Split(',');
-                foreach (var val in values)
+                foreach (var itemText in values)
                 {
-                    if (int.TryParse(val.Trim(), out int num))
+                    if (int.TryParse(itemText.Trim(), out int itemValue))
                     {
-                        result.Add(num);
+                        result.Add(itemValue);
                     }
                 }
             }
