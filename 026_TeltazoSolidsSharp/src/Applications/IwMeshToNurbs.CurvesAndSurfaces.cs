@@ -100,8 +100,8 @@ public partial class IwMeshToNurbs: IwAObject
 
             if (pRadialCom != null && !isNonSmoothEdge)
             {
-                double maxDist2 = 0;
-                this.CreateCurveOnOneCompositeEdge(pRadialCom, deviTol, out maxDist2);
+                double maxEndPointDist = 0;
+                this.CreateCurveOnOneCompositeEdge(pRadialCom, deviTol, out maxEndPointDist);
 
                 //Find which side is longer then reverse the parameterization of the other side
                 double curLen = ce.Curve.ApproximateLength(20);
@@ -118,8 +118,8 @@ public partial class IwMeshToNurbs: IwAObject
 
                     // The cast assumes that CreateCurveOnOneCompositeEdge produced a B-spline
                     // curve.
-                    IwBSplineCurve curve3 = new IwBSplineCurve(ce.Curve as IwBSplineCurve);
-                    curve3.ReverseParameterization();
+                    IwBSplineCurve reversedCurve = new IwBSplineCurve(ce.Curve as IwBSplineCurve);
+                    reversedCurve.ReverseParameterization();
 
                     if (pRadialCom.UVCurveOfTanSurf != null)
                         pRadialCom.UVCurveOfTanSurf.Dispose();
@@ -131,7 +131,7 @@ public partial class IwMeshToNurbs: IwAObject
                     // Both sides now point at the same TangentSurface object, which neither side
                     // owns alone.
                     pRadialCom.TangentSurface = ce.TangentSurface;
-                    pRadialCom.Curve = curve3;
+                    pRadialCom.Curve = reversedCurve;
                 }
                 else
                 {
@@ -150,8 +150,8 @@ public partial class IwMeshToNurbs: IwAObject
                     pRadialCom.UVCurveOfTanSurf.Copy(out tanUV);
                     tanUV.ReverseParameterization();
 
-                    IwBSplineCurve curve3 = new IwBSplineCurve(pRadialCom.Curve as IwBSplineCurve);
-                    curve3.ReverseParameterization();
+                    IwBSplineCurve reversedCurve = new IwBSplineCurve(pRadialCom.Curve as IwBSplineCurve);
+                    reversedCurve.ReverseParameterization();
 
                     if (ce.UVCurveOfTanSurf != null)
                         ce.UVCurveOfTanSurf.Dispose();
@@ -161,7 +161,7 @@ public partial class IwMeshToNurbs: IwAObject
 
                     ce.UVCurveOfTanSurf = tanUV;
                     ce.TangentSurface = pRadialCom.TangentSurface;
-                    ce.Curve = curve3;
+                    ce.Curve = reversedCurve;
                 }
             }
             // lCount is incremented from several threads without synchronization, and nothing
@@ -255,8 +255,8 @@ public partial class IwMeshToNurbs: IwAObject
             ce.UVCurveOfTanSurf.Copy(out tanUV );
             tanUV.ReverseParameterization();
 
-            IwBSplineCurve curve3  = new IwBSplineCurve( ce.Curve as IwBSplineCurve );
-            curve3.ReverseParameterization();
+            IwBSplineCurve reversedCurve  = new IwBSplineCurve( ce.Curve as IwBSplineCurve );
+            reversedCurve.ReverseParameterization();
 
             if (pRadialCom.UVCurveOfTanSurf != null)
               pRadialCom.UVCurveOfTanSurf.Dispose();
@@ -266,7 +266,7 @@ public partial class IwMeshToNurbs: IwAObject
 
             pRadialCom.UVCurveOfTanSurf = tanUV;
             pRadialCom.TangentSurface = ce.TangentSurface;
-            pRadialCom.Curve = curve3;
+            pRadialCom.Curve = reversedCurve;
           }
           else
           {
@@ -283,8 +283,8 @@ public partial class IwMeshToNurbs: IwAObject
             pRadialCom.UVCurveOfTanSurf.Copy(out tanUV );
             tanUV.ReverseParameterization();
 
-            IwBSplineCurve curve3 = new IwBSplineCurve(pRadialCom.Curve as IwBSplineCurve);
-            curve3.ReverseParameterization();
+            IwBSplineCurve reversedCurve = new IwBSplineCurve(pRadialCom.Curve as IwBSplineCurve);
+            reversedCurve.ReverseParameterization();
 
             if (ce.UVCurveOfTanSurf != null)
               ce.UVCurveOfTanSurf.Dispose();
@@ -294,7 +294,7 @@ public partial class IwMeshToNurbs: IwAObject
 
             ce.UVCurveOfTanSurf = tanUV;
             ce.TangentSurface = pRadialCom.TangentSurface;
-            ce.Curve = curve3;
+            ce.Curve = reversedCurve;
           }
         }
 
