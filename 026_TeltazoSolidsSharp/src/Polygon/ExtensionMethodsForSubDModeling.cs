@@ -350,15 +350,15 @@ namespace Teltazo.SolidsSharp.Polygon
 
                             IwVector3d closestPointOnMesh;
 
-                            var fairOutSoFar2 = smoothingOperation();
+                            var fairedPoint = smoothingOperation();
 
                             // d is how far plain fairing would move the vertex this pass. It sets
                             // the scale for the check on how far the snapped point is allowed to
                             // be.
-                            var d = currentFairedPoints[i].DistanceBetween(fairOutSoFar2);
+                            var d = currentFairedPoints[i].DistanceBetween(fairedPoint);
 
                             // The search radius is the mesh tolerance scaled by fAbs_Tolerance.
-                            tessellatedMesh.ClosestPoint(fairOutSoFar2, (tessellatedMesh.Tolerance * IwSSExec.fAbs_Tolerance), out success, out closestPointOnMesh);
+                            tessellatedMesh.ClosestPoint(fairedPoint, (tessellatedMesh.Tolerance * IwSSExec.fAbs_Tolerance), out success, out closestPointOnMesh);
 
                             var d2d = currentFairedPoints[i].DistanceBetween(closestPointOnMesh);
 
@@ -370,7 +370,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             if (d2d > d * IwSSExec.AbsFairingRadiusFactor)
                             {
                                 // The fairing delegate runs a second time here. It is pure over
-                                // captured locals, so it returns the same value as fairOutSoFar2.
+                                // captured locals, so it returns the same value as fairedPoint.
                                 return smoothingOperation(); // Do SmoothingPoint
                             }
 
@@ -484,10 +484,10 @@ namespace Teltazo.SolidsSharp.Polygon
                     }
                     else
                     {
-                        double positiveAngle2 = final.CalculatePositiveCCWAngleDeg();
+                        double finalAngle = final.CalculatePositiveCCWAngleDeg();
 
                         //Keep the edge whose angle is closest to a straight angle.
-                        if (System.Math.Abs(positiveAngle - 180.0) < System.Math.Abs((positiveAngle2 - 180.0)))
+                        if (System.Math.Abs(positiveAngle - 180.0) < System.Math.Abs((finalAngle - 180.0)))
                         {
                             final = current;
                         }
@@ -854,13 +854,13 @@ namespace Teltazo.SolidsSharp.Polygon
 
                     int updateCount = 0;
 
-                    int ncounter2 = edgesInArray.Size;
+                    int numStartingEdges = edgesInArray.Size;
 
-                    var q4r = edgesInArray.DataArray;
+                    var startingEdgeData = edgesInArray.DataArray;
 
-                    for (int nCounter = 0; nCounter < ncounter2; nCounter++)
+                    for (int nCounter = 0; nCounter < numStartingEdges; nCounter++)
                     {
-                        IwPolyEdge cEdge = q4r[nCounter];
+                        IwPolyEdge cEdge = startingEdgeData[nCounter];
 
                         // This counts the vertex's source starting edges that are hard creases.
                         // Three or more make the new vertex a corner below.
@@ -873,13 +873,13 @@ namespace Teltazo.SolidsSharp.Polygon
                     //get The attributes of the current vertex.
                     oVert.GetAttributes(attribs);
 
-                    int count2 = attribs.Size;
+                    int numAttribs = attribs.Size;
 
-                    var array2 = attribs.DataArray;
+                    var attribData = attribs.DataArray;
 
-                    for (int j = 0; j < count2; j++)
+                    for (int j = 0; j < numAttribs; j++)
                     {
-                        IwAttribute attrib = array2[j];
+                        IwAttribute attrib = attribData[j];
 
                         if (attrib is VertexSubDAttr v)
                         {
@@ -947,7 +947,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             long cFaceSize = subdPolyFaces.Size;
 
-            IwPolyEdgeArray edgesInArray2 = new IwPolyEdgeArray();
+            IwPolyEdgeArray newFaceEdges = new IwPolyEdgeArray();
 
             for (int i = 0; i < cFaceSize; i++)
             {
@@ -981,9 +981,9 @@ namespace Teltazo.SolidsSharp.Polygon
                         if (faceAttrib is BrepConstraintAttribute)
                         {
                             //iterate all edges of this face, and apply the constraint if it doesnt have one
-                            newF.GetPolyEdges(edgesInArray2);
+                            newF.GetPolyEdges(newFaceEdges);
 
-                            foreach (IwPolyEdge currentEdge in edgesInArray2)
+                            foreach (IwPolyEdge currentEdge in newFaceEdges)
                             {
                                 if (!(currentEdge.FindAttribute(325) is BrepConstraintAttribute))
                                 {
@@ -1003,9 +1003,9 @@ namespace Teltazo.SolidsSharp.Polygon
                         if (faceAttrib is BrepTangencyOverrideAttribute)
                         {
                             //iterate all edges of this face, and apply the constraint if it doesnt have one
-                            newF.GetPolyEdges(edgesInArray2);
+                            newF.GetPolyEdges(newFaceEdges);
 
-                            foreach (IwPolyEdge currentEdge in edgesInArray2)
+                            foreach (IwPolyEdge currentEdge in newFaceEdges)
                             {
                                 if (!(currentEdge.FindAttribute(329) is BrepTangencyOverrideAttribute))
                                 {
