@@ -393,13 +393,13 @@ namespace Teltazo.SolidsSharp.Curve
         public void GetKnots(Core.IwTArray<double> rKnots)
         {
             double[] pKnots = m_knots;
-            int num = NumberKnots;
-            rKnots.SetDataSize(num);
+            int numKnots = NumberKnots;
+            rKnots.SetDataSize(numKnots);
             rKnots.ReSet();
             double[] knots = rKnots.DataArray;
             rKnots.Add(pKnots[0]);
             int index = 1;
-            for (int i = 1; i < num; i++)
+            for (int i = 1; i < numKnots; i++)
             {
                 if (!Core.IwMath.IsZero(knots[index - 1] - pKnots[i]))
                 {
