@@ -63,14 +63,14 @@ namespace Teltazo.SolidsSharp.Polygon {
 		public double GetFractionalMask(IwSSEdge[] edges, int numEdges)
 		{
 			double	accum = 0;
-			float	num = 0;
+			float	numFractional = 0;
 
 			if (sharpness > 0)
 			{
 				if (sharpness < 1)
 				{
 					accum += sharpness;
-					num++;
+					numFractional++;
 				}
 			}
 
@@ -81,14 +81,14 @@ namespace Teltazo.SolidsSharp.Polygon {
 				if (s > 0 && s < 1)
 				{
 					accum += s;
-					num++;
+					numFractional++;
 				}
 			}
 
-			if (num == 0)
+			if (numFractional == 0)
 				return 0;
 
-			return accum/num;
+			return accum/numFractional;
 		}
 		/// <summary>
 		/// The result is cached in mask0 and mask1 until validmask is cleared, so later calls
