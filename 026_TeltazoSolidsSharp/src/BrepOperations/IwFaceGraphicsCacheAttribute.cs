@@ -113,12 +113,12 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
         int size = vector3fArray.Size;
         IwTArray<IwVector3d> vector3dArray = new IwTArray<IwVector3d>(size);
         vector3dArray.SetSize(size);
-        IwVector3d[] dataArray1 = vector3dArray.DataArray;
-        IwVector3f[] dataArray2 = vector3fArray.DataArray;
+        IwVector3d[] doubleData = vector3dArray.DataArray;
+        IwVector3f[] floatData = vector3fArray.DataArray;
         for (int index = 0; index < size; ++index)
         {
-            IwVector3f iwVector3f = dataArray2[index];
-            dataArray1[index] = new IwVector3d(iwVector3f.x, iwVector3f.y, iwVector3f.z);
+            IwVector3f iwVector3f = floatData[index];
+            doubleData[index] = new IwVector3d(iwVector3f.x, iwVector3f.y, iwVector3f.z);
         }
         return vector3dArray;
     }
@@ -127,12 +127,12 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
         int size = vector2fArray.Size;
         var vector2dArray = new IwTArray<IwVector2d>(size);
         vector2dArray.SetSize(size);
-        var dataArray1 = vector2dArray.DataArray;
-        var dataArray2 = vector2fArray.DataArray;
+        var doubleData = vector2dArray.DataArray;
+        var floatData = vector2fArray.DataArray;
         for (int index = 0; index < size; ++index)
         {
-            var iwVector2f = dataArray2[index];
-            dataArray1[index] = new IwVector2d(iwVector2f.x, iwVector2f.y);
+            var iwVector2f = floatData[index];
+            doubleData[index] = new IwVector2d(iwVector2f.x, iwVector2f.y);
         }
         return vector2dArray;
     }
@@ -144,9 +144,9 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
     public static IwFaceGraphicsCacheAttribute ReadFromDB(IwBrepGraphicsCacheContainer owner, IwDatabaseIO db)
     {
         IwFaceGraphicsCacheAttribute attribute = new IwFaceGraphicsCacheAttribute(owner);
-        int num;
-        db.ReadInt(out num);
-        if (num == 1)
+        int dbVersion;
+        db.ReadInt(out dbVersion);
+        if (dbVersion == 1)
         {
             db.ReadInt(out attribute.m_faceId);
             // Face ids start at 1, so 0 or a negative value means the stream is misaligned or
@@ -181,8 +181,8 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
     /// </summary>
     public void WriteTopLevelToDB(IwDatabaseIO db)
     {
-        int num = FaceGraphicsCacheDBVersion;
-        db.WriteInt(num);
+        int dbVersion = FaceGraphicsCacheDBVersion;
+        db.WriteInt(dbVersion);
         if (this.m_faceId < 1)
             IwAssert.Fails();
         db.WriteInt(this.m_faceId);
@@ -298,9 +298,9 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
         iwExtent3d.Init();
         foreach (var point in uvPoints)
         {
-            var point1 = point;
-            point1.z = 0.0;
-            iwExtent3d.AddPoint3d(point1);
+            var flatPoint = point;
+            flatPoint.z = 0.0;
+            iwExtent3d.AddPoint3d(flatPoint);
         }
         for (int index = 0; index < uvPoints.Size; ++index)
         {
