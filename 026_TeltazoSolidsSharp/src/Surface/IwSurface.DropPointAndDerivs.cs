@@ -194,15 +194,15 @@ namespace Teltazo.SolidsSharp.Surface
                     while (irow < pSolutionArray.Size)
                     {
                         IwVector2d endPointVector = new IwVector2d(pSolutionArray[irow].m_vStart[0], pSolutionArray[irow].m_vStart[1]);
-                        IwSrfParamType ePoleDirection1;
+                        IwSrfParamType eEndPoleDirection;
                         // At a pole the end's other parameter is not defined by position. It is
                         // forced to the start value so that the candidate stays on the same iso
                         // line.
-                        if (IsSingularity(endPointVector, out ePoleDirection1))
+                        if (IsSingularity(endPointVector, out eEndPoleDirection))
                         {
                             //At a pole, force u (or v if the singularity
                             //lies in the v-direction).
-                            if (ePoleDirection1 == IwSrfParamType.VDirection)
+                            if (eEndPoleDirection == IwSrfParamType.VDirection)
                             {
                                 endPointVector.y = uvStartActual.y;
                             }
@@ -586,10 +586,10 @@ namespace Teltazo.SolidsSharp.Surface
             IwVector3d[] caVectorsToDrop,
             IwVector2d[] aResultingUVVectors)
         {
-            IwVector3d temp1;
+            IwVector3d unusedPoint;
             IwVector3d rDUU;
             IwVector3d rDVV;
-            Evaluate1stDerivatives(crUV, bUFromLeft, bVFromLeft, out temp1, out rDUU, out rDVV);
+            Evaluate1stDerivatives(crUV, bUFromLeft, bVFromLeft, out unusedPoint, out rDUU, out rDVV);
             return iwsurf_DropVectors(rDUU, rDVV, lNumVectorsToDrop, caVectorsToDrop, aResultingUVVectors);
         }
 
