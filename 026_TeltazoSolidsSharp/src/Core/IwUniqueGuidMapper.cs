@@ -38,12 +38,12 @@ public class IwUniqueGuidMapper<T> : IwAObject where T : IwDataBaseObject
 
 	public IwTArray<T> GetObjectList()
 	{
-		IwTArray<T> iwTArray = new IwTArray<T>();
-		foreach (KeyValuePair<Guid, T> item in m_guidMapper)
+		IwTArray<T> objects = new IwTArray<T>();
+		foreach (KeyValuePair<Guid, T> guidEntry in m_guidMapper)
 		{
-			iwTArray.Add(item.Value);
+			objects.Add(guidEntry.Value);
 		}
-		return iwTArray;
+		return objects;
 	}
 
 	/// <summary>
@@ -76,12 +76,12 @@ public class IwUniqueGuidMapper<T> : IwAObject where T : IwDataBaseObject
 	public void GenerateUniqueIDs()
 	{
 		m_idMapper.Clear();
-		int num = 1;
-		foreach (KeyValuePair<Guid, T> item in m_guidMapper)
+		int lNextId = 1;
+		foreach (KeyValuePair<Guid, T> guidEntry in m_guidMapper)
 		{
-			m_idMapper.Add(num, item.Value);
-			item.Value.UniqueId = num;
-			num++;
+			m_idMapper.Add(lNextId, guidEntry.Value);
+			guidEntry.Value.UniqueId = lNextId;
+			lNextId++;
 		}
 	}
 
