@@ -118,8 +118,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // thread.
             IwMeshClassReferenceGeometryContainer.rSolsClosestPoint.ReSet();
             double searchRadius1 = 1.7976931348623158e+307;
-            double num1 = 1e-12;
-            IwMeshSolverBVH.MeshPointSolve(this.Mesh, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, num1, searchRadius1, null, IwMeshClassReferenceGeometryContainer.rSolsClosestPoint);
+            double solveTolerance = 1e-12;
+            IwMeshSolverBVH.MeshPointSolve(this.Mesh, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, solveTolerance, searchRadius1, null, IwMeshClassReferenceGeometryContainer.rSolsClosestPoint);
 
             if (IwMeshClassReferenceGeometryContainer.rSolsClosestPoint.Size == 0)
                 return false;
@@ -150,8 +150,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             distance = 0.0;
             pointOnReferenceGeometry = IwVector3d.Zero;
-            this.Mesh.PerpendicularProjectVertex(vertex, 10.0, 1, out bool flag, out IwVector3d projectedPoint, out double projectionValue);
-            if (flag)
+            this.Mesh.PerpendicularProjectVertex(vertex, 10.0, 1, out bool projectionFound, out IwVector3d projectedPoint, out double projectionValue);
+            if (projectionFound)
             {
                 distance = projectedPoint.DistanceBetween(vertex.Point);
                 pointOnReferenceGeometry = projectedPoint;
@@ -202,12 +202,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
             this.m_mesh.RayFireUpDownOnMeshWithNormal(vertexPoint, rayVectNormilized, rayFireTolerance, minDistanceInNormalDirection, maxDistanceInNormalDirection, out foundPosition, out pointOnMesh);
             if (!foundPosition)
                 return false;
-            double dist2 = vertexPoint.DistanceBetween(pointOnMesh);
+            double hitDistance = vertexPoint.DistanceBetween(pointOnMesh);
             bool foundVertexPoint = foundPosition;
             if (foundVertexPoint)
             {
                 pointOnReferenceGeometry = pointOnMesh;
-                distance = dist2;
+                distance = hitDistance;
                 // The face is looked up again at the point that was hit; the point found by this
                 // lookup is ignored.
                 this.Mesh.ClosestPointFindFace(pointOnReferenceGeometry, rayFireTolerance, rayVectNormilized, out bool foundFace, out closesPoint1, out foundPoint, out face);
