@@ -22,7 +22,7 @@ namespace Teltazo.SolidsSharp.Applications
 			IwTArray<IwMTNCompositeFace> cfaces = new IwTArray<IwMTNCompositeFace>();
 			IwTArray<IwMTNCompositeEdge> cedges = new IwTArray<IwMTNCompositeEdge>();
 			IwTArray<IwPolyFace> polyFaces = new IwTArray<IwPolyFace>();
-			IwTArray<IwPolyFace> polyFaces2 = new IwTArray<IwPolyFace>();
+			IwTArray<IwPolyFace> otherOriginalFaces = new IwTArray<IwPolyFace>();
 			bool isDone = false;
 			// Each merge changes the set of composite faces, so the scan starts over after every
 			// successful merge and stops only after a full pass with no merges.
@@ -44,13 +44,13 @@ namespace Teltazo.SolidsSharp.Applications
 								IwMTNCompositeFace otherFace = cedge.GetCompositeFace();
 								if (otherFace != cface)
 								{
-									otherFace.GetOriginalFaces(polyFaces2);
-									if (polyFaces2.Size != 0)
+									otherFace.GetOriginalFaces(otherOriginalFaces);
+									if (otherOriginalFaces.Size != 0)
 									{
-										BrepConstraintAttribute attribute2 = (object)polyFaces2[0].FindAttribute(325) as BrepConstraintAttribute;
+										BrepConstraintAttribute otherConstraintAttribute = (object)otherOriginalFaces[0].FindAttribute(325) as BrepConstraintAttribute;
 										// Two faces are merged only when they reference the very
 										// same surface constraint object.
-										if (attribute2 != null && attribute2.SurfaceConstraint == constraintAttribute.SurfaceConstraint)
+										if (otherConstraintAttribute != null && otherConstraintAttribute.SurfaceConstraint == constraintAttribute.SurfaceConstraint)
 										{
 											DeleteSharedCompositeEdge(cedge, out bool isSuccess, out IwMTNCompositeFace newFace);
 											if (isSuccess == true)
@@ -223,10 +223,10 @@ namespace Teltazo.SolidsSharp.Applications
 								{
 									cwPedge.StartVertex.Attr().valence = 5;
 								}
-								IwVector3d vector2 = cedge.CCWVector;
+								IwVector3d edgeCCWVector = cedge.CCWVector;
 								// The angle computed here is never used.
-								vector2.AngleBetweenInDegrees(lastCCWVector);
-								lastCCWVector = vector2;
+								edgeCCWVector.AngleBetweenInDegrees(lastCCWVector);
+								lastCCWVector = edgeCCWVector;
 							}
 						}
 					}
@@ -880,8 +880,8 @@ namespace Teltazo.SolidsSharp.Applications
 
 								edge.Attr().baseCurve.Evaluate1st(cbeg, true, out IwVector3d _, out IwVector3d tan1);
 								IwVector3d tan2;
-								double cbeg2 = edgec.Attr().startParameter;
-								edgec.Attr().baseCurve.Evaluate1st(cbeg2, true, out _, out tan2);
+								double otherStartParam = edgec.Attr().startParameter;
+								edgec.Attr().baseCurve.Evaluate1st(otherStartParam, true, out _, out tan2);
 								if (tan1.LengthSquared() < (1e-12d * 1e-12d) || tan2.LengthSquared() < (1e-12d * 1e-12d))
 								{
 									IwAssert.Fails();
