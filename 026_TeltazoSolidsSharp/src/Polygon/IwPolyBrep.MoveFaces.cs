@@ -185,10 +185,10 @@ namespace Teltazo.SolidsSharp.Polygon
                 IwPolyEdge pPolyEdge = new IwPolyEdge(Tolerance);
                 // Wraps to close the loop; with 4 points the last edge runs from index 3 back to
                 // 0.
-                int num = (i + 1) % a.Size;
+                int iNext = (i + 1) % a.Size;
                 // startVertex is passed in and returned each time, so consecutive edges share one
                 // vertex.
-                iwPolyLoop.AddEdge(Tolerance, b[index: i], b[num], a[i], a[num], this, out pPolyEdge, ref lineDir, startVertex, out startVertex);
+                iwPolyLoop.AddEdge(Tolerance, b[index: i], b[iNext], a[i], a[iNext], this, out pPolyEdge, ref lineDir, startVertex, out startVertex);
             }
             iwPolyLoop.FinishEdgeLoop(this, lineDir);
             IwVector3d normal = default(IwVector3d);
@@ -198,11 +198,11 @@ namespace Teltazo.SolidsSharp.Polygon
             iwPolyFace.Notify(IwNotifyOperation.ConstructionNotification, null, null);
             IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
             iwPolyFace.GetPolyEdges(polyEdges);
-            foreach (IwPolyEdge item in polyEdges)
+            foreach (IwPolyEdge newEdge in polyEdges)
             {
-                edgesAdded.Add(item);
+                edgesAdded.Add(newEdge);
                 IwTArray<IwPolyEdge> polyEdgesBetween = new IwTArray<IwPolyEdge>();
-                item.StartVertex.FindPolyEdgesBetween(item.EndVertex, polyEdgesBetween);
+                newEdge.StartVertex.FindPolyEdgesBetween(newEdge.EndVertex, polyEdgesBetween);
                 // Exactly two edges between the same vertices means the new edge and one existing
                 // edge that match, and these are glued together. With more than two, no glue is
                 // made.
