@@ -309,9 +309,9 @@ public class IwSketchBezierEdge : IwSketchEdge
 
                         // All incoming derivatives are added before any outgoing ones, matching
                         // the order in which UpdateCurve reads them.
-                        for (int num = 1; num < pointEdgeVertices.Size; num++)
+                        for (int lVertexIndex = 1; lVertexIndex < pointEdgeVertices.Size; lVertexIndex++)
                         {
-                            IwSketchVertex derivVertex = pointEdgeVertices[num];
+                            IwSketchVertex derivVertex = pointEdgeVertices[lVertexIndex];
                             if (derivVertex.VertexType == IwSketchVertexType.FirstDeriv)
                             {
                                 rDerivs.Add(1.0 * 3.0 * (derivVertex.Point - vertex.Point));
