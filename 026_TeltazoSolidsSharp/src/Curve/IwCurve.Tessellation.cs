@@ -108,7 +108,7 @@ namespace Teltazo.SolidsSharp.Curve {
 			// is emitted. With all tolerances zero and no ratio, the two initial halves are
 			// returned unchanged.
 			while (daEvalIntervalsStack.Size != 0) {
-				bool flag = daEvalIntervalsStack.Pop(out IwExtent1d sCheckExtent);
+				bool bPopped = daEvalIntervalsStack.Pop(out IwExtent1d sCheckExtent);
 				double dMax = sCheckExtent.Max;
 				double dMin = sCheckExtent.Min;
 
