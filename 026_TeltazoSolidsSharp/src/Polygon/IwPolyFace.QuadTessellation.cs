@@ -126,9 +126,9 @@ namespace Teltazo.SolidsSharp.Polygon
                         pPolyVertex[i].GetPolyEdgesOfFace(pSourceFace, pPolyEdge);
                         for (int j = 0; j < pPolyEdge.Size; j++)
                         {
-                            IwPolyEdge pPolyEdge2 = pPolyEdge[j];
-                            edges_should_be_considered[pPolyEdge2.UserIndex1] = 0;
-                            edge_is_candidate[pPolyEdge2.UserIndex1] = true;
+                            IwPolyEdge pVertexFaceEdge = pPolyEdge[j];
+                            edges_should_be_considered[pVertexFaceEdge.UserIndex1] = 0;
+                            edge_is_candidate[pVertexFaceEdge.UserIndex1] = true;
                         }
                     }
                     
