@@ -195,26 +195,26 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<IwCurveNode> sGeoms = new IwTArray<IwCurveNode>();
 
             // Place it in the ordered list but remove it from the unordered list
-            IwCurveNode pNode1 = new IwCurveNode(crRemaining[0], eCurveOrient, lDimension, false, false);
+            IwCurveNode pHeadNode = new IwCurveNode(crRemaining[0], eCurveOrient, lDimension, false, false);
 
-            sGeoms.Add(pNode1);
+            sGeoms.Add(pHeadNode);
 
             IwVector3d sHeadStart = vTStarts[0];
             IwVector3d sHeadEnd = vTEnds[0];
 
-            IwCurve pCurve2 = crRemaining[0];
+            IwCurve pHeadCurve = crRemaining[0];
 
             // A null entry marks a curve as used. The search below skips null entries, so no curve
             // is taken twice.
             crRemaining[0] = null;
 
-            IwExtent1d sCurveInterval = pCurve2.NaturalInterval;
+            IwExtent1d sCurveInterval = pHeadCurve.NaturalInterval;
             IwVector3d[] points = new IwVector3d[3];
-            pCurve2.Evaluate(sCurveInterval.Min, 2, true, points);
+            pHeadCurve.Evaluate(sCurveInterval.Min, 2, true, points);
             IwVector3d sTanFirstStart = points[1];
             IwVector3d sD2UFirstStart = points[2];
 
-            pCurve2.Evaluate(sCurveInterval.Max, 2, true, points);
+            pHeadCurve.Evaluate(sCurveInterval.Max, 2, true, points);
             IwVector3d sTanFirstEnd = points[1];
             IwVector3d sD2UFirstEnd = points[2];
 
@@ -362,7 +362,7 @@ namespace Teltazo.SolidsSharp.Construction
                 {
                     // We have a tangent continuous loop
                     pLast.m_bIsTangentToNext = true;
-                    pNode1.m_bIsTangentToPrev = true;
+                    pHeadNode.m_bIsTangentToPrev = true;
                     double dLen2 = 1.0e-12 * (1.0 + sHeadStart.MaxDimension);
                     if (sTanFirstStart.DistanceBetween(sTanEnd) < dLen2)
                     {
