@@ -137,44 +137,44 @@ namespace Teltazo.SolidsSharp.Surface
       };
       IwVector3d origin1 = this.m_vPosition.Origin;
       IwVector3d zaxis1 = this.m_vPosition.ZAxis;
-      double num1 = 0.0;
-      for (int index1 = 0; index1 < 2; ++index1)
+      double dMaxDistFromThis = 0.0;
+      for (int uIndex = 0; uIndex < 2; ++uIndex)
       {
-        for (int index2 = 0; index2 < 2; ++index2)
+        for (int vIndex = 0; vIndex < 2; ++vIndex)
         {
-          IwVector2d uv = plane1.m_vAnalUVDomain.Evaluate(numbers[index1], numbers[index2]);
+          IwVector2d uv = plane1.m_vAnalUVDomain.Evaluate(numbers[uIndex], numbers[vIndex]);
           IwVector3d point = new IwVector3d();
           plane1.EvaluatePointFast(uv, out point);
-          double num2 = 0.0;
-          IwGeometryUtilities.PlanePointDistance(origin1, zaxis1, point, out num2);
-          if (num2 > num1)
-            num1 = num2;
+          double dDist = 0.0;
+          IwGeometryUtilities.PlanePointDistance(origin1, zaxis1, point, out dDist);
+          if (dDist > dMaxDistFromThis)
+            dMaxDistFromThis = dDist;
         }
       }
       IwVector3d origin2 = plane1.m_vPosition.Origin;
       IwVector3d zaxis2 = plane1.m_vPosition.ZAxis;
-      double num3 = 0.0;
-      for (int index = 0; index < 2; ++index)
+      double dMaxDistFromOther = 0.0;
+      for (int uIndex = 0; uIndex < 2; ++uIndex)
       {
-        for (int index2 = 0; index2 < 2; ++index2)
+        for (int vIndex = 0; vIndex < 2; ++vIndex)
         {
-          IwVector2d uv = this.m_vAnalUVDomain.Evaluate(numbers[index], numbers[index2]);
+          IwVector2d uv = this.m_vAnalUVDomain.Evaluate(numbers[uIndex], numbers[vIndex]);
           IwVector3d point = new IwVector3d();
           this.EvaluatePointFast(uv, out point);
-          double num2 = 0.0;
-          IwGeometryUtilities.PlanePointDistance(origin2, zaxis2, point, out num2);
-          if (num2 > num3)
-            num3 = num2;
+          double dDist = 0.0;
+          IwGeometryUtilities.PlanePointDistance(origin2, zaxis2, point, out dDist);
+          if (dDist > dMaxDistFromOther)
+            dMaxDistFromOther = dDist;
         }
       }
-      double num4 = System.Math.Max(num1, num3);
-      if (num4 >= d3DTolerance)
+      double dMaxDist = System.Math.Max(dMaxDistFromThis, dMaxDistFromOther);
+      if (dMaxDist >= d3DTolerance)
         return;
       // A negative normal dot product means the planes coincide but face opposite ways.
       if (zaxis2.Dot(zaxis1) < 0.0)
         rbOppositeOrientation = true;
       rbAreCoincident = true;
-      rdMaxDistanceBetween = num4;
+      rdMaxDistanceBetween = dMaxDist;
     }
 
     public override void Copy(out IwSurface rpNewSurface)
@@ -339,7 +339,7 @@ namespace Teltazo.SolidsSharp.Surface
       IwTArray<double> rWeights = new IwTArray<double>();
       try
       {
-        double num1 = dApproximationTolerance * dApproximationTolerance;
+        double dTolSq = dApproximationTolerance * dApproximationTolerance;
         IwLine iwLine1 = cr3dCurve as IwLine;
         if (iwLine1 != null)
         {
@@ -357,9 +357,9 @@ namespace Teltazo.SolidsSharp.Surface
           IwVector3d rPoint4 = new IwVector3d();
           this.EvaluatePointFast(crUvPoint1, out rPoint3);
           this.EvaluatePointFast(crUvPoint2, out rPoint4);
-          double num2 = rPoint3.DistanceBetween(rPoint1);
-          double num3 = rPoint4.DistanceBetween(rPoint2);
-          rdMaxDistToSurf = System.Math.Max(num2, num3);
+          double dStartDist = rPoint3.DistanceBetween(rPoint1);
+          double dEndDist = rPoint4.DistanceBetween(rPoint2);
+          rdMaxDistToSurf = System.Math.Max(dStartDist, dEndDist);
           IwVector2d rResultVector = crUvPoint2 - crUvPoint1;
           double rLength = rResultVector.Length();
           // Lines that project to nearly a point in UV, shorter than 1E-06, fall through to the
@@ -403,8 +403,8 @@ namespace Teltazo.SolidsSharp.Surface
               IwAssert.IsTrue(this.m_vUVScale.x > 1E-12);
               // A uniform 1/scale maps 3D lengths into UV units, so a circle of radius 4 on a
               // plane with scale 2 becomes radius 2 in UV.
-              double num5 = 1.0 / this.m_vUVScale.x;
-              IwVector3d rScale = new IwVector3d(num5, num5, num5);
+              double dInvScale = 1.0 / this.m_vUVScale.x;
+              IwVector3d rScale = new IwVector3d(dInvScale, dInvScale, dInvScale);
               IwAxis2Placement rRotateNMove = new IwAxis2Placement(false);
               iwAnalyticCurve2.Transform(rRotateNMove, new IwVector3d?(rScale));
               iwAnalyticCurve2.Trim(ref crInterval);
@@ -436,7 +436,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           nurbs.GetCanonical(out rDimension, out rDegree, rControlPoints, out rCurveForm, rMultiplicities, rInteriorKnots, out reKnotType, rWeights);
         }
-        double num6 = 0.0;
+        double dMaxDistSq = 0.0;
         for (int index = 0; index < rControlPoints.Size; ++index)
         {
           IwVector3d rControlPoint = rControlPoints[index];
@@ -445,9 +445,9 @@ namespace Teltazo.SolidsSharp.Surface
           IwVector2d crUvPoint = crUVDomain.ClampPoint2d(uvPoint1);
           IwVector3d point2 = new IwVector3d();
           this.EvaluatePointFast(crUvPoint, out point2);
-          double num2 = point2.DistanceBetweenSquared(rControlPoint);
-          if (num2 > num6)
-            num6 = num2;
+          double dDistSq = point2.DistanceBetweenSquared(rControlPoint);
+          if (dDistSq > dMaxDistSq)
+            dMaxDistSq = dDistSq;
           IwVector3d rResultVector = new IwVector3d();
           this.EvaluateNormal(crUvPoint, true, true, out rResultVector);
           double rLength = 0.0;
@@ -455,7 +455,7 @@ namespace Teltazo.SolidsSharp.Surface
           IwVector3d a = point2 + rLength * rResultVector;
           // Any control point farther than the tolerance from its normal projection, for example
           // one clamped out of the domain, sends the whole curve to the base approximation.
-          if ((a - rControlPoint).LengthSquared() > num1)
+          if ((a - rControlPoint).LengthSquared() > dTolSq)
           {
             base.DropCurve(crUVDomain, nurbs, crInterval, dApproximationTolerance, out rdMaxDistToSurf, out rdTheoreticalDeviation, rpUVCurves);
             return 0;
@@ -481,9 +481,9 @@ namespace Teltazo.SolidsSharp.Surface
         IwExtent1d rNewInterval = crInterval;
         iwBsPlineCurve1.Trim(ref rNewInterval);
         rpUVCurves.Add(iwBsPlineCurve1);
-        // The deviation is reported as the largest control-point distance, because num6 held
+        // The deviation is reported as the largest control-point distance, because dMaxDistSq held
         // squared values.
-        rdMaxDistToSurf = IwMath.Sqrt(num6);
+        rdMaxDistToSurf = IwMath.Sqrt(dMaxDistSq);
         rdTheoreticalDeviation = 0.0;
       }
       finally
@@ -510,9 +510,9 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector2d crPoint = crUVDomain.ClampPoint2d(rUvPoint1);
       IwVector3d rPoint = new IwVector3d();
       this.EvaluatePointFast(crPoint, out rPoint);
-      double num = rPoint.DistanceBetween(crTestPoint);
+      double dDist = rPoint.DistanceBetween(crTestPoint);
       // Intersect accepts the point only within the distance tolerance.
-      if (eSolverOperation == IwSolverOperationType.Intersect && num > dDistanceTolerance)
+      if (eSolverOperation == IwSolverOperationType.Intersect && dDist > dDistanceTolerance)
         return false;
       IwSolution iwSolution = new IwSolution();
       iwSolution.m_eSolutionType = IwSolutionType.SingleValue;
@@ -520,7 +520,7 @@ namespace Teltazo.SolidsSharp.Surface
       iwSolution.m_apObjects[0] = this;
       iwSolution.m_apNodes[0] = null;
       iwSolution.m_lNumVariables = 2;
-      iwSolution.m_vStart.m_dSolutionValue = num;
+      iwSolution.m_vStart.m_dSolutionValue = dDist;
       iwSolution.m_vStart[0] = crPoint.x;
       iwSolution.m_vStart[1] = crPoint.y;
       rSolutions.Add(iwSolution);
@@ -554,21 +554,21 @@ namespace Teltazo.SolidsSharp.Surface
       // the triangular part a caller reads.
       if (bOnlyUpperHalf)
       {
-        for (int index1 = 0; index1 <= lHighestUDeriv; ++index1)
+        for (int uDeriv = 0; uDeriv <= lHighestUDeriv; ++uDeriv)
         {
-          for (int index2 = 0; index2 <= lHighestVDeriv - index1; ++index2)
+          for (int vDeriv = 0; vDeriv <= lHighestVDeriv - uDeriv; ++vDeriv)
           {
-            aDerivatives[index1, index2].x = aDerivatives[index1, index2].y = aDerivatives[index1, index2].z = 0.0;
+            aDerivatives[uDeriv, vDeriv].x = aDerivatives[uDeriv, vDeriv].y = aDerivatives[uDeriv, vDeriv].z = 0.0;
           }
         }
       }
       else
       {
-        for (int index1 = 0; index1 <= lHighestUDeriv; ++index1)
+        for (int uDeriv = 0; uDeriv <= lHighestUDeriv; ++uDeriv)
         {
-          for (int index2 = 0; index2 <= lHighestVDeriv; ++index2)
+          for (int vDeriv = 0; vDeriv <= lHighestVDeriv; ++vDeriv)
           {
-            aDerivatives[index1, index2].x = aDerivatives[index1, index2].y = aDerivatives[index1, index2].z = 0.0;
+            aDerivatives[uDeriv, vDeriv].x = aDerivatives[uDeriv, vDeriv].y = aDerivatives[uDeriv, vDeriv].z = 0.0;
           }
         }
       }
@@ -638,46 +638,46 @@ namespace Teltazo.SolidsSharp.Surface
         default:
           IwVector2d min = crAnalUVDomain.Min;
           IwVector2d max = crAnalUVDomain.Max;
-          IwVector2d[] iwVector2dArray = new IwVector2d[4];
-          double[] numArray = new double[4];
-          int[] numArray1 = new int[4];
-          iwVector2dArray[0] = new IwVector2d(min.x, min.y);
-          iwVector2dArray[1] = new IwVector2d(min.x, max.y);
-          iwVector2dArray[2] = new IwVector2d(max.x, min.y);
-          iwVector2dArray[3] = new IwVector2d(max.x, max.y);
+          IwVector2d[] cornerUVs = new IwVector2d[4];
+          double[] cornerDistances = new double[4];
+          int[] farthestCorners = new int[4];
+          cornerUVs[0] = new IwVector2d(min.x, min.y);
+          cornerUVs[1] = new IwVector2d(min.x, max.y);
+          cornerUVs[2] = new IwVector2d(max.x, min.y);
+          cornerUVs[3] = new IwVector2d(max.x, max.y);
           for (int index = 0; index < 4; ++index)
           {
-            numArray1[index] = -1;
+            farthestCorners[index] = -1;
             IwVector3d rPoint = new IwVector3d();
-            this.EvaluateSTEPPoint(iwVector2dArray[index], out rPoint);
-            numArray[index] = crTestPoint.DistanceBetween(rPoint);
+            this.EvaluateSTEPPoint(cornerUVs[index], out rPoint);
+            cornerDistances[index] = crTestPoint.DistanceBetween(rPoint);
           }
-          double num1 = numArray[0];
-          int index1 = 0;
-          numArray1[index1] = 0;
+          double maxDistance = cornerDistances[0];
+          int lastFarthest = 0;
+          farthestCorners[lastFarthest] = 0;
           // Collects all corners whose distance is within tolerance of the current farthest one. A
           // clearly farther corner restarts the list, so ties produce several solutions.
-          for (int index2 = 1; index2 < 4; ++index2)
+          for (int cornerIndex = 1; cornerIndex < 4; ++cornerIndex)
           {
-            if (numArray[index2] >= num1 - dDistanceTolerance)
+            if (cornerDistances[cornerIndex] >= maxDistance - dDistanceTolerance)
             {
-              if (numArray[index2] > num1 + dDistanceTolerance)
+              if (cornerDistances[cornerIndex] > maxDistance + dDistanceTolerance)
               {
-                index1 = 0;
-                numArray1[index1] = index2;
-                num1 = numArray[index2];
+                lastFarthest = 0;
+                farthestCorners[lastFarthest] = cornerIndex;
+                maxDistance = cornerDistances[cornerIndex];
               }
               else
               {
-                if (numArray[index2] > num1)
-                  num1 = numArray[index2];
-                ++index1;
-                numArray1[index1] = index2;
+                if (cornerDistances[cornerIndex] > maxDistance)
+                  maxDistance = cornerDistances[cornerIndex];
+                ++lastFarthest;
+                farthestCorners[lastFarthest] = cornerIndex;
               }
             }
           }
-          int num2 = 0;
-          while (num2 <= index1)
+          int solutionIndex = 0;
+          while (solutionIndex <= lastFarthest)
           {
             IwSolution iwSolution = new IwSolution();
             iwSolution.m_eSolutionType = IwSolutionType.SingleValue;
@@ -685,11 +685,11 @@ namespace Teltazo.SolidsSharp.Surface
             iwSolution.m_apObjects[0] = this;
             iwSolution.m_apNodes[0] = null;
             iwSolution.m_lNumVariables = 2;
-            iwSolution.m_vStart[0] = iwVector2dArray[numArray1[num2]].x;
-            iwSolution.m_vStart[1] = iwVector2dArray[numArray1[num2]].y;
-            iwSolution.m_vStart.m_dSolutionValue = numArray[numArray1[num2]];
+            iwSolution.m_vStart[0] = cornerUVs[farthestCorners[solutionIndex]].x;
+            iwSolution.m_vStart[1] = cornerUVs[farthestCorners[solutionIndex]].y;
+            iwSolution.m_vStart.m_dSolutionValue = cornerDistances[farthestCorners[solutionIndex]];
             rSolutions.Add(iwSolution);
-            ++num2;
+            ++solutionIndex;
           }
           break;
       }
@@ -702,10 +702,10 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector3d rPoint = new IwVector3d();
       // The normal is constant, so sampling it at any domain point gives the plane normal.
       this.EvaluateNormal(crUVDomain.Min, true, true, out rPoint);
-      double num1 = 0.0001;
+      double dAngleTol = 0.0001;
       // A line parallel to the plane either misses it or lies in it; the in-plane case is clipped
       // to the domain in UV.
-      if (rPoint.IsPerpendicularTo(crLineVector, num1))
+      if (rPoint.IsPerpendicularTo(crLineVector, dAngleTol))
       {
         IwExtent1d rInterval = new IwExtent1d(-1E+10, 1E+10);
         if (cpOptLineInterval.HasValue)
@@ -725,26 +725,26 @@ namespace Teltazo.SolidsSharp.Surface
         crUVDomain.TrimLine2d(rUvPoint1, rResultVector, out rbSegmatOverlaps, ref rOverlap);
         if (!rbSegmatOverlaps)
           return;
-        double num2 = System.Math.Max(rOverlap.Min, 0.0);
-        double num3 = System.Math.Min(rOverlap.Max, 1.0);
+        double dOverlapStart = System.Math.Max(rOverlap.Min, 0.0);
+        double dOverlapEnd = System.Math.Min(rOverlap.Max, 1.0);
         // Overlaps shorter than 1E-12 in the segment fraction are treated as no intersection.
-        if (num2 > num3 - 1E-12)
+        if (dOverlapStart > dOverlapEnd - 1E-12)
           return;
-        IwVector2d crUvPoint1 = rUvPoint1 + num2 * rResultVector;
-        IwVector2d point1 = rUvPoint1 + num3 * rResultVector;
+        IwVector2d crUvPoint1 = rUvPoint1 + dOverlapStart * rResultVector;
+        IwVector2d point1 = rUvPoint1 + dOverlapEnd * rResultVector;
         this.EvaluatePointFast(crUvPoint1, out rPoint1);
         this.EvaluatePointFast(point1, out point2);
         double rLength1 = 0.0;
         IwGeometryUtilities.LineClosestPoint(crLinePoint, crLineVector, rPoint1, out rLength1);
         IwVector3d iwVector3d1 = crLinePoint + rLength1 * crLineVector;
-        double num4 = iwVector3d1.DistanceBetween(rPoint1);
-        if (num4 > dDistanceTolerance)
+        double dStartDist = iwVector3d1.DistanceBetween(rPoint1);
+        if (dStartDist > dDistanceTolerance)
           return;
         double rLength2 = 0.0;
         IwGeometryUtilities.LineClosestPoint(crLinePoint, crLineVector, point2, out rLength2);
         IwVector3d iwVector3d2 = crLinePoint + rLength2 * crLineVector;
-        double num5 = iwVector3d2.DistanceBetween(point2);
-        if (num5 > dDistanceTolerance)
+        double dEndDist = iwVector3d2.DistanceBetween(point2);
+        if (dEndDist > dDistanceTolerance)
           return;
         // Equal closest-point parameters at both ends mean the overlap collapsed along the line.
         // The base solver then runs over a widened interval with the surface cache checked out,
@@ -784,11 +784,11 @@ namespace Teltazo.SolidsSharp.Surface
         iwSolution.m_lNumVariables = 3;
         iwSolution.m_lNumObjects = 0;
         iwSolution.m_eSolutionType = IwSolutionType.RangeOfValues;
-        iwSolution.m_vStart.m_dSolutionValue = num4;
+        iwSolution.m_vStart.m_dSolutionValue = dStartDist;
         iwSolution.m_vStart[0] = rInterval.ClampValue(rLength1);
         iwSolution.m_vStart[1] = rUvPoint1.x;
         iwSolution.m_vStart[2] = rUvPoint1.y;
-        iwSolution.m_vEnd.m_dSolutionValue = num5;
+        iwSolution.m_vEnd.m_dSolutionValue = dEndDist;
         iwSolution.m_vEnd[0] = rInterval.ClampValue(rLength2);
         iwSolution.m_vEnd[1] = rUvPoint2.x;
         iwSolution.m_vEnd[2] = rUvPoint2.y;
@@ -826,14 +826,14 @@ namespace Teltazo.SolidsSharp.Surface
         IwVector2d crUVDomainPoint = crUVDomain.ClampPoint2d(rUvPoint);
         IwVector3d rPoint2 = new IwVector3d();
         this.EvaluatePointFast(crUVDomainPoint, out rPoint2);
-        double num = rPoint2.DistanceBetween(rPoint1);
-        if (num > dDistanceTolerance)
+        double dDist = rPoint2.DistanceBetween(rPoint1);
+        if (dDist > dDistanceTolerance)
           return;
         IwSolution iwSolution = new IwSolution();
         iwSolution.m_lNumVariables = 3;
         iwSolution.m_lNumObjects = 0;
         iwSolution.m_eSolutionType = IwSolutionType.SingleValue;
-        iwSolution.m_vStart.m_dSolutionValue = num;
+        iwSolution.m_vStart.m_dSolutionValue = dDist;
         iwSolution.m_vStart[0] = rLineParam;
         iwSolution.m_vStart[1] = crUVDomainPoint.x;
         iwSolution.m_vStart[2] = crUVDomainPoint.y;
@@ -844,14 +844,14 @@ namespace Teltazo.SolidsSharp.Surface
     /// <summary>
     /// Plane–plane is solved here; for the listed analytic surfaces the other surface's routine is
     /// called with the argument order and edge flags swapped. The base intersector runs only when
-    /// flag remains true.
+    /// bNeedsMoreIntersections remains true.
     /// </summary>
     public override void GlobalSurfaceIntersect(IwExtent2d crUVDomain, IwSurface crOtherSurface, IwExtent2d crOtherUVDomain, bool[] bUseSurfaceEdges, double? pdOpt3DApproximationTol, double? pdOptAngleTolRadians, IwTArray<IwCurve> pOpt3DCurves, IwTArray<IwCurve> pOptSurface1UVCurves, IwTArray<IwCurve> pOptSurface2UVCurves, IwTArray<IwTsectCurveType> pOptCurveTypes, IwTArray<double> pOptDeviations)
     {
-      bool flag = true;
+      bool bNeedsMoreIntersections = true;
       if (crOtherSurface is IwBSPlane)
       {
-        this.IntersectWithPlane(crUVDomain, (IwBSPlane) crOtherSurface, crOtherUVDomain, bUseSurfaceEdges, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface1UVCurves, pOptSurface2UVCurves, pOptCurveTypes, pOptDeviations);
+        this.IntersectWithPlane(crUVDomain, (IwBSPlane) crOtherSurface, crOtherUVDomain, bUseSurfaceEdges, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface1UVCurves, pOptSurface2UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwBSCone)
       {
@@ -859,7 +859,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwCone)
       {
@@ -867,7 +867,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwBSSphere)
       {
@@ -875,7 +875,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwSphere)
       {
@@ -883,7 +883,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwBSSurfOfExtrusion)
       {
@@ -891,7 +891,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwBSSurfOfRevolution)
       {
@@ -899,7 +899,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwSurfOfRevolution)
       {
@@ -907,7 +907,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
       else if (crOtherSurface is IwTorus)
       {
@@ -915,9 +915,9 @@ namespace Teltazo.SolidsSharp.Surface
         {
           bUseSurfaceEdges[1],
           bUseSurfaceEdges[0]
-        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out flag, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
+        }, pdOpt3DApproximationTol, pdOptAngleTolRadians, out bNeedsMoreIntersections, pOpt3DCurves, pOptSurface2UVCurves, pOptSurface1UVCurves, pOptCurveTypes, pOptDeviations);
       }
-      if (!flag)
+      if (!bNeedsMoreIntersections)
         return;
       base.GlobalSurfaceIntersect(crUVDomain, crOtherSurface, crOtherUVDomain, bUseSurfaceEdges, pdOpt3DApproximationTol, pdOptAngleTolRadians, pOpt3DCurves, pOptSurface1UVCurves, pOptSurface2UVCurves, pOptCurveTypes, pOptDeviations);
     }
@@ -941,9 +941,9 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector3d rPoint1 = new IwVector3d();
       this.EvaluatePointFast(crUVDomain.Evaluate(0.5, 0.5), out rPoint1);
       // The default tolerance grows with the coordinate size: a centre at 1000 gives about 1E-03.
-      double num = 1E-06 * (1.0 + rPoint1.MaxDimension);
+      double dTol = 1E-06 * (1.0 + rPoint1.MaxDimension);
       if (pdOpt3DApproximationTol.HasValue)
-        num = pdOpt3DApproximationTol.Value;
+        dTol = pdOpt3DApproximationTol.Value;
       IwVector3d rPoint2 = new IwVector3d();
       crOtherPlane.EvaluatePointFast(crOtherUVDomain.Evaluate(0.5, 0.5), out rPoint2);
       IwVector3d zaxis = this.m_vPosition.ZAxis;
@@ -967,7 +967,7 @@ namespace Teltazo.SolidsSharp.Surface
         this.ProjectPointToUVDomain(rPoint2, out uvPoint);
         IwVector3d point2 = new IwVector3d();
         this.EvaluatePointFast(uvPoint, out point2);
-        if (rPoint2.DistanceBetween(point2) > num)
+        if (rPoint2.DistanceBetween(point2) > dTol)
           return;
         rbNeedsMoreIntersections = true;
       }
@@ -1016,7 +1016,7 @@ namespace Teltazo.SolidsSharp.Surface
           IwExtent3d rUVBoundingBox2 = new IwExtent3d();
           this.CalculateBoundingBox(crUVDomain, ref rUVBoundingBox1, ref rCoefficients1);
           crOtherPlane.CalculateBoundingBox(crOtherUVDomain, ref rUVBoundingBox2, ref rCoefficients2);
-          rUVBoundingBox1.ExpandAbsolute(num);
+          rUVBoundingBox1.ExpandAbsolute(dTol);
           if (rUVBoundingBox1.AreDisjoint(rUVBoundingBox2) || rCoefficients1.AreDisjoint(rCoefficients2))
             return;
           double rbox1RadiusApprox;
@@ -1027,9 +1027,9 @@ namespace Teltazo.SolidsSharp.Surface
           rUVBoundingBox2.ComputeSphereBound(out rBox2CenterPoint, out rbox2RadiusApprox);
           // Extends the line well beyond both bounding spheres so that clipping to each domain in
           // turn yields the shared segment.
-          double num1 = 2.0 * (rbox1RadiusApprox + rbox2RadiusApprox);
-          IwVector3d iwVector3d5 = iwVector3d4 - num1 * iwVector3d2;
-          IwVector3d iwVector3d6 = iwVector3d4 + num1 * iwVector3d2;
+          double dExtension = 2.0 * (rbox1RadiusApprox + rbox2RadiusApprox);
+          IwVector3d iwVector3d5 = iwVector3d4 - dExtension * iwVector3d2;
+          IwVector3d iwVector3d6 = iwVector3d4 + dExtension * iwVector3d2;
           IwVector2d uvPoint1 = new IwVector2d();
           IwVector2d uvPoint2 = new IwVector2d();
           this.ProjectPointToUVDomain(iwVector3d5, out uvPoint1);
@@ -1052,8 +1052,8 @@ namespace Teltazo.SolidsSharp.Surface
             return;
           // A segment shorter than the tolerance is lengthened by 10 tolerances so that a usable
           // curve remains.
-          if (rInterval.Length < num)
-            rInterval.SetMinMax(rInterval.Min, rInterval.Max + 10.0 * num);
+          if (rInterval.Length < dTol)
+            rInterval.SetMinMax(rInterval.Min, rInterval.Max + 10.0 * dTol);
           uvPoint2 = uvPoint1 + rInterval.Max * rResultVector;
           uvPoint1 = uvPoint1 + rInterval.Min * rResultVector;
           crOtherPlane.EvaluatePointFast(uvPoint1, out iwVector3d5);
@@ -1103,21 +1103,21 @@ namespace Teltazo.SolidsSharp.Surface
       // The patch must have perpendicular partials at two corners and a constant normal at two
       // samples before the ten-point check.
       pBSP.Evaluate1stDerivatives(naturalUvDomain1.Evaluate(1.0, 1.0), true, true, out rPoint, out rResultVector1, out rResultVector2);
-      double num1 = dToleranceScale * 0.0001;
-      if (!rResultVector1.IsPerpendicularTo(rResultVector2, num1))
+      double dAngleTol = dToleranceScale * 0.0001;
+      if (!rResultVector1.IsPerpendicularTo(rResultVector2, dAngleTol))
         return false;
-      double num2 = 1E-06 * (1.0 + rPoint.MaxDimension);
-      double num3 = num2 * num2;
+      double dTol = 1E-06 * (1.0 + rPoint.MaxDimension);
+      double dTolSq = dTol * dTol;
       pBSP.Evaluate1stDerivatives(naturalUvDomain1.Evaluate(0.0, 0.0), true, true, out rPoint, out rResultVector1, out rResultVector2);
-      if (!rResultVector1.IsPerpendicularTo(rResultVector2, num1))
+      if (!rResultVector1.IsPerpendicularTo(rResultVector2, dAngleTol))
         return false;
       IwVector3d a = rResultVector1 * rResultVector2;
       IwVector3d rResultVector3 = new IwVector3d();
       pBSP.EvaluateNormal(naturalUvDomain1.Evaluate(1.0, 1.0), true, true, out rResultVector3);
-      if (!a.IsParallelTo(rResultVector3, num1))
+      if (!a.IsParallelTo(rResultVector3, dAngleTol))
         return false;
       pBSP.EvaluateNormal(naturalUvDomain1.Evaluate(0.45, 0.56), true, true, out rResultVector3);
-      if (!a.IsParallelTo(rResultVector3, num1))
+      if (!a.IsParallelTo(rResultVector3, dAngleTol))
         return false;
       IwVector2d rUVScale = new IwVector2d(rResultVector1.Length(), rResultVector2.Length());
       rResultVector1.Unitize();
@@ -1134,25 +1134,25 @@ namespace Teltazo.SolidsSharp.Surface
       IwBSPlane iwBsPlane = new IwBSPlane(crOrigin, rResultVector1, rResultVector2, rUVScale, naturalUvDomain2);
       try
       {
-        IwVector2d[] iwVector2dArray = new IwVector2d[10];
-        iwVector2dArray[0] = naturalUvDomain2.Evaluate(0.3, 0.4);
-        iwVector2dArray[1] = naturalUvDomain2.Evaluate(0.2, 0.1);
-        iwVector2dArray[2] = naturalUvDomain2.Evaluate(0.6, 0.4);
-        iwVector2dArray[3] = naturalUvDomain2.Evaluate(0.7, 0.7);
-        iwVector2dArray[4] = naturalUvDomain2.Evaluate(0.8, 0.9);
-        iwVector2dArray[5] = naturalUvDomain2.Evaluate(0.4, 0.6);
-        iwVector2dArray[6] = naturalUvDomain2.Evaluate(0.9, 0.2);
-        iwVector2dArray[7] = naturalUvDomain2.Evaluate(0.6, 0.1);
-        iwVector2dArray[8] = naturalUvDomain2.Evaluate(0.1, 0.8);
-        iwVector2dArray[9] = naturalUvDomain2.Evaluate(1.0, 0.0);
+        IwVector2d[] sampleUVs = new IwVector2d[10];
+        sampleUVs[0] = naturalUvDomain2.Evaluate(0.3, 0.4);
+        sampleUVs[1] = naturalUvDomain2.Evaluate(0.2, 0.1);
+        sampleUVs[2] = naturalUvDomain2.Evaluate(0.6, 0.4);
+        sampleUVs[3] = naturalUvDomain2.Evaluate(0.7, 0.7);
+        sampleUVs[4] = naturalUvDomain2.Evaluate(0.8, 0.9);
+        sampleUVs[5] = naturalUvDomain2.Evaluate(0.4, 0.6);
+        sampleUVs[6] = naturalUvDomain2.Evaluate(0.9, 0.2);
+        sampleUVs[7] = naturalUvDomain2.Evaluate(0.6, 0.1);
+        sampleUVs[8] = naturalUvDomain2.Evaluate(0.1, 0.8);
+        sampleUVs[9] = naturalUvDomain2.Evaluate(1.0, 0.0);
         IwVector3d rPoint1 = new IwVector3d();
         IwVector3d rPoint2 = new IwVector3d();
         for (int index = 0; index < 10; ++index)
         {
-          pBSP.EvaluatePoint(iwVector2dArray[index], out rPoint1);
-          iwBsPlane.EvaluatePoint(iwVector2dArray[index], out rPoint2);
+          pBSP.EvaluatePoint(sampleUVs[index], out rPoint1);
+          iwBsPlane.EvaluatePoint(sampleUVs[index], out rPoint2);
           // Every sample point must agree within the size-relative tolerance, compared squared.
-          if (rPoint1.DistanceBetweenSquared(rPoint2) > num3)
+          if (rPoint1.DistanceBetweenSquared(rPoint2) > dTolSq)
             return false;
         }
         iwBsPlane.SetNurbPointer(new IwNurbsSurface(pBSP.NurbPointer));
@@ -1160,13 +1160,13 @@ namespace Teltazo.SolidsSharp.Surface
         {
           if (iwBsPlane.GetDegree(IwSrfParamType.UDirection) > 1)
           {
-            iwBsPlane.DegreeReduction(num2, true, IwSrfParamType.UDirection);
+            iwBsPlane.DegreeReduction(dTol, true, IwSrfParamType.UDirection);
             if (iwBsPlane.GetDegree(IwSrfParamType.UDirection) > 1)
               IwAssert.Message(A.ac.ij(1922));
           }
           if (iwBsPlane.GetDegree(IwSrfParamType.VDirection) > 1)
           {
-            iwBsPlane.DegreeReduction(num2, true, IwSrfParamType.VDirection);
+            iwBsPlane.DegreeReduction(dTol, true, IwSrfParamType.VDirection);
             if (iwBsPlane.GetDegree(IwSrfParamType.VDirection) > 1)
               IwAssert.Message(A.ac.ij(1922));
           }
@@ -1318,16 +1318,16 @@ namespace Teltazo.SolidsSharp.Surface
       IwExtent2d rUVBox = this.m_vAnalUVDomain;
       // Each plane's domain grows by the other's four corners projected into it, so both cover the
       // union of the two patches.
-      for (int index1 = 0; index1 < 2; ++index1)
+      for (int uIndex = 0; uIndex < 2; ++uIndex)
       {
-        for (int index2 = 0; index2 < 2; ++index2)
+        for (int vIndex = 0; vIndex < 2; ++vIndex)
         {
           IwVector3d rPoint1 = new IwVector3d();
           IwVector3d rPoint2 = new IwVector3d();
           IwVector2d uvPoint1 = new IwVector2d();
           IwVector2d uvPoint2 = new IwVector2d();
-          double x = index1;
-          double y = index2;
+          double x = uIndex;
+          double y = vIndex;
           this.EvaluatePointFast(this.m_vAnalUVDomain.Evaluate(x, y), out rPoint2);
           iwBsPlane.ProjectPointToUVDomain(rPoint2, out uvPoint1);
           iwExtent2d.AddPoint2d(uvPoint1);
@@ -1351,14 +1351,14 @@ namespace Teltazo.SolidsSharp.Surface
       IwBSPlane iwBsPlane = pSurface as IwBSPlane;
       IwExtent2d rUVBox1 = rFaceDomain;
       IwExtent2d rUVBox2 = rFaceDomain1;
-      for (int index1 = 0; index1 < 2; ++index1)
+      for (int uIndex = 0; uIndex < 2; ++uIndex)
       {
-        for (int index2 = 0; index2 < 2; ++index2)
+        for (int vIndex = 0; vIndex < 2; ++vIndex)
         {
           IwVector3d rPoint1 = new IwVector3d();
           IwVector2d uvPoint = new IwVector2d();
-          double x = index1;
-          double y = index2;
+          double x = uIndex;
+          double y = vIndex;
           this.EvaluatePointFast(rFaceDomain.Evaluate(x, y), out rPoint1);
           iwBsPlane.ProjectPointToUVDomain(rPoint1, out uvPoint);
           rUVBox2.AddPoint2d(uvPoint);
@@ -1381,7 +1381,7 @@ namespace Teltazo.SolidsSharp.Surface
 
     public static bool IsPointOnPlane(IwBSPlane crPlane, IwVector3d pPoint, double dTol = 1E-10)
     {
-      bool flag = false;
+      bool bOnPlane = false;
       IwAxis2Placement rResult = new IwAxis2Placement();
       // The point is moved into the plane's local frame, so z is its signed distance and x, y are
       // scaled parameters.
@@ -1389,7 +1389,7 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector3d rPoint;
       rResult.TransformPoint(pPoint, out rPoint);
       if (System.Math.Abs(rPoint.z) > dTol)
-        return flag;
+        return bOnPlane;
       IwVector2d uvScale = crPlane.GetUVScale();
       IwExtent2d naturalUvDomain = crPlane.NaturalUVDomain;
       // Domain bounds are multiplied by the scale to compare with local lengths; building the box
@@ -1401,8 +1401,8 @@ namespace Teltazo.SolidsSharp.Surface
       rUVBox.AddPoint2d(iwVector2d1);
       rUVBox.AddPoint2d(iwVector2d2);
       if (rUVBox.ContainsPoint2d(new IwVector2d(rPoint.x, rPoint.y)))
-        flag = true;
-      return flag;
+        bOnPlane = true;
+      return bOnPlane;
     }
 
     public override string ToString()
