@@ -16,45 +16,45 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// </summary>
 		public void FireSingleRayFromSingleVertexLoop(IwPolyLoop singleVertexLoop, IwVector3d rayVector, IwPolygonGrid2D polygonGrid, IwTArray<IwPolyEdge> loopEdges, IwTArray<IwPolyEdge> faceEdges)
 		{
-			bool flag;
+			bool hitSomething;
 			// The start point is nudged 1E-12 along the ray so the vertex does not report a hit on
 			// itself.
 			IwVector3d startPoint = singleVertexLoop.FirstPolyEdge.StartPoint + 1E-12 * rayVector;
-			IwSolution solution = polygonGrid.RayFire2D(startPoint, rayVector, out flag);
-			if (!flag)
+			IwSolution solution = polygonGrid.RayFire2D(startPoint, rayVector, out hitSomething);
+			if (!hitSomething)
 			{
 				return;
 			}
 			IwSolution solution1 = solution;
-			IwSimple2DLineOrPoint item = solution1.m_apObjects[0] as IwSimple2DLineOrPoint;
-			IwPolyEdge relatedObject = item.m_relatedObject as IwPolyEdge;
-			IwPolyVertex iwPolyVertex = item.m_relatedObject as IwPolyVertex;
-			if (relatedObject != null)
+			IwSimple2DLineOrPoint hitObject = solution1.m_apObjects[0] as IwSimple2DLineOrPoint;
+			IwPolyEdge hitEdge = hitObject.m_relatedObject as IwPolyEdge;
+			IwPolyVertex hitVertex = hitObject.m_relatedObject as IwPolyVertex;
+			if (hitEdge != null)
 			{
-				IwVector3d startPoint1 = startPoint + solution1.m_vStart[0] * rayVector;
-				double num = startPoint1.DistanceBetween(relatedObject.StartPoint);
-				double endPoint = startPoint1.DistanceBetween(relatedObject.EndPoint);
+				IwVector3d hitPoint = startPoint + solution1.m_vStart[0] * rayVector;
+				double startDistance = hitPoint.DistanceBetween(hitEdge.StartPoint);
+				double endDistance = hitPoint.DistanceBetween(hitEdge.EndPoint);
 				// Of the two ends of the hit edge, the bridge goes to the nearer one. If the start
 				// is nearer, the edge is used as is. Otherwise its CCW neighbour is used, since
 				// that edge starts at this edge's end point.
-				if (num <= endPoint)
+				if (startDistance <= endDistance)
 				{
 					loopEdges.Add(singleVertexLoop.FirstPolyEdge);
-					faceEdges.Add(relatedObject);
+					faceEdges.Add(hitEdge);
 					return;
 				}
 				loopEdges.Add(singleVertexLoop.FirstPolyEdge);
-				faceEdges.Add(relatedObject.CCWPolyEdge);
+				faceEdges.Add(hitEdge.CCWPolyEdge);
 				return;
 			}
 			// A hit object that is neither an edge nor a vertex is unexpected.
-			if (iwPolyVertex == null)
+			if (hitVertex == null)
 			{
 				IwAssert.Fails();
 				return;
 			}
 			loopEdges.Add(singleVertexLoop.FirstPolyEdge);
-			faceEdges.Add(iwPolyVertex.FirstPolyEdge);
+			faceEdges.Add(hitVertex.FirstPolyEdge);
 		}
 
 		/// <summary>
@@ -66,20 +66,20 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// </summary>
 		public IwTArray<IwPolyFace> ConnectInnerLoopsOfFace(IwPolyFace pFace, IwVector3d inverseScale, IwTessSrfCache pTessCache, IwExtent2d sFaceDomain, int numXElements, int numYElements)
 		{
-			bool flag = false;
-			IwTArray<IwPolyFace> iwTArray = new IwTArray<IwPolyFace>();
+			bool needsRetry = false;
+			IwTArray<IwPolyFace> resultFaces = new IwTArray<IwPolyFace>();
 			for (int i = 0; i < 2; i++)
 			{
 				IwTArray<IwPolyLoop> polyLoops = pFace.GetPolyLoops();
-				IwTArray<IwPolyEdge> iwTArray1 = new IwTArray<IwPolyEdge>();
-				IwTArray<IwPolyEdge> iwTArray2 = new IwTArray<IwPolyEdge>();
-				IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
-				IwTArray<IwPolyEdge> iwTArray4 = new IwTArray<IwPolyEdge>();
-				IwTArray<IwTess.IwLinearSortedEdge> iwTArray5 = new IwTArray<IwTess.IwLinearSortedEdge>();
-				IwTArray<IwTess.IwLinearSortedEdge> iwTArray6 = new IwTArray<IwTess.IwLinearSortedEdge>();
-				IwTArray<IwPolyEdge> iwTArray7 = new IwTArray<IwPolyEdge>();
-				pFace.GetPolyEdges(iwTArray7);
-				using (IEnumerator<IwPolyEdge> enumerator = iwTArray7.GetEnumerator())
+				IwTArray<IwPolyEdge> loopEdgesFound = new IwTArray<IwPolyEdge>();
+				IwTArray<IwPolyEdge> faceEdgesFound = new IwTArray<IwPolyEdge>();
+				IwTArray<IwPolyEdge> bridgeLoopEdges = new IwTArray<IwPolyEdge>();
+				IwTArray<IwPolyEdge> bridgeFaceEdges = new IwTArray<IwPolyEdge>();
+				IwTArray<IwTess.IwLinearSortedEdge> sortedInXVerts = new IwTArray<IwTess.IwLinearSortedEdge>();
+				IwTArray<IwTess.IwLinearSortedEdge> sortedInYVerts = new IwTArray<IwTess.IwLinearSortedEdge>();
+				IwTArray<IwPolyEdge> allFaceEdges = new IwTArray<IwPolyEdge>();
+				pFace.GetPolyEdges(allFaceEdges);
+				using (IEnumerator<IwPolyEdge> enumerator = allFaceEdges.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
@@ -87,79 +87,79 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						IwVector3d startPoint = current.StartPoint;
 						// Edges are indexed by start x and by start y, so the closest-point
 						// searches can use sorted lookups.
-						iwTArray5.Add(new IwTess.IwLinearSortedEdge(startPoint.x, current));
-						iwTArray6.Add(new IwTess.IwLinearSortedEdge(startPoint.y, current));
+						sortedInXVerts.Add(new IwTess.IwLinearSortedEdge(startPoint.x, current));
+						sortedInYVerts.Add(new IwTess.IwLinearSortedEdge(startPoint.y, current));
 					}
 				}
 				// The data arrays are trimmed to the live size first. Otherwise Array.Sort would
 				// also sort the unused capacity slots.
-				iwTArray5.SetSizeExact(iwTArray5.Size);
-				iwTArray6.SetSizeExact(iwTArray6.Size);
-				Array.Sort<IwTess.IwLinearSortedEdge>(iwTArray5.DataArray);
-				Array.Sort<IwTess.IwLinearSortedEdge>(iwTArray6.DataArray);
+				sortedInXVerts.SetSizeExact(sortedInXVerts.Size);
+				sortedInYVerts.SetSizeExact(sortedInYVerts.Size);
+				Array.Sort<IwTess.IwLinearSortedEdge>(sortedInXVerts.DataArray);
+				Array.Sort<IwTess.IwLinearSortedEdge>(sortedInYVerts.DataArray);
 				IwPolygonGrid2D iwPolygonGrid2D = new IwPolygonGrid2D(sFaceDomain, numXElements, numYElements);
-				iwPolygonGrid2D.AddEdgesAndVerticesToGrid(iwTArray7);
+				iwPolygonGrid2D.AddEdgesAndVerticesToGrid(allFaceEdges);
 				// Loop 0 is the outer loop, so only the inner loops from index 1 on are bridged.
 				for (int j = 1; j < polyLoops.Size; j++)
 				{
-					IwPolyLoop item = polyLoops[j];
+					IwPolyLoop innerLoop = polyLoops[j];
 					if (i != 0)
 					{
-						this.FindClosestPointsToCorners(item, iwTArray5, iwTArray6, iwTArray1, iwTArray2);
+						this.FindClosestPointsToCorners(innerLoop, sortedInXVerts, sortedInYVerts, loopEdgesFound, faceEdgesFound);
 					}
-					else if (!item.IsVertexLoop())
+					else if (!innerLoop.IsVertexLoop())
 					{
-						this.FindClosestPointsToMinMaxOfLoop(polyLoops[j], iwTArray5, iwTArray6, iwTArray1, iwTArray2);
+						this.FindClosestPointsToMinMaxOfLoop(polyLoops[j], sortedInXVerts, sortedInYVerts, loopEdgesFound, faceEdgesFound);
 					}
 					else
 					{
-						this.FindClosestIsoRayFirePointsOfVertexLoop(item, iwPolygonGrid2D, iwTArray1, iwTArray2);
+						this.FindClosestIsoRayFirePointsOfVertexLoop(innerLoop, iwPolygonGrid2D, loopEdgesFound, faceEdgesFound);
 					}
-					for (int k = 0; k < iwTArray1.Size; k++)
+					for (int k = 0; k < loopEdgesFound.Size; k++)
 					{
-						IwPolyEdge startPoint1 = iwTArray1[k];
-						IwPolyEdge endPoint = iwTArray2[k];
+						IwPolyEdge loopEdge = loopEdgesFound[k];
+						IwPolyEdge faceEdge = faceEdgesFound[k];
 						// A candidate bridge crossing one already accepted is dropped. Accepted
 						// bridges are added to the grid, so later candidates are tested against
 						// them too.
-						if (!this.DoesSegIntersectPreviousSeg(iwPolygonGrid2D, startPoint1.StartPoint, endPoint.StartPoint))
+						if (!this.DoesSegIntersectPreviousSeg(iwPolygonGrid2D, loopEdge.StartPoint, faceEdge.StartPoint))
 						{
-							IwExtent2d iwExtent2d = new IwExtent2d(new IwVector2d(startPoint1.StartPoint));
-							iwExtent2d.AddPoint2d(new IwVector2d(endPoint.StartPoint));
-							iwExtent2d.ExpandAbsolute(startPoint1.Tolerance, endPoint.Tolerance);
-							IwSimple2DLineOrPoint iwSimple2DLineOrPoint = new IwSimple2DLineOrPoint(startPoint1.StartPoint, endPoint.StartPoint, startPoint1, startPoint1.Tolerance);
+							IwExtent2d iwExtent2d = new IwExtent2d(new IwVector2d(loopEdge.StartPoint));
+							iwExtent2d.AddPoint2d(new IwVector2d(faceEdge.StartPoint));
+							iwExtent2d.ExpandAbsolute(loopEdge.Tolerance, faceEdge.Tolerance);
+							IwSimple2DLineOrPoint iwSimple2DLineOrPoint = new IwSimple2DLineOrPoint(loopEdge.StartPoint, faceEdge.StartPoint, loopEdge, loopEdge.Tolerance);
 							iwPolygonGrid2D.AddObject(iwSimple2DLineOrPoint, iwExtent2d);
-							iwTArray3.Add(startPoint1);
-							iwTArray4.Add(endPoint);
+							bridgeLoopEdges.Add(loopEdge);
+							bridgeFaceEdges.Add(faceEdge);
 						}
 					}
 				}
 				IwTArray<IwPolyEdge> polyEdges = pFace.GetPolyEdges();
-				iwTArray.Add(pFace);
+				resultFaces.Add(pFace);
 				// This factor is passed to CheckAgainstSurfaceTolerances. It is 10 on the retry
 				// pass, so more bridges are accepted there.
-				double num = 1;
+				double toleranceFactor = 1;
 				if (i == 1)
 				{
-					num = 10;
+					toleranceFactor = 10;
 				}
-				for (int l = 0; l < iwTArray3.Size; l++)
+				for (int l = 0; l < bridgeLoopEdges.Size; l++)
 				{
-					IwPolyEdge item1 = iwTArray3[l];
-					IwPolyEdge item2 = iwTArray4[l];
-					// CanMakeEdgeBetweenVertices may replace item1 and item2 with the edges that
+					IwPolyEdge loopEdge = bridgeLoopEdges[l];
+					IwPolyEdge faceEdge = bridgeFaceEdges[l];
+					// CanMakeEdgeBetweenVertices may replace loopEdge and faceEdge with the edges that
 					// actually share the face at those vertices.
-					if (pFace.PolyBrep.CanMakeEdgeBetweenVertices(item1.StartVertex, item2.StartVertex, out item1, out item2))
+					if (pFace.PolyBrep.CanMakeEdgeBetweenVertices(loopEdge.StartVertex, faceEdge.StartVertex, out loopEdge, out faceEdge))
 					{
-						IwVector3d vector3d = EleDiv(item1.StartPoint, inverseScale);
-						IwVector3d vector3d1 = EleDiv(item2.StartPoint, inverseScale);
-						if (this.CheckAgainstSurfaceTolerances(pTessCache, vector3d, vector3d1, num))
+						IwVector3d vector3d = EleDiv(loopEdge.StartPoint, inverseScale);
+						IwVector3d vector3d1 = EleDiv(faceEdge.StartPoint, inverseScale);
+						if (this.CheckAgainstSurfaceTolerances(pTessCache, vector3d, vector3d1, toleranceFactor))
 						{
-							IwPolyFace iwPolyFace = item1.PolyFace;
+							IwPolyFace iwPolyFace = loopEdge.PolyFace;
 							IwPolyFace iwPolyFace1 = null;
 							IwPolyEdge iwPolyEdge = null;
 							IwPolyLoop iwPolyLoop = null;
-							iwPolyFace.PolyBrep.MakeEdgeInFace(iwPolyFace, item1.StartVertex, item2.StartVertex, pFace.Tolerance, out iwPolyEdge, out iwPolyLoop, out iwPolyFace1, false, true);
+							iwPolyFace.PolyBrep.MakeEdgeInFace(iwPolyFace, loopEdge.StartVertex, faceEdge.StartVertex, pFace.Tolerance, out iwPolyEdge, out iwPolyLoop, out iwPolyFace1, false, true);
 							if (iwPolyEdge != null)
 							{
 								// Both sides of each new edge are added, so the final fix-up call
@@ -169,16 +169,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							}
 							if (iwPolyFace1 != null)
 							{
-								iwTArray.Add(iwPolyFace1);
+								resultFaces.Add(iwPolyFace1);
 							}
 						}
 					}
 				}
-				InsertFacesIntoBrep(pFace, polyEdges, iwTArray);
-				flag = false;
-				if (iwTArray.Size > 0)
+				InsertFacesIntoBrep(pFace, polyEdges, resultFaces);
+				needsRetry = false;
+				if (resultFaces.Size > 0)
 				{
-					using (IEnumerator<IwPolyFace> enumerator1 = iwTArray.GetEnumerator())
+					using (IEnumerator<IwPolyFace> enumerator1 = resultFaces.GetEnumerator())
 					{
 						while (enumerator1.MoveNext())
 						{
@@ -188,50 +188,50 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwAssert.Fails();
 							}
 							IwOrientationType iwOrientationType = IwOrientationType.Unknown;
-							double num1 = 0;
+							double loopArea = 0;
 							// A piece whose loop is not counter-clockwise about +Z (clockwise or of
 							// unresolved orientation) marks this attempt for a retry. On the second
 							// pass that same result is treated as an invalid loop.
-							polyLoops1[0].ComputeLoopOrientation(IwVector3d.UnitZ, out iwOrientationType, out num1);
+							polyLoops1[0].ComputeLoopOrientation(IwVector3d.UnitZ, out iwOrientationType, out loopArea);
 							if (iwOrientationType != IwOrientationType.CounterClockwise)
 							{
-								flag = true;
+								needsRetry = true;
 							}
 						}
 					}
 				}
-				if (flag && i == 1)
+				if (needsRetry && i == 1)
 				{
 					IwAssert.Fails("Invalid loop detected");
 				}
 				// To retry, every loop of each split-off face is moved back into the first face
 				// and the emptied face is disposed, which rebuilds the original face before pass
 				// two.
-				if (flag)
+				if (needsRetry)
 				{
-					IwPolyFace item3 = iwTArray[0];
-					for (int m = 1; m < iwTArray.Size; m++)
+					IwPolyFace firstFace = resultFaces[0];
+					for (int m = 1; m < resultFaces.Size; m++)
 					{
-						IwPolyFace polyFaces = iwTArray[m];
-						using (IEnumerator<IwPolyLoop> enumerator2 = polyFaces.GetPolyLoops().GetEnumerator())
+						IwPolyFace splitFace = resultFaces[m];
+						using (IEnumerator<IwPolyLoop> enumerator2 = splitFace.GetPolyLoops().GetEnumerator())
 						{
 							while (enumerator2.MoveNext())
 							{
-								IwPolyLoop current1 = enumerator2.Current;
-								current1.PolyFace.Remove(current1);
-								item3.PostInsert(current1);
+								IwPolyLoop movedLoop = enumerator2.Current;
+								movedLoop.PolyFace.Remove(movedLoop);
+								firstFace.PostInsert(movedLoop);
 							}
 						}
-						polyFaces.Dispose();
+						splitFace.Dispose();
 					}
-					pFace = item3;
+					pFace = firstFace;
 				}
 				else
 				{
 					break;
 				}
 			}
-			return iwTArray;
+			return resultFaces;
 		}
 
 		/// <summary>
@@ -257,20 +257,20 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 			// s_iCounter is the recursion depth. It is decremented in the finally block, so every exit
 			// path leaves it balanced.
-			int num = IwTess.s_iCounter;
-			IwTess.s_iCounter = num + 1;
+			int previousDepth = IwTess.s_iCounter;
+			IwTess.s_iCounter = previousDepth + 1;
 			try
 			{
 				if (IwTess.s_iCounter <= 15)
 				{
-					IwPolyEdge relatedObject = null;
-					IwPolyLoop relatedObject1 = null;
-					IwPolyFace relatedObject2 = null;
+					IwPolyEdge newEdge = null;
+					IwPolyLoop newLoop = null;
+					IwPolyFace newFace = null;
 					IwFace originalFace = pFace.GetOriginalFace() as IwFace;
-					IwTArray<IwPolyEdge> iwTArray = IwTess.s_polyEdgeScratch3;
-					pFace.GetPolyEdges(iwTArray);
-					int faceEdges = iwTArray.Size;
-					if (faceEdges == 0)
+					IwTArray<IwPolyEdge> faceEdgeList = IwTess.s_polyEdgeScratch3;
+					pFace.GetPolyEdges(faceEdgeList);
+					int faceEdgeCount = faceEdgeList.Size;
+					if (faceEdgeCount == 0)
 					{
 						return IwStatus.Success;
 					}
@@ -278,14 +278,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					pFace.CalculateBoundingBox(ref mMaxVertexSize);
 					IwExtent2d iwExtent2d = new IwExtent2d(new IwVector2d(mMaxVertexSize.Min), new IwVector2d(mMaxVertexSize.Max));
 					// The grid size is 30x30 cells, or 15x15 for faces with fewer than 100 edges.
-					int num1 = 30;
-					int num2 = 30;
-					if (iwTArray.Size < 100)
+					int numXElements = 30;
+					int numYElements = 30;
+					if (faceEdgeList.Size < 100)
 					{
-						num1 = 15;
-						num2 = 15;
+						numXElements = 15;
+						numYElements = 15;
 					}
-					bool flag = false;
+					bool isPlanar = false;
 					// When m_bUseSmoothing is set, planar surfaces are detected, whether a true plane or a
 					// B-spline that tests as a plane. Such faces skip corner cutting once they
 					// have 4 or more edges.
@@ -294,7 +294,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						IwSurface surface = originalFace.Surface;
 						if (surface is IwBSPlane)
 						{
-							flag = true;
+							isPlanar = true;
 						}
 						else
 						{
@@ -304,15 +304,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwBSPlane iwBSPlane = null;
 								if (IwBSPlane.IsNurbSurfacePlane(iwBSplineSurface, out iwBSPlane, 1))
 								{
-									flag = true;
+									isPlanar = true;
 									iwBSPlane.Dispose();
 								}
 							}
 						}
 					}
-					IwTessSrfCache item = this.m_faceCaches[originalFace];
-					IwTArray<IwPolyEdge> iwTArray1 = IwTess.s_polyEdgeScratch2;
-					iwTArray1.ReSet();
+					IwTessSrfCache tessCache = this.m_faceCaches[originalFace];
+					IwTArray<IwPolyEdge> cutEdges = IwTess.s_polyEdgeScratch2;
+					cutEdges.ReSet();
 					IwTArray<IwPolyLoop> polyLoops = IwTess.s_polyLoopScratch;
 					pFace.GetPolyLoops(polyLoops);
 					// Faces with holes are first split into single-loop faces, and each piece is
@@ -320,229 +320,229 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// Error.
 					if (polyLoops.Size > 1)
 					{
-						IwTArray<IwPolyFace> iwTArray2 = this.ConnectInnerLoopsOfFace(pFace, inverseScale, item, iwExtent2d, num1, num2);
-						if (iwTArray2 == null)
+						IwTArray<IwPolyFace> splitFaces = this.ConnectInnerLoopsOfFace(pFace, inverseScale, tessCache, iwExtent2d, numXElements, numYElements);
+						if (splitFaces == null)
 						{
 							IwAssert.Fails();
 						}
-						bool flag1 = false;
-						using (IEnumerator<IwPolyFace> enumerator = iwTArray2.GetEnumerator())
+						bool anyFailed = false;
+						using (IEnumerator<IwPolyFace> enumerator = splitFaces.GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
 								if (this.TriangulateFace(enumerator.Current, pOldVertexGrid, inverseScale) != IwStatus.Success)
 								{
-									flag1 = true;
+									anyFailed = true;
 								}
 							}
 						}
-						if (flag1)
+						if (anyFailed)
 						{
 							return IwStatus.Error;
 						}
 						return IwStatus.Success;
 					}
-					IwPolyVertex relatedObject3 = null;
+					IwPolyVertex singleLoopVertex = null;
 					// This bridging path only runs if more than one loop remains. The smallest
 					// inner loop is joined to its closest point on the face each time round.
 					while (polyLoops.Size > 1)
 					{
-						IwPolyLoop item1 = null;
-						int num3 = 99999999;
+						IwPolyLoop smallestLoop = null;
+						int fewestEdges = 99999999;
 						for (int i = 1; i < polyLoops.Size; i++)
 						{
-							if (polyLoops[i].ListCount < num3)
+							if (polyLoops[i].ListCount < fewestEdges)
 							{
-								item1 = polyLoops[i];
-								num3 = item1.ListCount;
+								smallestLoop = polyLoops[i];
+								fewestEdges = smallestLoop.ListCount;
 							}
 						}
 						IwPolyEdge closestEdge;
 						IwPolyEdge closestLoopEdge;
-						pFace.FindClosestPointToLoop(item1, null, out closestEdge, out closestLoopEdge);
+						pFace.FindClosestPointToLoop(smallestLoop, null, out closestEdge, out closestLoopEdge);
 						if (closestEdge == null)
 						{
 							return IwStatus.Error;
 						}
 						if (closestEdge.StartVertex.IsSingleVertexLoop())
 						{
-							relatedObject3 = closestEdge.StartVertex;
+							singleLoopVertex = closestEdge.StartVertex;
 						}
 						if (closestLoopEdge.StartVertex.IsSingleVertexLoop())
 						{
-							relatedObject3 = closestLoopEdge.StartVertex;
+							singleLoopVertex = closestLoopEdge.StartVertex;
 						}
 						// Coincident closest vertices mean the model is not sewn. The model is
 						// sewn before reporting the error.
 						if (closestEdge.StartVertex == closestLoopEdge.StartVertex)
 						{
-							int num4 = 0;
-							int num5 = 0;
-							pFace.PolyBrep.Sew(pFace.Tolerance * 1000, true, true, true, out num4, out num5, false, true, null, true);
+							int edgesSewn = 0;
+							int laminaRemaining = 0;
+							pFace.PolyBrep.Sew(pFace.Tolerance * 1000, true, true, true, out edgesSewn, out laminaRemaining, false, true, null, true);
 							IwAssert.Fails();
 							return IwStatus.Error;
 						}
-						pFace.PolyBrep.MakeEdgeInFace(pFace, closestEdge.StartVertex, closestLoopEdge.StartVertex, pFace.Tolerance, out relatedObject, out relatedObject1, out relatedObject2, false, false);
-						if (relatedObject != null)
+						pFace.PolyBrep.MakeEdgeInFace(pFace, closestEdge.StartVertex, closestLoopEdge.StartVertex, pFace.Tolerance, out newEdge, out newLoop, out newFace, false, false);
+						if (newEdge != null)
 						{
 							pFace.GetPolyLoops(polyLoops);
-							this.TrySubdivideManifoldEdge(relatedObject, inverseScale, item, pOldVertexGrid);
+							this.TrySubdivideManifoldEdge(newEdge, inverseScale, tessCache, pOldVertexGrid);
 						}
 						else
 						{
 							IwAssert.Fails("Loop bridging of concave and convex loops error.");
 						}
 					}
-					IwPolyEdge[] dataArray = iwTArray.DataArray;
+					IwPolyEdge[] dataArray = faceEdgeList.DataArray;
 					// Faces with three or fewer edges are already triangles, or degenerate, and
 					// are left as they are.
-					if (faceEdges < 3)
+					if (faceEdgeCount < 3)
 					{
 						return IwStatus.Success;
 					}
-					if (faceEdges == 3)
+					if (faceEdgeCount == 3)
 					{
 						return IwStatus.Success;
 					}
-					if (this.m_bUseSmoothing && flag && faceEdges >= 4)
+					if (this.m_bUseSmoothing && isPlanar && faceEdgeCount >= 4)
 					{
 						return IwStatus.Success;
 					}
 					// For a quad that is fully convex, the shorter diagonal is cut. Otherwise the
 					// diagonal is cut between the two convex opposite corners.
-					if (faceEdges == 4)
+					if (faceEdgeCount == 4)
 					{
 						IwVector3d unitZ = new IwVector3d(0, 0, 1);
-						double num6 = 0;
-						double num7 = 0;
-						if (iwTArray[0].IsConvexCorner(unitZ, out num6, out num7) && iwTArray[1].IsConvexCorner(unitZ, out num6, out num7) && iwTArray[2].IsConvexCorner(unitZ, out num6, out num7) && iwTArray[3].IsConvexCorner(unitZ, out num6, out num7))
+						double angleDegrees = 0;
+						double chordDistance = 0;
+						if (faceEdgeList[0].IsConvexCorner(unitZ, out angleDegrees, out chordDistance) && faceEdgeList[1].IsConvexCorner(unitZ, out angleDegrees, out chordDistance) && faceEdgeList[2].IsConvexCorner(unitZ, out angleDegrees, out chordDistance) && faceEdgeList[3].IsConvexCorner(unitZ, out angleDegrees, out chordDistance))
 						{
-							if (iwTArray[0].StartPoint.DistanceBetween(iwTArray[2].StartPoint) < iwTArray[1].StartPoint.DistanceBetween(iwTArray[3].StartPoint))
+							if (faceEdgeList[0].StartPoint.DistanceBetween(faceEdgeList[2].StartPoint) < faceEdgeList[1].StartPoint.DistanceBetween(faceEdgeList[3].StartPoint))
 							{
-								pFace.MakeManifoldEdge(iwTArray[0], iwTArray[2], true, out relatedObject, out relatedObject1, out relatedObject2, false);
+								pFace.MakeManifoldEdge(faceEdgeList[0], faceEdgeList[2], true, out newEdge, out newLoop, out newFace, false);
 							}
 							else
 							{
-								pFace.MakeManifoldEdge(iwTArray[1], iwTArray[3], true, out relatedObject, out relatedObject1, out relatedObject2, false);
+								pFace.MakeManifoldEdge(faceEdgeList[1], faceEdgeList[3], true, out newEdge, out newLoop, out newFace, false);
 							}
 							return IwStatus.Success;
 						}
-						if (iwTArray[0].IsConvexCorner(unitZ, out num6, out num7) && iwTArray[2].IsConvexCorner(unitZ, out num6, out num7))
+						if (faceEdgeList[0].IsConvexCorner(unitZ, out angleDegrees, out chordDistance) && faceEdgeList[2].IsConvexCorner(unitZ, out angleDegrees, out chordDistance))
 						{
-							pFace.MakeManifoldEdge(iwTArray[1], iwTArray[3], true, out relatedObject, out relatedObject1, out relatedObject2, false);
+							pFace.MakeManifoldEdge(faceEdgeList[1], faceEdgeList[3], true, out newEdge, out newLoop, out newFace, false);
 							return IwStatus.Success;
 						}
-						if (iwTArray[1].IsConvexCorner(unitZ, out num6, out num7) && iwTArray[3].IsConvexCorner(unitZ, out num6, out num7))
+						if (faceEdgeList[1].IsConvexCorner(unitZ, out angleDegrees, out chordDistance) && faceEdgeList[3].IsConvexCorner(unitZ, out angleDegrees, out chordDistance))
 						{
-							pFace.MakeManifoldEdge(iwTArray[0], iwTArray[2], true, out relatedObject, out relatedObject1, out relatedObject2, false);
+							pFace.MakeManifoldEdge(faceEdgeList[0], faceEdgeList[2], true, out newEdge, out newLoop, out newFace, false);
 							return IwStatus.Success;
 						}
 					}
-					IwTArray<IwPolyEdge> iwTArray3 = IwTess.s_polyEdgeScratch4;
-					iwTArray3.ReSet();
-					bool flag2 = false;
+					IwTArray<IwPolyEdge> insideVertices = IwTess.s_polyEdgeScratch4;
+					insideVertices.ReSet();
+					bool isDone = false;
 					// A grid passed in by the caller is reused. Otherwise a new grid of the start
 					// vertices is built. UniqueId is cleared here because it gates the advanced
 					// scoring further down.
 					IwPolygonGrid2D iwPolygonGrid2D = pOldVertexGrid;
 					if (iwPolygonGrid2D == null)
 					{
-						iwPolygonGrid2D = new IwPolygonGrid2D(iwExtent2d, num1, num2);
-						for (int j = 0; j < faceEdges; j++)
+						iwPolygonGrid2D = new IwPolygonGrid2D(iwExtent2d, numXElements, numYElements);
+						for (int j = 0; j < faceEdgeCount; j++)
 						{
-							IwPolyEdge item2 = dataArray[j];
-							item2.UniqueId = 0;
-							IwPolyVertex startVertex = item2.StartVertex;
+							IwPolyEdge faceEdge = dataArray[j];
+							faceEdge.UniqueId = 0;
+							IwPolyVertex startVertex = faceEdge.StartVertex;
 							IwExtent2d iwExtent2d1 = new IwExtent2d(new IwVector2d(startVertex.Point));
 							iwExtent2d1.ExpandAbsolute(startVertex.Tolerance, startVertex.Tolerance);
-							iwPolygonGrid2D.AddEdgeAsStartVertex(item2, iwExtent2d1);
+							iwPolygonGrid2D.AddEdgeAsStartVertex(faceEdge, iwExtent2d1);
 						}
 					}
 					IwVector3d unitZ1 = new IwVector3d(0, 0, 1);
-					IwTArray<double> iwTArray4 = IwTess.s_doubleScratch3;
-					iwTArray4.ReSet();
-					IwTArray<double> iwTArray5 = IwTess.s_doubleScratch4;
-					iwTArray5.ReSet();
-					IwTArray<IwPolyEdge> iwTArray6 = IwTess.s_polyEdgeScratch5;
-					iwTArray6.ReSet();
+					IwTArray<double> scoreArray = IwTess.s_doubleScratch3;
+					scoreArray.ReSet();
+					IwTArray<double> sideScoreArray = IwTess.s_doubleScratch4;
+					sideScoreArray.ReSet();
+					IwTArray<IwPolyEdge> partnerArray = IwTess.s_polyEdgeScratch5;
+					partnerArray.ReSet();
 					// UserIndex1 ties each edge to its slot in the score, side score and partner
 					// arrays. A score of 0 means the slot still needs scoring.
-					for (int k = 0; k < faceEdges; k++)
+					for (int k = 0; k < faceEdgeCount; k++)
 					{
 						dataArray[k].UserIndex1 = k;
-						iwTArray4.Add(0);
-						iwTArray5.Add(0);
-						iwTArray6.Add(null);
+						scoreArray.Add(0);
+						sideScoreArray.Add(0);
+						partnerArray.Add(null);
 					}
-					int size = iwTArray.Size;
-					// numArray holds up to 10 best candidate slots, ordered best first. num9,
+					int size = faceEdgeList.Size;
+					// candidateSlots holds up to 10 best candidate slots, ordered best first. uncuttableScore,
 					// 999999, marks a corner that cannot be cut.
-					int num8 = 10;
-					int[] numArray = new int[num8];
-					int size1 = 0;
-					int num9 = 999999;
-					while (!flag2)
+					int maxCandidates = 10;
+					int[] candidateSlots = new int[maxCandidates];
+					int candidateCount = 0;
+					int uncuttableScore = 999999;
+					while (!isDone)
 					{
 						// An empty edge list means an earlier cut failed or split the face. The
 						// edges are reloaded and all scores reset.
-						if (iwTArray.Size == 0)
+						if (faceEdgeList.Size == 0)
 						{
-							pFace.GetPolyEdges(iwTArray);
-							size = iwTArray.Size;
-							iwTArray4.ReSet();
-							iwTArray6.ReSet();
-							iwTArray5.ReSet();
+							pFace.GetPolyEdges(faceEdgeList);
+							size = faceEdgeList.Size;
+							scoreArray.ReSet();
+							partnerArray.ReSet();
+							sideScoreArray.ReSet();
 							for (int l = 0; l < size; l++)
 							{
-								iwTArray[l].UserIndex1 = l;
-								iwTArray4.Add(0);
-								iwTArray5.Add(0);
-								iwTArray6.Add(null);
+								faceEdgeList[l].UserIndex1 = l;
+								scoreArray.Add(0);
+								sideScoreArray.Add(0);
+								partnerArray.Add(null);
 							}
 						}
 						if (size == 3)
 						{
 							break;
 						}
-						IwPolyEdge[] jB = iwTArray.DataArray;
-						double[] numArray1 = iwTArray4.DataArray;
-						double[] jD = iwTArray5.DataArray;
-						IwPolyEdge[] jR = iwTArray6.DataArray;
-						int size2 = iwTArray.Size;
-						size1 = 0;
-						for (int m = 0; m < size2; m++)
+						IwPolyEdge[] slotEdges = faceEdgeList.DataArray;
+						double[] cornerScores = scoreArray.DataArray;
+						double[] sideScores = sideScoreArray.DataArray;
+						IwPolyEdge[] partners = partnerArray.DataArray;
+						int slotCount = faceEdgeList.Size;
+						candidateCount = 0;
+						for (int m = 0; m < slotCount; m++)
 						{
-							IwPolyEdge item3 = jB[m];
-							if (item3 != null)
+							IwPolyEdge candidateEdge = slotEdges[m];
+							if (candidateEdge != null)
 							{
-								if (numArray1[item3.UserIndex1] == 0)
+								if (cornerScores[candidateEdge.UserIndex1] == 0)
 								{
-									ComputeInteriorAngleScores(item3, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(candidateEdge, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
 								}
-								DeleteUnnecessary(item3, numArray1, jD, ref size1, num8, numArray);
+								DeleteUnnecessary(candidateEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 							}
 						}
 						IwPolyEdge iwPolyEdge = null;
-						// num10 is the worst score in the candidate list. A rescored corner only
+						// worstCandidateScore is the worst score in the candidate list. A rescored corner only
 						// goes back into the list if it beats this value.
-						double num10 = numArray1[numArray[size1 - 1]];
-						for (int n = 0; size1 > 0; n++)
+						double worstCandidateScore = cornerScores[candidateSlots[candidateCount - 1]];
+						for (int n = 0; candidateCount > 0; n++)
 						{
 							if (size == 3)
 							{
 								break;
 							}
-							int num11 = numArray[0];
-							for (int o = 0; o < size1 - 1; o++)
+							int bestSlot = candidateSlots[0];
+							for (int o = 0; o < candidateCount - 1; o++)
 							{
-								numArray[o] = numArray[o + 1];
+								candidateSlots[o] = candidateSlots[o + 1];
 							}
-							size1--;
-							double num12 = numArray1[num11];
+							candidateCount--;
+							double bestScore = cornerScores[bestSlot];
 							// If the best candidate is uncuttable on the first try, the face is
 							// given up with a warning. On later tries the inner loop is restarted
 							// instead.
-							if (num12 == num9)
+							if (bestScore == uncuttableScore)
 							{
 								if (n > 0)
 								{
@@ -551,7 +551,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwAssert.Warning("Unable to triangulate.");
 								return IwStatus.Success;
 							}
-							iwPolyEdge = iwTArray[num11];
+							iwPolyEdge = faceEdgeList[bestSlot];
 							if (iwPolyEdge == null)
 							{
 								continue;
@@ -561,34 +561,34 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							// cutting it.
 							if (iwPolyEdge.UniqueId < 3)
 							{
-								double num13 = 0;
-								IwPolyEdge relatedObject4 = null;
-								if (this.ComputeAdvancedScores(iwPolyEdge, inverseScale, pFace, item, num12, iwPolygonGrid2D, iwTArray3, out num13, out relatedObject4))
+								double newScore = 0;
+								IwPolyEdge vertexClosestToCorner = null;
+								if (this.ComputeAdvancedScores(iwPolyEdge, inverseScale, pFace, tessCache, bestScore, iwPolygonGrid2D, insideVertices, out newScore, out vertexClosestToCorner))
 								{
-									numArray1[num11] = num13;
-									iwTArray6[num11] = relatedObject4;
-									if (!(num13 < num10))
+									cornerScores[bestSlot] = newScore;
+									partnerArray[bestSlot] = vertexClosestToCorner;
+									if (!(newScore < worstCandidateScore))
 									{
 										continue;
 									}
-									DeleteUnnecessary(iwPolyEdge, numArray1, jD, ref size1, num8, numArray);
+									DeleteUnnecessary(iwPolyEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									continue;
 								}
 							}
 							// Scores over 99999 carry a flag in their upper digits. The remainder
 							// divided by 1000 gives the subdivision weight. For example, 102500
 							// becomes 2500, then 2.5.
-							double num14 = iwTArray4[iwPolyEdge.UserIndex1];
-							if (num14 > 99999)
+							double rawScore = scoreArray[iwPolyEdge.UserIndex1];
+							if (rawScore > 99999)
 							{
-								num14 = num14 % 100000;
+								rawScore = rawScore % 100000;
 							}
-							double num15 = num14 / 1000;
-							IwPolyEdge item4 = iwTArray6[iwPolyEdge.UserIndex1];
+							double subdivisionWeight = rawScore / 1000;
+							IwPolyEdge partnerEdge = partnerArray[iwPolyEdge.UserIndex1];
 							// With no partner edge, the ear is cut between the neighbouring
 							// vertices. The new edge takes the removed corner's slot, and the CW
 							// neighbour's slot is set to null.
-							if (item4 == null)
+							if (partnerEdge == null)
 							{
 								IwPolyEdge cWPolyEdge = iwPolyEdge.CWPolyEdge;
 								IwPolyEdge cCWPolyEdge = iwPolyEdge.CCWPolyEdge;
@@ -596,40 +596,40 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwPolyVertex iwPolyVertex = cCWPolyEdge.StartVertex;
 								try
 								{
-									numArray1[cCWPolyEdge.UserIndex1] = 0;
-									numArray1[cWPolyEdge.UserIndex1] = 0;
-									numArray1[iwPolyEdge.UserIndex1] = 0;
-									DeleteFromArray(iwPolyEdge.UserIndex1, ref size1, numArray);
-									DeleteFromArray(cWPolyEdge.UserIndex1, ref size1, numArray);
-									DeleteFromArray(cCWPolyEdge.UserIndex1, ref size1, numArray);
-									pFace.MakeManifoldEdge(cWPolyEdge, cCWPolyEdge, true, out relatedObject, out relatedObject1, out relatedObject2, false);
-									if (relatedObject2 == null || relatedObject.PolyFace != pFace)
+									cornerScores[cCWPolyEdge.UserIndex1] = 0;
+									cornerScores[cWPolyEdge.UserIndex1] = 0;
+									cornerScores[iwPolyEdge.UserIndex1] = 0;
+									DeleteFromArray(iwPolyEdge.UserIndex1, ref candidateCount, candidateSlots);
+									DeleteFromArray(cWPolyEdge.UserIndex1, ref candidateCount, candidateSlots);
+									DeleteFromArray(cCWPolyEdge.UserIndex1, ref candidateCount, candidateSlots);
+									pFace.MakeManifoldEdge(cWPolyEdge, cCWPolyEdge, true, out newEdge, out newLoop, out newFace, false);
+									if (newFace == null || newEdge.PolyFace != pFace)
 									{
 										IwAssert.Fails();
 									}
-									IwPolyEdge radial = relatedObject.Radial;
-									AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
-									if (num15 > 0 && IwTess.s_iCounter < 3)
+									IwPolyEdge radial = newEdge.Radial;
+									AddEdgeStartVertexToVertexTree(newEdge, iwPolygonGrid2D);
+									if (subdivisionWeight > 0 && IwTess.s_iCounter < 3)
 									{
-										if (num15 > 20)
+										if (subdivisionWeight > 20)
 										{
-											num15 = 20;
+											subdivisionWeight = 20;
 										}
-										iwTArray1.Add(relatedObject);
+										cutEdges.Add(newEdge);
 									}
-									dataArray[iwPolyEdge.UserIndex1] = relatedObject;
-									numArray1[iwPolyEdge.UserIndex1] = 0;
-									relatedObject.UserIndex1 = iwPolyEdge.UserIndex1;
-									iwTArray[cWPolyEdge.UserIndex1] = null;
-									ComputeInteriorAngleScores(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
-									if (numArray1[relatedObject.UserIndex1] < num10)
+									dataArray[iwPolyEdge.UserIndex1] = newEdge;
+									cornerScores[iwPolyEdge.UserIndex1] = 0;
+									newEdge.UserIndex1 = iwPolyEdge.UserIndex1;
+									faceEdgeList[cWPolyEdge.UserIndex1] = null;
+									ComputeInteriorAngleScores(newEdge, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
+									if (cornerScores[newEdge.UserIndex1] < worstCandidateScore)
 									{
-										DeleteUnnecessary(relatedObject, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(newEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									}
-									ComputeInteriorAngleScores(cCWPolyEdge, unitZ1, relatedObject3, numArray1, jR, jD);
-									if (numArray1[cCWPolyEdge.UserIndex1] < num10)
+									ComputeInteriorAngleScores(cCWPolyEdge, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
+									if (cornerScores[cCWPolyEdge.UserIndex1] < worstCandidateScore)
 									{
-										DeleteUnnecessary(cCWPolyEdge, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(cCWPolyEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									}
 									size--;
 								}
@@ -637,55 +637,55 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								{
 									// A failed cut clears the edge list, which forces a full
 									// reload and rescore on the next pass.
-									iwTArray.ReSet();
+									faceEdgeList.ReSet();
 								}
 							}
 							else
 							{
-								iwTArray.ReSet();
-								numArray1[item4.UserIndex1] = 0;
-								numArray1[iwPolyEdge.UserIndex1] = 0;
+								faceEdgeList.ReSet();
+								cornerScores[partnerEdge.UserIndex1] = 0;
+								cornerScores[iwPolyEdge.UserIndex1] = 0;
 								try
 								{
-									pFace.MakeManifoldEdge(iwPolyEdge, item4, true, out relatedObject, out relatedObject1, out relatedObject2, false);
+									pFace.MakeManifoldEdge(iwPolyEdge, partnerEdge, true, out newEdge, out newLoop, out newFace, false);
 									// Both sides of the new edge get new slots appended to the
 									// score arrays. The partner array is not extended, so it must
 									// not be indexed at these slots.
-									relatedObject.UserIndex1 = iwTArray4.Size;
-									iwTArray4.Add(0);
-									iwTArray5.Add(0);
-									relatedObject.Radial.UserIndex1 = iwTArray4.Size;
-									iwTArray4.Add(0);
-									iwTArray5.Add(0);
-									AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
-									AddEdgeStartVertexToVertexTree(relatedObject.Radial, iwPolygonGrid2D);
-									if (num15 > 0 && IwTess.s_iCounter < 3)
+									newEdge.UserIndex1 = scoreArray.Size;
+									scoreArray.Add(0);
+									sideScoreArray.Add(0);
+									newEdge.Radial.UserIndex1 = scoreArray.Size;
+									scoreArray.Add(0);
+									sideScoreArray.Add(0);
+									AddEdgeStartVertexToVertexTree(newEdge, iwPolygonGrid2D);
+									AddEdgeStartVertexToVertexTree(newEdge.Radial, iwPolygonGrid2D);
+									if (subdivisionWeight > 0 && IwTess.s_iCounter < 3)
 									{
-										if (num15 > 20)
+										if (subdivisionWeight > 20)
 										{
-											num15 = 20;
+											subdivisionWeight = 20;
 										}
-										iwTArray1.Add(relatedObject);
+										cutEdges.Add(newEdge);
 									}
-									ComputeInteriorAngleScores(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
-									if (numArray1[relatedObject.UserIndex1] < num10)
+									ComputeInteriorAngleScores(newEdge, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
+									if (cornerScores[newEdge.UserIndex1] < worstCandidateScore)
 									{
-										DeleteUnnecessary(relatedObject, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(newEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									}
-									ComputeInteriorAngleScores(relatedObject.Radial, unitZ1, relatedObject3, numArray1, jR, jD);
-									if (numArray1[relatedObject.Radial.UserIndex1] < num10)
+									ComputeInteriorAngleScores(newEdge.Radial, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
+									if (cornerScores[newEdge.Radial.UserIndex1] < worstCandidateScore)
 									{
-										DeleteUnnecessary(relatedObject.Radial, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(newEdge.Radial, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									}
-									ComputeInteriorAngleScores(item4, unitZ1, relatedObject3, numArray1, jR, jD);
-									if (numArray1[item4.UserIndex1] < num10)
+									ComputeInteriorAngleScores(partnerEdge, unitZ1, singleLoopVertex, cornerScores, partners, sideScores);
+									if (cornerScores[partnerEdge.UserIndex1] < worstCandidateScore)
 									{
-										DeleteUnnecessary(item4, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(partnerEdge, cornerScores, sideScores, ref candidateCount, maxCandidates, candidateSlots);
 									}
-									if (relatedObject2 != null)
+									if (newFace != null)
 									{
 										IwStatus iwStatu = this.TriangulateFace(pFace, iwPolygonGrid2D, inverseScale);
-										IwStatus iwStatu1 = this.TriangulateFace(relatedObject2, iwPolygonGrid2D, inverseScale);
+										IwStatus iwStatu1 = this.TriangulateFace(newFace, iwPolygonGrid2D, inverseScale);
 										return IwStatus.Success;
 									}
 								}
@@ -700,35 +700,35 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// triangulated again.
 					if (IwTess.s_iCounter < 3)
 					{
-						for (int p = 0; p < iwTArray1.Size; p++)
+						for (int p = 0; p < cutEdges.Size; p++)
 						{
-							IwPolyEdge item5 = iwTArray1[p];
-							double num16 = 0;
-							double num17 = 1;
-							item5.ComputeAspectRatio(out num16);
-							if (item5.Radial != null)
+							IwPolyEdge cutEdge = cutEdges[p];
+							double aspectRatio = 0;
+							double radialAspectRatio = 1;
+							cutEdge.ComputeAspectRatio(out aspectRatio);
+							if (cutEdge.Radial != null)
 							{
-								item5.Radial.ComputeAspectRatio(out num17);
+								cutEdge.Radial.ComputeAspectRatio(out radialAspectRatio);
 							}
-							if (num16 > 0.003 && num17 > 0.003)
+							if (aspectRatio > 0.003 && radialAspectRatio > 0.003)
 							{
-								this.TrySubdivideManifoldEdge(iwTArray1[p], inverseScale, item, iwPolygonGrid2D);
+								this.TrySubdivideManifoldEdge(cutEdges[p], inverseScale, tessCache, iwPolygonGrid2D);
 							}
 						}
-						if (iwTArray1.Size > 0)
+						if (cutEdges.Size > 0)
 						{
 							// The list is copied before the loop, because the recursive calls
 							// reset the shared static s_polyEdgeScratch2.
-							IwTArray<IwPolyEdge> iwTArray7 = new IwTArray<IwPolyEdge>();
-							iwTArray7.Append(iwTArray1);
-							for (int q = 0; q < iwTArray7.Size; q++)
+							IwTArray<IwPolyEdge> cutEdgesCopy = new IwTArray<IwPolyEdge>();
+							cutEdgesCopy.Append(cutEdges);
+							for (int q = 0; q < cutEdgesCopy.Size; q++)
 							{
-								IwPolyEdge item6 = iwTArray7[q];
-								IwPolyFace polyFace = item6.PolyFace;
+								IwPolyEdge copiedEdge = cutEdgesCopy[q];
+								IwPolyFace polyFace = copiedEdge.PolyFace;
 								IwStatus iwStatu2 = this.TriangulateFace(polyFace, null, inverseScale);
-								if (item6.IsManifold())
+								if (copiedEdge.IsManifold())
 								{
-									IwPolyFace polyFace1 = item6.m_pNextRadialE.PolyFace;
+									IwPolyFace polyFace1 = copiedEdge.m_pNextRadialE.PolyFace;
 									IwStatus iwStatu3 = this.TriangulateFace(polyFace1, null, inverseScale);
 								}
 							}
