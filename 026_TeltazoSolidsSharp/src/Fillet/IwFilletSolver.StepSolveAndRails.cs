@@ -15,76 +15,76 @@ namespace Teltazo.SolidsSharp.Fillet
             rbFoundGoodPoint = false;
             rbClipped = false;
             rbBoundaryHit = false;
-            IwExtent2d[] array = new IwExtent2d[2];
-            array[0] = crUVDomain1;
-            array[1] = crUVDomain2;
-            double val = rdStep;
-            double num = val;
+            IwExtent2d[] uvDomains = new IwExtent2d[2];
+            uvDomains[0] = crUVDomain1;
+            uvDomains[1] = crUVDomain2;
+            double dClippedStep = rdStep;
+            double dStep = dClippedStep;
             rbClipped = false;
-            int num2 = 0;
+            int lClippedSurface = 0;
             // The step is first shortened to where the straight UV tangent line leaves surface 0's
-            // domain, then surface 1's; num2 records which surface clipped last, so the
+            // domain, then surface 1's; lClippedSurface records which surface clipped last, so the
             // boundary-following branch works on that surface.
-            val = array[0].ClipLine2d(crCurrentPoint.m_vUVCurvePV[0, 0], crCurrentPoint.m_vUVCurvePV[0, 1], num);
+            dClippedStep = uvDomains[0].ClipLine2d(crCurrentPoint.m_vUVCurvePV[0, 0], crCurrentPoint.m_vUVCurvePV[0, 1], dStep);
             // A clip counts only if it shortens the step by more than a relative 1e-12, so
             // round-off in ClipLine2d cannot flag a step as clipped.
-            if (Math.Abs(val) < Math.Abs(num) - 1.0E-12 * Math.Abs(num))
+            if (Math.Abs(dClippedStep) < Math.Abs(dStep) - 1.0E-12 * Math.Abs(dStep))
             {
-                num = val;
+                dStep = dClippedStep;
                 rbClipped = true;
             }
-            val = array[1].ClipLine2d(crCurrentPoint.m_vUVCurvePV[1, 0], crCurrentPoint.m_vUVCurvePV[1, 1], num);
-            if (Math.Abs(val) < Math.Abs(num) - 1.0E-12 * Math.Abs(num))
+            dClippedStep = uvDomains[1].ClipLine2d(crCurrentPoint.m_vUVCurvePV[1, 0], crCurrentPoint.m_vUVCurvePV[1, 1], dStep);
+            if (Math.Abs(dClippedStep) < Math.Abs(dStep) - 1.0E-12 * Math.Abs(dStep))
             {
-                num = val;
-                num2 = 1;
+                dStep = dClippedStep;
+                lClippedSurface = 1;
                 rbClipped = true;
             }
-            val = num;
+            dClippedStep = dStep;
             rbBoundaryHit = false;
             // A zero-length clipped step means the current point already sits on a domain
             // boundary; the caller is told of the boundary hit and no next point is produced.
-            if (IwMath.IsZero(val))
+            if (IwMath.IsZero(dClippedStep))
             {
                 rbFoundGoodPoint = false;
                 rbBoundaryHit = true;
                 return;
             }
-            IwVector2d[] array2 = new IwVector2d[2];
-            array2[0] = crCurrentPoint.m_vUVCurvePV[0, 0] + val * crCurrentPoint.m_vUVCurvePV[0, 1];
-            array2[1] = crCurrentPoint.m_vUVCurvePV[1, 0] + val * crCurrentPoint.m_vUVCurvePV[1, 1];
+            IwVector2d[] predictedUVs = new IwVector2d[2];
+            predictedUVs[0] = crCurrentPoint.m_vUVCurvePV[0, 0] + dClippedStep * crCurrentPoint.m_vUVCurvePV[0, 1];
+            predictedUVs[1] = crCurrentPoint.m_vUVCurvePV[1, 0] + dClippedStep * crCurrentPoint.m_vUVCurvePV[1, 1];
             // Clamping removes round-off overshoot so the predicted points lie inside their
             // domains before the boundary tests below.
-            array2[0] = array[0].ClampPoint2d(array2[0]);
-            array2[1] = array[1].ClampPoint2d(array2[1]);
+            predictedUVs[0] = uvDomains[0].ClampPoint2d(predictedUVs[0]);
+            predictedUVs[1] = uvDomains[1].ClampPoint2d(predictedUVs[1]);
             
             if (rbClipped)
             {
                 IwSrfParamType pt;
-                double val2;
-                double num3;
+                double dIsoParam;
+                double dFreeParam;
                 // Decides which boundary was hit: a point on the Min.x or Max.x side fixes u, so
-                // the fillet is followed along the iso-parameter line u = val2; otherwise v is
-                // fixed at val2.
-                if (Math.Abs(array2[num2].x - array[num2].Min.x) < 1E-12 || Math.Abs(array2[num2].x - array[num2].Max.x) < 1E-12)
+                // the fillet is followed along the iso-parameter line u = dIsoParam; otherwise v is
+                // fixed at dIsoParam.
+                if (Math.Abs(predictedUVs[lClippedSurface].x - uvDomains[lClippedSurface].Min.x) < 1E-12 || Math.Abs(predictedUVs[lClippedSurface].x - uvDomains[lClippedSurface].Max.x) < 1E-12)
                 {
-                    val2 = array2[num2].x;
-                    num3 = array2[num2].y;
+                    dIsoParam = predictedUVs[lClippedSurface].x;
+                    dFreeParam = predictedUVs[lClippedSurface].y;
                     pt = IwSrfParamType.UDirection;
                 }
                 else
                 {
-                    val2 = array2[num2].y;
+                    dIsoParam = predictedUVs[lClippedSurface].y;
                     pt = IwSrfParamType.VDirection;
-                    num3 = array2[num2].x;
+                    dFreeParam = predictedUVs[lClippedSurface].x;
                 }
-                double val3;
+                double dIsoCurveParam;
                 // Constant-distance fillets solve for the radius at the clipped boundary point,
                 // searching in [0, 10 × target distance]; for a target of 2.0 that interval is [0,
                 // 20].
                 if (SolverType == IwFilletSolverType.ConstantDistance)
                 {
-                    IwFindClippedRadiusEFO iwFindClippedRadiusEFO = new IwFindClippedRadiusEFO(this, num2, array, pt, val2, array2);
+                    IwFindClippedRadiusEFO iwFindClippedRadiusEFO = new IwFindClippedRadiusEFO(this, lClippedSurface, uvDomains, pt, dIsoParam, predictedUVs);
                     IwExtent1d crInterval = new IwExtent1d(0.0, iwFindClippedRadiusEFO.m_dTargetDistance * 10.0);
                     IwLocalSolve1d iwLocalSolve1d = new IwLocalSolve1d(iwFindClippedRadiusEFO, crInterval, false);
                     SetupOffsetValues(crCurrentPoint, out var pOffsetDist);
@@ -99,8 +99,8 @@ namespace Teltazo.SolidsSharp.Fillet
                         if (rbFoundGoodPoint)
                         {
                             // The EFO object works in "clipped surface" and "other surface" terms,
-                            // so its results are mapped back to slots 0 and 1 by num2.
-                            if (num2 == 0)
+                            // so its results are mapped back to slots 0 and 1 by lClippedSurface.
+                            if (lClippedSurface == 0)
                             {
                                 rNextPoint.m_vUVCurvePV[0, 0] = iwFindClippedRadiusEFO.m_rUV;
                                 rNextPoint.m_vUVCurvePV[1, 0] = iwFindClippedRadiusEFO.m_rOtherUV;
@@ -121,29 +121,29 @@ namespace Teltazo.SolidsSharp.Fillet
                 else
                 {
                     IwVector3d pPoint = default;
-                    m_pSurfaces[num2].EvaluatePoint(array2[num2], out pPoint);
-                    IwIsoCurve crCurve = new IwIsoCurve(m_pSurfaces[num2], pt, val2, true);
+                    m_pSurfaces[lClippedSurface].EvaluatePoint(predictedUVs[lClippedSurface], out pPoint);
+                    IwIsoCurve crCurve = new IwIsoCurve(m_pSurfaces[lClippedSurface], pt, dIsoParam, true);
                     double pdOtherDist;
                     IwVector2d pCurrentPoint = default;
                     // The iso curve on the clipped surface is intersected with the other surface,
                     // starting from the predicted UVs, so the next point stays exactly on the
                     // boundary line.
-                    m_pSurfaces[1 - num2].LocalCurveIntersect(array[1 - num2], crCurve, crCurve.NaturalInterval, m_dApproximationTol, array2[1 - num2], num3, out rbFoundGoodPoint, ref pCurrentPoint, out val3, out pdOtherDist);
+                    m_pSurfaces[1 - lClippedSurface].LocalCurveIntersect(uvDomains[1 - lClippedSurface], crCurve, crCurve.NaturalInterval, m_dApproximationTol, predictedUVs[1 - lClippedSurface], dFreeParam, out rbFoundGoodPoint, ref pCurrentPoint, out dIsoCurveParam, out pdOtherDist);
                     if (rbFoundGoodPoint)
                     {
-                        // The intersection parameter val3 runs along the iso curve, so it replaces
+                        // The intersection parameter dIsoCurveParam runs along the iso curve, so it replaces
                         // the free coordinate: v when u was fixed, u when v was fixed.
                         if (pt == IwSrfParamType.UDirection)
                         {
-                            array2[num2].y = val3;
+                            predictedUVs[lClippedSurface].y = dIsoCurveParam;
                         }
                         else
                         {
-                            array2[num2].x = val3;
+                            predictedUVs[lClippedSurface].x = dIsoCurveParam;
                         }
-                        array2[1 - num2] = pCurrentPoint;
-                        rNextPoint.m_vUVCurvePV[0, 0] = array2[0];
-                        rNextPoint.m_vUVCurvePV[1, 0] = array2[1];
+                        predictedUVs[1 - lClippedSurface] = pCurrentPoint;
+                        rNextPoint.m_vUVCurvePV[0, 0] = predictedUVs[0];
+                        rNextPoint.m_vUVCurvePV[1, 0] = predictedUVs[1];
                         // For assisted solves the point is refined on the plane through the
                         // boundary point normal to the cross product of the two unoffset surface
                         // normals; offsets must be zeroed first and reloaded afterwards, or later
@@ -153,13 +153,13 @@ namespace Teltazo.SolidsSharp.Fillet
                             SetSurfacesToZeroOffset();
                             IwVector3d pdNormal = default;
                             IwVector3d pdNormal2 = default;
-                            m_pSurfaces[0].EvaluateNormal(array2[0], true, true, out pdNormal);
-                            m_pSurfaces[1].EvaluateNormal(array2[1], true, true, out pdNormal2);
+                            m_pSurfaces[0].EvaluateNormal(predictedUVs[0], true, true, out pdNormal);
+                            m_pSurfaces[1].EvaluateNormal(predictedUVs[1], true, true, out pdNormal2);
                             IwVector3d rcPoint = default;
-                            crCurve.EvaluatePoint(val3, out rcPoint);
+                            crCurve.EvaluatePoint(dIsoCurveParam, out rcPoint);
                             IwVector3d crDir = pdNormal * pdNormal2;
                             crDir.Unitize();
-                            PointOnPlaneSolve(rcPoint, crDir, array[0], array[1], array2[0], array2[1], out var rbFoundGoodPoint2, rNextPoint);
+                            PointOnPlaneSolve(rcPoint, crDir, uvDomains[0], uvDomains[1], predictedUVs[0], predictedUVs[1], out var rbFoundGoodPoint2, rNextPoint);
                             if (!rbFoundGoodPoint2)
                             {
                                 IwAssert.Fails();
@@ -175,15 +175,15 @@ namespace Teltazo.SolidsSharp.Fillet
                 if (rbFoundGoodPoint)
                 {
                     IwVector2d rkVec = crCurrentPoint.m_vUVCurvePV[0, 0] - rNextPoint.m_vUVCurvePV[0, 0];
-                    double num4 = rkVec.Length();
+                    double dTravelled = rkVec.Length();
                     IwVector2d pos = crCurrentPoint.m_vUVCurvePV[0, 0] + rdStep * crCurrentPoint.m_vUVCurvePV[0, 1];
                     IwVector2d pos2 = crCurrentPoint.m_vUVCurvePV[0, 0] - pos;
-                    double num5 = pos2.Length();
-                    if (num5 < 1E-12)
+                    double dFullStep = pos2.Length();
+                    if (dFullStep < 1E-12)
                     {
-                        num5 = 1.0;
+                        dFullStep = 1.0;
                     }
-                    rdStep *= num4 / num5;
+                    rdStep *= dTravelled / dFullStep;
                     return;
                 }
             }
@@ -195,16 +195,16 @@ namespace Teltazo.SolidsSharp.Fillet
             iwExtentNd[1] = new IwExtent1d(crUVDomain1.Min.y, crUVDomain1.Max.y);
             iwExtentNd[2] = new IwExtent1d(crUVDomain2.Min.x, crUVDomain2.Max.x);
             iwExtentNd[3] = new IwExtent1d(crUVDomain2.Min.y, crUVDomain2.Max.y);
-            IwTArray<bool> iwTArray = new IwTArray<bool>(16);
-            iwTArray.Add(false);
-            iwTArray.Add(false);
-            iwTArray.Add(false);
-            iwTArray.Add(false);
-            IwTArray<double> iwTArray2 = new IwTArray<double>(16);
-            iwTArray2.Add(array2[0].x);
-            iwTArray2.Add(array2[0].y);
-            iwTArray2.Add(array2[1].x);
-            iwTArray2.Add(array2[1].y);
+            IwTArray<bool> periodicities = new IwTArray<bool>(16);
+            periodicities.Add(false);
+            periodicities.Add(false);
+            periodicities.Add(false);
+            periodicities.Add(false);
+            IwTArray<double> guessValues = new IwTArray<double>(16);
+            guessValues.Add(predictedUVs[0].x);
+            guessValues.Add(predictedUVs[0].y);
+            guessValues.Add(predictedUVs[1].x);
+            guessValues.Add(predictedUVs[1].y);
 
             IwSurface pSurface = m_pSurfaces[0];
             IwSurface pSurface2 = m_pSurfaces[1];
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.Fillet
             int lSurface1Index = 0;
             int rlSurface2Index = 2;
             int lRailIndex = 0;
-            LoadInitialValues(lNumVariables, lRailIndex, pSurface, lSurface1Index, ref pSurface2, ref rlSurface2Index, iwExtentNd, iwTArray, iwTArray2);
+            LoadInitialValues(lNumVariables, lRailIndex, pSurface, lSurface1Index, ref pSurface2, ref rlSurface2Index, iwExtentNd, periodicities, guessValues);
             IwTArray<double> rdSolution = new IwTArray<double>(16);
             IwVector3d direction = crCurrentPoint.m_v3DCurvePV[1];
             // The next point is sought on the plane normal to the 3D tangent through the predicted
@@ -220,17 +220,17 @@ namespace Teltazo.SolidsSharp.Fillet
             IwVector3d iwVector = crCurrentPoint.m_v3DCurvePV[0] + rdStep * direction;
             double offset = -iwVector.Dot(direction);
             IwFilletSphereSolveENFO iwFilletSphereSolveENFO = new IwFilletSphereSolveENFO(direction, offset, this);
-            IwLocalSolveNd iwLocalSolveNd = new IwLocalSolveNd(iwFilletSphereSolveENFO, iwExtentNd, iwTArray);
+            IwLocalSolveNd iwLocalSolveNd = new IwLocalSolveNd(iwFilletSphereSolveENFO, iwExtentNd, periodicities);
             iwLocalSolveNd.SetDesiredAccuracy(1E-24);
             iwLocalSolveNd.SetBoundaryHandler(IwBoundaryHandlerType.TotalBoundaryHits, 8);
             iwLocalSolveNd.SetMaximumItterations(30);
-            iwLocalSolveNd.SolveIt(iwTArray2, m_dApproximationTol, out bool pbFoundGoodPoint, rdSolution);
+            iwLocalSolveNd.SolveIt(guessValues, m_dApproximationTol, out bool pbFoundGoodPoint, rdSolution);
             // On failure, one retry is made with plane adjustments enabled, starting again from
             // the same initial values.
             if (!pbFoundGoodPoint)
             {
                 iwFilletSphereSolveENFO.SetPlaneAdjusts(true);
-                iwLocalSolveNd.SolveIt(iwTArray2, m_dApproximationTol, out pbFoundGoodPoint, rdSolution);
+                iwLocalSolveNd.SolveIt(guessValues, m_dApproximationTol, out pbFoundGoodPoint, rdSolution);
             }
             if (!pbFoundGoodPoint)
             {
@@ -244,16 +244,16 @@ namespace Teltazo.SolidsSharp.Fillet
             // Any solution values past the two UV pairs are extra solver variables and are copied
             // into the user doubles in order; exceeding IW_MAX_USER_DOUBLES is an assertion
             // failure.
-            int num6 = 0;
-            int num7 = rlSurface2Index + 2;
-            while (num7 < rdSolution.Size)
+            int lUserDouble = 0;
+            int lSolutionIndex = rlSurface2Index + 2;
+            while (lSolutionIndex < rdSolution.Size)
             {
-                if (num6 == IwTsectPnt.IW_MAX_USER_DOUBLES)
+                if (lUserDouble == IwTsectPnt.IW_MAX_USER_DOUBLES)
                 {
                     IwAssert.Fails();
                 }
-                rNextPoint.m_adUserDoubles[num6++] = rdSolution[num7];
-                num7++;
+                rNextPoint.m_adUserDoubles[lUserDouble++] = rdSolution[lSolutionIndex];
+                lSolutionIndex++;
             }
         }
 
@@ -268,11 +268,11 @@ namespace Teltazo.SolidsSharp.Fillet
         /// </summary>
         public void TestRollOver(IwTArray<IwFilletCorner> rAdjustedCorners)
         {
-            IwTArray<IwFilletGeom> iwTArray = new IwTArray<IwFilletGeom>();
-            iwTArray.Append(m_vFilletGeoms);
-            for (int i = 0; i < iwTArray.Size; i++)
+            IwTArray<IwFilletGeom> filletGeoms = new IwTArray<IwFilletGeom>();
+            filletGeoms.Append(m_vFilletGeoms);
+            for (int i = 0; i < filletGeoms.Size; i++)
             {
-                IwFilletGeom iwFilletGeom = iwTArray[i];
+                IwFilletGeom iwFilletGeom = filletGeoms[i];
                 for (int j = 0; j < 2; j++)
                 {
                     IwFilletEdge rail = iwFilletGeom.GetRail(j);
@@ -293,21 +293,21 @@ namespace Teltazo.SolidsSharp.Fillet
                         // still to be visited. Intervals shorter in 3D than 10× the approximation
                         // tolerance are treated as slivers. Slivers are merged only at the first
                         // or last position.
-                        for (int num = size - 1; num >= 0; num--)
+                        for (int intervalIndex = size - 1; intervalIndex >= 0; intervalIndex--)
                         {
-                            IwExtent1d interval = iwCurveClass.GetAt(num).Interval;
+                            IwExtent1d interval = iwCurveClass.GetAt(intervalIndex).Interval;
 
                             curve.EvaluatePoint(interval.Min, out IwVector3d a);
                             curve.EvaluatePoint(interval.Max, out IwVector3d b);
                             if (!(a.DistanceBetween(b) > 10.0 * m_dApproximationTol))
                             {
-                                if (num == 0)
+                                if (intervalIndex == 0)
                                 {
                                     iwCurveClass.SqueezeInterval(0, IwIntervalPosition.Start, true);
                                 }
-                                else if (num == size - 1)
+                                else if (intervalIndex == size - 1)
                                 {
-                                    iwCurveClass.SqueezeInterval(num, IwIntervalPosition.End, true);
+                                    iwCurveClass.SqueezeInterval(intervalIndex, IwIntervalPosition.End, true);
                                 }
                                 else
                                 {
@@ -335,22 +335,22 @@ namespace Teltazo.SolidsSharp.Fillet
             IwSurface baseSurface = filletSolver.GetSurface(lRailIndex).BaseSurface;
 
             IwEdgeuse iwEdgeuse = null;
-            IwTArray<IwEdgeuse> iwTArray = new IwTArray<IwEdgeuse>();
-            pSideEdge.GetEdgeuses(iwTArray);
+            IwTArray<IwEdgeuse> edgeuses = new IwTArray<IwEdgeuse>();
+            pSideEdge.GetEdgeuses(edgeuses);
             // The side edge must have an edgeuse on the rail's base surface; the rail is
             // intersected against that edgeuse.
-            for (int i = 0; i < iwTArray.Size; i++)
+            for (int i = 0; i < edgeuses.Size; i++)
             {
-                if (iwTArray[i].Face.Surface == baseSurface)
+                if (edgeuses[i].Face.Surface == baseSurface)
                 {
-                    iwEdgeuse = iwTArray[i];
+                    iwEdgeuse = edgeuses[i];
                     break;
                 }
             }
             IwAssert.NotNull(iwEdgeuse);
 
             IwExtent1d interval = pSideEdge.Interval;
-            bool flag = false;
+            bool bHaveGuess = false;
             double start = 0.0;
             // With a 3D guess, the start parameter comes from the closest point on the side edge
             // and only one attempt is made. Without one, starts at 10%, 20%, … 90% of the edge
@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 {
                     IwAssert.Fails();
                 }
-                flag = true;
+                bHaveGuess = true;
                 IwSolution iwSolution = rcSolutions[0];
                 start = iwSolution.m_vStart[0];
             }
@@ -373,12 +373,12 @@ namespace Teltazo.SolidsSharp.Fillet
             bool pbFoundGood = false;
             for (int j = 1; j <= 9; j++)
             {
-                if (!flag)
+                if (!bHaveGuess)
                 {
                     start = interval.Evaluate(0.1 * j);
                 }
                 filletSolver.RailEdgeuseIntersect(lRailIndex, iwEdgeuse, start, out pbFoundGood, crGuessPoin, out pdDistTol);
-                if (flag || pbFoundGood)
+                if (bHaveGuess || pbFoundGood)
                 {
                     break;
                 }
@@ -420,30 +420,30 @@ namespace Teltazo.SolidsSharp.Fillet
             // The edgeuse whose vertexuse is at the rail's other vertex is the one moved onto the
             // new vertex. For a closed rail (both ends the same vertex), the opposite-oriented use
             // is picked so the split is taken at a consistent end.
-            IwFilletVertex iwFilletVertex = pRailToSplit.Vertex as IwFilletVertex;
-            IwFilletVertex iwFilletVertex2 = pRailToSplit.GetOtherVertex(iwFilletVertex) as IwFilletVertex;
+            IwFilletVertex railVertex = pRailToSplit.Vertex as IwFilletVertex;
+            IwFilletVertex otherVertex = pRailToSplit.GetOtherVertex(railVertex) as IwFilletVertex;
             IwEdgeuse iwEdgeuse = pRailToSplit.PrimaryEdgeuse;
             IwVertexuse iwVertexuse = iwEdgeuse.Vertexuse;
-            if (iwVertexuse.Vertex != iwFilletVertex2)
+            if (iwVertexuse.Vertex != otherVertex)
             {
                 iwEdgeuse = iwEdgeuse.Mate;
                 iwVertexuse = iwEdgeuse.Vertexuse;
             }
-            if (iwFilletVertex == iwFilletVertex2 && iwEdgeuse.Orientation != IwOrientationType.OppositeOrientation)
+            if (railVertex == otherVertex && iwEdgeuse.Orientation != IwOrientationType.OppositeOrientation)
             {
                 iwEdgeuse = iwEdgeuse.Mate;
                 iwVertexuse = iwEdgeuse.Vertexuse;
             }
             IwCurve uVTrimCurvePointer = iwEdgeuse.UVTrimCurvePointer;
             (iwEdgeuse as IwFilletEdgeuse).CurveUV = null;
-            iwFilletVertex2.Remove(iwVertexuse);
+            otherVertex.Remove(iwVertexuse);
             rpNewVert = new IwFilletVertex(pseudoBrep, null);
             rpNewVert.PostInsert(iwVertexuse);
-            IwFilletEdge.MakeFilletEdge(pseudoBrep, rpNewVert, iwFilletVertex2, out rpNewRail, null);
+            IwFilletEdge.MakeFilletEdge(pseudoBrep, rpNewVert, otherVertex, out rpNewRail, null);
             rpNewRail.SetFilletEdgeType(IwFilletEdgeType.IW_FE_RAIL);
             rpNewRail.SetOriginalFace(pRailToSplit.OriginalFace);
             IwFilletEdgeuse iwFilletEdgeuse = rpNewRail.PrimaryEdgeuse as IwFilletEdgeuse;
-            if (iwFilletEdgeuse.Vertexuse.Vertex != iwFilletVertex2)
+            if (iwFilletEdgeuse.Vertexuse.Vertex != otherVertex)
             {
                 iwFilletEdgeuse = iwFilletEdgeuse.Mate as IwFilletEdgeuse;
             }
@@ -485,9 +485,9 @@ namespace Teltazo.SolidsSharp.Fillet
             rbTrimSideFaces = false;
             rbOppositeNormals = false;
             IwEdge iwEdge = null;
-            int num = pCC.Size;
-            IwFilletVertex iwFilletVertex = pRail.Vertex as IwFilletVertex;
-            IwFilletVertex iwFilletVertex2 = pRail.GetOtherVertex(iwFilletVertex) as IwFilletVertex;
+            int lIntervalCount = pCC.Size;
+            IwFilletVertex railVertex = pRail.Vertex as IwFilletVertex;
+            IwFilletVertex otherVertex = pRail.GetOtherVertex(railVertex) as IwFilletVertex;
             IwFace originalFace = pRail.OriginalFace;
             IwAssert.NotNull(originalFace);
 
@@ -502,7 +502,7 @@ namespace Teltazo.SolidsSharp.Fillet
             while (true)
             {
                 rcInterval = pCC[rlCurrIndx];
-                if (rlCurrIndx == 0 && !iwFilletVertex.IsProcessed() && rcInterval.StartPointClass.PointClass == IwPointClassType.Unclassified)
+                if (rlCurrIndx == 0 && !railVertex.IsProcessed() && rcInterval.StartPointClass.PointClass == IwPointClassType.Unclassified)
                 {
                     rlCurrIndx++;
                     continue;
@@ -511,20 +511,20 @@ namespace Teltazo.SolidsSharp.Fillet
                 endPointClass = rcInterval.EndPointClass;
                 // On the last interval, an unclassified end at an unprocessed vertex means the
                 // rail ends inside the face, so no side edge is reported.
-                if (rlCurrIndx >= num - 1)
+                if (rlCurrIndx >= lIntervalCount - 1)
                 {
                     if (rcInterval.StartPointClass.PointClass != IwPointClassType.Edge)
                     {
                         IwAssert.Fails();
                     }
-                    if (rcInterval.EndPointClass.PointClass == IwPointClassType.Unclassified && !iwFilletVertex2.IsProcessed())
+                    if (rcInterval.EndPointClass.PointClass == IwPointClassType.Unclassified && !otherVertex.IsProcessed())
                     {
                         return;
                     }
                     iwEdge = (rcInterval.StartPointClass.ObjectUsed as IwEdge);
                     rbIsTangentialSideEdge = my_test_manifold_tangent_edge(iwEdge, out rbOppositeNormals, 1E-06);
-                    bool flag3 = isConvexEdge(iwEdge, rbIsTangentialSideEdge);
-                    if (bConvexFillet == flag3)
+                    bool bLastEdgeConvex = isConvexEdge(iwEdge, rbIsTangentialSideEdge);
+                    if (bConvexFillet == bLastEdgeConvex)
                     {
                         rbTrimSideFaces = true;
                     }
@@ -544,8 +544,8 @@ namespace Teltazo.SolidsSharp.Fillet
                 {
                     break;
                 }
-                bool flag = isConvexEdge(iwEdge, rbIsTangentialSideEdge);
-                if (bConvexFillet != flag)
+                bool bEdgeConvex = isConvexEdge(iwEdge, rbIsTangentialSideEdge);
+                if (bConvexFillet != bEdgeConvex)
                 {
                     break;
                 }
@@ -556,26 +556,26 @@ namespace Teltazo.SolidsSharp.Fillet
             // re-enters the face, so the fillet rolls around a corner of the face.
             if (startPointClass.PointClass == IwPointClassType.Edge && endPointClass.PointClass == IwPointClassType.Edge && rcInterval.MidPointClass.PointClass == IwPointClassType.Unclassified)
             {
-                IwEdge iwEdge2 = startPointClass.ObjectUsed as IwEdge;
-                IwEdge iwEdge3 = endPointClass.ObjectUsed as IwEdge;
-                IwEdgeuse iwEdgeuse = iwEdge2.PrimaryEdgeuse;
+                IwEdge startEdge = startPointClass.ObjectUsed as IwEdge;
+                IwEdge endEdge = endPointClass.ObjectUsed as IwEdge;
+                IwEdgeuse iwEdgeuse = startEdge.PrimaryEdgeuse;
                 if (iwEdgeuse.Face != originalFace)
                 {
                     iwEdgeuse = iwEdgeuse.Radial;
                 }
                 double crCrvParameter = startPointClass.CrvParameter;
                 double crCrvParameter2 = endPointClass.CrvParameter;
-                IwCurve curve = iwEdge2.Curve;
-                IwVector3d[] array = new IwVector3d[2];
-                curve.Evaluate(crCrvParameter, 1, true, array);
-                IwVector3d nbrVec = array[1];
-                double val = rcInterval.Interval.Min;
+                IwCurve curve = startEdge.Curve;
+                IwVector3d[] edgeDerivs = new IwVector3d[2];
+                curve.Evaluate(crCrvParameter, 1, true, edgeDerivs);
+                IwVector3d nbrVec = edgeDerivs[1];
+                double dIntervalStart = rcInterval.Interval.Min;
                 IwVector3d pOutNd = default;
-                pOrigRailUVCurve.EvaluatePoint(val, out pOutNd);
+                pOrigRailUVCurve.EvaluatePoint(dIntervalStart, out pOutNd);
                 IwVector2d crUV = new IwVector2d(pOutNd.x, pOutNd.y);
-                IwVector3d[,] array2 = new IwVector3d[2, 2];
-                pOrigFillet.Evaluate(crUV, 1, 1, true, true, true, array2);
-                IwVector3d nbrVec2 = array2[0, 1];
+                IwVector3d[,] filletDerivs = new IwVector3d[2, 2];
+                pOrigFillet.Evaluate(crUV, 1, 1, true, true, true, filletDerivs);
+                IwVector3d nbrVec2 = filletDerivs[0, 1];
                 IwExtent2d naturalUVDomain = pOrigFillet.NaturalUVDomain;
                 IwVector2d iwVector2d = naturalUVDomain.Evaluate(0.5, 0.5);
                 // The fillet's cross direction is flipped for points on the upper half of its v
@@ -595,7 +595,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     {
                         my_test_manifold_tangent_edge(cWEdgeuse.Edge, out rbOppositeNormals, 1E-06);
                     }
-                    if (cWEdgeuse.Edge != iwEdge3)
+                    if (cWEdgeuse.Edge != endEdge)
                     {
                         rpRolloverCornerV = cWEdgeuse.Vertexuse.Vertex;
                         rpRolloverCornerEU = cWEdgeuse.CWEdgeuse;
@@ -611,26 +611,26 @@ namespace Teltazo.SolidsSharp.Fillet
                     {
                         iwEdgeuse = iwEdgeuse.Mate;
                     }
-                    IwEdgeuse iwEdgeuse2 = iwEdgeuse.Radial;
-                    bool flag2 = iwEdge2 != iwEdge3;
+                    IwEdgeuse radialEdgeuse = iwEdgeuse.Radial;
+                    bool bIsCorner = startEdge != endEdge;
                     // On a closed edge, leaving and re-entering through the same edge still counts
                     // as a corner when the parameter order runs against the orientation.
-                    if (iwEdge2 == iwEdge3 && iwEdge2.IsClosed() && ((crCrvParameter < crCrvParameter2 && iwOrientationType == IwOrientationType.OppositeOrientation) || (crCrvParameter > crCrvParameter2 && iwOrientationType == IwOrientationType.SameOrientation)))
+                    if (startEdge == endEdge && startEdge.IsClosed() && ((crCrvParameter < crCrvParameter2 && iwOrientationType == IwOrientationType.OppositeOrientation) || (crCrvParameter > crCrvParameter2 && iwOrientationType == IwOrientationType.SameOrientation)))
                     {
-                        flag2 = true;
+                        bIsCorner = true;
                     }
-                    if (flag2)
+                    if (bIsCorner)
                     {
-                        rbIsTangentialSideEdge = my_test_manifold_tangent_edge(iwEdgeuse2.Edge, out rbOppositeNormals, 1E-06);
-                        rpRolloverCornerV = iwEdgeuse2.Vertexuse.Vertex;
-                        rpRolloverCornerEU = iwEdgeuse2.CWEdgeuse;
+                        rbIsTangentialSideEdge = my_test_manifold_tangent_edge(radialEdgeuse.Edge, out rbOppositeNormals, 1E-06);
+                        rpRolloverCornerV = radialEdgeuse.Vertexuse.Vertex;
+                        rpRolloverCornerEU = radialEdgeuse.CWEdgeuse;
                         if (rbIsTangentialSideEdge)
                         {
                             rpSideEdge = rpRolloverCornerEU.Edge;
                         }
                         else
                         {
-                            rpSideEdge = iwEdgeuse2.Edge;
+                            rpSideEdge = radialEdgeuse.Edge;
                         }
                         return;
                     }
@@ -638,7 +638,7 @@ namespace Teltazo.SolidsSharp.Fillet
             }
             // If only a final interval with an unclassified end remains and that end vertex is
             // unprocessed, the index moves to it instead of reporting the edge.
-            if (rlCurrIndx + 1 == num - 1 && pCC[rlCurrIndx + 1].EndPointClass.PointClass == IwPointClassType.Unclassified && !iwFilletVertex2.IsProcessed())
+            if (rlCurrIndx + 1 == lIntervalCount - 1 && pCC[rlCurrIndx + 1].EndPointClass.PointClass == IwPointClassType.Unclassified && !otherVertex.IsProcessed())
             {
                 rlCurrIndx++;
             }
