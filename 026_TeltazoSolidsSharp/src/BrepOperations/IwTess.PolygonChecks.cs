@@ -57,27 +57,27 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			for (int i = 0; i < iwTArray.Size; i++)
 			{
 				IwPolyLoop aPolyLoop = iwTArray[i];
-				bool flag = false;
+				bool bNeedsRefinement = false;
 				double magnitude = 0.0;
 				// The first loop must run counter-clockwise about +Z and every other loop
 				// clockwise; a near-zero area also counts as a fault.
 				aPolyLoop.ComputeLoopOrientation(new IwVector3d(0.0, 0.0, 1.0), out IwOrientationType rOrientationType, out magnitude);
 				if (Math.Abs(magnitude) < 1E-12)
 				{
-					flag = true;
+					bNeedsRefinement = true;
 				}
 				else if (i == 0)
 				{
 					if (rOrientationType != IwOrientationType.SameOrientation)
 					{
-						flag = true;
+						bNeedsRefinement = true;
 					}
 				}
 				else if (rOrientationType != IwOrientationType.OppositeOrientation)
 				{
-					flag = true;
+					bNeedsRefinement = true;
 				}
-				if (flag)
+				if (bNeedsRefinement)
 				{
 					IwTArray<IwPolyEdge> rArrayOfPolyedges = new IwTArray<IwPolyEdge>(256);
 					aPolyLoop.GetPolyEdges(rArrayOfPolyedges);
@@ -189,18 +189,18 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			{
 				// For example, a span of 0.5 with node size 0.1 and ratio 1 gives 5 subdivisions;
 				// the count takes the larger of the u and v results.
-				int num = (int)(iwVector2d3.x / (rMinNodeSize.x * dSubdivisionRatio));
-				if (num > rlNumberSubdivisions)
+				int lUSubdivisions = (int)(iwVector2d3.x / (rMinNodeSize.x * dSubdivisionRatio));
+				if (lUSubdivisions > rlNumberSubdivisions)
 				{
-					rlNumberSubdivisions = num;
+					rlNumberSubdivisions = lUSubdivisions;
 				}
 			}
 			if (iwVector2d3.y > rMinNodeSize.y * dSubdivisionRatio)
 			{
-				int num2 = (int)(iwVector2d3.y / (rMinNodeSize.y * dSubdivisionRatio));
-				if (num2 > rlNumberSubdivisions)
+				int lVSubdivisions = (int)(iwVector2d3.y / (rMinNodeSize.y * dSubdivisionRatio));
+				if (lVSubdivisions > rlNumberSubdivisions)
 				{
-					rlNumberSubdivisions = num2;
+					rlNumberSubdivisions = lVSubdivisions;
 				}
 			}
 			if (rlNumberSubdivisions > 0 && !bIsInteriorEdge)
@@ -217,8 +217,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					IwVector2d value = (iwVector2d + iwVector2d2) / 2.0;
 					IwVector3d rPoint3;
 					surface.EvaluatePoint(value, out rPoint3);
-					double num3 = rPoint.DistanceBetween(rPoint3) + rPoint3.DistanceBetween(rPoint2);
-					if (num3 > m_pBrep.Tolerance / 10.0 && num3 < m_pBrep.Tolerance * 20.0)
+					double dMidpointPathLength = rPoint.DistanceBetween(rPoint3) + rPoint3.DistanceBetween(rPoint2);
+					if (dMidpointPathLength > m_pBrep.Tolerance / 10.0 && dMidpointPathLength < m_pBrep.Tolerance * 20.0)
 					{
 						rlNumberSubdivisions = 0;
 					}
@@ -237,20 +237,20 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			iwTree.MaxElementsPerNode = 10;
 			IwAssert.NotNull(iwTree);
 			int i = 0;
-			int num = pObjects.Size - 1;
-			// The loop reads index num, which starts at the last element and then trails i by one,
+			int lObjectIndex = pObjects.Size - 1;
+			// The loop reads index lObjectIndex, which starts at the last element and then trails i by one,
 			// so it visits Size-1, 0, 1, ..., Size-2: every element exactly once, the last one
 			// first.
 			for (; i < pObjects.Size; i++)
 			{
 				// Objects whose box is not valid are never inserted and so can never be found.
-				T val = pObjects[num];
-				IwExtent3d iwExtent3d = computeBBox(val);
+				T pObject = pObjects[lObjectIndex];
+				IwExtent3d iwExtent3d = computeBBox(pObject);
 				if (iwExtent3d.IsValid())
 				{
-					iwTree.AddToSpatialTree(iwExtent3d, val);
+					iwTree.AddToSpatialTree(iwExtent3d, pObject);
 				}
-				num = i;
+				lObjectIndex = i;
 			}
 			IwTArray<T> iwTArray = new IwTArray<T>();
 			iwTree.GetObjectsInBox(bboxToFind, iwTArray);
@@ -263,33 +263,33 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			iwTree.MaxElementsPerNode = 10;
 			IwAssert.NotNull(iwTree);
 			int i = 0;
-			int num = pObjects.Size - 1;
+			int lObjectIndex = pObjects.Size - 1;
 			for (; i < pObjects.Size; i++)
 			{
 				// Same visiting order as FindNearbyObjects: Size-1 first, then 0 up to Size-2,
 				// each element once.
-				T val = pObjects[num];
-				IwExtent3d iwExtent3d = computeBBox(val);
+				T pObject = pObjects[lObjectIndex];
+				IwExtent3d iwExtent3d = computeBBox(pObject);
 				if (iwExtent3d.IsValid())
 				{
-					IwTArray<T> iwTArray = new IwTArray<T>();
+					IwTArray<T> candidateObjects = new IwTArray<T>();
 					// The tree is queried before this object is inserted, so each overlapping pair
 					// is reported once, and an object is never paired with itself by the tree.
-					iwTree.GetObjectsInBox(iwExtent3d, iwTArray);
-					iwTree.AddToSpatialTree(iwExtent3d, val);
-					for (int j = 0; j < iwTArray.Size; j++)
+					iwTree.GetObjectsInBox(iwExtent3d, candidateObjects);
+					iwTree.AddToSpatialTree(iwExtent3d, pObject);
+					for (int j = 0; j < candidateObjects.Size; j++)
 					{
-						T val2 = iwTArray[j];
-						IwExtent3d iwExtent3d2 = computeBBox(val2);
+						T pCandidate = candidateObjects[j];
+						IwExtent3d iwExtent3d2 = computeBBox(pCandidate);
 						// A true return from the callback stops checking the remaining candidates
 						// of this object only; the outer loop goes on with the next object.
-						if (doForEachBBoxIntersection(val, iwExtent3d, val2, iwExtent3d2))
+						if (doForEachBBoxIntersection(pObject, iwExtent3d, pCandidate, iwExtent3d2))
 						{
 							break;
 						}
 					}
 				}
-				num = i;
+				lObjectIndex = i;
 			}
 		}
 
@@ -439,43 +439,43 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		public IwStatus CheckPolygonIntersections(IwPolyFace pPolygon, bool rbRefinementDone)
 		{
 			rbRefinementDone = false;
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>(256);
-			bool flag = true;
-			IwTArray<IwPolyEdge> iwTArray2 = new IwTArray<IwPolyEdge>(256);
+			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>(256);
+			bool bNeedSecondPass = true;
+			IwTArray<IwPolyEdge> candidateEdges = new IwTArray<IwPolyEdge>(256);
 			for (int i = 0; i < 2; i++)
 			{
-				if (!flag)
+				if (!bNeedSecondPass)
 				{
 					break;
 				}
-				flag = false;
-				bool flag2 = true;
+				bNeedSecondPass = false;
+				bool bRefined = true;
 				int j = 0;
-				pPolygon.GetPolyEdges(iwTArray);
-				int size = iwTArray.Size;
-				iwTArray2.ReSet();
-				while (flag2 && j < 100)
+				pPolygon.GetPolyEdges(polyEdges);
+				int size = polyEdges.Size;
+				candidateEdges.ReSet();
+				while (bRefined && j < 100)
 				{
-					flag2 = false;
+					bRefined = false;
 					j++;
-					pPolygon.GetPolyEdges(iwTArray);
+					pPolygon.GetPolyEdges(polyEdges);
 					// Each refinement adds edges; more than 20 new edges since the pass began ends
 					// the check with an error so it cannot grow without bound.
-					if (iwTArray.Size > size + 20)
+					if (polyEdges.Size > size + 20)
 					{
 						return IwStatus.Error;
 					}
-					bool flag3;
+					bool bUseTree;
 					IwTree<IwPolyEdge> iwTree = null;
-					if (iwTArray.Size < 20)
+					if (polyEdges.Size < 20)
 					{
-						flag3 = false;
-						iwTArray2.ReSet();
-						int returnV = iwTArray2.Append(iwTArray);
+						bUseTree = false;
+						candidateEdges.ReSet();
+						int returnV = candidateEdges.Append(polyEdges);
 					}
 					else
 					{
-						flag3 = true;
+						bUseTree = true;
 						IwExtent3d sBBox = default(IwExtent3d);
 						pPolygon.CalculateBoundingBox(ref sBBox);
 						sBBox.ExpandRelative(0.01);
@@ -483,17 +483,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						iwTree.MaxElementsPerNode = 10;
 						IwAssert.NotNull(iwTree);
 					}
-					int num = 0;
-					int num2 = iwTArray.Size - 1;
-					while (num < iwTArray.Size && !flag2)
+					int lNextIndex = 0;
+					int lEdgeIndex = polyEdges.Size - 1;
+					while (lNextIndex < polyEdges.Size && !bRefined)
 					{
-						IwPolyEdge aPolyEdge = iwTArray[num2];
+						IwPolyEdge aPolyEdge = polyEdges[lEdgeIndex];
 						IwEdgeuse edgeuseOfUVPolyEdge = GetEdgeuseOfUVPolyEdge(aPolyEdge);
 						if (edgeuseOfUVPolyEdge == null && GetPolyEdgeVU(aPolyEdge) == null)
 						{
 							// Advances with the same trailing order as ForEachBBoxIntersection:
 							// Size-1 first, then 0 up to Size-2.
-							num2 = num++;
+							lEdgeIndex = lNextIndex++;
 							continue;
 						}
 						IwPolyEdge cCWPolyEdge = aPolyEdge.CCWPolyEdge;
@@ -504,23 +504,23 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						iwExtent2d.AddPoint2d(pointA);
 						// Without a tree, candidates start at the current loop index, so for fewer
 						// than 20 edges each pair is tested from only one side.
-						int l = num;
-						if (flag3)
+						int l = lNextIndex;
+						if (bUseTree)
 						{
 							l = 0;
 							IwExtent3d sBBox2 = new IwExtent3d(aPolyEdge.StartPoint);
 							sBBox2.AddPoint3d(aPolyEdge.EndPoint);
 							// The query runs before the edge is added, so the candidate list holds
 							// only edges inserted earlier and never the edge itself.
-							iwTree.GetObjectsInBox(sBBox2, iwTArray2);
+							iwTree.GetObjectsInBox(sBBox2, candidateEdges);
 							// The edge is stored with a box grown by its own tolerance, so later
 							// edges that lie within tolerance still find it.
 							sBBox2.ExpandRelative(aPolyEdge.Tolerance);
 							iwTree.AddToSpatialTree(sBBox2, aPolyEdge);
 						}
-						for (; l < iwTArray2.Size && !flag2; l++)
+						for (; l < candidateEdges.Size && !bRefined; l++)
 						{
-							IwPolyEdge iwPolyEdge = iwTArray2[l];
+							IwPolyEdge iwPolyEdge = candidateEdges[l];
 							if (iwPolyEdge == cCWPolyEdge || iwPolyEdge == cWPolyEdge || iwPolyEdge == aPolyEdge)
 							{
 								continue;
@@ -553,7 +553,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							// coordinate of 1000 give 1e-12 * 2001, about 2e-9.
 							double dTolerance = 1E-12 * (1.0 + iwPolyEdge.StartPoint.MaxDimension + iwPolyEdge.EndPoint.MaxDimension);
 							aPolyEdge.IntersectSegment(iwPolyEdge.StartPoint, iwPolyEdge.EndPoint, dTolerance, rIntersectionParams, rIntersectionParams2, rDistances);
-							int size2 = rIntersectionParams.Size;
+							int lNumIntersections = rIntersectionParams.Size;
 							if (rIntersectionParams.Size == 0)
 							{
 								continue;
@@ -573,34 +573,34 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								TrySplitSegment(iwPolyEdge, aPolyEdge.StartPoint, 0.01, out bool bSplitSegment);
 								if (bSplitSegment)
 								{
-									flag2 = true;
+									bRefined = true;
 								}
 								TrySplitSegment(iwPolyEdge, aPolyEdge.EndPoint, 0.01, out bSplitSegment);
 								if (bSplitSegment)
 								{
-									flag2 = true;
+									bRefined = true;
 								}
 								TrySplitSegment(aPolyEdge, iwPolyEdge.StartPoint, 0.01, out bSplitSegment);
 								if (bSplitSegment)
 								{
-									flag2 = true;
+									bRefined = true;
 								}
 								TrySplitSegment(aPolyEdge, iwPolyEdge.EndPoint, 0.01, out bSplitSegment);
 								if (bSplitSegment)
 								{
-									flag2 = true;
+									bRefined = true;
 								}
-								if (flag2)
+								if (bRefined)
 								{
 									rbRefinementDone = true;
 									break;
 								}
 							}
-							bool flag4 = false;
+							bool bRealCrossing = false;
 							// Only strictly interior crossings count; parameters within 1e-4 of
 							// either end are ignored.
 							IwExtent1d dRange = new IwExtent1d(0.0001, 0.9999);
-							for (int k = 0; k < size2; k++)
+							for (int k = 0; k < lNumIntersections; k++)
 							{
 								if (!dRange.ContainsValue(rIntersectionParams2[k]) || !dRange.ContainsValue(rIntersectionParams[k]))
 								{
@@ -608,34 +608,34 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								}
 								aPolyEdge.EvaluatePoint(rIntersectionParams[k], out IwVector3d rPoint);
 								iwPolyEdge.EvaluatePoint(rIntersectionParams2[k], out IwVector3d rPoint2);
-								double num3 = 1E-12 * (1.0 + rPoint.MaxDimension);
-								double num4 = num3 * num3;
-								if (rPoint.DistanceBetweenSquared(rPoint2) < num4)
+								double dPointTol = 1E-12 * (1.0 + rPoint.MaxDimension);
+								double dPointTolSq = dPointTol * dPointTol;
+								if (rPoint.DistanceBetweenSquared(rPoint2) < dPointTolSq)
 								{
-									flag4 = true;
+									bRealCrossing = true;
 									// Setting this requests the second outer pass when the first
 									// pass found a real crossing.
-									flag = true;
+									bNeedSecondPass = true;
 								}
 							}
-							if (!flag4 || i != 1)
+							if (!bRealCrossing || i != 1)
 							{
 								continue;
 							}
-							IwTArray<IwPolyVertex> iwTArray3 = new IwTArray<IwPolyVertex>();
-							IwTArray<IwPolyVertex> iwTArray4 = new IwTArray<IwPolyVertex>();
-							FindInsideOutTopoVertices(aPolyEdge, iwPolyEdge, iwTArray3, iwTArray4);
-							if (iwTArray3.Size > 0 || iwTArray4.Size > 0)
+							IwTArray<IwPolyVertex> seg1BadVerts = new IwTArray<IwPolyVertex>();
+							IwTArray<IwPolyVertex> seg2BadVerts = new IwTArray<IwPolyVertex>();
+							FindInsideOutTopoVertices(aPolyEdge, iwPolyEdge, seg1BadVerts, seg2BadVerts);
+							if (seg1BadVerts.Size > 0 || seg2BadVerts.Size > 0)
 							{
 								rbRefinementDone = true;
-								flag2 = true;
-								for (int l2 = 0; l2 < iwTArray3.Size; l2++)
+								bRefined = true;
+								for (int l2 = 0; l2 < seg1BadVerts.Size; l2++)
 								{
-									RemoveTopologicalVertex(iwTArray3[l2]);
+									RemoveTopologicalVertex(seg1BadVerts[l2]);
 								}
-								for (int m = 0; m < iwTArray4.Size; m++)
+								for (int m = 0; m < seg2BadVerts.Size; m++)
 								{
-									RemoveTopologicalVertex(iwTArray4[m]);
+									RemoveTopologicalVertex(seg2BadVerts[m]);
 								}
 								break;
 							}
@@ -643,7 +643,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							// vertex cannot be resolved here.
 							return IwStatus.Error;
 						}
-						num2 = num++;
+						lEdgeIndex = lNextIndex++;
 					}
 					// If refinement is still happening after 100 rounds, the face is treated as
 					// not converging.
