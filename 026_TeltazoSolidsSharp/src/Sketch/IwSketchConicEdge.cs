@@ -87,23 +87,23 @@ public class IwSketchConicEdge : IwSketchEdge
         IwVector3d midpoint = (point3d + point3d1) / 2.0;
         IwVector3d point3d3 = point3d2 - midpoint;
         point3d3.Unitize();
-        IwGeometryUtilities.LineClosestPoint(midpoint, point3d3, vector3d, out double num);
-        vector3d = midpoint + point3d3 * num;
-        double num1 = vector3d.DistanceBetween(midpoint);
+        IwGeometryUtilities.LineClosestPoint(midpoint, point3d3, vector3d, out double lineParam);
+        vector3d = midpoint + point3d3 * lineParam;
+        double projectedDistance = vector3d.DistanceBetween(midpoint);
         double num2 = point3d2.DistanceBetween(midpoint);
         // The type is chosen by the ratio of projected-point distance to shoulder distance: above
         // 0.5 a hyperbola, exactly 0.5 a parabola, below 0.5 an ellipse. For example, shoulder
         // distance 4 and projected distance 2 give 0.5, a parabola.
-        double num3 = num1 / num2;
-        if (num3 > 0.5)
+        double distanceRatio = projectedDistance / num2;
+        if (distanceRatio > 0.5)
         {
             // Hyperbola.
             IwVector3d point3d4 = point3d2 - vector3d;
             double num4 = vector3d.DistanceBetween(point3d2);
             IwVector3d point3d5 = point3d - point3d1;
             double num5 = point3d.DistanceBetween(point3d1) / 2.0;
-            double[] numArray = new double[2];
-            IwGeometryUtilities.LineSegmentIntersect(vector3d, point3d5, point3d2, point3d, 1E-12, out int num6, numArray);
+            double[] intersectParams = new double[2];
+            IwGeometryUtilities.LineSegmentIntersect(vector3d, point3d5, point3d2, point3d, 1E-12, out int numIntersections, intersectParams);
             // The frame sits at the hyperbola's centre, on the axis beyond the top by v * v / (H - 2v),
             // v the shoulder's distance from the top and H the top's from the chord.
             IwAxis2Placement axis2Placement = new IwAxis2Placement(point3d2 + point3d4 * (num4 / (num2 - 2.0 * num4)), point3d4, point3d5);
@@ -128,9 +128,9 @@ public class IwSketchConicEdge : IwSketchEdge
             // With the chord end and the top (where the end's tangent passes) expressed in the
             // centre's frame, these lines solve for the two hyperbola radii; a negative value under
             // Math.Sqrt yields NaN. The curve runs from the one chord end to the other.
-            double num7 = (pnt3d.y - pnt3d1.y) / (pnt3d.x - pnt3d1.x);
-            num2 = pnt3d.x * pnt3d.x - pnt3d.y * pnt3d.x / num7;
-            num5 = num2 * pnt3d.y * num7 / pnt3d.x;
+            double slope = (pnt3d.y - pnt3d1.y) / (pnt3d.x - pnt3d1.x);
+            num2 = pnt3d.x * pnt3d.x - pnt3d.y * pnt3d.x / slope;
+            num5 = num2 * pnt3d.y * slope / pnt3d.x;
             num2 = Math.Sqrt(num2);
             num5 = Math.Sqrt(num5);
             IwVector3d point3d6 = point3d2 - vector3d;
@@ -141,22 +141,22 @@ public class IwSketchConicEdge : IwSketchEdge
             Curve = iwBSHyperbola;
             TrimInterval = iwBSHyperbola.NaturalInterval;
         }
-        else if (num3 == 0.5)
+        else if (distanceRatio == 0.5)
         {
             // Parabola.
             IwVector3d point3d7 = point3d1 - point3d;
             point3d7.Unitize();
             IwVector3d point3d8 = point3d7 * normal;
             point3d8.Unitize();
-            IwGeometryUtilities.LinePointDistance(point3d, point3d7, vector3d, out double num5);
+            IwGeometryUtilities.LinePointDistance(point3d, point3d7, vector3d, out double vertexHeight);
             IwExtent1d iwExtent1d1 = new IwExtent1d(-100.0, 100.0);
-            // The focal distance that takes the parabola from its vertex, num5 above the chord, through
-            // the chord ends: a quarter of the half chord squared over num5.
-            IwBSParabola iwBSParabola = new IwBSParabola(vector3d, point3d8, point3d7, iwExtent1d1, point3d.DistanceBetweenSquared(point3d1) / (16.0 * num5), 3);
-            double num8 = iwBSParabola.ClosestPoint(point3d);
-            double num9 = iwBSParabola.ClosestPoint(point3d1);
-            IwExtent1d iwExtent1d2 = new IwExtent1d(num8);
-            iwExtent1d2.AddValue(num9);
+            // The focal distance that takes the parabola from its vertex, vertexHeight above the chord, through
+            // the chord ends: a quarter of the half chord squared over vertexHeight.
+            IwBSParabola iwBSParabola = new IwBSParabola(vector3d, point3d8, point3d7, iwExtent1d1, point3d.DistanceBetweenSquared(point3d1) / (16.0 * vertexHeight), 3);
+            double startParam = iwBSParabola.ClosestPoint(point3d);
+            double endParam = iwBSParabola.ClosestPoint(point3d1);
+            IwExtent1d iwExtent1d2 = new IwExtent1d(startParam);
+            iwExtent1d2.AddValue(endParam);
             // The parabola is trimmed to the chord ends only when their parameters differ;
             // trimming to a zero-length extent is skipped.
             if (Math.Abs(iwExtent1d2.Min - iwExtent1d2.Max) > 1E-12)
@@ -213,23 +213,23 @@ public class IwSketchConicEdge : IwSketchEdge
             IwVector3d point2d = new IwVector3d(num11, num12, 0.0);
             IwVector3d point3d12 = new IwVector3d(num12, num11, 0.0);
             IwVector3d center = (point2d + point3d12) / 2.0;
-            double num13 = point2d.DistanceBetween(point3d12) / 2.0;
-            double num14 = center.DistanceBetween(xyPoint);
+            double radiusAtXAxis = point2d.DistanceBetween(point3d12) / 2.0;
+            double radiusAtYAxis = center.DistanceBetween(xyPoint);
             iwVector3d2 = new IwVector3d(1.0, -1.0, 0.0);
             iwVector3d2.Unitize();
             pntDir21 = new IwVector3d(1.0, 1.0, 0.0);
             pntDir21.Unitize();
             IwVector3d iwVector3d3 = IwVector3d.UnitY - center;
             IwVector3d pnt2d = IwVector3d.UnitX - center;
-            iwVector3d3 += pntDir21 * (iwVector3d3.Dot(pntDir21) * (num13 / num14 - 1.0));
-            pnt2d += pntDir21 * (pnt2d.Dot(pntDir21) * (num13 / num14 - 1.0));
+            iwVector3d3 += pntDir21 * (iwVector3d3.Dot(pntDir21) * (radiusAtXAxis / radiusAtYAxis - 1.0));
+            pnt2d += pntDir21 * (pnt2d.Dot(pntDir21) * (radiusAtXAxis / radiusAtYAxis - 1.0));
             // The trim angles are measured from the (1,-1) major axis to the unit points, each
             // stretched along (1,1) by the radii's ratio to give the ellipse's own (eccentric)
             // angle, so the arc spans only between the two chord ends.
-            double num15 = normal.CCWAngleBetweenInDegrees(iwVector3d2, iwVector3d3);
-            double num16 = normal.CCWAngleBetweenInDegrees(iwVector3d2, pnt2d);
-            IwExtent1d iwExtent1d3 = new IwExtent1d(num15, num16);
-            IwBSEllipse iwBSEllipse = new IwBSEllipse(center, iwVector3d2, pntDir21, iwExtent1d3, num13, num14, 3, null);
+            double startAngle = normal.CCWAngleBetweenInDegrees(iwVector3d2, iwVector3d3);
+            double endAngle = normal.CCWAngleBetweenInDegrees(iwVector3d2, pnt2d);
+            IwExtent1d iwExtent1d3 = new IwExtent1d(startAngle, endAngle);
+            IwBSEllipse iwBSEllipse = new IwBSEllipse(center, iwVector3d2, pntDir21, iwExtent1d3, radiusAtXAxis, radiusAtYAxis, 3, null);
             iwBSEllipse.Transform(axis2Placement1, scale);
             Curve = iwBSEllipse;
             TrimInterval = iwBSEllipse.NaturalInterval;
