@@ -484,7 +484,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			IwExtent2d iwExtent2d = surface.NaturalUVDomain;
 			double length = uvDomain.DiagonalVector.Length();
 			double length2 = iwExtent2d.DiagonalVector.Length();
-			bool flag = IwMath.AreSame(length, length2);
+			bool isFullDomain = IwMath.AreSame(length, length2);
 			rTessSrfCache.m_pTessVSplits = new IwTArray<double>(64);
 			rTessSrfCache.m_pTessUSplits = new IwTArray<double>(64);
 			double minEdgeLengthUV = (iwExtent2d.Max.x - iwExtent2d.Min.x) * m_rSurfaceTess.m_dMinEdgeLengthRatioUV;
@@ -511,37 +511,37 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		{
 			IwPolyBrep iwPolyBrep = rTessSrfCache.m_pUVPolyBrep;
 			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>(256);
-			IwTArray<int> iwTArray2 = new IwTArray<int>(256);
+			IwTArray<int> insideNodes = new IwTArray<int>(256);
 			IwNodeClassType iwNodeClassType = IwNodeClassType.Inside;
-			rTessSrfCache.FindUVNodesOfClass(pFace.UVDomain, iwNodeClassType, iwTArray2);
+			rTessSrfCache.FindUVNodesOfClass(pFace.UVDomain, iwNodeClassType, insideNodes);
 			var UVDomain = pFace.UVDomain;
 			var iwVector2d = UVDomain.DiagonalVector;
 			// The grid domain is grown by one percent of the diagonal on each axis so that nodes
 			// lying on the face border still fall inside the grid.
 			UVDomain.ExpandAbsolute(iwVector2d.x / 100.0, iwVector2d.y / 100.0);
 			// The grid defaults to 20 by 20 cells unless the cache provides its own sizes.
-			int num = 20;
-			int num2 = 20;
+			int numXElements = 20;
+			int numYElements = 20;
 			if (rTessSrfCache.m_pInteriorGrid != null)
 			{
-				num = rTessSrfCache.m_pInteriorGrid.m_numberXElements;
-				num2 = rTessSrfCache.m_pInteriorGrid.m_numberYElements;
+				numXElements = rTessSrfCache.m_pInteriorGrid.m_numberXElements;
+				numYElements = rTessSrfCache.m_pInteriorGrid.m_numberYElements;
 			}
-			IwPolygonGrid2D iwPolygonGrid2D = new IwPolygonGrid2D(UVDomain, num, num2);
+			IwPolygonGrid2D iwPolygonGrid2D = new IwPolygonGrid2D(UVDomain, numXElements, numYElements);
 			IwPolyShell iwPolyShell = null;
 			IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
 			IwTArray<IwPolyVertex> iwTArray4 = new IwTArray<IwPolyVertex>();
 			try
 			{
 				double tolerance = iwPolyBrep.Tolerance;
-				for (int i = 0; i < iwTArray2.Size; i++)
+				for (int i = 0; i < insideNodes.Size; i++)
 				{
-					int num3 = iwTArray2[i];
-					int nodeData = rTessSrfCache.Tree.GetNodeData(num3);
+					int nodeIndex = insideNodes[i];
+					int nodeData = rTessSrfCache.Tree.GetNodeData(nodeIndex);
 					// Only leaf nodes, those with no first child, that carry an implicit block are
 					// filled with triangles; every other node becomes a single rectangle of its
 					// own UV domain.
-					if (rTessSrfCache.Tree.GetChild1OfNode(num3) == -1 && rTessSrfCache.IsAuxImplicitBlock(nodeData))
+					if (rTessSrfCache.Tree.GetChild1OfNode(nodeIndex) == -1 && rTessSrfCache.IsAuxImplicitBlock(nodeData))
 					{
 						rTessSrfCache.m_sImplicitBlocks [rTessSrfCache.GetAuxImplicitBlockIndex(nodeData)].CreateGridOfTriangles(iwPolyBrep, pFace, iwPolygonGrid2D, iwTArray3, iwTArray, ref iwPolyShell);
 						rTessSrfCache.SetAuxFace(nodeData, pFace);
@@ -599,43 +599,43 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				InsertInteriorVertices(iwPolyBrep, iwTessSrfCache);
 				IwAssert.NotNull(iwPolyBrep);
 				IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>(256);
-				IwTArray<IwPolyLoop> iwTArray2 = new IwTArray<IwPolyLoop>(32);
-				IwTArray<IwPolyFace> iwTArray3 = new IwTArray<IwPolyFace>(32);
-				IwTArray<IwPolyLoop> iwTArray4 = new IwTArray<IwPolyLoop>();
-				iwPolyBrep.GetPolyFaces(iwTArray3);
-				int num = 0;
+				IwTArray<IwPolyLoop> innerLoops = new IwTArray<IwPolyLoop>(32);
+				IwTArray<IwPolyFace> polyFaces = new IwTArray<IwPolyFace>(32);
+				IwTArray<IwPolyLoop> faceLoops = new IwTArray<IwPolyLoop>();
+				iwPolyBrep.GetPolyFaces(polyFaces);
+				int loopCount = 0;
 				// The first loop of each face is kept and the rest are gathered as inner loops;
 				// they are detached below and inserted again after sewing into the face that
 				// contains them.
-				foreach (IwPolyFace iwPolyFace in iwTArray3)
+				foreach (IwPolyFace iwPolyFace in polyFaces)
 				{
-					iwPolyFace.GetPolyLoops(iwTArray4);
-					if (iwTArray4.Size != 0)
+					iwPolyFace.GetPolyLoops(faceLoops);
+					if (faceLoops.Size != 0)
 					{
-						num += iwTArray4.Size;
-						iwTArray4.RemoveAt(0);
-						int num2 = iwTArray2.Append(iwTArray4);
+						loopCount += faceLoops.Size;
+						faceLoops.RemoveAt(0);
+						int num2 = innerLoops.Append(faceLoops);
 					}
 				}
 				// With no loops at all there is nothing to tessellate, and this counts as success
 				// rather than error.
-				if (num == 0)
+				if (loopCount == 0)
 				{
 					Console.WriteLine(A.ac.ij(53666));
 					return IwStatus.Success;
 				}
-				for (int i = 0; i < iwTArray2.Size; i++)
+				for (int i = 0; i < innerLoops.Size; i++)
 				{
-					iwTArray2[i].PolyFace.Remove(iwTArray2[i]);
+					innerLoops[i].PolyFace.Remove(innerLoops[i]);
 				}
-				bool flag = false;
+				bool deleteFirstFace = false;
 
 				// A naturally trimmed face can be filled with quads directly.
 				if (pFace.IsNaturallyTrimmed() && TessellationAlgorithm == IwTessAlgorithmType.Grid)
 				{
 					try
 					{
-						if (IwQuadTessellator.FillNaturallyTrimmedSurfaceWithQuads(pFace, iwTArray3[0]))
+						if (IwQuadTessellator.FillNaturallyTrimmedSurfaceWithQuads(pFace, polyFaces[0]))
 						{
 							return IwStatus.Success;
 						}
@@ -648,50 +648,50 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					CreateInteriorGrid(pFace, iwTessSrfCache);
 				}
-				IwTArray<IwPolyFace> iwTArray5 = new IwTArray<IwPolyFace>();
-				iwPolyBrep.Sew2D(iwPolyBrep.Tolerance, iwTArray3, out int num3, out int num4, iwTArray5);
+				IwTArray<IwPolyFace> newFaces = new IwTArray<IwPolyFace>();
+				iwPolyBrep.Sew2D(iwPolyBrep.Tolerance, polyFaces, out int edgesSewn, out int laminaRemaining, newFaces);
 				// Sewing can delete faces, which leaves their PolyBrep null; these are removed and
 				// the index is stepped back so the next element is not skipped.
-				for (int j = 0; j < iwTArray3.Size; j++)
+				for (int j = 0; j < polyFaces.Size; j++)
 				{
-					if (iwTArray3[j].PolyBrep == null)
+					if (polyFaces[j].PolyBrep == null)
 					{
-						iwTArray3.RemoveAt(j--);
+						polyFaces.RemoveAt(j--);
 					}
 				}
 
 
-				int num5 = iwTArray3.Append(iwTArray5);
-				iwTArray5.Dispose();
-				if (flag)
+				int num5 = polyFaces.Append(newFaces);
+				newFaces.Dispose();
+				if (deleteFirstFace)
 				{
-					iwPolyBrep.DeletePolyFace(iwTArray3[0], false, true, true);
+					iwPolyBrep.DeletePolyFace(polyFaces[0], false, true, true);
 				} else
 				{
 					iwPolyBrep.GetLaminaEdges(iwTArray);
-					IwTArray<IwPolyEdge> iwTArray6 = new IwTArray<IwPolyEdge>(256);
+					IwTArray<IwPolyEdge> edgesOfLoop = new IwTArray<IwPolyEdge>(256);
 					for (int k = 0; k < iwTArray.Size; k++)
 					{
 						IwPolyEdge iwPolyEdge = iwTArray[k];
 						if (iwPolyEdge.PolyFace != null && iwPolyEdge.IsLamina())
 						{
 							IwPolyFace polyFace = iwPolyEdge.PolyFace;
-							bool flag2 = false;
+							bool isKnownFace = false;
 							// A lamina edge whose face is not in the known face list lies on a
 							// boundary created by the cut; its loop is traced and classified by
 							// orientation about +Z.
-							foreach (IwPolyFace item in iwTArray3)
+							foreach (IwPolyFace knownFace in polyFaces)
 							{
-								if (item == polyFace)
+								if (knownFace == polyFace)
 								{
-									flag2 = true;
+									isKnownFace = true;
 									break;
 								}
 							}
-							if (!flag2)
+							if (!isKnownFace)
 							{
-								TraceLaminaLoop(iwPolyEdge, iwTessSrfCache, iwTArray6);
-								BuildLaminaLoop(iwTArray6, out var pPolyLoop);
+								TraceLaminaLoop(iwPolyEdge, iwTessSrfCache, edgesOfLoop);
+								BuildLaminaLoop(edgesOfLoop, out var pPolyLoop);
 								IwVector3d rkVecDirection = new IwVector3d(0.0, 0.0, 1.0);
 								pPolyLoop.ComputeLoopOrientation(rkVecDirection, out var pOrientation, out double _);
 								pPolyLoop.m_eOrientation = pOrientation;
@@ -701,56 +701,56 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								if (pOrientation == IwOrientationType.CounterClockwise)
 								{
 									IwPolyFace iwPolyFace2 = new IwPolyFace(iwPolyBrep.Tolerance, iwPolyBrep);
-									iwPolyFace2.m_pFace = iwTArray3[0].m_pFace;
+									iwPolyFace2.m_pFace = polyFaces[0].m_pFace;
 									iwPolyFace2.PostInsert(pPolyLoop);
-									iwTArray3.Add(iwPolyFace2);
+									polyFaces.Add(iwPolyFace2);
 								} else
 								{
-									iwTArray2.Add(pPolyLoop);
+									innerLoops.Add(pPolyLoop);
 								}
 							}
 						}
 					}
-					for (int l = 0; l < iwTArray2.Size; l++)
+					for (int l = 0; l < innerLoops.Size; l++)
 					{
-						IwPolyLoop iwPolyLoop = iwTArray2[l];
+						IwPolyLoop iwPolyLoop = innerLoops[l];
 						IwVector3d point = iwPolyLoop.FirstPolyEdge.StartPoint;
-						IwPolyFace iwPolyFace3 = null;
+						IwPolyFace targetFace = null;
 						// With a single face every hole goes into it. Otherwise the face whose
 						// outer loop contains the hole's first point is chosen; when several
 						// contain it, the innermost one wins, that is, the candidate whose loop
 						// does not contain the current choice's start point.
-						if (iwTArray3.Size == 1)
+						if (polyFaces.Size == 1)
 						{
-							iwPolyFace3 = iwTArray3[0];
+							targetFace = polyFaces[0];
 						} else
 						{
-							for (int m = 0; m < iwTArray3.Size; m++)
+							for (int m = 0; m < polyFaces.Size; m++)
 							{
-								IwPolyFace iwPolyFace4 = iwTArray3[m];
-								IwPolyLoop iwPolyLoop2 = iwPolyFace4.OuterLoop;
-								iwPolyFace4.PointInLoopTest(iwPolyLoop2, point, out bool pbIsInside, false);
+								IwPolyFace candidateFace = polyFaces[m];
+								IwPolyLoop iwPolyLoop2 = candidateFace.OuterLoop;
+								candidateFace.PointInLoopTest(iwPolyLoop2, point, out bool pbIsInside, false);
 								if (!pbIsInside)
 								{
 									continue;
 								}
-								if (iwPolyFace3 == null)
+								if (targetFace == null)
 								{
-									iwPolyFace3 = iwPolyFace4;
+									targetFace = candidateFace;
 									continue;
 								}
-								IwVector3d point2 = iwPolyFace3.OuterLoop.FirstPolyEdge.StartPoint;
-								iwPolyFace4.PointInLoopTest(iwPolyLoop2, point2, out bool pbIsInside2, false);
+								IwVector3d point2 = targetFace.OuterLoop.FirstPolyEdge.StartPoint;
+								candidateFace.PointInLoopTest(iwPolyLoop2, point2, out bool pbIsInside2, false);
 								if (!pbIsInside2)
 								{
-									iwPolyFace3 = iwPolyFace4;
+									targetFace = candidateFace;
 								}
 							}
 						}
-						iwPolyFace3.PostInsert(iwPolyLoop);
+						targetFace.PostInsert(iwPolyLoop);
 					}
 				}
-				IwTArray<IwPolyFace> iwTArray7 = new IwTArray<IwPolyFace>(256);
+				IwTArray<IwPolyFace> allFaces = new IwTArray<IwPolyFace>(256);
 				IwTArray<IwPolyFace> iwTArray8 = new IwTArray<IwPolyFace>(256);
 
 				IwExtent2d iwExtent2d = pFace.UVDomain;
@@ -759,16 +759,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				// Aspect ratio of the face in parameter space versus its approximate size on the
 				// surface, e.g. a UV diagonal of (1, 2) over a size of (10, 5) gives 1*5/(2*10) =
 				// 0.25.
-				double num6 = iwVector2d.x * pvecSize.y / (iwVector2d.y * pvecSize.x);
+				double aspectRatio = iwVector2d.x * pvecSize.y / (iwVector2d.y * pvecSize.x);
 				// The ratio is clamped from below at 0.001 so that the inverse stretch stays
 				// finite; a zero-height domain or size would otherwise give a zero factor and
 				// divide by zero later.
-				if (num6 < 0.001)
+				if (aspectRatio < 0.001)
 				{
-					num6 = 0.001;
+					aspectRatio = 0.001;
 				}
-				IwVector3d stretch = new IwVector3d(1.0, num6, 1.0);
-				IwVector3d stretch2 = new IwVector3d(1.0, 1.0 / num6, 1.0);
+				IwVector3d stretch = new IwVector3d(1.0, aspectRatio, 1.0);
+				IwVector3d stretch2 = new IwVector3d(1.0, 1.0 / aspectRatio, 1.0);
 				// The V coordinates are scaled by the ratio before triangulation so that triangle
 				// shapes in UV follow shapes on the surface, then scaled back by the inverse after
 				// the loop. Both stretch calls must stay paired and use the same algorithm test,
@@ -777,38 +777,38 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					StretchPolyBrep(iwPolyBrep, stretch);
 				}
-				iwPolyBrep.GetPolyFaces(iwTArray7);
-				bool flag3 = iwTArray7.Size == 1;
-				for (int n = 0; n < iwTArray7.Size; n++)
+				iwPolyBrep.GetPolyFaces(allFaces);
+				bool isSingleFace = allFaces.Size == 1;
+				for (int n = 0; n < allFaces.Size; n++)
 				{
-					IwPolyFace iwPolyFace5 = iwTArray7[n];
+					IwPolyFace uvFace = allFaces[n];
 					// The per-thread counter is reset for every face so that each face starts from
 					// zero.
 					s_iCounter = 0;
 					if (TessellationAlgorithm == IwTessAlgorithmType.Grid)
 					{
-						IwPolyBrep uvPolyBrep = new IwPolyBrep(iwPolyFace5.Tolerance);
+						IwPolyBrep uvPolyBrep = new IwPolyBrep(uvFace.Tolerance);
 						IwTArray<IwPolyFace> iwTArray9 = new IwTArray<IwPolyFace>(1);
 						// When the UV PolyBrep holds several faces, each one is moved into its own
 						// temporary PolyBrep while paving and moved back afterwards, so that
 						// paving one face cannot touch its neighbours.
-						if (!flag3)
+						if (!isSingleFace)
 						{
 							iwTArray9.ReSet();
-							iwTArray9.Add(iwPolyFace5);
+							iwTArray9.Add(uvFace);
 							iwPolyBrep.MoveFaces(iwTArray9, uvPolyBrep);
 						}
-						if (PaveFace(pFace, iwPolyFace5) != 0)
+						if (PaveFace(pFace, uvFace) != 0)
 						{
 							iwStatus = IwStatus.Error;
 						}
-						if (!flag3)
+						if (!isSingleFace)
 						{
 							iwTArray9.ReSet();
 							uvPolyBrep.GetPolyFaces(iwTArray9);
 							uvPolyBrep.MoveFaces(iwTArray9, iwPolyBrep);
 						}
-					} else if (iwPolyFace5.GetNumberOfPolyEdges() > 3 && TriangulateFace(iwPolyFace5, null, stretch2) != 0)
+					} else if (uvFace.GetNumberOfPolyEdges() > 3 && TriangulateFace(uvFace, null, stretch2) != 0)
 					{
 						Console.WriteLine(A.ac.ij(53743));
 						iwStatus = IwStatus.Error;
@@ -818,7 +818,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					StretchPolyBrep(iwPolyBrep, stretch2);
 				}
-				iwTArray7.Dispose();
+				allFaces.Dispose();
 				iwTArray8.Dispose();
 				if (TessellationAlgorithm == IwTessAlgorithmType.CornerCutting)
 				{
