@@ -149,13 +149,13 @@ namespace Teltazo.SolidsSharp.Curve
             // The segment gets the interval [0,1] with scale equal to the segment length, so t = 0
             // is the start and t = 1 is the end. For example, (0,0,0) to (3,4,0) gives direction
             // (0.6,0.8,0) and scale 5, and t = 0.5 evaluates to (1.5,2,0).
-            IwVector3d vector2 = (crEndPoint - crStartPoint);
-            double d = vector2.Length();
+            IwVector3d lineDirection = (crEndPoint - crStartPoint);
+            double d = lineDirection.Length();
             if ((d > 1e-12))
             {
-                vector2.Unitize();
+                lineDirection.Unitize();
                 IwExtent1d dInterval = new IwExtent1d(0.0, 1.0);
-                rpNewLine = new IwLine(crStartPoint, vector2, dInterval, d, lDimensionOfResult);
+                rpNewLine = new IwLine(crStartPoint, lineDirection, dInterval, d, lDimensionOfResult);
             }
             else
             {
@@ -194,8 +194,8 @@ namespace Teltazo.SolidsSharp.Curve
             EvaluatePoint(crInterval.Min, out startPoint);
             IwVector3d endPoint;
             EvaluatePoint(crInterval.Max, out endPoint);
-            IwVector3d vector3 = (endPoint - startPoint);
-            double lenSq = vector3.LengthSquared();
+            IwVector3d segmentVector = (endPoint - startPoint);
+            double lenSq = segmentVector.LengthSquared();
             pPseudoBox.Init();
             // The pseudo box gets a basis aligned with the segment only when the segment has
             // nonzero length. A zero-length segment keeps the basis that Init set.
@@ -204,7 +204,7 @@ namespace Teltazo.SolidsSharp.Curve
                 IwVector3d outir;
                 IwVector3d outir0;
                 IwVector3d outir1;
-                vector3.MakeUnitOrthoVectors(null, out outir, out outir0, out outir1);
+                segmentVector.MakeUnitOrthoVectors(null, out outir, out outir0, out outir1);
                 pPseudoBox.SetBasis(outir, outir0, outir1);
             }
             pNormalBox.Init();
@@ -283,21 +283,21 @@ namespace Teltazo.SolidsSharp.Curve
             if (eSolverOperation == IwSolverOperationType.RayFire)
             {
                 double param;
-                double num;
+                double rayParam;
                 IwVector3d vector = m_vLineVector * m_dScale;
-                bool flag = IwGeometryUtilities.LineLineClosestPoint(m_vLinePoint, vector, crTestPoint, cpOptInteriorPointingVector.Value, out param, out num);
+                bool solved = IwGeometryUtilities.LineLineClosestPoint(m_vLinePoint, vector, crTestPoint, cpOptInteriorPointingVector.Value, out param, out rayParam);
                 // A negative ray parameter would fall behind the ray origin, so the ray is held at
                 // its origin.
-                if (num < 0.0)
+                if (rayParam < 0.0)
                 {
-                    num = 0.0;
+                    rayParam = 0.0;
                 }
                 // The line parameter is clamped into the analytic interval, so the hit point
                 // always lies on the curve's current extent.
                 param = m_vAnalInterval.ClampValue(param);
                 IwVector3d point;
                 EvaluatePoint(param, out point);
-                IwVector3d point2 = crTestPoint + num * cpOptInteriorPointingVector.Value;
+                IwVector3d point2 = crTestPoint + rayParam * cpOptInteriorPointingVector.Value;
                 // Any miss larger than the tolerance still returns true, with the solution array
                 // left empty.
                 if (point.DistanceBetweenSquared(point2) > dDistanceTolerance * dDistanceTolerance)
@@ -310,7 +310,7 @@ namespace Teltazo.SolidsSharp.Curve
                 solution.m_apObjects[0] = this;
                 solution.m_apNodes[0] = null;
                 solution.m_lNumVariables = 1;
-                solution.m_vStart.m_dSolutionValue = num;
+                solution.m_vStart.m_dSolutionValue = rayParam;
                 solution.m_vStart[0] = param;
                 rSolutions.Add(solution);
             }
@@ -330,27 +330,27 @@ namespace Teltazo.SolidsSharp.Curve
                 EvaluatePoint(crInterval.Min, out point3);
                 IwVector3d point4;
                 EvaluatePoint(crInterval.Max, out point4);
-                double param3;
-                double num3;
+                double segmentDistance;
+                double segmentFraction;
                 // The fourth output is used as the distance and the fifth as a 0..1 fraction along
                 // the segment, which crInterval.Evaluate maps back to a curve parameter.
-                IwGeometryUtilities.SegmentPointDistance(point3, point4, crTestPoint, out param3, out num3);
+                IwGeometryUtilities.SegmentPointDistance(point3, point4, crTestPoint, out segmentDistance, out segmentFraction);
                 if (eSolverOperation == IwSolverOperationType.Minimize)
                 {
                     // Results farther than the target distance plus the tolerance are dropped,
                     // leaving the array empty.
-                    if (cpdOptTargetDistance.HasValue && param3 > cpdOptTargetDistance.Value + dDistanceTolerance)
+                    if (cpdOptTargetDistance.HasValue && segmentDistance > cpdOptTargetDistance.Value + dDistanceTolerance)
                     {
                         return true;
                     }
-                    solution.m_vStart.m_dSolutionValue = param3;
-                    solution.m_vStart[0] = crInterval.Evaluate(num3);
+                    solution.m_vStart.m_dSolutionValue = segmentDistance;
+                    solution.m_vStart[0] = crInterval.Evaluate(segmentFraction);
                     rSolutions.Add(solution);
                 }
-                else if (eSolverOperation == IwSolverOperationType.Normalize && param3 <= dDistanceTolerance)
+                else if (eSolverOperation == IwSolverOperationType.Normalize && segmentDistance <= dDistanceTolerance)
                 {
-                    solution.m_vStart.m_dSolutionValue = param3;
-                    solution.m_vStart[0] = crInterval.Evaluate(num3);
+                    solution.m_vStart.m_dSolutionValue = segmentDistance;
+                    solution.m_vStart[0] = crInterval.Evaluate(segmentFraction);
                     rSolutions.Add(solution);
                 }
             }
@@ -397,18 +397,18 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     EvaluatePoint(naturalInterval.Max, out point);
                 }
-                double num2 = point.DistanceBetween(crNewEndPoint);
-                double num = point.MaxDimension;
-                double num3 = m_vLinePoint.MaxDimension;
+                double deviation = point.DistanceBetween(crNewEndPoint);
+                double pointMagnitude = point.MaxDimension;
+                double linePointMagnitude = m_vLinePoint.MaxDimension;
                 // The check tolerance is relative: 1e-12 times the larger of 1 and 0.001 of the
                 // largest coordinate magnitude. With coordinates near 5000 the allowed error is
                 // 5e-12.
-                double num4 = 0.001 * Math.Max(num, num3);
-                if (num4 < 1.0)
+                double toleranceScale = 0.001 * Math.Max(pointMagnitude, linePointMagnitude);
+                if (toleranceScale < 1.0)
                 {
-                    num4 = 1.0;
+                    toleranceScale = 1.0;
                 }
-                if (num2 > 1e-12 * num4)
+                if (deviation > 1e-12 * toleranceScale)
                 {
                     IwAssert.Fails();
                 }
