@@ -140,35 +140,35 @@ namespace Teltazo.SolidsSharp.Sketch
                     SectionPoly = IwPolyBrep.ReadFromDB(db);
                 }
 
-                object obj = IwAObject.ReadObjectFromDB(db);
+                object readObject = IwAObject.ReadObjectFromDB(db);
                 // Becomes null if the stored object is not an IwEquationTable.
-                EquationTable = obj as IwEquationTable;
+                EquationTable = readObject as IwEquationTable;
 
-                bool flag;
-                db.ReadBoolean(out flag);
-                Is3DSketch = flag;
+                bool boolValue;
+                db.ReadBoolean(out boolValue);
+                Is3DSketch = boolValue;
 
-                db.ReadBoolean(out flag);
-                SuppressSectionEdges = flag;
+                db.ReadBoolean(out boolValue);
+                SuppressSectionEdges = boolValue;
 
 
-                db.ReadBoolean(out flag);
-                SuppressSectionVertices = flag;
+                db.ReadBoolean(out boolValue);
+                SuppressSectionVertices = boolValue;
 
-                db.ReadBoolean(out flag);
-                SuppressFillets = flag;
+                db.ReadBoolean(out boolValue);
+                SuppressFillets = boolValue;
 
-                db.ReadBoolean(out flag);
-                SuppressTrimming = flag;
+                db.ReadBoolean(out boolValue);
+                SuppressTrimming = boolValue;
 
-                db.ReadBoolean(out flag);
-                SuppressMirrors = flag;
+                db.ReadBoolean(out boolValue);
+                SuppressMirrors = boolValue;
 
-                db.ReadBoolean(out flag);
-                MultiFaceMode = flag;
+                db.ReadBoolean(out boolValue);
+                MultiFaceMode = boolValue;
 
-                db.ReadBoolean(out flag);
-                SnapToCurves = flag;
+                db.ReadBoolean(out boolValue);
+                SnapToCurves = boolValue;
 
                 double d;
                 db.ReadDouble(out d);
@@ -255,12 +255,12 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         public void AddAllRelations(IwTArray<IwDataBaseObject> allSubObjects, Dictionary<IwDataBaseObject, IwTArray<IwRelationIndexStruct>> relationIndices)
         {
-            foreach(var item in allSubObjects)
+            foreach(var subObject in allSubObjects)
             {
-                if(relationIndices.ContainsKey(item))
+                if(relationIndices.ContainsKey(subObject))
                 {
-                    IwTArray<IwRelationIndexStruct> relations = relationIndices[item];
-                    item.AddObjectRelations(allSubObjects, relations);
+                    IwTArray<IwRelationIndexStruct> relations = relationIndices[subObject];
+                    subObject.AddObjectRelations(allSubObjects, relations);
                 }
             }           
         }
