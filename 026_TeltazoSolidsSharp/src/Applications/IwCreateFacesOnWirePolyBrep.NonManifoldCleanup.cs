@@ -272,18 +272,18 @@ namespace Teltazo.SolidsSharp.Applications
             IwTArray<IwTArray<IwPolyFace>> faceSets = poly.GetConnectedFaceSets();
             int maxNumberFaces = 0;
 
-            foreach (var item in faceSets)
+            foreach (var faceSet in faceSets)
             {
-                if (item.Size > maxNumberFaces)
-                    maxNumberFaces = item.Size;
+                if (faceSet.Size > maxNumberFaces)
+                    maxNumberFaces = faceSet.Size;
             }
 
             facesToDelete.ReSet();
 
-            foreach (var item in faceSets)
+            foreach (var faceSet in faceSets)
             {
-                if (item.Size < maxNumberFaces / ratio)
-                    facesToDelete.Append(item);
+                if (faceSet.Size < maxNumberFaces / ratio)
+                    facesToDelete.Append(faceSet);
             }
 
 
@@ -514,15 +514,15 @@ namespace Teltazo.SolidsSharp.Applications
             Poly.BuildNonManifoldRegionsAndShells();
 
             HashSet<IwPolyShell> smallShells = new();
-            foreach (var item in Poly.GetPolyShells())
+            foreach (var shell in Poly.GetPolyShells())
             {
-                if (item.GetNumberPolyFaces() < maxFaceNumber)
-                    smallShells.Add(item);
+                if (shell.GetNumberPolyFaces() < maxFaceNumber)
+                    smallShells.Add(shell);
             }
             HashSet<IwPolyFace> facesToDelete = new();
-            foreach (var item in smallShells)
+            foreach (var shell in smallShells)
             {
-                IwTArray<IwPolyFace> faces = item.GetPolyFaces();
+                IwTArray<IwPolyFace> faces = shell.GetPolyFaces();
                 // Mate is the face on the other side. When both sides belong to small shells, only
                 // the first of the two is deleted. The check above makes sure its partner is then
                 // left alone.
@@ -570,12 +570,12 @@ namespace Teltazo.SolidsSharp.Applications
             }
             IwTArray<IwPolyFace> radialFaces = new IwTArray<IwPolyFace>();
             System.Collections.Generic.HashSet<IwPolyFace> radialFacesUnique = new System.Collections.Generic.HashSet<IwPolyFace>();
-            foreach (var item in edgesToRemove)
+            foreach (var edgeToRemove in edgesToRemove)
             {
-                item.GetAllRadialFacesNonManifold(radialFaces);
-                foreach (var item1 in radialFaces)
+                edgeToRemove.GetAllRadialFacesNonManifold(radialFaces);
+                foreach (var radialFace in radialFaces)
                 {
-                    radialFacesUnique.Add(item1);
+                    radialFacesUnique.Add(radialFace);
                 }
             }
             Poly.DeletePolyFaces(radialFacesUnique, false, true, true);
@@ -588,19 +588,19 @@ namespace Teltazo.SolidsSharp.Applications
             Poly.BuildNonManifoldRegionsAndShells();
 
             IwTArray<IwPolyShell> smallShells = IwPolyShell.CreateArray();
-            foreach (var item in Poly.GetPolyShells())
+            foreach (var shell in Poly.GetPolyShells())
             {
-                if (item.GetNumberPolyFaces() < maxFaceNumber)
-                    smallShells.Add(item);
+                if (shell.GetNumberPolyFaces() < maxFaceNumber)
+                    smallShells.Add(shell);
             }
             HashSet<IwPolyFace> facesToDelete = new HashSet<IwPolyFace>();
             IwTArray<IwPolyEdge> edges = IwPolyEdge.CreateArray();
             HashSet<IwPolyFace> touchedFaces = new HashSet<IwPolyFace>();
             IwTGroups<IwPolyFace> groups = new IwTGroups<IwPolyFace>();
             IwTArray<IwPolyFace> traversalFaces = new IwTArray<IwPolyFace>();
-            foreach (var item in smallShells)
+            foreach (var shell in smallShells)
             {
-                IwTArray<IwPolyFace> faces = item.GetPolyFaces();
+                IwTArray<IwPolyFace> faces = shell.GetPolyFaces();
                 groups.ReSet();
                 foreach (var face in faces)
                 {
@@ -617,10 +617,10 @@ namespace Teltazo.SolidsSharp.Applications
                             IwTArray<IwPolyFace>? sideFaces = IwPolyFace.CreateArray();
                             TraverseShellSide(edge.PolyFace, sideFaces);
                             groups.NewGroup();
-                            foreach (var item1 in sideFaces)
+                            foreach (var sideFace in sideFaces)
                             {
-                                touchedFaces.Add(item1);
-                                groups.AddObjectToCurrentGroup(item1);
+                                touchedFaces.Add(sideFace);
+                                groups.AddObjectToCurrentGroup(sideFace);
                             }
                             break;
                         }
@@ -682,18 +682,18 @@ namespace Teltazo.SolidsSharp.Applications
             Poly.BuildNonManifoldRegionsAndShells();
 
             IwTArray<IwPolyShell> smallShells = IwPolyShell.CreateArray();
-            foreach (var item in Poly.GetPolyShells())
+            foreach (var shell in Poly.GetPolyShells())
             {
-                if (item.GetNumberPolyFaces() < maxFaceNumber)
-                    smallShells.Add(item);
+                if (shell.GetNumberPolyFaces() < maxFaceNumber)
+                    smallShells.Add(shell);
             }
             HashSet<IwPolyFace> facesToDelete = new HashSet<IwPolyFace>();
             Dictionary<IwPolyFace, int> faceVotes = new Dictionary<IwPolyFace, int>();
             IwTArray<IwPolyEdge> edges = IwPolyEdge.CreateArray();
             IwTArray<IwPolyFace> traversalFaces = IwPolyFace.CreateArray();
-            foreach (var item in smallShells)
+            foreach (var shell in smallShells)
             {
-                IwTArray<IwPolyFace> faces = item.GetPolyFaces();
+                IwTArray<IwPolyFace> faces = shell.GetPolyFaces();
                 faceVotes.Clear();
                 for (int i = 0; i < faces.Size; i++)
                 {
@@ -722,20 +722,20 @@ namespace Teltazo.SolidsSharp.Applications
                                 TraverseShellSide(edge.Radial.PolyFace, traversalFaces);
                             else
                                 traversalFaces.ReSet();
-                            foreach (var item1 in traversalFaces)
+                            foreach (var traversalFace in traversalFaces)
                             {
-                                if (!faceVotes.ContainsKey(item1))
+                                if (!faceVotes.ContainsKey(traversalFace))
                                     IwAssert.Fails();
-                                ++faceVotes[item1];
+                                ++faceVotes[traversalFace];
                             }
                         }
                     }
                 }
                 // just in case they don't share an edge or whatever
                 int countVores = 0;
-                foreach (var item1 in faceVotes)
+                foreach (var faceVote in faceVotes)
                 {
-                    if (item1.Value == 0)
+                    if (faceVote.Value == 0)
                         ++countVores;
                 }
                 // Voted faces are deleted only when the number of faces with no votes is greater
@@ -743,10 +743,10 @@ namespace Teltazo.SolidsSharp.Applications
                 // faces are needed.
                 if (countVores > faceVotes.Count / 2 - 1)
                 {
-                    foreach (var item1 in faceVotes)
+                    foreach (var faceVote in faceVotes)
                     {
-                        if (item1.Value > 0)
-                            facesToDelete.Add(item1.Key);
+                        if (faceVote.Value > 0)
+                            facesToDelete.Add(faceVote.Key);
                     }
                 }
             }
