@@ -349,8 +349,8 @@ namespace Teltazo.SolidsSharp.Curve
 					temp[ii + 1 - fun1] = Pw[ii + 1];
 					i = r;
 					j = ii;
-					Int32 index = r - fun1;
-					Int32 index2 = ii - fun1;
+					Int32 tempIndexI = r - fun1;
+					Int32 tempIndexJ = ii - fun1;
 					Int32 remflag = 0;
 					while (j - i > k)
 					{
@@ -358,12 +358,12 @@ namespace Teltazo.SolidsSharp.Curve
 						// pass, so the indices into ku still line up with the shortened vector.
 						Double alfi = (u - ku[i]) / (ku[i + ord + t + k] - ku[i]);
 						Double alfj = (u - ku[j - k]) / (ku[j + ord + t] - ku[j - k]);
-						temp[index] = (Pw[i] - (1.0 - alfi) * temp[index - 1]) / alfi;
-						temp[index2] = (Pw[j] - alfj * temp[index2 + 1]) / (1.0 - alfj);
+						temp[tempIndexI] = (Pw[i] - (1.0 - alfi) * temp[tempIndexI - 1]) / alfi;
+						temp[tempIndexJ] = (Pw[j] - alfj * temp[tempIndexJ + 1]) / (1.0 - alfj);
 						i++;
 						j--;
-						index++;
-						index2--;
+						tempIndexI++;
+						tempIndexJ--;
 					}
 
 					//
@@ -371,7 +371,7 @@ namespace Teltazo.SolidsSharp.Curve
 					//
 					if (j - i < k)
 					{
-						if (IwPoint.Distance(temp[index - 1], temp[index2 + 1]) <= tol)
+						if (IwPoint.Distance(temp[tempIndexI - 1], temp[tempIndexJ + 1]) <= tol)
 						{
 							remflag = 1;
 						}
@@ -379,7 +379,7 @@ namespace Teltazo.SolidsSharp.Curve
 					else
 					{
 						Double alfi = (u - ku[i]) / (ku[i + ord + t + k] - ku[i]);
-						if (IwPoint.Distance(Pw[i], alfi * temp[index + k + 1] + (1.0 - alfi) * temp[index - 1]) <= tol)
+						if (IwPoint.Distance(Pw[i], alfi * temp[tempIndexI + k + 1] + (1.0 - alfi) * temp[tempIndexI - 1]) <= tol)
 						{
 							remflag = 1;
 						}
@@ -599,8 +599,8 @@ namespace Teltazo.SolidsSharp.Curve
 				Double del = (pend - pstart) / numpoints;
 				for (Int32 i = 0; i < numpoints; i++)
 				{
-					Double val = pstart + i * del;
-					vals.Add(val);
+					Double param = pstart + i * del;
+					vals.Add(param);
 				}
 				vals.Add(pend);
 				IwVector3d pnt;
