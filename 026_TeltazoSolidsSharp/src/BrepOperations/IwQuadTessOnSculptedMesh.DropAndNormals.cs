@@ -651,17 +651,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
         else
         {
-          var num = shape.PolyFace.GetNumberOfPolyEdges();
+          var edgeCount = shape.PolyFace.GetNumberOfPolyEdges();
           PolyBrep.DeletePolyFace(shape.PolyFace, false, true, true);
           shape.PolyFace = null;
           coin = true;
           // Deleting a one-edge face leaves open edges behind, and sewing rejoins them.
-          if (num == 1)
+          if (edgeCount == 1)
           {
-            int num1;
-            int num2;
-            PolyBrep.Sew(PolyBrep.Tolerance, true, true, true, out num1,
-              out num2, false, false, null, true);
+            int edgesSewn;
+            int laminaRemaining;
+            PolyBrep.Sew(PolyBrep.Tolerance, true, true, true, out edgesSewn,
+              out laminaRemaining, false, false, null, true);
           }
         }
       }
