@@ -446,9 +446,9 @@ public class IwShellingExec : IwAObject
         }
 
         var useAngle = IwMath.RadiansToDegrees(System.Math.Min(cosAngleAngle, lenAngle));
-        // For the chord-limit case the result holds num + 1 points: the first point, num - 1
+        // For the chord-limit case the result holds segmentCount + 1 points: the first point, segmentCount - 1
         // rotated points and the last point. circleOrigPoints always has the same count.
-        var num = (int)(angle / useAngle + 1.00);
+        var segmentCount = (int)(angle / useAngle + 1.00);
 
         // Reversal swaps which end the arc starts from, so the two arcs at an edge run the same
         // way.
@@ -469,8 +469,8 @@ public class IwShellingExec : IwAObject
         }
 
         var rotationAxis = new IwAxis2Placement(false);
-        rotationAxis.RotateAboutAxisAtPointDegrees(angle / num, tessEdge.StartPoint, cross);
-        for (int i = 0; i < num - 1; i++)
+        rotationAxis.RotateAboutAxisAtPointDegrees(angle / segmentCount, tessEdge.StartPoint, cross);
+        for (int i = 0; i < segmentCount - 1; i++)
         {
             var result = rotationAxis.TransformPoint(circlePoints.LastElement);
             circlePoints.Add(result);
@@ -652,7 +652,7 @@ public class IwShellingExec : IwAObject
                         inAndOutPnt = pntFromMesh + ClearanceDistance * offMesh.NormalVectors[g];
                     }
 
-                    mesh.ClosestPointAtDistance(inAndOutPnt, tol, minDistance, maxDistance, out var found2, out var origOutPnt, out var index2);
+                    mesh.ClosestPointAtDistance(inAndOutPnt, tol, minDistance, maxDistance, out var found2, out var origOutPnt, out var faceIndex);
                     if (found2)
                     {
                         var distTestInAndOut = inAndOutPnt.DistanceBetween(origOutPnt);
@@ -671,7 +671,7 @@ public class IwShellingExec : IwAObject
 
                     var offsetPoint = pntFromMesh - ClearanceDistance * offMesh.NormalVectors[g];
 
-                    mesh.ClosestPointAtDistance(offsetPoint, tol, minDistance, maxDistance, out var ret, out var origPntToo, out var index3);
+                    mesh.ClosestPointAtDistance(offsetPoint, tol, minDistance, maxDistance, out var ret, out var origPntToo, out var faceIndex);
                     if (ret)
                     {
                         var aboutFiftyPercent = offsetPoint.DistanceBetween(origPntToo);
@@ -1128,7 +1128,7 @@ public class IwShellingExec : IwAObject
 
                         var okTol = TessellatedMesh.Tolerance;
 
-                        TessellatedMesh.ClosestPointAtDistance(pointToTry, okTol, minDist, maxDist, out var ok, out var pointOnMesh, out var index2);
+                        TessellatedMesh.ClosestPointAtDistance(pointToTry, okTol, minDist, maxDist, out var ok, out var pointOnMesh, out var meshFaceIndex);
                         if (!ok)
                         {
                             break;
@@ -1576,7 +1576,7 @@ public class IwShellingExec : IwAObject
 
                         // If no closest point is found within the min/max band, the vertex is
                         // dropped from the cloud.
-                        TessellatedMesh.ClosestPointAtDistance(pointToTry, okTol, minDist, maxDist, out var ok, out var pointOnMesh, out var index2);
+                        TessellatedMesh.ClosestPointAtDistance(pointToTry, okTol, minDist, maxDist, out var ok, out var pointOnMesh, out var faceIndex);
                         if (!ok)
                         {
                             break;
