@@ -288,11 +288,11 @@ namespace Teltazo.SolidsSharp.Polygon
             currentAndNewFaces.Add(face);
 
             // Now create the edges
-            int num;
-            for (num = 0; num < startVertexArray.Size; num++)
+            int pairIndex;
+            for (pairIndex = 0; pairIndex < startVertexArray.Size; pairIndex++)
             {
-                IwPolyVertex startVert = startVertexArray[num];
-                IwPolyVertex endVert = endVertexArray[num];
+                IwPolyVertex startVert = startVertexArray[pairIndex];
+                IwPolyVertex endVert = endVertexArray[pairIndex];
 
                 IwPolyEdge iwPolyEdge;
                 IwPolyFace iwPolyFace;
