@@ -275,8 +275,8 @@ internal class IwNonManifoldToSolid
             }
         }
 
-        IwTArray<IwPolyEdge> list1 = IwPolyEdge.CreateArray();
-        IwTArray<IwPolyEdge> list2 = IwPolyEdge.CreateArray();
+        IwTArray<IwPolyEdge> resplitEdges = IwPolyEdge.CreateArray();
+        IwTArray<IwPolyEdge> resplitMateEdges = IwPolyEdge.CreateArray();
         for (int i = 0; i < allEdgeStackToSplit.Size; i++)
         {
             IwPolyEdge edge1 = allEdgeStackToSplit[i];
@@ -304,8 +304,8 @@ internal class IwNonManifoldToSolid
                 IwPolyEdge edge2 = edge1.Mate.Radial.Mate;
                 IwPolyEdge edge2Mate = edge1.Radial;
                 IwPolyEdge edge2MateMate = edge2Mate.Mate.Radial.Mate;
-                list1.Add(edge1);
-                list2.Add(edge2Mate);
+                resplitEdges.Add(edge1);
+                resplitMateEdges.Add(edge2Mate);
                 edge1.Radial = edge2;
                 edge2.Radial = edge1;
                 edge2Mate.Radial = edge2MateMate;
@@ -315,9 +315,9 @@ internal class IwNonManifoldToSolid
 
         // The end vertices of the re-split edges get a stronger pull, 0.85 instead of 0.5, to
         // separate the copies further where two splits met.
-        for (int i = 0; i < list1.Size; i++)
+        for (int i = 0; i < resplitEdges.Size; i++)
         {
-            IwPolyEdge edge1 = list1[i];
+            IwPolyEdge edge1 = resplitEdges[i];
             if (CanSplitNonManifoldVertex(edge1.StartVertex, out IwTArray<IwPolyVertex> newVertices))
             {
                 foreach (IwPolyVertex vert2 in newVertices)
