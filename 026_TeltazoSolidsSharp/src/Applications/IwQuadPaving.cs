@@ -899,8 +899,8 @@ namespace Teltazo.SolidsSharp.Applications
             }
 
             int cpuProcessorCount=System.Environment.ProcessorCount;
-            int num=allVerts.Size;
-            if (num==0)
+            int vertexCount=allVerts.Size;
+            if (vertexCount==0)
             {
                 return;
             }
@@ -912,12 +912,12 @@ namespace Teltazo.SolidsSharp.Applications
             m_mesh.CreateEdgeTopology(); // Make sure the mesh is topologized before Parallel.For
                                         // to avoid the potential for a race.
 
-            var partitionerCallSomething = Partitioner.Create(0, num, Math.Max(1, (num / cpuProcessorCount)));
+            var partitionerCallSomething = Partitioner.Create(0, vertexCount, Math.Max(1, (vertexCount / cpuProcessorCount)));
             IwTArray<IwVector3d> pntsOnMesh=new IwTArray<IwVector3d>();
             IwTArray<int> facesOnMesh=new IwTArray<int>();
             // Sized up front so each thread writes only its own slots and needs no lock.
-            pntsOnMesh.SetSize(num);
-            facesOnMesh.SetSize(num);
+            pntsOnMesh.SetSize(vertexCount);
+            facesOnMesh.SetSize(vertexCount);
             Parallel.ForEach(partitionerCallSomething,range=>
             {
                 bool found;
@@ -1090,8 +1090,8 @@ namespace Teltazo.SolidsSharp.Applications
                     if(meshPointSolveAR.Size==1)
                     {
                         IwSolution solution=meshPointSolveAR[0];
-                        IwBVHObject obj=solution.Objects[0] as IwBVHObject;
-                        IwVector3d normalOnMesh=m_mesh.ComputeFaceNormal(obj.m_meshFace);
+                        IwBVHObject bvhObject=solution.Objects[0] as IwBVHObject;
+                        IwVector3d normalOnMesh=m_mesh.ComputeFaceNormal(bvhObject.m_meshFace);
 
                         lock(meshNormals)
                         {
