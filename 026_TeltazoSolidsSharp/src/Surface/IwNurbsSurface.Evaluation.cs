@@ -925,32 +925,32 @@ namespace Teltazo.SolidsSharp.Surface
             GetKnotVector(direction, out double[] knots, out int degreeCurve);
             GetKnotVector(direction == IwSrfParamType.UDirection ? IwSrfParamType.VDirection : IwSrfParamType.UDirection, out double[] knotsSurf, out int degreeSurf);
 
-            // The sample count is knot count times degree of the other direction, giving num + 1
+            // The sample count is knot count times degree of the other direction, giving sampleSegments + 1
             // evenly spaced parameters from its first to its last knot. For example, 8 knots and
             // degree 3 give 25 samples.
-            int num = knotsSurf.Length * degreeSurf;
+            int sampleSegments = knotsSurf.Length * degreeSurf;
             IwTArray<IwVector3d> tarrPts = new IwTArray<IwVector3d>();
             IwTArray<double> tarrParam = new IwTArray<double>();
-            double val;
+            double fixedParam;
             if (atStart)
             {
-                val = knots[0];
+                fixedParam = knots[0];
             }
             else
             {
-                val = knots[knots.Length - 1];
+                fixedParam = knots[knots.Length - 1];
             }
-            for (int i = 0; i <= num; i++)
+            for (int i = 0; i <= sampleSegments; i++)
             {
-                tarrParam.Add(i * (knotsSurf[knotsSurf.Length - 1] - knotsSurf[0]) / num + knotsSurf[0]);
+                tarrParam.Add(i * (knotsSurf[knotsSurf.Length - 1] - knotsSurf[0]) / sampleSegments + knotsSurf[0]);
                 if (direction == IwSrfParamType.UDirection)
                 {
-                    EvaluateUDerivative(new IwVector2d(val, tarrParam[i]), out IwVector3d point);
+                    EvaluateUDerivative(new IwVector2d(fixedParam, tarrParam[i]), out IwVector3d point);
                     tarrPts.Add(point);
                 }
                 else if (direction == IwSrfParamType.VDirection)
                 {
-                    EvaluateUDerivative(new IwVector2d(tarrParam[i], val), out IwVector3d point);
+                    EvaluateUDerivative(new IwVector2d(tarrParam[i], fixedParam), out IwVector3d point);
                     tarrPts.Add(point);
                 }
             }
@@ -972,13 +972,13 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 dir = IwSrfParamType.UDirection;
             }
-            GetKnotVector(dir, out double[] array, out int degree);
+            GetKnotVector(dir, out double[] knotVector, out int degree);
 
             // Only knots from index degree to length - degree - 1 are visited, which skips the
             // repeated end knots of a clamped vector. The iso-curve at each of them is tested.
-            for (int i = degree; i < array.Length - degree; i++)
+            for (int i = degree; i < knotVector.Length - degree; i++)
             {
-                CreateIsoCurve(direction, array[i]).EvaluateContinuityTypesByParameter(out IwContinuityType continuityType, out IwTArray<IwContinuityType> tArray);
+                CreateIsoCurve(direction, knotVector[i]).EvaluateContinuityTypesByParameter(out IwContinuityType continuityType, out IwTArray<IwContinuityType> tArray);
                 // This keeps the lowest continuity found, relying on the enum values rising with
                 // smoothness. The per-knot results of every iso-curve are appended in knot order.
                 if (continuityType < continuity)
