@@ -80,11 +80,11 @@ public class IwSketchEllipseEdge : IwSketchEdge
             // remainder; the remainder's length gives the second radius.
             IwVector3d axis1Pnt = pntPart.Dot(point3d2 - point3d) * pntPart;
             IwVector3d point3d3 = point3d2 - axis1Pnt - point3d;
-            double num = point3d1.DistanceBetween(point3d);
-            double num1 = (point3d2 - axis1Pnt).DistanceBetween(point3d);
+            double firstRadius = point3d1.DistanceBetween(point3d);
+            double secondRadius = (point3d2 - axis1Pnt).DistanceBetween(point3d);
             // A third pick on the first axis line gives a zero second radius, so the old curve is
             // kept.
-            if (num1 < 1E-12)
+            if (secondRadius < 1E-12)
             {
                 Curve = curve;
                 curve = null;
@@ -93,7 +93,7 @@ public class IwSketchEllipseEdge : IwSketchEdge
             point3d3.Unitize();
             iwAxis2Placement.SetCanonical(point3d, pntPart, point3d3);
             IwBSEllipse iwBSEllipse;
-            IwBSEllipse.CreateCanonical(iwAxis2Placement, num, num1, out iwBSEllipse);
+            IwBSEllipse.CreateCanonical(iwAxis2Placement, firstRadius, secondRadius, out iwBSEllipse);
             Curve = iwBSEllipse;
             TrimInterval = iwBSEllipse.NaturalInterval;
         }
