@@ -128,8 +128,8 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     // Only the first intersection found is used. The rail parameter comes from the
                     // start of that solution.
-                    Core.IwSolution item = solutions[0];
-                    iPos = item.m_vStart[0];
+                    Core.IwSolution firstSolution = solutions[0];
+                    iPos = firstSolution.m_vStart[0];
                 }
                 points = new Core.IwVector3d[2];
                 // The result is read at index 1 only later, on the rebuilt rail; here the call
@@ -309,14 +309,14 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 // This is the rail fraction. For example, with 4 steps it gives 0.25, 0.5 and
                 // 0.75; the ends are covered by the boundary curves.
-                double num = i * 1 / ((double)this.m_lNumberRailSteps);
+                double railFraction = i * 1 / ((double)this.m_lNumberRailSteps);
                 rPoints.ReSet();
                 rDerivsAt0.ReSet();
                 vector3ds.ReSet();
                 // Each side appends its own point and derivative constraints. m_pRail1 comes first, and
                 // m_pRail2 is marked reversed, so the constraints run from m_pRail1 to m_pRail2.
-                this.m_pRail1.ComputeCrossConstraints(num, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail2, false);
-                this.m_pRail2.ComputeCrossConstraints(num, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail1, true);
+                this.m_pRail1.ComputeCrossConstraints(railFraction, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail2, false);
+                this.m_pRail2.ComputeCrossConstraints(railFraction, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail1, true);
                 // The interpolation condition count grows with the extra derivatives: 3 with none,
                 // 5 with second derivatives, 7 with second and third.
                 int size = 3;
