@@ -859,11 +859,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             positiveConics.ReSet();
             negativeConics.ReSet();
-            double value1;
-            double value2;
-            IwVector3d vector1 = new IwVector3d();
-            IwVector3d vector2 = new IwVector3d();
-            IwSurface.iwsurf_EvaluateGeometric(surfacePV, out value1, out value2, out curvature1, out curvature2, out vector1, out vector2, out direction1, out direction2);
+            double gaussianCurvature;
+            double normalCurvature;
+            IwVector3d firstFundForm = new IwVector3d();
+            IwVector3d secondFundForm = new IwVector3d();
+            IwSurface.iwsurf_EvaluateGeometric(surfacePV, out gaussianCurvature, out normalCurvature, out curvature1, out curvature2, out firstFundForm, out secondFundForm, out direction1, out direction2);
             if (referenceNormal.Dot(surfacePV[2, 2]) < 0)
             {
                 curvature1 = -curvature1;
