@@ -1005,10 +1005,10 @@ namespace Teltazo.BrepOperations
                     }
                     if(pointsToProject.Size > 0)
                     {
-                        int num = pointsToProject.Size;
+                        int pointCount = pointsToProject.Size;
                         // Crossings are found in increasing t, so after this reversal each edge's
                         // points are stored in decreasing order of parameter.
-                        pointsToProject.ReverseArray(0, num);
+                        pointsToProject.ReverseArray(0, pointCount);
                         edgePointMap.Add(edge, pointsToProject);
                     }
                 }
