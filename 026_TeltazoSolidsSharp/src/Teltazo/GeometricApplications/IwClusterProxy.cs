@@ -1566,9 +1566,9 @@ namespace Teltazo.GeometricApplications
                 if (VertexIndexHash.ContainsKey(eV))
                 {
                     int startIndex = VertexIndexHash[eV];
-                    int num = index - startIndex;
+                    int removeCount = index - startIndex;
 
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < removeCount; i++)
                     {
                         IwProxyBoundaryEdge BDEdge = rLoopBDEs.LastElement;
                         rLoopBDEs.RemoveLast();
