@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                                 // A point whose entries all fail is dropped, so later points move
                                 // down one index. For example, ((1.,2.,3.),(x,y,z),(4.,5.,6.))
                                 // keeps two points.
-                                if (double.TryParse(c.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double val)) coords.Add(val);
+                                if (double.TryParse(c.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedCoord)) coords.Add(parsedCoord);
                             }
                             // Only points with at least one coordinate are added, so Points never
                             // holds an empty list.
@@ -182,7 +182,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                             {
                                 // Indices are parsed as int and stored as long, so a value outside
                                 // the int range is dropped like any other non-numeric entry.
-                                if (int.TryParse(i.Trim(), out int val)) indices.Add(val);
+                                if (int.TryParse(i.Trim(), out int parsedIndex)) indices.Add(parsedIndex);
                             }
                             // Index groups that parse to nothing are skipped, so Pnindex entries
                             // can sit at a different position than their group in the file.
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                             {
                                 // Same parsing as TRIANGULATED_FACE: entries that are not int are
                                 // dropped, and empty groups are skipped.
-                                if (int.TryParse(i.Trim(), out int val)) indices.Add(val);
+                                if (int.TryParse(i.Trim(), out int parsedIndex)) indices.Add(parsedIndex);
                             }
                             if (indices.Count > 0) tessFace.Pnindex.Add(indices);
                         }
@@ -238,7 +238,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                             {
                                 // Same parsing as TRIANGULATED_FACE. This type reads no normals
                                 // parameter.
-                                if (int.TryParse(i.Trim(), out int val)) indices.Add(val);
+                                if (int.TryParse(i.Trim(), out int parsedIndex)) indices.Add(parsedIndex);
                             }
                             if (indices.Count > 0) cpxTriFace.Pnindex.Add(indices);
                         }
