@@ -74,10 +74,10 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		public int CompareTo(object otherAngle)
 		{
-			double num = this.InDegrees();
+			double thisDegrees = this.InDegrees();
 			Angle angle = (Angle)otherAngle;
 			double value = angle.InDegrees();
-			return num.CompareTo(value);
+			return thisDegrees.CompareTo(value);
 		}
 		public void Set(AngleUnits unit, double angle)
 		{
