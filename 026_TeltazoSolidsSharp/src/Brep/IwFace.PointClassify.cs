@@ -498,9 +498,9 @@ namespace Teltazo.SolidsSharp.Brep
                 // Loops that contain a seam edge are not handled here, and the classification
                 // stays unknown.
                 loEdge.GetEdgeuseOfFace(this).Loopuse.GetEdges(loopEdges);
-                foreach (IwEdge item in loopEdges)
+                foreach (IwEdge loopEdge in loopEdges)
                 {
-                    if (item.IsSeam(Surface, false))
+                    if (loopEdge.IsSeam(Surface, false))
                     {
                         return;
                     }
