@@ -904,7 +904,7 @@ namespace Teltazo.SolidsSharp.Curve
             int npt = points.Size;
             for (int k = 0; k < npt; k++)
             {
-                double val = 1.0;
+                double pointWeight = 1.0;
                 if (weights != null)
                 {
                     int nw = weights.Size;
@@ -924,11 +924,11 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                     if (k < nw)
                     {
-                        val = weights[k];
+                        pointWeight = weights[k];
                     }
                 }
                 IwVector3d v = points[k];
-                cph[k] = new IwVector4d(v.x, v.y, v.z, val);
+                cph[k] = new IwVector4d(v.x, v.y, v.z, pointWeight);
             }
             // This constructor also rejects consecutive stacked points and scales xyz by each
             // weight that differs from 1.
@@ -1003,14 +1003,14 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns></returns>
         internal static double[][] CreateDerivativeBuffer()
         {
-            double[][] array = new double[8][];
+            double[][] buffer = new double[8][];
 
             for (int i = 0; i <= 7; i++)
             {
-                array[i] = new double[32];
+                buffer[i] = new double[32];
             }
 
-            return array;
+            return buffer;
         }
 
         #endregion
