@@ -430,11 +430,11 @@ namespace Teltazo.SolidsSharp.Construction
 
                     for (int j = 0; j < num_cpts; j++)
                     {
-                        double val;
+                        double controlPointWeight;
                         IwVector3d pt = new IwVector3d();
-                        new_prof.GetControlPoint(cpType, j, ref pt, out val);
-                        val = 1.0;
-                        new_prof.SetControlPoint(cpType, j, point1, val);
+                        new_prof.GetControlPoint(cpType, j, ref pt, out controlPointWeight);
+                        controlPointWeight = 1.0;
+                        new_prof.SetControlPoint(cpType, j, point1, controlPointWeight);
                     }
                     m_vProfileCurves.Add(new_prof);
                 }
