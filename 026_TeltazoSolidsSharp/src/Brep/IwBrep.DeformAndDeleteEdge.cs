@@ -664,10 +664,10 @@ namespace Teltazo.SolidsSharp.Brep
 
                         // A surface owned by a compound face must be detached from it before the
                         // face is disposed; any other owner is treated as a failure.
-                        var obj = pFace1OK.Surface.SurfaceOwner;
-                        if (obj != pFace1OK)
+                        var surfaceOwner = pFace1OK.Surface.SurfaceOwner;
+                        if (surfaceOwner != pFace1OK)
                         {
-                            if (obj is IwCFace surfaceFace)
+                            if (surfaceOwner is IwCFace surfaceFace)
                             {
                                 surfaceFace.RemoveFace(pFace1OK);
                             }
