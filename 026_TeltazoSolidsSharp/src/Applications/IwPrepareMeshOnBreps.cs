@@ -1263,17 +1263,17 @@ namespace Teltazo.SolidsSharp.Applications
       int insertAtIndex = -1;
       for (int i = 0; i < edgeCover.Size; i++)
       {
-        IwExtent1d val = edgeCover[i];
-        if (IwMath.AreSame(ivl.Max, val.Min))
+        IwExtent1d coverInterval = edgeCover[i];
+        if (IwMath.AreSame(ivl.Max, coverInterval.Min))
         {
-          edgeCover[i] = new IwExtent1d(ivl.Min, val.Max);
+          edgeCover[i] = new IwExtent1d(ivl.Min, coverInterval.Max);
           matchingWithMaxIndex = i;
         }
         else
         {
-          if (ivl.Min <= val.Min)
+          if (ivl.Min <= coverInterval.Min)
           {
-            if (ivl.Max < val.Min)
+            if (ivl.Max < coverInterval.Min)
             {
               edgeCover.InsertAt(i, ivl);
               return;
@@ -1281,22 +1281,22 @@ namespace Teltazo.SolidsSharp.Applications
             else
             {
               // we have just overlap and we want to combine
-              ivl.AddValue(val.Max);
+              ivl.AddValue(coverInterval.Max);
               edgeCover[i] = ivl;
               return;
             }
           }
           else
           {
-            if (ivl.Max < val.Min)
+            if (ivl.Max < coverInterval.Min)
             {
               insertAtIndex = i;
             }
           }
         }
-        if (IwMath.AreSame(val.Max, ivl.Min))
+        if (IwMath.AreSame(coverInterval.Max, ivl.Min))
         {
-          edgeCover[i] = new IwExtent1d(val.Min, ivl.Max);
+          edgeCover[i] = new IwExtent1d(coverInterval.Min, ivl.Max);
           matchingWithMinIndex = i;
         }
       }
@@ -1560,16 +1560,16 @@ namespace Teltazo.SolidsSharp.Applications
         this.EdgeCoverCleanupAndCombine(values);
         for (int i = 0; i < values.Size; i++)
         {
-          IwExtent1d val = values[i];
+          IwExtent1d coverInterval = values[i];
           IwCurve newCurve; edgeCurve.Copy(out newCurve);
           IwExtent1d nat = newCurve.NaturalInterval;
           // The cover interval is clamped to the curve's natural interval before trimming, because
           // the projected parameters can fall slightly outside it.
-          if (val.Min < nat.Min)
-            val.Min = nat.Min;
-          if (val.Max > nat.Max)
-            val.Max = nat.Max;
-          newCurve.Trim(ref val);
+          if (coverInterval.Min < nat.Min)
+            coverInterval.Min = nat.Min;
+          if (coverInterval.Max > nat.Max)
+            coverInterval.Max = nat.Max;
+          newCurve.Trim(ref coverInterval);
           if (newCurve.ApproximateLength(5) < SubDEdgeLength / 10)
           {
             IwAssert.Fails();
