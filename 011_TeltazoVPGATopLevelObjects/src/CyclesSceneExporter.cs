@@ -153,7 +153,7 @@ public static class CyclesSceneExporter
                         // otherwise they are null.
                         CyclesMeshSnapshot s = new()
                         {
-                            TopologyLayer = ReferenceEquals(cache, lineMesh) ? 1 : ReferenceEquals(cache, vertexMesh) ? (uint)2 : 0, SourceObjectId = o.UniqueGUID,
+                            TopologyLayer = ReferenceEquals(cache, lineMesh) ? (uint)1 : ReferenceEquals(cache, vertexMesh) ? (uint)2 : 0, SourceObjectId = o.UniqueGUID,
                             Positions = new float[nv * 3], Normals = es.Normals.Size == nv ? new float[nv * 3] : null, Uvs = es.TextureUVs.Size == nv ? new float[nv * 2] : null,
                             Indices = es.Indices.DataArray.Take(es.Indices.Size).ToArray(), ObjectName = objectNames[o], WorldObjectTransform = m.Select(v => (double)v).ToArray(), PlacementSnapshot = AssemblyTransformSnapshot.Capture(o), CaptureAnimationPreviewOpacity = o.AnimationPreviewOpacity, ObjectOpacity = o.UseTransparency ? Math.Clamp(1 - o.Transparency / 100.0, 0, 1) : 1
                         };
