@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Teltazo.SolidsSharp;
@@ -351,6 +352,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 openFileStream = File.OpenRead(loadFileName);
                 BinaryFormatter deserializer = new BinaryFormatter();
+                deserializer.Binder = new FaceFittingToolBinder();
                 loadObj = (FaceFittingTool)deserializer.Deserialize(openFileStream);
             }
             catch
@@ -420,5 +422,24 @@ namespace Teltazo.VPGATopLevelObjects
             Gfx.Show(false);
         }
         #endregion
+
+        // Only the types a saved tool holds may be read back from a tool file.
+        private sealed class FaceFittingToolBinder : SerializationBinder
+        {
+            /// <summary>
+            /// Matching is by full type name without generic arguments or array brackets, and the
+            /// assembly name is ignored; an allowed type returns null and is bound as before. Any
+            /// other type throws, and LoadFromFile then returns null as for any unreadable file.
+            /// </summary>
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                int bracket = typeName.IndexOf('[');
+                string name = bracket < 0 ? typeName : typeName.Substring(0, bracket);
+                if (name == typeof(FaceFittingTool).FullName || name == typeof(FFTMappedVertex).FullName
+                    || name == typeof(IwVector3d).FullName || name == typeof(IwTArray<>).FullName)
+                    return null;
+                throw new SerializationException("Unexpected type in face fitting tool file: " + typeName);
+            }
+        }
     }
 }
