@@ -239,6 +239,7 @@ namespace SolidWorksImporter
         public override void LoadContextFromExternalStream(System.IO.Stream stream)
             {
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            bf.Binder = new DocumentStreamBinder();
             object digObject = bf.Deserialize(stream);
             // if it is a CyborgVersionSaveWrapper then there is an extra object with the context
             if (digObject is CyborgVersionSaveWrapper)
@@ -291,6 +292,7 @@ namespace SolidWorksImporter
                 }
             m_alreadyLoaded = true;
             BinaryFormatter bf =  new BinaryFormatter();
+            bf.Binder = new DocumentStreamBinder();
 
             if (m_contextsInThisDoc.Size > 0)
                 return;
