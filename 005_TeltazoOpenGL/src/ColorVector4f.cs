@@ -69,8 +69,8 @@ IwAssert.Fails();
 }
 
 /// <summary>
-/// Alpha is scaled too, so a scale other than 1 on an opaque colour reaches the assert in the
-/// constructor.
+/// Scales the colour; alpha is coverage, not a colour, so it is kept and an opaque colour stays
+/// opaque.
 /// </summary>
 public ColorVector4f Scale(float scale)
 {
@@ -78,7 +78,7 @@ return new ColorVector4f(
 R * scale,
 G * scale,
 B * scale,
-A * scale);
+A);
 }
 
 public float R;
