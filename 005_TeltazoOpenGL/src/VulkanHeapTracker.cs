@@ -30,7 +30,7 @@ public sealed class VulkanHeapTracker
     private static double ToMiB(ulong bytes) => bytes / (1024.0 * 1024.0);
 
     /// <summary>
-    /// The summary is built into a local StringBuilder and nothing here writes it out.
+    /// The summary is built into a local StringBuilder and written to the console.
     /// </summary>
     public void PrintCurrentAllocatedMemory(bool includeAllocationList = false, int maxAllocationsToList = 50)
     {
@@ -80,6 +80,8 @@ public sealed class VulkanHeapTracker
                     $"heap={a.HeapIndex}, count={a.Counter}, type={a.MemoryTypeIndex}, size={a.SizeBytes} Bytes, mem=0x{a.MemoryHandle:X}, label={a.Label ?? "<none>"}");
             }
         }
+
+        Console.Write(sb.ToString());
     }
 
     public void Record(DeviceMemory memory, uint memoryTypeIndex, ulong sizeBytes, string? label = null)
