@@ -297,12 +297,10 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
     /// </summary>
     public void SelectInputObjects()
     {
-        // Each Replace keeps only the latest input selected, so with several inputs only the last
-        // one ends up selected.
         Global.OpenContext.ObjectExec.ClearSelection();
 
         foreach (var io in this.CurrentTopLevelCommand.GetInputGeometryObjects()) {
-            Global.OpenContext.ObjectExec.Select(io, SelectAction.ClearSelectionListFirst);
+            Global.OpenContext.ObjectExec.Select(io, SelectAction.AddToSelectionList);
         }
     }
 

@@ -492,6 +492,30 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void EditingAFitOfTwoBoxes_SelectsBothBoxes()
+		{
+			int selected = app.RunInNewDocument(() =>
+			{
+				// Two boxes selected and fitted together by Fit Objects To, accepted, then given the
+				// mode that edits the command (as Edit makes it): both inputs are selected again.
+				VPGABrepObject first = SelectedCommandBox();
+				Global.OpenContext.ObjectExec.Select(SelectedCommandBox(), SelectAction.AddToSelectionList);
+				Global.OpenContext.ObjectExec.Select(first, SelectAction.AddToSelectionList);
+				UIObjectLevelCommands.FitObjectsToRibbonCmd.Execute(null);
+				var mode = (FitObjectsCmdMode)Global.CommandModeController.CurrentCommandMode;
+				FitObjectsCmd command = mode.FitObjects;
+				mode.AcceptAndPopCommandMode();
+				var edit = (FitObjectsCmdMode)GlobalCore.UICallback.CreateTLCommandMode(command);
+				Global.CommandModeController.PushCommandMode(edit);
+				int count = Global.OpenContext.ObjectExec.GetSelectedNodes().Size;
+				edit.AcceptAndPopCommandMode();
+				return count;
+			});
+
+			Assert.Equal(2, selected);
+		}
+
+		[Fact]
 		public void ShrinkSelectionOfAnEdgeAndTheEdgesAtItsEnds_KeepsThatEdge()
 		{
 			var (before, after) = app.RunInNewDocument(() =>
