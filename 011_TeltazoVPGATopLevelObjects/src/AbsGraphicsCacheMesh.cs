@@ -270,7 +270,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             if (Materials != null)
             {
-                Materials[0].IsNodeVisible = true;
+                Materials[0].IsNodeVisible = visibility;
             }
             else
             {
