@@ -26,6 +26,9 @@ namespace Teltazo.AvaloniaUI
             get { return CurrentCommand; }
         }
 
+        // True once a rectangle has been committed from the current first corner.
+        bool m_rectangleCommitted;
+
         public override void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg)
         {
             if (PropertyChangeNotificationTurnedOff) return;
@@ -83,9 +86,12 @@ namespace Teltazo.AvaloniaUI
             {
                 command.EndPoint.Point = newEndPoint;
                 command.UpdateCommandIfInvalid();
-                // This undoes the preview that was pushed onto SketchExec before the permanent
-                // rectangle is sent. Without it the preview would stay under the committed shape.
-                SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
+                // The rectangle already committed from this first corner, if any, is undone
+                // before the rectangle is recommitted with the edited corners.
+                if (m_rectangleCommitted)
+                    SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
+                UpdateSelectedPointFromInfoPoint(0, command.StartPoint);
+                UpdateSelectedPointFromInfoPoint(1, command.EndPoint);
                 SendPermanentCommandIfNecessary();
             }
          }
@@ -110,7 +116,10 @@ namespace Teltazo.AvaloniaUI
             {
                 command.EndPoint.Point = newEndPoint;
                 command.UpdateCommandIfInvalid();
-                SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
+                if (m_rectangleCommitted)
+                    SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
+                UpdateSelectedPointFromInfoPoint(0, command.StartPoint);
+                UpdateSelectedPointFromInfoPoint(1, command.EndPoint);
                 SendPermanentCommandIfNecessary();
             }
         }
@@ -164,6 +173,7 @@ namespace Teltazo.AvaloniaUI
         public override void BeginMode(CommandWithParameters workingCommand)
         {
             base.BeginMode(null);
+            m_rectangleCommitted = false;
 
             // The preview command is built on TempSketchExec, so preview edits never reach the
             // real sketch until they are committed.
@@ -239,6 +249,7 @@ namespace Teltazo.AvaloniaUI
                     cmd.RemoveConstraints = true;
 
                 cmd.Send();
+                m_rectangleCommitted = true;
 
                 SketchExec.Invalidate(ValidationTypes.SketchConstraints);
                 SketchObject.Invalidate(ValidationTypes.SketchConstraints);
@@ -256,6 +267,7 @@ namespace Teltazo.AvaloniaUI
             }
             else if (m_selectedPoints.Size == 1)
             {
+                m_rectangleCommitted = false;
                 // A single point is doubled so a zero-size shape exists until the mouse moves.
                 m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
 

@@ -868,5 +868,45 @@ namespace Teltazo.Tests.Sketch
 
 			Assert.Equal(4, sides);
 		}
+
+		[Fact]
+		public void ACornerRectangleWidthTypedBeforeAnyClick_LeavesTheRectangleDrawnBefore()
+		{
+			int sides = app.RunInNewDocument(() =>
+			{
+				// A Corner Rectangle, then Corner Rectangle again and 40 typed in the panel's width.
+				VPGASketchObject sketch = RectangleSketch();
+				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
+				((VPGACreateSketchCornerRectangleCmdMode)sketch.CommandModeManager.CurrentCommandMode).BoxWidth = new Distance(40);
+				sketch.CommandModeManager.PopCommandMode(false);
+				return sketch.Sketch.GetEdges().OfType<IwSketchLineEdge>().Count();
+			});
+
+			Assert.Equal(4, sides);
+		}
+
+		[Fact]
+		public void ACornerRectangleWhoseWidthIsTyped_HasThatWidthAndItsDrawnHeight()
+		{
+			var (sides, width, height, drawnHeight) = app.RunInNewDocument(() =>
+			{
+				// A Corner Rectangle by a click at one corner and one at the other, the pointer moved
+				// on towards the panel, then 40 typed in the panel's width.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
+				Clicks(sketch, (0, 0), (60, -50));
+				var rectangle = (VPGACreateSketchCornerRectangleCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				double drawnHeight = rectangle.BoxHeight.DistanceInUnits;
+				rectangle.MouseMove(null, new IwMouseData((int)(Global.ActiveViewport.Width / 2) + 150, (int)(Global.ActiveViewport.Height / 2) + 90));
+				rectangle.BoxWidth = new Distance(40);
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwVector3d[] ends = sketch.Sketch.GetEdges().SelectMany(line => new[] { line.StartPoint, line.EndPoint }).ToArray();
+				return (sketch.Sketch.GetEdges().Size, ends.Max(p => p.x) - ends.Min(p => p.x), ends.Max(p => p.y) - ends.Min(p => p.y), drawnHeight);
+			});
+
+			Assert.Equal(4, sides);
+			Assert.Equal(40, width, 6);
+			Assert.Equal(drawnHeight, height, 6);
+		}
 	}
 }
