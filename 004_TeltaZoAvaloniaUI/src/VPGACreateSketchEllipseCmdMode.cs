@@ -80,6 +80,14 @@ namespace Teltazo.AvaloniaUI
                 SketchExec.Undo();
                 m_ellipseSent = false;
             }
+            // While its preview is on the temporary stack the command holds the ellipse's points,
+            // so the selected points that it is sent from take them with the typed radius.
+            if (TempSketchExec.CommandStack.HasCommandsToUndo())
+            {
+                UpdateSelectedPointFromInfoPoint(0, createSketchEllipseCommand.CenterPoint);
+                UpdateSelectedPointFromInfoPoint(1, createSketchEllipseCommand.PrimaryRadiusPoint);
+                UpdateSelectedPointFromInfoPoint(2, createSketchEllipseCommand.SecondaryRadiusPoint);
+            }
 
             SendPermanentCommandIfNecessary();
         }
@@ -112,6 +120,13 @@ namespace Teltazo.AvaloniaUI
             {
                 SketchExec.Undo();
                 m_ellipseSent = false;
+            }
+            // As above, the selected points take the command's points before the ellipse is sent.
+            if (TempSketchExec.CommandStack.HasCommandsToUndo())
+            {
+                UpdateSelectedPointFromInfoPoint(0, createSketchEllipseCommand.CenterPoint);
+                UpdateSelectedPointFromInfoPoint(1, createSketchEllipseCommand.PrimaryRadiusPoint);
+                UpdateSelectedPointFromInfoPoint(2, createSketchEllipseCommand.SecondaryRadiusPoint);
             }
 
             SendPermanentCommandIfNecessary();

@@ -837,6 +837,48 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(80, apart, 6);
 		}
 
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void AnEllipseRadiusTypedAfterItsThreeClicks_GivesItThatRadiusAndKeepsTheOther(bool primary)
+		{
+			var (drawn, typed, curves) = app.RunInNewDocument(() =>
+			{
+				// Ellipse by a click at its centre, one at its primary radius and one at its secondary,
+				// then 20 typed in the panel's primary (or secondary) radius.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchEllipseCommand.Execute(null);
+				Clicks(sketch, (0, 0), (60, 0), (0, 30));
+				// The farthest and nearest distances of the sketch's curve from the centre click.
+				double[] Radii()
+				{
+					sketch.Sketch.UpdateCurves();
+					var curve = sketch.Sketch.GetVisibleCurves().FirstOrDefault();
+					if (curve == null)
+						return Array.Empty<double>();
+					IwVector3d centre = sketch.Sketch.GetEdges()[0].Vertices[0].Point;
+					double[] d = Enumerable.Range(0, 3600).Select(i =>
+					{
+						curve.EvaluatePoint(curve.NaturalInterval.Evaluate(i / 3600.0), out IwVector3d point);
+						return point.DistanceBetween(centre);
+					}).ToArray();
+					return new[] { d.Max(), d.Min() };
+				}
+				double[] drawn = Radii();
+				var ellipse = (VPGACreateSketchEllipseCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				if (primary)
+					ellipse.PrimaryRadius = new Distance(20);
+				else
+					ellipse.SecondaryRadius = new Distance(20);
+				sketch.CommandModeManager.PopCommandMode(false);
+				return (drawn, Radii(), sketch.Sketch.GetVisibleCurves().Size);
+			});
+
+			// One ellipse, of the typed radius and the other one as drawn (the primary is the longer).
+			Assert.Equal(1, curves);
+			Assert.Equal(primary ? new[] { 20, drawn[1] } : new[] { drawn[0], 20 }, typed, (a, b) => Math.Abs(a - b) < 1e-4);
+		}
+
 		[Fact]
 		public void AnEllipseRadiusTypedBeforeAnyClick_LeavesTheRectangleDrawnBefore()
 		{
