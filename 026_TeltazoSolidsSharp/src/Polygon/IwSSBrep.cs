@@ -153,12 +153,17 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		/// <summary>
 		/// A polybrep of triangles only, made from the faces of ssBrep (CreatePolyBrepFrom without
-		/// the computation-only faces, then triangulated).
+		/// the computation-only faces, then triangulated). Each triangle carries the UniqueId of
+		/// the control-mesh face that its face was made from.
 		/// </summary>
 		public static IwPolyBrep CreateTriangularPolyBrepFrom(IwSSBrep ssBrep, double dTolerance)
 		{
+			Dictionary<IwSSFace, IwPolyFace> faceMap = new Dictionary<IwSSFace, IwPolyFace>();
 			IwPolyBrep polyBrep = CreatePolyBrepFrom(ssBrep, IwSubdivisionSurfaceType.PixarCatmulClark, dTolerance, true, false,
-				new Dictionary<IwSSVertex, IwPolyVertex>(), new Dictionary<IwSSEdge, IwPolyEdge>(), new Dictionary<IwSSFace, IwPolyFace>());
+				new Dictionary<IwSSVertex, IwPolyVertex>(), new Dictionary<IwSSEdge, IwPolyEdge>(), faceMap);
+			// The triangles split from a polygon inherit its UniqueId.
+			foreach (KeyValuePair<IwSSFace, IwPolyFace> pair in faceMap)
+				pair.Value.UniqueId = pair.Key.ControlMeshParent?.UniqueId ?? 0;
 			polyBrep.FixTriangulation(out int _);
 			return polyBrep;
 		}

@@ -990,6 +990,30 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Isolate Self Intersections on the 3 x 3 x 3 box whose +x middle face is extruded by -14,
+    /// through the -x side to x = -9: the isolated faces are the -x side's middle face that the
+    /// spike pierces and the spike's four walls, all inside the spike's column (|y|, |z| under
+    /// 5/3). Its button waits for a shrink-wrap tweak table, so the handler is run as the button
+    /// runs it.
+    /// </summary>
+    [Fact]
+    public void IsolateSelfIntersectionsIsolatesTheFacesWhereAFaceIsPushedThroughTheBox()
+    {
+        IwVector3d[] isolated = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox(3);
+            PickFaces(sub, face => face.GetPoint().x > 4 && System.Math.Abs(face.GetPoint().y) < 1 && System.Math.Abs(face.GetPoint().z) < 1);
+            new FaceExtrudeCmd(sub.SubDExec) { ExtrudeDistance = new Distance(-14), OffsetDistance = new Distance(0) }.Send();
+            UISubDModelingCommands.SubDIsolateSelfIntersections(null, null);
+            return ((PolyFaceSelection)sub.SubDExec.CurrentSelection).GetSelectedFaces().Select(face => face.GetPoint()).ToArray();
+        });
+
+        Assert.Contains(isolated, p => p.DistanceBetween(new IwVector3d(-5, 0, 0)) < 1e-6);
+        Assert.Equal(4, isolated.Count(p => System.Math.Abs(p.x + 2) < 1e-6));
+        Assert.All(isolated, p => Assert.True(System.Math.Max(System.Math.Abs(p.y), System.Math.Abs(p.z)) < 5.0 / 3 + 1e-6));
+    }
+
+    /// <summary>
     /// Subdivide Selected on the box's picked top face: the face becomes four quads and its four
     /// neighbours take the new edge points, and the cage stays closed.
     /// </summary>
