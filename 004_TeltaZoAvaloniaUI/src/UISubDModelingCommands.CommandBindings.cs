@@ -242,7 +242,7 @@ namespace Teltazo.AvaloniaUI
 
             commandBindings.Add(new CommandBinding(SetMaterialIdsCommand, SetMaterialIds, CanExecuteSelectedSubDFaceCommand));
 
-            commandBindings.Add(new CommandBinding(SubDMakePlanarCommand, SubDMakeFacePlanar, CanExecuteSelectedSubDFaceCommand));
+            commandBindings.Add(new CommandBinding(SubDMakeFacePlanarCommand, SubDMakeFacePlanar, CanExecuteSelectedSubDFaceCommand));
             commandBindings.Add(new CommandBinding(SubDMakeConicalCommand, SubDMakeConical, CanExecuteSelectedSubDFaceCommand));
             commandBindings.Add(new CommandBinding(SubDMakeCircularCommand, SubDMakeCircular, CanExecuteSelectedSubDEdgeCommand));
             commandBindings.Add(new CommandBinding(SubDMakeLinearCommand, SubDMakeLinear, CanExecuteSelectedSubDEdgeCommand));

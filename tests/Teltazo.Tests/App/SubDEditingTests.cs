@@ -990,6 +990,24 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The box's top face picked and the face-style Planar command: the top face, and only it, is
+    /// kept planar when smoothed.
+    /// </summary>
+    [Fact]
+    public void FacePlanarMakesThePickedTopFacePlanar()
+    {
+        var planar = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => face.GetPoint().z > 4);
+            UISubDModelingCommands.SubDMakeFacePlanarCommand.Execute(null);
+            return sub.SubDExec.ControlMesh.GetPolyFaces().Where(face => face.IsSubDPlanar()).Select(face => face.GetPoint().z).ToArray();
+        });
+
+        Assert.Equal(5.0, Assert.Single(planar), 6);
+    }
+
+    /// <summary>
     /// Isolate Self Intersections on the 3 x 3 x 3 box whose +x middle face is extruded by -14,
     /// through the -x side to x = -9: the isolated faces are the -x side's middle face that the
     /// spike pierces and the spike's four walls, all inside the spike's column (|y|, |z| under
