@@ -28,8 +28,8 @@ namespace Teltazo.AvaloniaUI {
         }
 
         /// <summary>
-        /// Each image string yields a light source (which itself prefers the ".Dark.png" variant
-        /// when it exists) and a dark source that is null when no ".Dark.png" variant exists.
+        /// Each image string yields a light source and a dark source that is null when no
+        /// ".Dark.png" variant exists.
         /// </summary>
         public UiCommand(string name, Type ownerType, string label, string imageSourceSmall, string imageSourceLarge)
             : this(name, ownerType, label, ToImageSource(imageSourceSmall), ToImageSource(imageSourceLarge), ToImageSourceDark(imageSourceSmall), ToImageSourceDark(imageSourceLarge)) {
@@ -198,12 +198,6 @@ namespace Teltazo.AvaloniaUI {
         /// <param name="imageUri"></param>
         /// <returns></returns>
         internal static BitmapImage ToImageSource(string imageUri) {
-            // The dark variant is tried first: for "a.png", if "a.Dark.png" exists it is returned,
-            // and "a.png" is only used when it does not.
-            var dark = ToImageSourceDark(imageUri);
-            if (dark != null)
-                return dark;
-
             if (string.IsNullOrWhiteSpace(imageUri))
                 return null;
 

@@ -485,4 +485,32 @@ public sealed class MainWindowTests(MainWindowSession app)
 
         Assert.True(top.DistanceBetween(undone) < 1e-9, $"{top} != {undone}");
     }
+
+    /// <summary>
+    /// Settings' colour theme set to Light, then Dark: the Faces selection button, whose icon has a
+    /// ".Dark.png" variant, shows the plain icon under Light and the dark one under Dark.
+    /// </summary>
+    [Fact]
+    public void ThemeSwitchShowsTheLightIconUnderLightAndTheDarkIconUnderDark()
+    {
+        var (light, dark) = app.Run(() =>
+        {
+            UIColorThemeType theme = Global.PlatformSettings.ApplicationColorTheme;
+            string Icon() => ((BitmapImage)UIObjectLevelCommands.FaceSelectionRibbonCmd.ImageSourceSmall).UriSource.ToString();
+            try
+            {
+                Global.PlatformSettings.ApplicationColorTheme = UIColorThemeType.Light;
+                string lightIcon = Icon();
+                Global.PlatformSettings.ApplicationColorTheme = UIColorThemeType.Dark;
+                return (lightIcon, Icon());
+            }
+            finally
+            {
+                Global.PlatformSettings.ApplicationColorTheme = theme;
+            }
+        });
+
+        Assert.EndsWith("/SubD/A_FaceSel_32.png", light);
+        Assert.EndsWith("/SubD/A_FaceSel_32.Dark.png", dark);
+    }
 }
