@@ -564,6 +564,7 @@ namespace SolidWorksImporter
 
 
             BinaryFormatter bf2 = new BinaryFormatter();
+            bf2.Binder = new DocumentStreamBinder();
 
             MemoryStream stream2 = new MemoryStream(buffer2);
             object contextsFromStream = bf2.Deserialize(stream2);
