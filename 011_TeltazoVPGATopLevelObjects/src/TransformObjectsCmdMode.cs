@@ -313,12 +313,12 @@ namespace Teltazo.VPGATopLevelObjects
             if (PreviewCommand)
             {
 
-                // The command is sent before the gizmo is repositioned, so the gizmo moves to the
-                // center read just before the send.
+                // The command is sent before the center is read, so the gizmo moves to the center
+                // of the selection as the send left it.
+                MoveScaleRotate.Send();
                 SavedCenterOfRotation = GetCenterOfRotation();
                 IwAxis2Placement localPlacement = new IwAxis2Placement(SavedCenterOfRotation, IwVector3d.UnitX, IwVector3d.UnitY);
 
-                MoveScaleRotate.Send();
                 SetTransformGizmoValues();
             }
             Global.RepaintAllViews();

@@ -516,6 +516,28 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void TransformOfABoxMovedTwentyInX_PutsItsGizmoAtTheMovedBoxsCentre()
+		{
+			var (expected, gizmo) = app.RunInNewDocument(() =>
+			{
+				// The 10 x 10 x 10 box's centre from its corners, 20 further in x once moved; X 20
+				// typed in Move/Scale/Rotate's panel.
+				VPGABrepObject box = SelectedCommandBox();
+				IwVector3d[] corners = box.Brep.GetVertices().Select(v => box.NodePlacement.TransformPoint(v.Point)).ToArray();
+				var centre = (System.Math.Round((corners.Min(p => p.x) + corners.Max(p => p.x)) / 2 + 20, 6),
+					System.Math.Round((corners.Min(p => p.y) + corners.Max(p => p.y)) / 2, 6), System.Math.Round((corners.Min(p => p.z) + corners.Max(p => p.z)) / 2, 6));
+				UIObjectLevelCommands.TransformObjectsRibbonCmd.Execute(null);
+				var mode = (TransformObjectsCmdMode)Global.CommandModeController.CurrentCommandMode;
+				mode.XMove = new Distance(20);
+				IwVector3d origin = TransformObjectsCmdMode.TransGizmo.LocalPlacement.Origin;
+				mode.AcceptAndPopCommandMode();
+				return (centre, (System.Math.Round(origin.x, 6), System.Math.Round(origin.y, 6), System.Math.Round(origin.z, 6)));
+			});
+
+			Assert.Equal(expected, gizmo);
+		}
+
+		[Fact]
 		public void ShrinkSelectionOfAnEdgeAndTheEdgesAtItsEnds_KeepsThatEdge()
 		{
 			var (before, after) = app.RunInNewDocument(() =>
