@@ -121,7 +121,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 KeyToCommandMap = new Dictionary<string, string>();
                 KeyToCommandMap.Add("Ctrl-A", "GeomObjSelectAllCommand");
-                KeyToCommandMap.Add("Ctrl-I", "GeomObjSelectAllCommand");
+                KeyToCommandMap.Add("Ctrl-I", "GeomObjSelectInvertCommand");
             }
 
             if (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl)
