@@ -812,7 +812,7 @@ namespace Teltazo.VPGATopLevelObjects
                     WorkingCommand = (TCommand)workingCommand;
 
                 // Assign the working command
-                if (result != GeomOperationTypes.Error)
+                if ((result & GeomOperationTypes.Error) != GeomOperationTypes.Error)
                 {
                     //  We made the command so used it.
                     base.BeginMode(WorkingCommand);
