@@ -10,6 +10,7 @@ namespace Teltazo.VPGATopLevelObjects
     {
         public PlatformContextContainer(string name)
         {
+            Name = name;
             // Creating a container makes it the open context, replacing any previous one.
             Global.OpenContextContainer = this;
             // The node is added as its own child and then removed straight away.
