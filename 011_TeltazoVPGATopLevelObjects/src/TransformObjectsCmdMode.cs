@@ -428,7 +428,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // select the input objects again
                     foreach (var graphic in MoveScaleRotate.Inputs)
                     {
-                        Global.OpenContext.ObjectExec.Select(graphic, SelectAction.ClearSelectionListFirst);
+                        Global.OpenContext.ObjectExec.Select(graphic, SelectAction.AddToSelectionList);
                     }
 
                     MoveScaleRotate.Dispose();

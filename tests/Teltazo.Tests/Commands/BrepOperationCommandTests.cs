@@ -538,6 +538,25 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void TransformOfTwoBoxesCancelled_LeavesBothBoxesSelected()
+		{
+			int selected = app.RunInNewDocument(() =>
+			{
+				// Two boxes selected, Move/Scale/Rotate with X 20 typed, then Cancel.
+				VPGABrepObject first = SelectedCommandBox();
+				Global.OpenContext.ObjectExec.Select(SelectedCommandBox(), SelectAction.AddToSelectionList);
+				Global.OpenContext.ObjectExec.Select(first, SelectAction.AddToSelectionList);
+				UIObjectLevelCommands.TransformObjectsRibbonCmd.Execute(null);
+				var mode = (TransformObjectsCmdMode)Global.CommandModeController.CurrentCommandMode;
+				mode.XMove = new Distance(20);
+				mode.CancelAndPopCommandMode();
+				return Global.OpenContext.ObjectExec.GetSelectedNodes().Size;
+			});
+
+			Assert.Equal(2, selected);
+		}
+
+		[Fact]
 		public void ShrinkSelectionOfAnEdgeAndTheEdgesAtItsEnds_KeepsThatEdge()
 		{
 			var (before, after) = app.RunInNewDocument(() =>
