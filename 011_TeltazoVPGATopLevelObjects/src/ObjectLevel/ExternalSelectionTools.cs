@@ -682,6 +682,10 @@ public class ExternalSelectionTools
             IwTArray<Tuple<IwVertex, IwSelectionTag>> vertices = brep.GetVerticesInSelectionGroup(group);
             IwTArray<Tuple<IwEdge, IwSelectionTag>> edges = brep.GetEdgesInSelectionGroup(group);
             IwTArray<Tuple<IwFace, IwSelectionTag>> brepFaces = brep.GetFacesInSelectionGroup(group);
+            // Earlier groups' curves and points are already in world space, so only what this group
+            // adds from here on is moved below.
+            int firstCurve = curves.Size;
+            int firstPoint = points.Size;
 
             if (brepFaces != null)
             {
@@ -782,18 +786,17 @@ public class ExternalSelectionTools
             }
             
 
-            // This loop transforms every curve present in the output array at this point with this
-            // brep's placement and scale.
-            foreach (var c in curves)
+            // This loop transforms the curves this group added with this brep's placement and scale.
+            for (int i = firstCurve; i < curves.Size; ++i)
             {
-              c.Item1.Transform(place, sc);
+              curves[i].Item1.Transform(place, sc);
             }
 
             // Restore scale
             place.Scale = sc;
 
-            // Transform all points into WCS
-            for (int i = 0; i < points.Size; ++i)
+            // Transform this group's points into WCS
+            for (int i = firstPoint; i < points.Size; ++i)
             {
               IwVector3d wcsPnt = place.TransformPoint(points[i].Item1);
               points[i] = new(wcsPnt, points[i].Item2, points[i].Item3);

@@ -323,6 +323,55 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void LoftFromACircleToTheFaceOfABoxMovedUp_SpansFromTheCircleUpToThatFace()
+		{
+			var (extent, expected) = app.RunInNewDocument(() =>
+			{
+				// A 10 x 10 x 10 box by the Box command (its sizes typed, a click to place it), then moved 10 up.
+				UIBrepModelingCommands.CreateBoxCommand.Execute(null);
+				var box = (CreateBrepBoxCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				box.XLength = new Distance(10);
+				box.YWidth = new Distance(10);
+				box.ZHeight = new Distance(10);
+				var mode = Global.CommandModeController.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { RightButton = true });
+				VPGARealBrepObject cube = Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Single();
+				IwAxis2Placement placement = cube.NodePlacement;
+				placement.Origin = placement.Origin + new IwVector3d(0, 0, 10);
+				cube.NodePlacement = placement;
+				placement = cube.NodePlacement;
+				// Its face lowest in the world, and a circle of radius 5 under it on the XY plane.
+				IwFace face = cube.Brep.GetFaces().ToArray().MinBy(f => f.GetVertices().ToArray().Max(v => placement.TransformPoint(v.Point).z));
+				IwVector3d[] corners = face.GetVertices().ToArray().Select(v => placement.TransformPoint(v.Point)).ToArray();
+				IwVector3d middle = corners.Aggregate((a, b) => a + b) * 0.25;
+				VPGASketchObject circle = SelectedCircleSketch(5, middle.x, middle.y, 0, SelectAction.ClearSelectionListFirst);
+				// Loft: the circle's edge clicked in the viewport, then the face.
+				UIBrepModelingCommands.LoftCurvesCommand.Execute(null);
+				var loft = (VPGALoftCurvesCmdMode)Global.CommandModeController.CurrentCommandMode;
+				Global.HitUnderMouse = new SelectionHit { hitNode = circle, hitSubObject = circle.Sketch.GetEdges()[0] };
+				loft.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = new SelectionHit { hitNode = cube, hitSubObject = face, placement = new IwAxis2Placement(middle) };
+				loft.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = null;
+				loft.MouseUp(null, new IwMouseData(0, 0) { RightButton = true });
+				var extent = new IwExtent3d();
+				loft.LoftCommand.ResultingPartBrep.Brep.CalculateBoundingBox(ref extent);
+				// From the circle on the XY plane up to the face.
+				var expected = new IwExtent3d();
+				expected.Init();
+				foreach (IwVector3d p in corners.Append(new IwVector3d(middle.x - 5, middle.y - 5, 0)).Append(new IwVector3d(middle.x + 5, middle.y + 5, 0)))
+					expected.AddPoint3d(p);
+				return (extent, expected);
+			});
+
+			Assert.Equal(0.0, extent.Min.DistanceBetween(expected.Min), 3);
+			Assert.Equal(0.0, extent.Max.DistanceBetween(expected.Max), 3);
+		}
+
+		[Fact]
 		public void CreateAxis_AClickInTheViewportAddsAnAxis()
 		{
 			int axes = app.Run(() =>
