@@ -143,9 +143,14 @@ namespace Teltazo.VPGATopLevelObjects
 
             foreach (IwFace face in faces)
             {
-                // Each face gets its own plane copy, moved and scaled into place, so the source
-                // brep is left unchanged; the cast assumes every face surface is a plane.
-                IwBSPlane plane = new IwBSPlane(face.Surface as IwBSPlane);
+                // Each planar face gets its own plane copy, moved and scaled into place, so the
+                // source brep is left unchanged; faces on other surfaces are skipped.
+                IwBSPlane? facePlane = face.Surface as IwBSPlane;
+                if (facePlane == null)
+                {
+                    continue;
+                }
+                IwBSPlane plane = new IwBSPlane(facePlane);
                 plane.Transform(tmpplacement, scaled);
 
                 this.inferenceSurfaces.Add(plane);
