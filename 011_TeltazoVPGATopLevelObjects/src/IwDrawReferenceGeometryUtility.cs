@@ -169,9 +169,8 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 bAllFront = false;
-                // The comparison is always made against the first front group found, because
-                // iStartFrontGroupIndex is never moved forward. Later front groups are measured
-                // from that group's last point.
+                // Each front group is measured from the last point of the front group before it;
+                // iStartFrontGroupIndex moves forward at the end of each pass.
                 int preFrontGroupLastIndex = frontBackPointGroups.EndIndex(iStartFrontGroupIndex) - 1;
                 int curFrontGroupStartIndex = frontBackPointGroups.StartIndex(iCurFrontGroupIndex);
 
@@ -198,6 +197,7 @@ namespace Teltazo.VPGATopLevelObjects
                     usedHash.Add(iCurFrontGroupIndex);
                     frontConnectedIndices.AddObjectToCurrentGroup(iCurFrontGroupIndex);
                 }
+                iStartFrontGroupIndex = iCurFrontGroupIndex;
             }
             // When no front group exists, nothing is added, and the output ends up as one empty
             // group created at line 117.
