@@ -45,6 +45,15 @@ public sealed class AnimateTabTests(MainWindowSession app)
     /// <summary>A 10 x 20 x 30 box, then Start Animation and Set Initial Camera (a camera key at 0 s).</summary>
     VPGARealBrepObject StartAnimationOnABox()
     {
+        VPGARealBrepObject boxObject = MakeBox();
+        Press("CreateAnimationButton");
+        Press("AnimationSetInitialCamera");
+        return boxObject;
+    }
+
+    /// <summary>A 10 x 20 x 30 box made by the box command.</summary>
+    static VPGARealBrepObject MakeBox()
+    {
         Global.OpenContext.CleanupBeforeNewCommand();
         var box = new CreateBrepBoxCmd(Global.OpenContext.GetPartForGeometryCreation())
         {
@@ -53,8 +62,6 @@ public sealed class AnimateTabTests(MainWindowSession app)
         var boxObject = new VPGARealBrepObject(box);
         boxObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
         boxObject.SetBrepPreservingMaterials(box.GetPrimitiveBrep());
-        Press("CreateAnimationButton");
-        Press("AnimationSetInitialCamera");
         return boxObject;
     }
 
@@ -160,5 +167,28 @@ public sealed class AnimateTabTests(MainWindowSession app)
         Assert.Equal(6, accepted.Length);
         Assert.Equal(accepted, cancelled);
         Assert.Equal(IwAnimationTrackKind.Camera, kind);
+    }
+
+    /// <summary>
+    /// Two boxes, the first selected, in the animation editing mode: Invert Selection leaves only
+    /// the second selected.
+    /// </summary>
+    [Fact]
+    public void InvertSelectionInTheAnimationModeSelectsOnlyTheUnselectedBox()
+    {
+        var (first, second, selected) = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject first = MakeBox(), second = MakeBox();
+            Press("CreateAnimationButton");
+            Global.OpenContext.ObjectExec.Select(first, SelectAction.ClearSelectionListFirst);
+            var invert = Teltazo.AvaloniaUI.UIObjectLevelCommands.GeomObjSelectInvertCommand;
+            Assert.True(invert.CanExecute(null));
+            invert.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            return (first.UniqueGUID, second.UniqueGUID, Global.OpenContext.ObjectExec.GetSelectedNodes().Select(n => n.UniqueGUID).ToArray());
+        });
+
+        Assert.NotEqual(first, second);
+        Assert.Equal(new[] { second }, selected);
     }
 }

@@ -126,12 +126,12 @@ internal sealed class AnimationEditingCommandMode : VPGATopLevelSelectionCmdMode
 
   void SelectObjects(bool invert) {
     // Compared by UniqueGUID. With invert, only visible, selectable objects not yet selected are
-    // added; with eADD, earlier selections stay.
+    // selected and the earlier selection is cleared first; select all adds to it.
     var selected = context.ObjectExec.GetSelectedNodes().Select(n => n.UniqueGUID).ToHashSet();
     var nodes = new IwTArray<GraphNode>(); foreach (AbsGeometricObject obj in context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false))
       if (obj.IsSelectable && (!invert || !selected.Contains(obj.UniqueGUID))) nodes.Add(obj);
     context.ObjectExec.ActiveSelectionFilter = TopologyType.Face;
-    context.ObjectExec.Select(nodes, SelectAction.AddToSelectionList);
+    context.ObjectExec.Select(nodes, invert ? SelectAction.ClearSelectionListFirst : SelectAction.AddToSelectionList);
     GlobalCore.UICallback.RefreshObjectViewerSelections(); Global.RepaintAllViews();
   }
 
