@@ -191,4 +191,31 @@ public sealed class AnimateTabTests(MainWindowSession app)
         Assert.NotEqual(first, second);
         Assert.Equal(new[] { second }, selected);
     }
+
+    /// <summary>
+    /// The box's Rotate Object track opened for editing (as a double-click on it in the timeline
+    /// asks): each Center and Orientation choice is labelled with the box source it sets.
+    /// </summary>
+    [Fact]
+    public void EditedTrackLabelsEachBoxSourceChoiceByItsSource()
+    {
+        var labels = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject box = StartAnimationOnABox();
+            Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+            Press("AnimationRotateObject");
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            Editor.RequestTrackEdit(Editor.Sequence.ObjectTracks.Single());
+            Dispatcher.UIThread.RunJobs();
+            var mode = (ObjectAnimationCommandMode)Global.CommandModeController.CurrentCommandMode;
+            var panel = (StackPanel)((Teltazo.AvaloniaUI.WpfGroup)mode.Parameters.AttachedUIComponent).Content;
+            var labels = new[] { "CenterSource", "OrientationSource" }.SelectMany(row => ((StackPanel)panel.Children.First(c => c.Name == row)).Children.OfType<ComboBox>().Single().Items.OfType<ComboBoxItem>())
+                .Select(item => $"{item.Tag}: {item.Content}").ToArray();
+            mode.CancelAndPopCommandMode();
+            return labels;
+        });
+
+        Assert.Equal(new[] { "Combined: Combined bounding box", "FirstSelected: First selected object",
+            "Combined: Combined bounding box", "FirstSelected: First selected object" }, labels);
+    }
 }

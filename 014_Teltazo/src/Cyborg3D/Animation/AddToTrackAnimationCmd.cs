@@ -67,7 +67,7 @@ namespace Teltazo.Cyborg3D.Animation {
                         // value assigned above is never used for them.
                         var source = item.Tag is IwAnimationBoxSource value ? value : default(IwAnimationBoxSource);
                         if(item.Tag is IwAnimationBoxSource)
-                            item.Content = source == IwAnimationBoxSource.Combined ? "First selected object" : "Combined bounding box";
+                            item.Content = source == IwAnimationBoxSource.FirstSelected ? "First selected object" : "Combined bounding box";
                     }
                 }
             }
