@@ -218,4 +218,28 @@ public sealed class AnimateTabTests(MainWindowSession app)
         Assert.Equal(new[] { "Combined: Combined bounding box", "FirstSelected: First selected object",
             "Combined: Combined bounding box", "FirstSelected: First selected object" }, labels);
     }
+
+    /// <summary>
+    /// A key of the box's Rotate Object track picked on the timeline: the tab's Add Selected Objects,
+    /// offered for the picked key's track, adds the second box to that track.
+    /// </summary>
+    [Fact]
+    public void AddSelectedObjectsOnThePickedKeysTrackAddsTheSelectedBox()
+    {
+        var (members, first, second) = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject box = StartAnimationOnABox();
+            Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+            Press("AnimationRotateObject");
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            VPGARealBrepObject other = MakeBox();
+            IwAnimationTrack track = Editor.Sequence.ObjectTracks.Single();
+            Editor.SelectAnimationNode(track.Keyframes.Last());
+            Global.OpenContext.ObjectExec.Select(other, SelectAction.ClearSelectionListFirst);
+            Press("AnimationAddSelectedObjects");
+            return (track.ObjectIds.ToArray(), box.UniqueGUID, other.UniqueGUID);
+        });
+
+        Assert.Equal(new[] { first, second }, members);
+    }
 }

@@ -280,7 +280,7 @@ public sealed partial class AnimationEditor
 		{
 			var node = Selection.ActiveNode;
 			var track = AnimationSelection.TrackOf(node);
-			selectedId = track?.Kind == IwAnimationTrackKind.Camera ? track.Id : null;
+			selectedId = track?.Kind == IwAnimationTrackKind.Objects ? track.Id : null;
 			// A selected keyframe opens that keyframe's composition; a selected camera track opens
 			// its first keyframe's composition.
 			var key = node as IwCameraKeyframe ?? (node as IwAnimationSegment)?.EndKeyframe as IwCameraKeyframe ??
