@@ -45,6 +45,15 @@ public sealed class AnimateTabTests(MainWindowSession app)
     /// <summary>A 10 x 20 x 30 box, then Start Animation and Set Initial Camera (a camera key at 0 s).</summary>
     VPGARealBrepObject StartAnimationOnABox()
     {
+        VPGARealBrepObject boxObject = MakeBox();
+        Press("CreateAnimationButton");
+        Press("AnimationSetInitialCamera");
+        return boxObject;
+    }
+
+    /// <summary>A 10 x 20 x 30 box made by the box command.</summary>
+    static VPGARealBrepObject MakeBox()
+    {
         Global.OpenContext.CleanupBeforeNewCommand();
         var box = new CreateBrepBoxCmd(Global.OpenContext.GetPartForGeometryCreation())
         {
@@ -53,8 +62,6 @@ public sealed class AnimateTabTests(MainWindowSession app)
         var boxObject = new VPGARealBrepObject(box);
         boxObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
         boxObject.SetBrepPreservingMaterials(box.GetPrimitiveBrep());
-        Press("CreateAnimationButton");
-        Press("AnimationSetInitialCamera");
         return boxObject;
     }
 
@@ -160,5 +167,79 @@ public sealed class AnimateTabTests(MainWindowSession app)
         Assert.Equal(6, accepted.Length);
         Assert.Equal(accepted, cancelled);
         Assert.Equal(IwAnimationTrackKind.Camera, kind);
+    }
+
+    /// <summary>
+    /// Two boxes, the first selected, in the animation editing mode: Invert Selection leaves only
+    /// the second selected.
+    /// </summary>
+    [Fact]
+    public void InvertSelectionInTheAnimationModeSelectsOnlyTheUnselectedBox()
+    {
+        var (first, second, selected) = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject first = MakeBox(), second = MakeBox();
+            Press("CreateAnimationButton");
+            Global.OpenContext.ObjectExec.Select(first, SelectAction.ClearSelectionListFirst);
+            var invert = Teltazo.AvaloniaUI.UIObjectLevelCommands.GeomObjSelectInvertCommand;
+            Assert.True(invert.CanExecute(null));
+            invert.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            return (first.UniqueGUID, second.UniqueGUID, Global.OpenContext.ObjectExec.GetSelectedNodes().Select(n => n.UniqueGUID).ToArray());
+        });
+
+        Assert.NotEqual(first, second);
+        Assert.Equal(new[] { second }, selected);
+    }
+
+    /// <summary>
+    /// The box's Rotate Object track opened for editing (as a double-click on it in the timeline
+    /// asks): each Center and Orientation choice is labelled with the box source it sets.
+    /// </summary>
+    [Fact]
+    public void EditedTrackLabelsEachBoxSourceChoiceByItsSource()
+    {
+        var labels = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject box = StartAnimationOnABox();
+            Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+            Press("AnimationRotateObject");
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            Editor.RequestTrackEdit(Editor.Sequence.ObjectTracks.Single());
+            Dispatcher.UIThread.RunJobs();
+            var mode = (ObjectAnimationCommandMode)Global.CommandModeController.CurrentCommandMode;
+            var panel = (StackPanel)((Teltazo.AvaloniaUI.WpfGroup)mode.Parameters.AttachedUIComponent).Content;
+            var labels = new[] { "CenterSource", "OrientationSource" }.SelectMany(row => ((StackPanel)panel.Children.First(c => c.Name == row)).Children.OfType<ComboBox>().Single().Items.OfType<ComboBoxItem>())
+                .Select(item => $"{item.Tag}: {item.Content}").ToArray();
+            mode.CancelAndPopCommandMode();
+            return labels;
+        });
+
+        Assert.Equal(new[] { "Combined: Combined bounding box", "FirstSelected: First selected object",
+            "Combined: Combined bounding box", "FirstSelected: First selected object" }, labels);
+    }
+
+    /// <summary>
+    /// A key of the box's Rotate Object track picked on the timeline: the tab's Add Selected Objects,
+    /// offered for the picked key's track, adds the second box to that track.
+    /// </summary>
+    [Fact]
+    public void AddSelectedObjectsOnThePickedKeysTrackAddsTheSelectedBox()
+    {
+        var (members, first, second) = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject box = StartAnimationOnABox();
+            Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+            Press("AnimationRotateObject");
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            VPGARealBrepObject other = MakeBox();
+            IwAnimationTrack track = Editor.Sequence.ObjectTracks.Single();
+            Editor.SelectAnimationNode(track.Keyframes.Last());
+            Global.OpenContext.ObjectExec.Select(other, SelectAction.ClearSelectionListFirst);
+            Press("AnimationAddSelectedObjects");
+            return (track.ObjectIds.ToArray(), box.UniqueGUID, other.UniqueGUID);
+        });
+
+        Assert.Equal(new[] { first, second }, members);
     }
 }
