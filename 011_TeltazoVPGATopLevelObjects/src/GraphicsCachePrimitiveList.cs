@@ -150,14 +150,14 @@ namespace Teltazo.VPGATopLevelObjects
                     // flag value.
                     uint primitiveFlag = PrimitiveFlags.MakeFlags(addWireOnTop, hilite, whichWireFrame, screenSpace, smoothLine, isVertexColored, hideBackFacing, shadingMode);
 
-                    // LineList reads pairs (vertex-1, vertex) and steps by 2 from startVertex.
-                    // With start 5 and count 2, the pairs are (4,5) and (6,7).
+                    // LineList reads pairs (vertex, vertex+1) and steps by 2 from startVertex.
+                    // With start 5 and count 2, the pairs are (5,6) and (7,8).
                     if (prim.primitiveType == PrimitiveType.LineList)
                     {
                         for (int j = 1; j < prim.primitiveCount + 1; j++)
                         {
-                            currentVertices.Add((IwVector3f)vertices[vertex - 1]);
                             currentVertices.Add((IwVector3f)vertices[vertex]);
+                            currentVertices.Add((IwVector3f)vertices[vertex + 1]);
 
                             // One shader flag per segment and one aux value per segment endpoint
                             // keep these arrays aligned with the vertex pairs.
@@ -240,10 +240,10 @@ namespace Teltazo.VPGATopLevelObjects
             switch (prim.primitiveType)
             {
                 case PrimitiveType.LineList:
-                    // Matches the LineList loop. The first read is start-1 and the last is
-                    // start+2(count-1).
-                    first = start - 1;
-                    last = start + 2 * (count - 1);
+                    // Matches the LineList loop. The first read is start and the last is
+                    // start+2count-1.
+                    first = start;
+                    last = start + 2 * count - 1;
                     break;
                 case PrimitiveType.LineStrip:
                     first = start;

@@ -133,4 +133,34 @@ public sealed class ViewportTests(MainWindowSession app)
             File.Delete(glb);
         }
     }
+
+    /// <summary>
+    /// A line list in the viewport's primitive list, drawn by the viewport's overlay pass: its
+    /// segments join vertices (start, start+1) and (start+2, start+3), also when it starts at the
+    /// list's first vertex.
+    /// </summary>
+    [Fact]
+    public void OverlayLineListStartingAtTheFirstVertexDrawsItsOwnVertexPairs()
+    {
+        IwVector3d[] corners = [new(0.0, 0.0, 0.0), new(1.0, 0.0, 0.0), new(0.0, 2.0, 0.0), new(0.0, 2.0, 3.0)];
+        IwVector3f[] drawn = app.Run(() =>
+        {
+            GraphicsCachePrimitiveList list = Viewport.PrimitiveLists[0];
+            list.Clear();
+            try
+            {
+                list.AddPrimitive(new GraphicPrimitive { primitiveType = PrimitiveType.LineList, startVertex = 0, primitiveCount = 2, color = IwColor.FromArgb(255, 255, 0, 0) });
+                foreach (IwVector3d corner in corners)
+                    list.AddVertex(corner);
+                Global.ActiveViewport.DrawOverlay();
+                return list.Meshes.SelectMany(mesh => mesh.Mesh.VBMesh.Vertices).ToArray();
+            }
+            finally
+            {
+                list.Clear();
+            }
+        });
+
+        Assert.Equal(corners.Select(c => (c.x, c.y, c.z)), drawn.Select(v => ((double)v.x, (double)v.y, (double)v.z)));
+    }
 }
