@@ -641,7 +641,12 @@ namespace Teltazo.VPGATopLevelObjects
                     threadBox.AddExtent3d(faceBox);
                 }
 
-                sBBox.AddExtent3d(threadBox);
+                // Ranges finish on several threads at once, so the merge into the shared box is
+                // locked; unlocked, one range's min or max could overwrite another's.
+                lock (faceBoxes)
+                {
+                    sBBox.AddExtent3d(threadBox);
+                }
             });
 
             // A box diagonal above 99999999 is treated as the sign of a bad extent, and the first
