@@ -24,10 +24,10 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
             fontStyle, fontFamily, out int bitmapWidth, out int bitmapHeight, 0, 0, 0);
         TextBitmapWidth = bitmapWidth;
         TextBitmapHeight = bitmapHeight;
-        // The stored y is the viewport height minus the given y minus the bitmap height. For
-        // example, 600 - 50 - 20 = 530.
+        // For a screen label the stored y is the viewport height minus the given y minus the
+        // bitmap height. For example, 600 - 50 - 20 = 530. A world label keeps its point.
         var yOrigin = Global.ActiveViewport.Height - textPosition.y - TextBitmapHeight;
-        TextPosition = new IwVector3d(textPosition.x, yOrigin, 0.0);
+        TextPosition = isWorldSpace ? textPosition : new IwVector3d(textPosition.x, yOrigin, 0.0);
         TextIsWorldSpace = isWorldSpace;
         // The mesh must exist before Subsets[0] and the texture fields below are touched.
         Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
@@ -42,8 +42,8 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
     }
 
     /// <summary>
-    /// The position is stored as given, with no height adjustment like the constructors apply. Only
-    /// vertices are rebuilt, because indices do not depend on position.
+    /// The position is stored as given, with no height adjustment like the constructors apply to a
+    /// screen label. Only vertices are rebuilt, because indices do not depend on position.
     /// </summary>
     public void EditTextPosition(IwVector3d position)
     {
@@ -66,7 +66,7 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
         TextBitmapWidth = bitmapWidth;
         TextBitmapHeight = bitmapHeight;
         var yOrigin = Global.ActiveViewport.Height - textPosition.y - TextBitmapHeight;
-        TextPosition = new IwVector3d(textPosition.x, yOrigin, 0.0);
+        TextPosition = isWorldSpace ? textPosition : new IwVector3d(textPosition.x, yOrigin, 0.0);
         TextIsWorldSpace = isWorldSpace;
         Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
         Mesh.IsSelectable = IsSelectable;
