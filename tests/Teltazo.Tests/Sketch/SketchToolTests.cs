@@ -567,6 +567,33 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void ACenterPointArcWhoseEndIsMovedFromBelowToAboveItsStart_ShowsTheShortArcUpToTheCursor()
+		{
+			var (radius, chord, sagitta) = app.RunInNewDocument(() =>
+			{
+				// Center Point Arc: a click at the centre and one at the start, then the pointer moved
+				// 25 pixels below the start (the preview takes the short way round) and on to 25 above it.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCenterPointArcCommand.Execute(null);
+				Clicks(sketch, (0, 0), (80, 0));
+				var arcMode = (VPGACreateSketchCenterpointArcCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				arcMode.MouseMove(null, new IwMouseData(x + 76, y + 25));
+				arcMode.MouseMove(null, new IwMouseData(x + 76, y - 25));
+				IwSketch preview = arcMode.CurrentCommand.SketchExec.Sketch;
+				preview.UpdateCurves();
+				IwSketchArcEdge arc = preview.GetEdges().OfType<IwSketchArcEdge>().Single();
+				arc.Curve.GetEnds(out IwVector3d start, out IwVector3d end);
+				arc.Curve.EvaluatePoint(arc.Curve.NaturalInterval.Evaluate(0.5), out IwVector3d middle);
+				return (arc.Radius, start.DistanceBetween(end), middle.DistanceBetween((start + end) * 0.5));
+			});
+
+			// Start and end are about 18 degrees apart, so the arc between them is the minor one: its
+			// middle lies r - sqrt(r^2 - (c / 2)^2) off the chord (the major one's r + ...).
+			Assert.Equal(radius - Math.Sqrt(radius * radius - chord * chord / 4), sagitta, 1e-6 * radius);
+		}
+
+		[Fact]
 		public void ThreeSeparateCirclesExtrudedBy5_MakeThreeClosedSolidsOfTheirWholeVolume()
 		{
 			var (radii, closed, solids, volume) = app.RunInNewDocument(() =>

@@ -138,13 +138,14 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     ReverseOrientation = !ReverseOrientation;
                     // All three links are removed before re-adding, so the arc never holds
-                    // duplicate vertex references.
+                    // duplicate vertex references. They are re-added in the order of the new
+                    // orientation, the reverse of the order used above.
                     a1.UnlinkObjects(svStart, Core.IwObjectRelationType.Equal);
                     a1.UnlinkObjects(svCenter, Core.IwObjectRelationType.Equal);
                     a1.UnlinkObjects(svEnd, Core.IwObjectRelationType.Equal);
-                    a1.AddSketchVertex(svEnd);
+                    a1.AddSketchVertex(ReverseOrientation ? svEnd : svStart);
                     a1.AddSketchVertex(svCenter);
-                    a1.AddSketchVertex(svStart);
+                    a1.AddSketchVertex(ReverseOrientation ? svStart : svEnd);
                 }
             }
             Core.GeomCommandExecutionResult retVal = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
