@@ -558,10 +558,10 @@ namespace Teltazo.SolidsSharp.Sketch
                             // When the line wins, the arc is searched again from the middle of the
                             // line and then from its two ends. This finds a curve that may lie
                             // next to the straight part instead of one forced through it. When
-                            // newline has a single edge, Size/2-1 is -1.
+                            // newline has a single edge, Size/2-1 is -1, so that edge is taken.
                             if (aod < minEdgeSize && lod > minEdgeSize || aod < lod)
                             {
-                                var ctr = newline[newline.Size / 2 - 1];
+                                var ctr = newline[Math.Max(newline.Size / 2 - 1, 0)];
                                 newarc.Dispose();
                                 newarc = sketch.FindSectionArcOfEdge(ctr, fitEdgeSize, allUsed, out arcdeviation);
                                 aod = FindTotalEdgesLength(newarc);
