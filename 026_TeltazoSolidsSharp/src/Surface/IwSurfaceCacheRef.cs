@@ -666,25 +666,30 @@ namespace Teltazo.SolidsSharp.Surface
 
 		/// <summary>
 		/// The tree is built the first time it is used. Any failure while building gives null.
+		/// The build is locked: a cache shared by several threads hands none of them a tree that
+		/// another one is still building.
 		/// </summary>
 		public IwTreeRef<int> Tree
 		{
 			get
 			{
-				if (m_pTree == null)
+				lock (this)
 				{
-					try
+					if (m_pTree == null)
 					{
-						BuildTree();
-						return m_pTree;
+						try
+						{
+							BuildTree();
+							return m_pTree;
+						}
+						catch
+						{
+							m_pTree = null;
+							throw;
+						}
 					}
-					catch
-					{
-						m_pTree = null;
-						throw;
-					}
+					return m_pTree;
 				}
-				return m_pTree;
 			}
 		}
 
