@@ -40,8 +40,6 @@ public class IwCreatePolyVertexPMO : IwPolyModelingOperation
     public IwCreatePolyVertexPMO(IwVector3d vertexPoint,
         IwPolyVertex optVertex, IwPolyEdge optEdge, IwPolyFace optFace)
     {
-        // This constructor asserts on every call.
-        IwAssert.Fails();
         point = vertexPoint;
         vertex = optVertex;
         edge = optEdge;

@@ -61,14 +61,13 @@ namespace Teltazo.SubCommands
 
                 IwTArray<int> Idlist = new IwTArray<int>();
 
-                // Idlist keeps growing and is appended on every pass. With three faces, the undo
-                // list receives the id lists [a], [a,b] and [a,b,c].
+                // Idlist collects the copied faces' ids and is appended to the undo list once.
                 foreach (IwPolyFace Face in facesToAdd)
                 {
                     IwPolyFace CopiedFace = PolygonDictionary[Face] as IwPolyFace;
                     Idlist.Add(CopiedFace.UniqueId);
-                    MakeFacesUndoGet().Append(Idlist);
                 }
+                MakeFacesUndoGet().Append(Idlist);
             }
             else
             {

@@ -168,6 +168,38 @@ public sealed class SubDEditingTests(MainWindowSession app)
     });
 
     /// <summary>
+    /// Create Vertices, a click in the viewport's middle and the right button: the cage gets a
+    /// ninth vertex, and the vertex operation reports no failed check.
+    /// </summary>
+    [Fact]
+    public void CreateVerticesByAClickAddsAVertexWithNoFailedCheck()
+    {
+        var (vertices, failedIn) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            UIRevEngCommands.CreateVerticesCommand.Execute(null);
+            var mode = (VPGACreatePolyVerticesCmdMode)sub.CommandModeManager.CurrentCommandMode;
+            int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+            var checks = new Sketch.SketchToolTests.KernelCheckListener();
+            System.Diagnostics.Trace.Listeners.Add(checks);
+            try
+            {
+                mode.MouseMove(null, new IwMouseData(x, y));
+                mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+                mode.MouseDown(null, new IwMouseData(x, y) { RightButton = true });
+            }
+            finally
+            {
+                System.Diagnostics.Trace.Listeners.Remove(checks);
+            }
+            return (sub.SubDExec.ControlMesh.GetPolyVertices().Size, checks.FailedIn.ToArray());
+        });
+
+        Assert.Equal(9, vertices);
+        Assert.DoesNotContain("IwCreatePolyVertexPMO..ctor", failedIn);
+    }
+
+    /// <summary>
     /// Ending the edit converts the box with the container's NURBS conversion (the conversion's
     /// own licence look-up refuses and says so, and the conversion goes on): one closed solid of
     /// six faces inside the cage, its smooth limit surface well under the cage's 1000.

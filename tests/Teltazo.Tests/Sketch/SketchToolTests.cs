@@ -137,7 +137,7 @@ namespace Teltazo.Tests.Sketch
 
 		// The kernel's checks as the kernel reports them (IwAssert on the debug output), each kept
 		// with the method that made it.
-		private sealed class KernelCheckListener : System.Diagnostics.TraceListener
+		internal sealed class KernelCheckListener : System.Diagnostics.TraceListener
 		{
 			public readonly System.Collections.Generic.List<string> FailedIn = new();
 			public override void Write(string message) { }
@@ -718,6 +718,26 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(0, texts);
 			Assert.True(edges > 0);
 			Assert.True(selected > 0);
+		}
+
+		[Fact]
+		public void MidPointOfARectanglesSide_LeavesTheNewVertexAtItsMiddleSelected()
+		{
+			var (middle, selected) = app.RunInNewDocument(() =>
+			{
+				// One side selected and the sketch tab's Mid Point.
+				VPGASketchObject sketch = RectangleSketch();
+				IwSketchEdge side = sketch.Sketch.GetEdges()[0];
+				IwVector3d middle = (side.StartPoint + side.EndPoint) / 2;
+				sketch.SketchExec.SelectSubObject(side, SelectAction.ClearSelectionListFirst);
+				UISketchingCommands.SketchMidPointsOnEdgesCommand.Execute(null);
+				IwTArray<IwSketchVertex> vertices = (sketch.SketchExec.CurrentSelection as SketchVertexSelection)?.GetSelectedVertices();
+				return (middle, vertices?.Select(v => v.Point).ToArray() ?? Array.Empty<IwVector3d>());
+			});
+
+			// The one vertex made, half way between the side's ends, is what is selected.
+			Assert.Single(selected);
+			Assert.Equal(0, selected[0].DistanceBetween(middle), 6);
 		}
 
 		[Fact]

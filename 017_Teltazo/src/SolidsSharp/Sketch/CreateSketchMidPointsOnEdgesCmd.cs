@@ -137,7 +137,7 @@ namespace Teltazo.SolidsSharp.Sketch
          if (newSelIDs != null && newSelIDs.Size > 0)
          {
             AbstractSketchSelection newSel =
-               AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Face);
+               AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Vertex);
 
             foreach (int id in newSelIDs)
             {
