@@ -511,8 +511,8 @@ namespace Teltazo.SubCommands
                 var startVertex = allStartVertices[i];
                 var endVertex = allEndVertices[i];
 
-                // edge and facebetween are passed by ref and never reset, so a value from a
-                // previous pair can carry over when this call finds nothing.
+                // edge and facebetween are set afresh for each pair: null when this call finds
+                // nothing, so no value from a previous pair carries over.
                 startVertex.FindPolyEdgeOrFaceBetween(endVertex, out edge, out facebetween, false);
 
                 if (facebetween != null && facesAffected.DoesContainElement(facebetween))

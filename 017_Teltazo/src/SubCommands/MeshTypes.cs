@@ -27,11 +27,7 @@ namespace Teltazo.SubCommands
         SketchCurvesAndPointsMesh = 12,
         SketchCurvatureMesh = 13,
         SketchPrimitivesMesh = 14,
-        /// <summary>
-        /// Shares value 14 with SketchPrimitivesMesh, so the two cannot be told apart and 15 is
-        /// unused.
-        /// </summary>
-        TriangularMesh = 14,
+        TriangularMesh = 15,
         SketchKnotMesh = 16,
         BrepPolygonEdges = 17,
         BrepCurves = 18,

@@ -90,6 +90,9 @@ namespace Teltazo.SubCommands
                 m_savedRefMeshTweakTable = null;
             }
 
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
+            SubDExec.Invalidate(ValidationTypes.All);
+
             return GeomOperationTypes.GraphicalChangeOnly;
         }
 

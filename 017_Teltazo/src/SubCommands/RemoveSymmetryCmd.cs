@@ -10,7 +10,7 @@ namespace Teltazo.SubCommands
 	/// Drops the mirrored half and keeps the original half, with undo support for the mesh, the
 	/// mirror plane and the tweak table.
 	/// </summary>
-	[PersistedContract("psiw.subcommands.removesymmetrycmd", 1), Serializable]
+	[PersistedContract("psiw.subcommands.removesymmetrycmd", 2), Serializable]
 	public class RemoveSymmetryCmd : SubDCommand
 	{
 		public RemoveSymmetryCmd(SubDExecutive executive)
@@ -115,6 +115,6 @@ namespace Teltazo.SubCommands
 
 		[PersistedField(1)] private IwAxis2Placement m_undoSymmetryPlane;
 		[PersistedField(2)] private IwRemoveSymmetryPMO m_removeSymmetry;
-		[NonSerialized] private IwSymmetryType m_undoSymmetryType;
+		[PersistedField(3, "0", SinceVersion = 2)] private IwSymmetryType m_undoSymmetryType;
 	}
 }

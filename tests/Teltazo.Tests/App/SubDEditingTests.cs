@@ -576,6 +576,46 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The same Remove Mirror, then End Editing, Save As, Close and Open, and Undo in the opened
+    /// Sub-D's edit: the mirror it removed is on again.
+    /// </summary>
+    [Fact]
+    public void UndoOfRemoveMirrorAfterSaveAndOpenTurnsTheMirrorBackOn()
+    {
+        string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "p27-" + System.IO.Path.GetRandomFileName() + ".PwrSrf");
+        try
+        {
+            var (mirrored, undone) = app.RunInNewDocument(() =>
+            {
+                using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+                VPGASubDObject sub = EditBox();
+                PickEdgesAlongX(sub);
+                new InsertLoopsCmd(sub.SubDExec).Send();
+                Global.OpenContext.ActiveConstructionPlane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>()
+                    .First(plane => System.Math.Abs(plane.NodePlacement.ZAxis.x) > 0.9);
+                sub.ClearSelection();
+                UISubDModelingCommands.SubDCreateSymmetry(null, null);
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+                IwSymmetryType before = sub.SubDExec.SymmetryType;
+                UISubDModelingCommands.RemoveSymmetry(null, null);
+                GlobalCore.UICallback.EndEditing(false);
+                UISubdApplicationCommands.SaveCyborgPart(path);
+                UISubdApplicationCommands.CloseCurrentDocument();
+                UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+                VPGASubDObject opened = Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Single();
+                Global.OpenContext.ObjectExec.Select(opened, SelectAction.ClearSelectionListFirst);
+                UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+                UISubDModelingCommands.GeomObjectUndo(null, null);
+                return (before, opened.SubDExec.SymmetryType);
+            });
+
+            Assert.NotEqual(IwSymmetryType.NoSymmetry, mirrored);
+            Assert.Equal(mirrored, undone);
+        }
+        finally { System.IO.File.Delete(path); }
+    }
+
+    /// <summary>
     /// The Rev Eng tab's face-group buttons on the cage: Define gives the picked top face a group
     /// of its own, Clear takes it off again, and Clear All clears the two groups defined after it.
     /// </summary>
