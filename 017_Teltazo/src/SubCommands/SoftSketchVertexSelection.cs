@@ -24,6 +24,13 @@ namespace Teltazo.SubCommands
                 throw new ArgumentNullException(nameof(weightingFunctor));
             }
             m_baseSelection = baseSelection;
+            // The functor weighs polygon vertices only, so each vertex of the sketch selection
+            // gets the full weight 1.0.
+            m_weights = new Dictionary<IwSketchVertex, double>();
+            foreach (IwSketchVertex vertex in baseSelection.GetSketchVerticesFromSelection())
+            {
+                m_weights[vertex] = 1.0;
+            }
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ public class TopoCleanupCmd : SubDCommand
     // Sewing always runs, so undo must handle m_requadize being null while m_sew is set.
     m_sew.ExecuteCommand(SubDExec.ControlMesh);
 
-    GeomCommandExecutionResult commandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
+    GeomCommandExecutionResult commandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
 
     // Add the results to the selection
     if (m_requadize != null && m_requadize.m_resultingFaces.Size > 0)

@@ -203,7 +203,7 @@ namespace Teltazo.SubCommands
 			sliceFacesWithLinesAndMovePMO.ExecuteCommand(polyBrep);
 			m_smbOperations.Add(sliceFacesWithLinesAndMovePMO);
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD);
 		}
 
 		protected override GeomOperationTypes UpdateInPlace()
@@ -220,7 +220,7 @@ namespace Teltazo.SubCommands
 				m_smbOperations[i].Undo(SubDExec.ControlMesh);
 			}
 			m_smbOperations.ReSet();
-			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
+			return GeomOperationTypes.Topology | GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		protected override bool CanUpdateInPlace()

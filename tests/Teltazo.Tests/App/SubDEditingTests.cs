@@ -1339,4 +1339,40 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.IsType<SubDCommandModes.VPGASetLengthDistCmdMode>(mode);
         Assert.Equal(8, corners);
     }
+
+    /// <summary>
+    /// The box's +x +y +z corner picked, the Vertex Editor open and Extrude from its button: the
+    /// corner moves out along its normal and the editor's z range shows where it now is; Undo puts
+    /// it back at 5 and the editor shows 5 again.
+    /// </summary>
+    [Fact]
+    public void VertexEditorFollowsTheCornerThroughVertexExtrudeAndItsUndo()
+    {
+        var (extruded, extrudedLabel, undoneLabel) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var corner = new PolyVertexSelection(sub.SubDExec);
+            corner.Add(sub.SubDExec.ControlMesh.GetPolyVertices().Single(v => v.Point.x > 4 && v.Point.y > 4 && v.Point.z > 4).UniqueId);
+            sub.SendSelection(corner);
+            GlobalCore.UICallback.ToggleVertexEditorWindow();
+            WpfVertexEditorWindow editor = Teltazo.Cyborg3D.GlobalUI.VertexEditorWindow;
+            try
+            {
+                UISubDModelingCommands.SubDExtrudeCommand.Execute(null);
+                double z = sub.SubDExec.CurrentSelection.GetPolyVertices().Single().Point.z;
+                object afterExtrude = editor.ZRangeLabel.Content;
+                ((AbstractSubObjectCommandMode)sub.CommandModeManager.CurrentCommandMode).Accept();
+                UISubDModelingCommands.GeomObjectUndo(null, null);
+                return (z, afterExtrude, editor.ZRangeLabel.Content);
+            }
+            finally
+            {
+                GlobalCore.UICallback.ToggleVertexEditorWindow();
+            }
+        });
+
+        Assert.True(extruded > 5.1, extruded.ToString());
+        Assert.Equal("[ " + System.Math.Round(extruded, 2) + " ]", extrudedLabel);
+        Assert.Equal("[ 5 ]", undoneLabel);
+    }
 }
