@@ -265,11 +265,11 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
                 var faceGroup = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(FaceGroupGUID);
                 if (faceGroup is not null)
                 {
-                    if (faceGroup.ImplicitSurface is not ImplicitPlane)
+                    if (faceGroup.ImplicitSurface is not ImplicitPlane offsetPlane)
                         return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
-                    MaxDeviation = new Distance(planeSurf.MaximumDistanceToSurface);
-                    AverageDeviation = new Distance(planeSurf.AverageDistanceToSurface);
+                    MaxDeviation = new Distance(offsetPlane.MaximumDistanceToSurface);
+                    AverageDeviation = new Distance(offsetPlane.AverageDistanceToSurface);
                 }
             }
         }

@@ -135,7 +135,7 @@ namespace Teltazo.CommandModes
 			}
 			else if (e.Key == Key.O)
 			{
-				linearPattern.MirrorAxis2 = !linearPattern.MirrorAxis2;
+				linearPattern.ObjectsMayIntersect = !linearPattern.ObjectsMayIntersect;
 
 				e.Handled = true;
 			}

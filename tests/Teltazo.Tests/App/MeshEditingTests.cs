@@ -513,6 +513,61 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.All(tube.Max.Skip(4 * 24).Take(24), k => Assert.InRange(k, -0.02, 0.02));
     }
     /// <summary>
+    /// A flat grid's faces made a Planar group, and a grid above it an Offset Plane from that
+    /// group: the deviations the panel shows are those of the new plane, level at the mean height
+    /// 10 1/3 of the upper grid's rows, which lie 1/3 or 2/3 from it.
+    /// </summary>
+    [Fact]
+    public void OffsetPlaneShowsTheDeviationsOfItsOwnPlane()
+    {
+        // Over a flat 16 x 20 grid of 4 x 5 quads at z = 0, a wall along its side y = 20 up to
+        // z = 10 and a grid whose rows y = 0, 4, ..., 20 stand at z = 10, 11, 10, 10, 11, 10.
+        string obj = string.Concat(Enumerable.Range(0, 60).Select(i => $"v {i % 5 * 4} {i / 5 % 6 * 4} {(i < 30 ? 0 : i / 5 % 3 == 1 ? 11 : 10)}\n"))
+            + string.Concat(Enumerable.Range(0, 20).Select(i => i / 4 * 5 + i % 4 + 1).Select(v => $"f {v} {v + 1} {v + 6} {v + 5}\n"))
+            + string.Concat(Enumerable.Range(0, 20).Select(i => i / 4 * 5 + i % 4 + 31).Select(v => $"f {v} {v + 5} {v + 6} {v + 1}\n"))
+            + string.Concat(Enumerable.Range(26, 4).Select(v => $"f {v} {v + 1} {v + 31} {v + 30}\n"));
+
+        var (max, average) = app.RunInNewDocument(() =>
+        {
+            using var boxes = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGAMeshObject mesh = ImportObj(obj);
+            Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+            UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+            // Selects the faces whose corners all stand at heights the test takes.
+            void SelectFaces(Func<double, bool> height)
+            {
+                var faces = AbstractTopologySelection.CreateSelection(mesh.MeshExec, TopologyType.Face);
+                var corners = new IwTArray<IwMeshVertex>();
+                for (int id = 1; id <= mesh.Mesh.NumberOfFaces; id++)
+                {
+                    mesh.Mesh.GetFaceFromID(id).GetVertices(corners);
+                    if (corners.All(corner => height(corner.Point.z)))
+                        faces.Add(id);
+                }
+                mesh.MeshExec.CurrentSelection = faces;
+            }
+            SelectFaces(z => z == 0);
+            UIMeshCommands.CreatePlanarFaceGroupRibbonCmd.Execute(null);
+            mesh.CommandModeManager.CurrentCommandMode.Accept();
+            VPGAMeshFaceGroupObject flat = ((MeshContainerCmd)mesh.ContainerCmd).GetAllMeshFaceGroupObjects().Single();
+            SelectFaces(z => z >= 10);
+            UIMeshCommands.CreateOffsetPlanarFaceGroupRibbonCmd.Execute(null);
+            var mode = (CreateOffsetPlanarFaceGroupCmdMode)mesh.CommandModeManager.CurrentCommandMode;
+            var command = (CreateOffsetPlanarFaceGroupCmd)mode.CurrentCommand;
+            // The flat group picked, as the mode's click adds it, and the command sent.
+            command.AddNamedInput(flat, "Related FG");
+            command.Send();
+            mode.Accept();
+            GlobalCore.UICallback.EndEditing(false);
+            return (command.MaxDeviation.DistanceInUnits, command.AverageDeviation.DistanceInUnits);
+        });
+
+        Assert.Equal(2.0 / 3, max, 6);
+        Assert.Equal(4.0 / 9, average, 6);
+    }
+
+    /// <summary>
     /// Automatic Grouping (Rev Eng tab, Preview, Accept) run twice on the tube, which is locked for
     /// reverse engineering: the second run's groups replace the first's on the mesh.
     /// </summary>

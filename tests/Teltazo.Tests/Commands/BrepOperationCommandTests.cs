@@ -324,6 +324,37 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void LinearPatternWithOPressed_UnitesItsOverlappingCopies()
+		{
+			double volume = app.RunInNewDocument(() =>
+			{
+				SelectedCommandBox();
+				UIBrepModelingCommands.LinearPatternCommand.Execute(null);
+				var mode = (LinearPatternCmdMode)Global.CommandModeController.CurrentCommandMode;
+				LinearPatternCmd command = mode.LinearPattern;
+				command.CountDirection1 = 1;
+				command.CountDirection2 = 3;
+				command.DistanceAxis2 = new Distance(5);
+				// O, the key the panel gives Objects May Intersect, pressed in the view.
+				Global.CommandModeController.KeyDownCMC(null, new Avalonia.Input.KeyEventArgs { Key = Avalonia.Input.Key.O });
+				VPGABrepObject preview = command.ResultingPartBrep;
+				Global.HitUnderMouse = new SelectionHit
+				{
+					hitNode = preview,
+					hitSubObject = preview.Brep.GetEdges().First(edge => System.Math.Abs(edge.StartVertex.Point.x - edge.EndVertex.Point.x) > 9)
+				};
+				mode.MouseDown(null, new IwMouseData(0, 0) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = null;
+				mode.AcceptAndPopCommandMode();
+				return Volume(command.ResultingPartBrep.Brep);
+			});
+
+			// The three copies, 5 apart along one row, united: one body 20 long.
+			Assert.Equal(2000.0, volume, 6);
+		}
+
+		[Fact]
 		public void CopyPartWithABoxSelected_LeavesThePartsOneBox()
 		{
 			int boxes = app.RunInNewDocument(() =>
