@@ -318,28 +318,31 @@ public partial class UISubDModelingCommands
     {
         if (AbsExecutive != null)
         {
+            // The subD is saved because the pick mode takes it out of edit, so SubdObject is null
+            // when the pick callback runs.
+            m_savedSubD = SubdObject;
             Global.CommandModeController.PushCommandMode(new TransientObjectSelectionCommandMode(GeomInsertAfterPick, null));
         }
     }
 
     /// <summary>
     /// Callback for the transient pick mode started by GeomInsert. It merges the picked subdivision
-    /// object's control mesh into the current object.
+    /// object's control mesh into the object that was in edit when GeomInsert ran.
     /// </summary>
     public static void GeomInsertAfterPick(GraphNode go, out bool donePicking)
     {
-        // Picking goes on after each pick, and anything that is not a subdivision object is
-        // ignored.
+        // Picking goes on after each pick, and anything that is not a subdivision object other
+        // than the saved one is ignored.
         donePicking = false;
 
         VPGASubDObject inserted = go as VPGASubDObject;
 
-        if (inserted != null)
+        if (inserted != null && inserted != m_savedSubD)
         {
             // The inserted mesh is expressed in this object's local frame: its placement is
             // composed with the inverse of this object's placement. The scale of that placement
             // goes to the mesh transform as well.
-            IwAxis2Placement invPlace = SubdObject.NodePlacement.Invert();
+            IwAxis2Placement invPlace = m_savedSubD.NodePlacement.Invert();
             IwAxis2Placement subPlace = inserted.NodePlacement;
 
             IwAxis2Placement transPlacement = invPlace.TransformAxis2Placement(subPlace);
@@ -348,12 +351,11 @@ public partial class UISubDModelingCommands
             IwPolyBrep meshCopy = inserted.SubDExec.ControlMesh;
             meshCopy.Transform(transPlacement, transPlacement.Scale);
 
-            TopoInsertCmd command = new(AbsExecutive, meshCopy);
+            TopoInsertCmd command = new(m_savedSubD.AbsExecutive, meshCopy);
             command.Send();
 
-            // The target is captured before the selection is cleared, because clearing the
-            // selection may change what SubdObject returns.
-            VPGASubDObject subD = SubdObject;
+            // The target is the subD saved by GeomInsert.
+            VPGASubDObject subD = m_savedSubD;
 
             Global.OpenContext.ObjectExec.ClearSelection();
             // The picked source object is disposed once its geometry has been inserted, so

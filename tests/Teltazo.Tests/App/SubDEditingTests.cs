@@ -200,6 +200,52 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The ribbon's Insert on the box in edit, a second Sub-D box picked (handed to the pick mode's
+    /// callback as its click hands the hit: the GPU pick is not here) and the right button: the
+    /// cage has 6 + 6 faces; Undo gives back the box's 6 faces and 8 vertices.
+    /// </summary>
+    [Fact]
+    public void InsertOfASecondSubDBoxFromTheRibbonAddsItsSixFacesAndUndoRemovesThem()
+    {
+        var (inserted, undone) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject other = EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            VPGASubDObject sub = EditBox();
+            UISubDModelingCommands.GeomInsertCommand.Execute(null);
+            var mode = (TransientObjectSelectionCommandMode)Global.CommandModeController.CurrentCommandMode;
+            TransientObjectSelectionCommandMode.UpdateInsertedObjectsEvent(other, out bool _);
+            mode.MouseUpTopLevel(null, new IwMouseData(0, 0) { RightButton = true });
+            int faces = Faces(sub);
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            return (faces, (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size));
+        });
+
+        Assert.Equal(12, inserted);
+        Assert.Equal((6, 8), undone);
+    }
+
+    /// <summary>
+    /// The ribbon's Insert with the box in edit itself picked (it is the Sub-D that the viewport
+    /// shows) and the right button: nothing is inserted, and the box is back in edit with its 6 faces.
+    /// </summary>
+    [Fact]
+    public void InsertWithTheBoxInEditPickedLeavesTheBoxInEdit()
+    {
+        var (inEdit, faces) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            UISubDModelingCommands.GeomInsertCommand.Execute(null);
+            var mode = (TransientObjectSelectionCommandMode)Global.CommandModeController.CurrentCommandMode;
+            TransientObjectSelectionCommandMode.UpdateInsertedObjectsEvent(sub, out bool _);
+            mode.MouseUpTopLevel(null, new IwMouseData(0, 0) { RightButton = true });
+            return (Global.CurrentEditingObject == sub, Faces(sub));
+        });
+
+        Assert.Equal((true, 6), (inEdit, faces));
+    }
+
+    /// <summary>
     /// Ending the edit converts the box with the container's NURBS conversion (the conversion's
     /// own licence look-up refuses and says so, and the conversion goes on): one closed solid of
     /// six faces inside the cage, its smooth limit surface well under the cage's 1000.
