@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes
         /// <summary>
         /// For operation undo the list of faces back to hidden
         /// </summary>
-        [NonSerialized]
+        [PersistedField(2)]
         private IwTArray<int> m_undoFaces;
         /// <summary>
         /// The undop visibility flags back to hidden

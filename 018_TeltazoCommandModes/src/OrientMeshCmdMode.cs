@@ -551,8 +551,8 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
 
             IwAxis2Placement placement = placementForGizmo;
             // Each case lays the orthonormal triple onto the placement's X and Y arguments so that
-            // the chosen axis ends up along the primary direction. The negative cases swap the two
-            // arguments, which flips the resulting normal.
+            // the chosen axis ends up along the primary direction (zTest). The negative cases lay
+            // the reversed primary direction on that axis.
             if (orientCmd.PrimaryOrientationDirection == IwOrientationAxisDirectionType.ZAxis)
             {
                 placement = new IwAxis2Placement(placementForGizmo.Origin, xTest, yTest);
@@ -563,19 +563,19 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
             }
             if (orientCmd.PrimaryOrientationDirection == IwOrientationAxisDirectionType.XAxis)
             {
-                placement = new IwAxis2Placement(placementForGizmo.Origin, yTest, zTest);
+                placement = new IwAxis2Placement(placementForGizmo.Origin, zTest, xTest);
             }
             if (orientCmd.PrimaryOrientationDirection == IwOrientationAxisDirectionType.NegativeXAxis)
             {
-                placement = new IwAxis2Placement(placementForGizmo.Origin, zTest, yTest);
+                placement = new IwAxis2Placement(placementForGizmo.Origin, -zTest, yTest);
             }
             if (orientCmd.PrimaryOrientationDirection == IwOrientationAxisDirectionType.YAxis)
             {
-                placement = new IwAxis2Placement(placementForGizmo.Origin, zTest, xTest);
+                placement = new IwAxis2Placement(placementForGizmo.Origin, yTest, zTest);
             }
             if (orientCmd.PrimaryOrientationDirection == IwOrientationAxisDirectionType.NegativeYAxis)
             {
-                placement = new IwAxis2Placement(placementForGizmo.Origin, xTest, zTest);
+                placement = new IwAxis2Placement(placementForGizmo.Origin, xTest, -zTest);
             }
 
             IwVector3d secondaryDirectionProjected = IwVector3d.Zero;

@@ -138,14 +138,14 @@ public class TransformSelectedMeshCmd : InteractiveSubDCommand
 
     public override bool CanMergeWithPreviousCommand(AbstractSubObjectCommand previousCmd)
     {
-        // Merging requires the same command type and a type name equal to "TransformSelectedCmd".
+        // Merging requires the same command type and a type name equal to "TransformSelectedMeshCmd".
         // A merge is refused whenever either command has a nonzero scale.
         if (previousCmd.GetType() != GetType())
             return false;
-        if (GetType().ToString() != "TransformSelectedCmd")
+        if (GetType().Name != "TransformSelectedMeshCmd")
             return false;
 
-        var prevTLC = previousCmd as TransformSelectedCmd;
+        var prevTLC = previousCmd as TransformSelectedMeshCmd;
 
         if (prevTLC.Scale.Length() > 0.0 || Scale.Length() > 0.0)
         {

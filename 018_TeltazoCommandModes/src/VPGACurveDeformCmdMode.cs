@@ -17,8 +17,8 @@ namespace Teltazo.CommandModes
 {
   public class VPGACurveDeformCmdMode : VPGASubDPointCollectionCmdMode
   {
-    // Container for one original edge that was selected
-    // The edge is used to create a NURBS and the vertices that make up the selected edge will be plugged in to the NURBS
+    // Container for one run of connected original edges that was selected
+    // The edges are used to create a NURBS and the vertices that make up the selected edges will be plugged in to the NURBS
     public class NurbsToVertexMap : IDisposable
     {
       public void Dispose()
@@ -30,7 +30,7 @@ namespace Teltazo.CommandModes
         NurbControlEdges.Dispose();
       }
 
-      // This will contain one NURBS for each edge selected by the user
+      // This will contain one NURBS for each run of connected edges selected by the user
       public IwBSplineCurve NurbToEdit;
       public IwBSplineCurve UnClampedNurbToEdit;
 
@@ -430,7 +430,7 @@ namespace Teltazo.CommandModes
       IwPolyBrep controlSubD = new IwPolyBrep(1.0E-12);
 
       // Get a set of edges that are all connected together
-      IwTGroups<IwPolyEdge> selectedGroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(edgesToNurb, IwPolyEdgeGroupingType.NoGrouping);
+      IwTGroups<IwPolyEdge> selectedGroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(edgesToNurb, IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
 
       // nurbs used for the newly created edge control net
       IwTArray<IwBSplineCurve> newCurves = new IwTArray<IwBSplineCurve>();
@@ -567,9 +567,10 @@ namespace Teltazo.CommandModes
           IwPolyEdge newEdge0 = null;
           IwPolyEdge extraEdge0 = null;
           // The closing edge joins the end of the chain to its first vertex, so the control net is
-          // a loop. It is not added to NurbControlEdges, which keeps the edge index equal to the
-          // control point index.
+          // a loop. It is added to NurbControlEdges after the others, so its start carries the last
+          // distinct control point and the edge index stays equal to the control point index.
           controlSubD.CreateWireEdge(cv0.Point, cvLast.Point, cv0, cvLast, out newEdge0, out extraEdge0);
+          map.NurbControlEdges.Add(newEdge0);
         }
         else
         {

@@ -262,6 +262,85 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(10, radius, 1);
     }
 
+    /// <summary>
+    /// The box mesh in edit with the 32 triangles of its top picked, the Mesh tab's Hide Faces and
+    /// Unhide All, Save, Close and Open (the mesh opens in edit with its history) and Undo: the
+    /// top's 32 triangles are hidden again.
+    /// </summary>
+    [Fact]
+    public void UndoOfUnhideAllInAnOpenedDocumentHidesTheFacesAgain()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "mesh-" + Path.GetRandomFileName() + ".PwrSrf");
+        try
+        {
+            int hidden = app.RunInNewDocument(() =>
+            {
+                VPGAMeshObject mesh = ImportObj(GridBox());
+                Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+                UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+                mesh.AddToSelection(Enumerable.Range(0, mesh.Mesh.NumberOfFaces).Where(f =>
+                {
+                    var points = new IwTArray<IwVector3d>();
+                    mesh.Mesh.GetFacePoints(f, points);
+                    return points.All(p => p.z > 3.999);
+                }).Select(f => new IwMeshFace(mesh.Mesh, f)).ToArray());
+                UIMeshCommands.HideMeshFacesRibbonCmd.Execute(null);
+                UIMeshCommands.UnHideAllMeshFacesRibbonCmd.Execute(null);
+                UISubdApplicationCommands.SaveCyborgPart(path);
+                UISubdApplicationCommands.CloseCurrentDocument();
+                UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+                IwMesh opened = Assert.Single(Global.OpenContext.GetChildrenRecursive<VPGAMeshObject>()).Mesh;
+                UISubDModelingCommands.GeomUndoCommand.Execute(null);
+                int count = Enumerable.Range(0, opened.NumberOfFaces).Count(f => IwListNode.TestFlagStatic(opened.FaceBitFlags[f], ListNodeBitFlags.NotVisibleBitFlag));
+                GlobalCore.UICallback.EndEditing(false);
+                return count;
+            });
+
+            // The top's 4 x 4 quads, two triangles each.
+            Assert.Equal(4 * 4 * 2, hidden);
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>
+    /// A flat 20 x 20 grid in z = 5 with its Planar group fitted, the Mesh tab's Orient Mesh on it,
+    /// the group's plane picked for the primary axis (its normal n, along z) and the panel's Primary
+    /// Axis set to X or to -X, then Accept: the grid stands in the plane x = 5 n.z or x = -5 n.z, 20
+    /// across in y and z.
+    /// </summary>
+    [Fact]
+    public void OrientMeshOntoXOrMinusXTurnsThePickedNormalOntoThatAxis()
+    {
+        string grid = string.Concat(Enumerable.Range(0, 36).Select(i => $"v {i % 6 * 4} {i / 6 * 4} 5\n"))
+            + string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+        double[] Oriented(IwOrientationAxisDirectionType axis) => app.RunInNewDocument(() =>
+        {
+            FitAllFaces<ImplicitPlane>(grid, UIMeshCommands.CreatePlanarFaceGroupRibbonCmd);
+            VPGAMeshObject mesh = Global.OpenContext.GetChildrenRecursive<VPGAMeshObject>().Single();
+            VPGAMeshFaceGroupObject group = Global.OpenContext.GetChildrenRecursive<VPGAMeshFaceGroupObject>().Single();
+            double normal = ((Teltazo.SolidsSharp.Surface.IwBSPlane)group.Brep.GetFaces()[0].Surface).Position.ZAxis.z;
+            // Lock and Rev Eng unticked in the mesh's properties, and the mesh selected.
+            mesh.LockedDownForReverseEngineering = false;
+            Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+            UIMeshCommands.OrientMeshRibbonCmd.Execute(null);
+            var mode = (OrientMeshCmdMode)Global.CommandModeController.CurrentCommandMode;
+            var command = (OrientMeshCmd)mode.CurrentTopLevelCommand;
+            // The panel's Primary Axis Selection list made active, and a click on the group's plane.
+            command.SetActiveExternalSelection(1);
+            Global.HitUnderMouse = new SelectionHit { hitNode = group, hitSubObject = group.Brep.GetFaces()[0] };
+            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+            Global.HitUnderMouse = null;
+            command.PrimaryOrientationDirection = axis;
+            mode.AcceptCmd.Execute(null);
+            IwVector3d[] points = mesh.Mesh.VertexPoints.ToArray();
+            return new Func<IwVector3d, double>[] { p => p.x, p => p.y, p => p.z }.Select(c => Math.Round(points.Max(c) - points.Min(c), 6))
+                .Prepend(Math.Round(points.Average(p => p.x) * normal, 6)).ToArray();
+        });
+
+        Assert.Equal(new[] { 5.0, 0.0, 20.0, 20.0 }, Oriented(IwOrientationAxisDirectionType.XAxis));
+        Assert.Equal(new[] { -5.0, 0.0, 20.0, 20.0 }, Oriented(IwOrientationAxisDirectionType.NegativeXAxis));
+    }
+
     [Fact]
     public void AutoFitOnAClockwiseSectionOfACylinderFitsItsCircle()
     {

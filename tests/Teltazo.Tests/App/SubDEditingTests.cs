@@ -436,6 +436,38 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The loop of the box's four top edges picked and Curve Deform: one closed control net of the
+    /// panel's 4 control points; every control point picked as the mode's click sends it, dragged 3
+    /// up as its drag sends it, and the next redraw: the curve and so the four top corners move 3
+    /// up, from z = 5 to 8.
+    /// </summary>
+    [Fact]
+    public void CurveDeformOfTheTopLoopDraggedUpMovesItsCornersUp()
+    {
+        var (points, heights) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickEdges(sub, edge => edge.StartPoint.z > 4 && edge.EndPoint.z > 4);
+            UISubDModelingCommands.CurveDeform(null, null);
+            var mode = (VPGACurveDeformCmdMode)sub.CommandModeManager.CurrentCommandMode;
+            IwTArray<IwPolyVertex> net = mode.NurbControlSubD.SubDExec.ControlMesh.GetPolyVertices();
+            foreach (IwPolyVertex vertex in net)
+                mode.NurbControlSubD.SubDExec.SendSelectSubObject(vertex, SelectAction.AddToSelectionList);
+            mode.BeginTransform();
+            var up = new IwAxis2Placement(new IwVector3d(0, 0, 3));
+            mode.UpdateTransform(up, up, new IwAxis2Placement(false));
+            mode.EndTransform();
+            mode.Render(Global.ActiveViewport);
+            var result = (net.Size, sub.SubDExec.ControlMesh.GetPolyVertices().Where(v => v.Point.z > 0).Select(v => System.Math.Round(v.Point.z, 6)).ToArray());
+            mode.Accept();
+            return result;
+        });
+
+        Assert.Equal(4, points);
+        Assert.Equal(new[] { 8.0, 8.0, 8.0, 8.0 }, heights);
+    }
+
+    /// <summary>
     /// The box's top face deleted (Delete with it picked), one edge of the hole picked and Quad
     /// Fill: the hole is closed with quads and no message; Undo gives back the open box, its bottom
     /// face in place.
