@@ -343,10 +343,10 @@ namespace Teltazo.CommandModes
                                             ValidationTypes.Geometry);
 
                                         var faceGroupID = CurrentCommand.FaceGroupGUID;
-                                        // An empty GUID means the command has no face group yet.
-                                        // Sending creates one, and the GUID is read again
-                                        // afterwards.
-                                        if (faceGroupID == System.Guid.Empty)
+                                        // A GUID that finds no face group on the mesh means the
+                                        // command has no face group yet. Sending creates one, and
+                                        // the GUID is read again afterwards.
+                                        if (CurrentCommand.GetMeshFaceGroup() == null)
                                         {
                                             // command was not sent yet
                                             CurrentCommand.Send();
@@ -373,7 +373,7 @@ namespace Teltazo.CommandModes
                             if (hit.hitSubObject is IwMeshFace meshFace)
                             {
                                 // A face outside any group maps to null and is ignored.
-                                var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.UniqueId];
+                                var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.Index];
                                 if (fg != null)
                                 {
                                     var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg);
@@ -403,7 +403,7 @@ namespace Teltazo.CommandModes
                                                             ValidationTypes.Geometry);
 
                                                         var faceGroupID = CurrentCommand.FaceGroupGUID;
-                                                        if (faceGroupID == System.Guid.Empty)
+                                                        if (CurrentCommand.GetMeshFaceGroup() == null)
                                                         {
                                                             // command was not sent yet
                                                             CurrentCommand.Send();
@@ -494,7 +494,7 @@ namespace Teltazo.CommandModes
                     {
                         if (hit.hitSubObject is IwMeshFace meshFace)
                         {
-                            var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.UniqueId];
+                            var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.Index];
                             if (fg != null)
                             {
                                 var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg);

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
+using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
@@ -514,8 +516,9 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
     /// <summary>
     /// A flat grid's faces made a Planar group, and a grid above it an Offset Plane from that
-    /// group: the deviations the panel shows are those of the new plane, level at the mean height
-    /// 10 1/3 of the upper grid's rows, which lie 1/3 or 2/3 from it.
+    /// group, picked by a click on one of its faces: the deviations the panel shows are those of
+    /// the new plane, level at the mean height 10 1/3 of the upper grid's rows, which lie 1/3 or
+    /// 2/3 from it.
     /// </summary>
     [Fact]
     public void OffsetPlaneShowsTheDeviationsOfItsOwnPlane()
@@ -550,14 +553,19 @@ public sealed class MeshEditingTests(MainWindowSession app)
             SelectFaces(z => z == 0);
             UIMeshCommands.CreatePlanarFaceGroupRibbonCmd.Execute(null);
             mesh.CommandModeManager.CurrentCommandMode.Accept();
-            VPGAMeshFaceGroupObject flat = ((MeshContainerCmd)mesh.ContainerCmd).GetAllMeshFaceGroupObjects().Single();
             SelectFaces(z => z >= 10);
             UIMeshCommands.CreateOffsetPlanarFaceGroupRibbonCmd.Execute(null);
             var mode = (CreateOffsetPlanarFaceGroupCmdMode)mesh.CommandModeManager.CurrentCommandMode;
             var command = (CreateOffsetPlanarFaceGroupCmd)mode.CurrentCommand;
-            // The flat group picked, as the mode's click adds it, and the command sent.
-            command.AddNamedInput(flat, "Related FG");
-            command.Send();
+            // A click on the flat group's last face, id 40 (the import halves each quad): the pixel
+            // that the GPU's pick, not here, reads back under the cursor, and the mode's click.
+            mesh.UpdateGraphicCache();
+            var faces = mesh.GraphicCache.MeshCaches.Single(cache => cache.CacheType == GraphicsCacheObjType.ReferenceFaces);
+            PickingExecutive.Instance.PerformPickingAt(0, 0);
+            var pixels = (Dictionary<ShaderIBSubset, IwTArray<PickingPixelData>>)typeof(PickingExecutive)
+                .GetField("SubsetPixels", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PickingExecutive.Instance);
+            pixels[new ShaderIBSubset(faces.Mesh)] = [new PickingPixelData(0, 0, (uint)faces.Mapper.GetCorrespondingMeshIDs(40)[0], 1)];
+            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
             mode.Accept();
             GlobalCore.UICallback.EndEditing(false);
             return (command.MaxDeviation.DistanceInUnits, command.AverageDeviation.DistanceInUnits);
