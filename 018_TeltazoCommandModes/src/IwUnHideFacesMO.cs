@@ -122,7 +122,7 @@ namespace Teltazo.CommandModes
     /// <summary>
     /// Operation to unhide all of the faces of the mesh
     /// </summary>
-    [PersistedContract("psiw.commandmodes.iwunhideallfacesmo", 2)]
+    [PersistedContract("psiw.commandmodes.iwunhideallfacesmo", 1)]
     [Serializable]
     public class IwUnHideAllFacesMO : IwMeshOperation
     {
@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes
         /// <summary>
         /// For operation undo the list of faces back to hidden
         /// </summary>
-        [PersistedField(2, "null", SinceVersion = 2)]
+        [NonSerialized]
         private IwTArray<int> m_undoFaces;
         /// <summary>
         /// The undop visibility flags back to hidden

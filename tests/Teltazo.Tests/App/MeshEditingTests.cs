@@ -265,46 +265,6 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>
-    /// The box mesh in edit with the 32 triangles of its top picked, the Mesh tab's Hide Faces and
-    /// Unhide All, Save, Close and Open (the mesh opens in edit with its history) and Undo: the
-    /// top's 32 triangles are hidden again.
-    /// </summary>
-    [Fact]
-    public void UndoOfUnhideAllInAnOpenedDocumentHidesTheFacesAgain()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "mesh-" + Path.GetRandomFileName() + ".PwrSrf");
-        try
-        {
-            int hidden = app.RunInNewDocument(() =>
-            {
-                VPGAMeshObject mesh = ImportObj(GridBox());
-                Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
-                UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
-                mesh.AddToSelection(Enumerable.Range(0, mesh.Mesh.NumberOfFaces).Where(f =>
-                {
-                    var points = new IwTArray<IwVector3d>();
-                    mesh.Mesh.GetFacePoints(f, points);
-                    return points.All(p => p.z > 3.999);
-                }).Select(f => new IwMeshFace(mesh.Mesh, f)).ToArray());
-                UIMeshCommands.HideMeshFacesRibbonCmd.Execute(null);
-                UIMeshCommands.UnHideAllMeshFacesRibbonCmd.Execute(null);
-                UISubdApplicationCommands.SaveCyborgPart(path);
-                UISubdApplicationCommands.CloseCurrentDocument();
-                UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
-                IwMesh opened = Assert.Single(Global.OpenContext.GetChildrenRecursive<VPGAMeshObject>()).Mesh;
-                UISubDModelingCommands.GeomUndoCommand.Execute(null);
-                int count = Enumerable.Range(0, opened.NumberOfFaces).Count(f => IwListNode.TestFlagStatic(opened.FaceBitFlags[f], ListNodeBitFlags.NotVisibleBitFlag));
-                GlobalCore.UICallback.EndEditing(false);
-                return count;
-            });
-
-            // The top's 4 x 4 quads, two triangles each.
-            Assert.Equal(4 * 4 * 2, hidden);
-        }
-        finally { File.Delete(path); }
-    }
-
-    /// <summary>
     /// A flat 20 x 20 grid in z = 5 with its Planar group fitted, the Mesh tab's Orient Mesh on it,
     /// the group's plane picked for the primary axis (its normal n, along z) and the panel's Primary
     /// Axis set to X or to -X, then Accept: the grid stands in the plane x = 5 n.z or x = -5 n.z, 20
