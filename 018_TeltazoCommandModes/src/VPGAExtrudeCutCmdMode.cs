@@ -22,9 +22,8 @@ namespace Teltazo.CommandModes
 
         public override void KeyDownTopLevel(object sender, KeyEventArgs e)
         {
-            // The cast is to ExtrudeSketchCmd, not ExtrudeCutCmd. If the command is not that type,
-            // t is null and F throws.
-            ExtrudeSketchCmd t = CurrentCommand as ExtrudeSketchCmd;
+            // F flips the side of this mode's extrude-cut command.
+            ExtrudeCutCmd t = CurrentCommand as ExtrudeCutCmd;
             e.Handled = false;
 
             if (e.Key == Key.F)
@@ -93,12 +92,11 @@ namespace Teltazo.CommandModes
 
         public override void Render(Viewport viewport)
         {
-            // The else branch dereferences the preview even when it is null, so a null preview
-            // throws here.
+            // With no preview yet there is nothing to show or hide.
             if (ExtrudeCutCommand.TemporaryBrepObject != null &&
                 ExtrudeCutCommand.CuttingOption != IwExtrudeCutOption.BlindCut)
                 ExtrudeCutCommand.TemporaryBrepObject.IsNodeVisible = false;
-            else
+            else if (ExtrudeCutCommand.TemporaryBrepObject != null)
                 ExtrudeCutCommand.TemporaryBrepObject.IsNodeVisible = true;
 
             base.Render(viewport);

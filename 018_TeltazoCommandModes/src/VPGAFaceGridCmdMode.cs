@@ -46,7 +46,7 @@ namespace Teltazo.CommandModes
         protected IwBSplineCurve currentCurve;
         protected IwTArray<IwCurveSegment> allCurves
             = new IwTArray<IwCurveSegment>();
-        private double distForCurves;
+        private double distForCurves = 0.05;
         private bool debugMe = false;
 
         private IwTArray<IwBSplineCurve> newBSplineCurves =

@@ -131,5 +131,47 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(2 * (40 * 30 + 40 * 20 + 30 * 20) + 2 * Math.PI * 5 * 8, area, 0.5);
 			Assert.Equal(40 * 30 * 20 - Math.PI * 5 * 5 * 8, volume, 0.5);
 		}
+
+		/// <summary>
+		/// A circle sketched on the box's bottom cuts away from the box until F, the key the panel
+		/// gives Flip Side, turns the cut up into it.
+		/// </summary>
+		[Fact]
+		public void BlindCutFromABoxsBottomWithFPressed_LeavesAPocket()
+		{
+			double volume = app.RunInNewDocument(() =>
+			{
+				var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+				{
+					XLength = new Distance(40), YWidth = new Distance(30), ZHeight = new Distance(20),
+					DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+				};
+				box.PublicExecuteInternal();
+				var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 0)) };
+				var points = new IwTArray<IwSketchVertexCreationInfo>();
+				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
+				new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
+				sketch.UpdateCurves();
+				var container = new SketchContainerCmd(null);
+				var sketchObject = new VPGASketchObject(container, sketch, null);
+				Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+				Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+				Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.AddToSelectionList);
+				UIBrepModelingCommands.ExtrudeCutCommand.Execute(null);
+				var mode = (VPGAExtrudeCutCmdMode)Global.CommandModeController.CurrentCommandMode;
+				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
+				command.CuttingOption = IwExtrudeCutOption.BlindCut;
+				command.CutDepth = new Distance(8);
+				Global.CommandModeController.KeyDownCMC(null, new Avalonia.Input.KeyEventArgs { Key = Avalonia.Input.Key.F });
+				mode.AcceptAndPopCommandMode();
+				command.GetSingleChild<VPGABrepObject>().Brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25,
+					out double _, out double dVolume, out IwVector3d _, new IwTArray<IwVector3d>());
+				return dVolume;
+			});
+
+			// The box less a pocket of radius 5 and depth 8 (pi r^2 8).
+			Assert.Equal(40 * 30 * 20 - Math.PI * 5 * 5 * 8, volume, 0.5);
+		}
 	}
 }
