@@ -1790,32 +1790,34 @@ namespace SolidWorksImporter
 
         /// <summary>
         /// Replays at most one page request that was deferred during a file import. Only the most
-        /// recent request survives, because each deferred setter overwrites m_lastSetPage. After
-        /// the replay the field is cleared, so the request runs once.
+        /// recent request survives, because each deferred setter overwrites m_lastSetPage. The
+        /// field is cleared before the replay, so the request runs once: a replayed command setter
+        /// calls SetSelectionOff, whose UpdateUI comes back into Show.
         /// </summary>
         public override void Show()
         {
             if( m_lastSetPage != null )
             {
+                LastSetPage lastSetPage = m_lastSetPage;
+                m_lastSetPage = null;
                 try
                 {
                     // When the deferred page is SetSelection, SuppressShow stops its UpdateUI call
                     // from re-creating and re-showing the page from inside this Show. The flag is
                     // reset in the finally block, so it is cleared even if the replay throws.
-                    if (m_lastSetPage == SetSelection)
+                    if (lastSetPage == SetSelection)
                     {
                         SuppressShow = true;
                     }
-                    m_lastSetPage();
+                    lastSetPage();
                 }
                 finally
                 {
-                    if (m_lastSetPage == SetSelection)
+                    if (lastSetPage == SetSelection)
                     {
                         SuppressShow = false;
                     }
                 }
-                m_lastSetPage = null;
             }            
             if (editSubdPropertyPage != null)
             {

@@ -64,12 +64,13 @@ namespace SolidWorksImporter
 			MathUtility math = SubdivisionEditor.Addin.SwApp.GetMathUtility() as MathUtility;
 			if (math == default(MathUtility))
 				return;
-			// The camera sits at the scene camera's origin and its target is set to that same
-			// point.
+			// The scene camera's origin is its look-at point and its eye sits TargetDistance along
+			// the placement's Z axis, so the camera is put at the eye and targets the origin.
 			Camera camera = modelDoc.Extension.InsertCamera();
 			camera.PositionType = (int)swCameraPositionTypes_e.swCameraPosition_Cartesian;
 			double[] origin = new double[] { sceneCamera.Origin.x, sceneCamera.Origin.y, sceneCamera.Origin.z };
-			camera.SetPositionCartesian(sceneCamera.Origin.x, sceneCamera.Origin.y, sceneCamera.Origin.z);
+			IwVector3d eye = sceneCamera.Origin + sceneCamera.TargetDistance * sceneCamera.CameraPlacement.ZAxis;
+			camera.SetPositionCartesian(eye.x, eye.y, eye.z);
 			MathPoint point = math.CreatePoint(origin);
 			camera.TargetPointPosition = point;
 		}

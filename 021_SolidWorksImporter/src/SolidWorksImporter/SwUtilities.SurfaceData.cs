@@ -220,10 +220,11 @@ namespace SolidWorksImporter
                     fittedSurfaceData.SetBaseSurf(iwSurf);
                     return fittedSurfaceData;
                 }
+                // If the fallback fit also produced no surface, the face has no surface data, and
+                // callers skip a null result.
+                return null;
             }
 
-            // If the fallback fit also produced no surface, sBsurfParams is still null at this
-            // point.
             double[] uKnotsArray = (double[])sBsurfParams.UKnots;
             IwTArray<double> allUknots = new IwTArray<double>();
             double[] vKnotsArray = (double[])sBsurfParams.VKnots;

@@ -408,7 +408,9 @@ namespace SolidWorksImporter
                     zRot.Checked = zRotSel;
 
                     // The box shows the gizmo's accumulated locked angle, not the delta of one
-                    // step.
+                    // step. rotation_ValueChanged skips this echo, so the angle it measures the
+                    // next typed value from is taken here.
+                    m_origRot = trnGiz.lockedTotalAngle;
                     rotation.Value = (decimal)trnGiz.lockedTotalAngle;
                 }
             }
@@ -740,7 +742,7 @@ namespace SolidWorksImporter
             bool oneTimeExec = true;
             try
             {
-                if (TransGizmo != null)
+                if (!m_insideValChanged && TransGizmo != null)
                 {
 
 

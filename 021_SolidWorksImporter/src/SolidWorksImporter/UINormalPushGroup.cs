@@ -31,7 +31,7 @@ namespace SolidWorksImporter
 			InitControls();
 
             // Subscribed only after InitControls, so the PushDistance reset made there is not
-            // echoed into the box.
+            // echoed into the box; InitControls fills the box with the reset distance itself.
             this.NormalPushMode.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ChamferMode_PropertyChanged);
 		}
 
@@ -42,7 +42,7 @@ namespace SolidWorksImporter
 			{
 				if(e.PropertyName == "PushDistance")
 				{
-					distanceNumberBox.Value = ((Decimal)mode.PushDistance.DistanceInUnits);
+					distanceNumberBox.Value = ((Decimal)SwUtilities.IwToSwUnitValConvert(mode.PushDistance.InUniversal()));
 				}
 			}
 		}
@@ -58,7 +58,9 @@ namespace SolidWorksImporter
 				// units at two decimals.
 				distanceNumberBox.Minimum = new Decimal(-1000000);
 				distanceNumberBox.Maximum = new Decimal(1000000);
-				distanceNumberBox.Value = ((Decimal)mode.PushDistance.DistanceInUnits);
+				// The box shows, in document units, the initial push distance that the mode is reset
+				// to below.
+				distanceNumberBox.Value = ((Decimal)SwUtilities.IwToSwUnitValConvert(mode.InitialPushDistance));
 				
                 // The two settings are changed inside the SkipUpdates/ResumeUpdates pair;
                 // ResumeUpdates must still run after them.
@@ -86,8 +88,8 @@ namespace SolidWorksImporter
 			if(box == distanceNumberBox)
 			{
                 // The box holds display units; SwToIwUnitValConvert turns them into the units
-                // Distance is built from, the reverse of the DistanceInUnits reading used to fill
-                // the box.
+                // Distance is built from, the reverse of the IwToSwUnitValConvert reading used to
+                // fill the box.
                 double value = SwUtilities.SwToIwUnitValConvert((double)(double)box.Value);
 				NormalPushMode.PushDistance = new Distance(value);
 				Teltazo.VPGASubObjectCommands.GlobalFramework.UICallback.RepaintMainWindow();
