@@ -487,6 +487,9 @@ namespace SolidWorksImporter
 							{
 								bool pCantUpdate = false;
 								SurfaceData sd = GetSurfaceDataFromFace(swDoc, swFace, swFace.GetFaceId(), stringid, true, out pCantUpdate);
+								// A face whose surface could not be fitted has no surface data and is skipped.
+								if (sd == null)
+									continue;
 								// The persistent id is added even when the surface cannot be
 								// updated, so persistentIds can hold more entries than
 								// surfacesOrWireBreps.
