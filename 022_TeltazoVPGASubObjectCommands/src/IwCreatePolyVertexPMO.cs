@@ -29,9 +29,6 @@ namespace Teltazo.VPGASubObjectCommands
 
         public IwCreatePolyVertexPMO(IwVector3d vertexPoint, IwPolyVertex optVertex, IwPolyEdge optEdge, IwPolyFace optFace)
         {
-            // The constructor asserts as soon as it runs, so every construction of this type trips
-            // the assertion.
-            IwAssert.Fails();
             this.point = vertexPoint;
             this.vertex = optVertex;
             this.edge = optEdge;

@@ -61,6 +61,8 @@ namespace Teltazo.VPGASubObjectCommands
 		/// </summary>
 		protected override IwModelerErrorCodes ExecuteCommandInternal(IwSketch sketch)
 		{
+			// The whole sketch is saved before anything is removed, so undo can rebuild it.
+			WriteSketchToUndoStream(sketch);
 			// Vertices are disposed first, then edges, then constraints. Each list is empty except
 			// the one passed to the constructor.
 			foreach (IwSketchVertex svert in m_verticesToDelete)
@@ -77,6 +79,14 @@ namespace Teltazo.VPGASubObjectCommands
 			}
 			return IwModelerErrorCodes.Success;
 
+		}
+
+		/// <summary>
+		/// Function to restore from changes made by ExecuteCommand.
+		/// </summary>
+		public override IwModelerErrorCodes Undo(IwSketch sketch)
+		{
+			return UpdateSketchFromUndoStream(sketch);
 		}
 
 		/// <summary>

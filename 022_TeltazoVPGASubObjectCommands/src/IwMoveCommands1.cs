@@ -513,10 +513,8 @@ namespace Teltazo.VPGASubObjectCommands
                     // when the mapped value is not a face.
                     var createdFace = copyMap[face] as IwPolyFace;
                     faceIDsCreated.Add(createdFace.UniqueId);
-                    // The growing id list is appended on every pass, so ids from earlier faces are
-                    // appended again each time.
-                    this.MakeFacesUndoGet.Append(faceIDsCreated);
                 }
+                this.MakeFacesUndoGet.Append(faceIDsCreated);
             }
             else
             {
