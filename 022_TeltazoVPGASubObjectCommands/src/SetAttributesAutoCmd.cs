@@ -90,9 +90,8 @@ namespace Teltazo.VPGASubObjectCommands
             EdgeSubDAttr creaseAttribute = new EdgeSubDAttr();
             creaseAttribute.Style = EdgeSubDStyle.Crease;
             
-            // Only the default of 0 is accepted here; any other fillet distance fails the
-            // assertion.
-            if(DefaultFilletDistance != 0)
+            // A negative fillet distance fails the assertion.
+            if(DefaultFilletDistance < 0)
             {
                 IwAssert.Fails();
             }

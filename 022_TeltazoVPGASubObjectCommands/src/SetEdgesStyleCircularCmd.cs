@@ -81,7 +81,7 @@ namespace Teltazo.VPGASubObjectCommands {
 
             CreateOrAddReferenceCurvesAndSurfaces(SubDExec, curves, null, constraintEdges, null);
 
-            var curveEdgeConstraint = new BrepConstraintAttribute(ConstraintType.Snap, OneOffConstraintType.LocalUV);
+            var curveEdgeConstraint = new BrepConstraintAttribute(ConstraintType.Snap, OneOffConstraintType.Curve);
             curveEdgeConstraint.CurveEdgeID = constraintEdges[0].UniqueId;
             curveEdgeConstraint.ConstraintTarget = constraintEdges[0].Brep;
             SubDExec.AddConstraint(curveEdgeConstraint);

@@ -686,18 +686,15 @@ namespace Teltazo.VPGASubObjectCommands
 
 
             //delete all the necessary faces
-            if (KeepLargerPortion == true)
+            // The faces are deleted with KeepLargerPortion on or off; the normal flip above chose
+            // which side they lie on.
+            if (deleteThisFace.Size > 0)
             {
-                // Faces are deleted only when KeepLargerPortion is set. Otherwise the
-                // classification above has no effect on the mesh.
-                if (deleteThisFace.Size > 0)
-                {
-                    m_deleteModCmd = new IwDeleteTopologyPMO(deleteThisFace);
-                    // Undo for each sub-operation is disabled. Undo instead relies on
-                    // m_addSymmetry, which was captured before any edit.
-                    m_deleteModCmd.UndoDisabled = true;
-                    m_deleteModCmd.ExecuteCommand(SubDExec.ControlMesh);
-                }
+                m_deleteModCmd = new IwDeleteTopologyPMO(deleteThisFace);
+                // Undo for each sub-operation is disabled. Undo instead relies on
+                // m_addSymmetry, which was captured before any edit.
+                m_deleteModCmd.UndoDisabled = true;
+                m_deleteModCmd.ExecuteCommand(SubDExec.ControlMesh);
             }
 
             //after deletion, check each vertex if it doesnt have a symmetrical vertex move it to the proper location

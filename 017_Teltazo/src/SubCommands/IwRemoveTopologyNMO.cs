@@ -7,7 +7,7 @@ using Teltazo.SolidsSharp.Brep;
 namespace Teltazo.SubCommands
 {
     /// <summary>
-    /// Removes faces or edges, keeping copies of removed faces in DeleteFacesUndo.
+    /// Removes faces or edges, keeping copies of removed faces and edges in DeleteFacesUndo.
     /// </summary>
     [Serializable()]
     [PersistedValueContract("psiw.subcommands.iwremovetopologynmo", 1)]
@@ -56,6 +56,7 @@ namespace Teltazo.SubCommands
                 IwBrep oldEdges = new IwBrep();
                 oldEdges.SetTolerance(brep.Tolerance, false);
                 brep.CopyEdges(m_edgesToDelete, oldEdges);
+                DeleteFacesUndo.Add(oldEdges);
 
                 bool made_topo_change = false;
 

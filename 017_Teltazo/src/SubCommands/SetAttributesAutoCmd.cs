@@ -70,7 +70,7 @@ public class SetAttributesAutoCmd: SubDCommand
         
         var edgeAttr = new EdgeSubDAttr();
         edgeAttr.Style = EdgeSubDStyle.Crease;
-        if (DefaultFilletDistance != 0)
+        if (DefaultFilletDistance < 0)
         {
             IwAssert.Fails();
         }

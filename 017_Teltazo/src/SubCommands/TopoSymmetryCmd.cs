@@ -639,7 +639,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            if (KeepLargerPortion && facesToBeDeleted.Size > 0)
+            if (facesToBeDeleted.Size > 0)
             {
                 m_deleteModCmd = new IwDeleteTopologyPMO(facesToBeDeleted);
                 m_deleteModCmd.UndoDisabled = true;

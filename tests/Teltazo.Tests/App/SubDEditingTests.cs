@@ -1525,4 +1525,63 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.Equal("[ " + System.Math.Round(extruded, 2) + " ]", extrudedLabel);
         Assert.Equal("[ 5 ]", undoneLabel);
     }
+
+    /// <summary>
+    /// Set Properties' command with its settings as they come (a default fillet distance of 1),
+    /// sent on the box's cage as its button sends it: the twelve edges, at 90 degrees, become
+    /// creases on both sides, and the command reports no failed check.
+    /// </summary>
+    [Fact]
+    public void SetPropertiesWithItsDefaultsCreasesTheBoxWithNoFailedCheck()
+    {
+        var (creases, failedIn) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var checks = new Sketch.SketchToolTests.KernelCheckListener();
+            System.Diagnostics.Trace.Listeners.Add(checks);
+            try
+            {
+                new SetAttributesAutoCmd(sub.SubDExec).Send();
+            }
+            finally
+            {
+                System.Diagnostics.Trace.Listeners.Remove(checks);
+            }
+            return (sub.SubDExec.ControlMesh.GetPolyEdges().Count(e => e.FindAttribute((int)IwPolyAttributeIDs.EdgeSubD) is EdgeSubDAttr a
+                && a.Style == EdgeSubDStyle.Crease), checks.FailedIn.ToArray());
+        });
+
+        Assert.Equal(24, creases);
+        Assert.DoesNotContain("SetAttributesAutoCmd.ExecuteInternal", failedIn);
+    }
+
+    /// <summary>
+    /// Mirror, as its mode sends it, on the box ringed at x = 0 with the ring's edges picked, then
+    /// Undo: with Keep Larger Portion on the cage keeps the 5 faces on one side of x = 0, and with
+    /// it off the 5 faces on the other side.
+    /// </summary>
+    [Fact]
+    public void MirrorWithKeepLargerPortionOffKeepsTheOtherHalf()
+    {
+        var (larger, other) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickEdgesAlongX(sub);
+            new InsertLoopsCmd(sub.SubDExec).Send();
+            (int, double, double) Mirror(bool keepLarger)
+            {
+                PickEdges(sub, e => System.Math.Abs(e.StartPoint.x) < 1e-6 && System.Math.Abs(e.EndPoint.x) < 1e-6);
+                new TopoSymmetryCmd(sub.SubDExec) { KeepLargerPortion = keepLarger, ForceAxisAlignment = true, ConstrainVertices = true, MirrorAllBodies = true }.Send();
+                IwExtent3d extent = sub.SubDExec.ControlMesh.CalculateBoundingBox();
+                var cage = (Faces(sub), System.Math.Round(extent.Min.x, 3), System.Math.Round(extent.Max.x, 3));
+                UISubDModelingCommands.GeomObjectUndo(null, null);
+                return cage;
+            }
+            return (Mirror(true), Mirror(false));
+        });
+
+        Assert.Equal(5, larger.Item1);
+        Assert.True(larger.Item2 == 0 || larger.Item3 == 0, larger.ToString());
+        Assert.Equal((5, -larger.Item3, -larger.Item2), other);
+    }
 }

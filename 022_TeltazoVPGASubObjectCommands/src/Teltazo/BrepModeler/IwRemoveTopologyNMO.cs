@@ -59,8 +59,9 @@ namespace Teltazo.BrepModeler
                 IwBrep undoBrep = new IwBrep();
                 undoBrep.SetTolerance(brep.Tolerance);
 
-                // The copied edges go into undoBrep, which is not stored in any undo list.
+                // The copied edges are stored before deletion, as the faces are above.
                 brep.CopyEdges(m_edgesToDelete, undoBrep);
+                this.DeleteFacesUndo.Add(undoBrep);
 
                 bool deleteSuccessful = false;
                 foreach (IwEdge edge in m_edgesToDelete)
