@@ -34,7 +34,7 @@ public class FileBasedCommands
             exec.Thicken = true;
         
         // ############################ Shell BREP
-        if (conversionType == "Full" || conversionType == "OffsetMeshOnly" || conversionType == "OffsetPreview")
+        if (conversionType == "Full" || conversionType == "OffsetMeshOnly" || conversionType == "OffsetPreview" || conversionType == "QuadWrapOnly")
         {
             tracker.SetCurrentTask("Reading Files", 0, 2.0);
             tracker.UpdateCurrentTaskPercentage(0.01);
@@ -218,7 +218,8 @@ public class FileBasedCommands
             finalOffSetMesh = offSetPoly.CreateMeshStructureFromPolyBrep(true, true);
 
             // These modes end with the offset mesh, so it is moved back to the original placement
-            // and scale here. In "Full" mode it stays in working units for quad wrapping.
+            // and scale here. In "Full" and "QuadWrapOnly" it stays in working units for quad
+            // wrapping.
             if(conversionType == "OffsetMeshOnly" || conversionType == "OffsetPreview")
             {
                 finalOffSetMesh.Transform(workPlacement, inverseScaleVector);
@@ -228,8 +229,8 @@ public class FileBasedCommands
        
         if (conversionType == "Full" || conversionType == "QuadWrapOnly")
         {
-            // finalOffSetMesh is only set by the shell branch above, so "QuadWrapOnly" needs that
-            // mesh to have been built already.
+            // finalOffSetMesh is only set by the shell branch above, which "QuadWrapOnly" also runs
+            // to build that mesh.
             tracker.SetCurrentTask("Quad Wrap Offset Mesh " + finalOffSetMesh.FaceVertexCounts.Size.ToString(), 60, 75.0);
             tracker.UpdateCurrentTaskPercentage(0.01);
 

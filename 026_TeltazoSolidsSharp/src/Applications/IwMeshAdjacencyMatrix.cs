@@ -130,15 +130,15 @@ namespace Teltazo.SolidsSharp.Applications
             for (var i = 0; i < StartAdjVerts.Size; i++)
             {
                 GetLinksAndWeights(i, linkedVerts, weights);
-                // Returns false as soon as a vertex's own list does not contain itself, and true
-                // only when every list does.
-                if (!linkedVerts.DoesContainElement(i))
+                // Returns true as soon as a vertex's own list contains itself, and false only
+                // when no list does.
+                if (linkedVerts.DoesContainElement(i))
                 {
-                    return false;
+                    return true;
                 }
             }
 
-            return true;
+            return false;
         }
 
         internal void Draw()

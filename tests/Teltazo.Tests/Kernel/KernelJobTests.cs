@@ -365,5 +365,27 @@ namespace Teltazo.Tests.Kernel
 			Assert.Equal(0, apart);
 			Assert.InRange(lattice.Count, 100, 144);
 		}
+
+		/// <summary>
+		/// The lamina topology of a strip of six unit quads whose lower side (x 0 to 6) lies on a
+		/// model and meets a model vertex at x 2, with its faces listed from the fourth on, so the
+		/// boundary is traced from x 3 forward and then back: the side is split at x 2 into two
+		/// curves of 2 and 4 edges.
+		/// </summary>
+		[Fact]
+		public void LaminaTopology_TracedBackOverAModelVertex_SplitsTheBoundaryThere()
+		{
+			var obj = new StringBuilder();
+			for (int j = 0; j <= 1; j++) for (int i = 0; i <= 6; i++) obj.AppendLine($"v {i} {j} 0");
+			foreach (int i in new[] { 4, 5, 6, 1, 2, 3 }) obj.AppendLine($"f {i} {i + 1} {i + 8} {i + 7}");
+			var prep = new IwPrepareMeshOnBreps(ObjMesh(obj.ToString()), new IwTArray<IwBrep>(), 1e-6, 1e-3, 1, 1, 1);
+			prep.PointClassificationsOnPoly = new IwDictionary<IwPolyVertex, LTClassification>();
+			foreach (IwPolyVertex v in prep.OrganicMesh.GetPolyVertices().Where(v => v.Point.y == 0))
+				prep.PointClassificationsOnPoly.Add(v, new LTClassification { EntityType = v.Point.x == 2 ? IwBrepEntityType.Vertex : IwBrepEntityType.Face });
+
+			var topology = new IwLaminaTopologyOnPolyBrep(prep);
+
+			Assert.Equal(new[] { 2, 4 }, topology.GetAllCurves().Select(c => c.EdgeList.Size).ToArray());
+		}
 	}
 }

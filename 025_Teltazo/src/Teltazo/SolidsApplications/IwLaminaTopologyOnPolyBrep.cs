@@ -155,10 +155,10 @@ namespace Teltazo.SolidsSharp.Applications {
                         LTClassification crossingPointClassification = firstEdge.StartLTVertex.Classification;
                         // Unlike the forward walk, this reads Classification without a null check.
                         if (crossingPointClassification.EntityType == IwBrepEntityType.Vertex)
-                            loop.StartNewCurveOnEnd();
+                            loop.StartNewCurveOnStart();
                         if (crossingPointClassification.EntityType == IwBrepEntityType.Edge &&
                             crossingPointClassification.EdgeCrossingContinuity == IwContinuityType.G2) {
-                            loop.StartNewCurveOnEnd();
+                            loop.StartNewCurveOnStart();
                         }
                         loop.AddEdgeToStart(prev);
                         visitedEdges.Add(prev);

@@ -96,7 +96,7 @@ namespace Teltazo.SolidsApplications
         #region Internal internal
 
         /// <summary>
-        /// This method verifies that every vertex lists itself among its neighbours.
+        /// This method finds whether any vertex lists itself among its neighbours.
         /// </summary>
         /// <returns></returns>
         internal bool ValidateSelfAdjacency()
@@ -104,21 +104,21 @@ namespace Teltazo.SolidsApplications
             IwTArray<int> AdjacentIndices = new IwTArray<int>();
             IwTArray<float> AdjacentVertexDistances = new IwTArray<float>();
 
-            // Returns false at the first vertex whose own index is not among its neighbours. With
-            // zero vertices it returns true.
+            // Returns true at the first vertex whose own index is among its neighbours. With
+            // zero vertices it returns false.
             for (int vertex = 0; vertex < _StartAdjVerts.Size; vertex++)
             {
                 // Both buffers are reset and refilled on each call, so one pair of arrays is
                 // reused for every vertex.
                 GetAdjacentIndicesAndWeights((int)vertex, AdjacentIndices, AdjacentVertexDistances);
 
-                if (AdjacentIndices.DoesContainElement((int)vertex) == false)
+                if (AdjacentIndices.DoesContainElement((int)vertex) == true)
                 {
-                    return false;
+                    return true;
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
