@@ -92,40 +92,7 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void BlindCutOf8OfACircleOnABoxsTop_LeavesAPocketThatTessellates()
 		{
-			var (area, volume) = app.RunInNewDocument(() =>
-			{
-				// A 40 x 30 x 20 box made by its command, standing on the construction plane.
-				var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
-				{
-					XLength = new Distance(40), YWidth = new Distance(30), ZHeight = new Distance(20),
-					DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
-				};
-				box.PublicExecuteInternal();
-				// A circle of radius 5 by its command (centre, a point on it) in a sketch on the box's top.
-				var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 20)) };
-				var points = new IwTArray<IwSketchVertexCreationInfo>();
-				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
-				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
-				new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
-				sketch.UpdateCurves();
-				var container = new SketchContainerCmd(null);
-				var sketchObject = new VPGASketchObject(container, sketch, null);
-				Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
-				// The sketch and the box selected, Extrude Cut, Blind with depth 8 in the panel, accepted.
-				Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
-				Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.AddToSelectionList);
-				UIBrepModelingCommands.ExtrudeCutCommand.Execute(null);
-				var mode = (VPGAExtrudeCutCmdMode)Global.CommandModeController.CurrentCommandMode;
-				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
-				command.CuttingOption = IwExtrudeCutOption.BlindCut;
-				command.CutDepth = new Distance(8);
-				mode.AcceptAndPopCommandMode();
-				IwBrep brep = command.GetSingleChild<VPGABrepObject>().Brep;
-				// Area and volume of its tessellation.
-				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double dArea, out double dVolume, out IwVector3d _,
-					new IwTArray<IwVector3d>());
-				return (dArea, dVolume);
-			});
+			var (area, volume) = BlindCutOf8OfACircle(20, pressF: false);
 
 			// The box's faces with the pocket's wall (2 pi r 8) added; the box less the pocket (pi r^2 8).
 			Assert.Equal(2 * (40 * 30 + 40 * 20 + 30 * 20) + 2 * Math.PI * 5 * 8, area, 0.5);
@@ -139,15 +106,30 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void BlindCutFromABoxsBottomWithFPressed_LeavesAPocket()
 		{
-			double volume = app.RunInNewDocument(() =>
+			var (_, volume) = BlindCutOf8OfACircle(0, pressF: true);
+
+			// The box less a pocket of radius 5 and depth 8 (pi r^2 8).
+			Assert.Equal(40 * 30 * 20 - Math.PI * 5 * 5 * 8, volume, 0.5);
+		}
+
+		/// <summary>
+		/// A 40 x 30 x 20 box standing on the construction plane and a circle of radius 5 in a sketch
+		/// at the height given, both selected, Extrude Cut from its button, Blind with depth 8 in the
+		/// panel, F pressed if asked, accepted: the area and volume of the result's tessellation.
+		/// </summary>
+		private (double Area, double Volume) BlindCutOf8OfACircle(double sketchZ, bool pressF)
+		{
+			return app.RunInNewDocument(() =>
 			{
+				// The box made by its command.
 				var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
 				{
 					XLength = new Distance(40), YWidth = new Distance(30), ZHeight = new Distance(20),
 					DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
 				};
 				box.PublicExecuteInternal();
-				var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 0)) };
+				// The circle by its command (centre, a point on it).
+				var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, sketchZ)) };
 				var points = new IwTArray<IwSketchVertexCreationInfo>();
 				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
 				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
@@ -163,15 +145,13 @@ namespace Teltazo.Tests.Commands
 				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
 				command.CuttingOption = IwExtrudeCutOption.BlindCut;
 				command.CutDepth = new Distance(8);
-				Global.CommandModeController.KeyDownCMC(null, new Avalonia.Input.KeyEventArgs { Key = Avalonia.Input.Key.F });
+				if (pressF)
+					Global.CommandModeController.KeyDownCMC(null, new Avalonia.Input.KeyEventArgs { Key = Avalonia.Input.Key.F });
 				mode.AcceptAndPopCommandMode();
 				command.GetSingleChild<VPGABrepObject>().Brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25,
-					out double _, out double dVolume, out IwVector3d _, new IwTArray<IwVector3d>());
-				return dVolume;
+					out double dArea, out double dVolume, out IwVector3d _, new IwTArray<IwVector3d>());
+				return (dArea, dVolume);
 			});
-
-			// The box less a pocket of radius 5 and depth 8 (pi r^2 8).
-			Assert.Equal(40 * 30 * 20 - Math.PI * 5 * 5 * 8, volume, 0.5);
 		}
 	}
 }
